@@ -1,0 +1,10 @@
+namespace ELNERIA.Licensing.Model
+{
+    public enum BindingType
+    {
+        None,
+        Tenant,
+        Domain,
+        Machine
+    }
+}

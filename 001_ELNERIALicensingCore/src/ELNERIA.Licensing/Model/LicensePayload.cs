@@ -1,0 +1,16 @@
+namespace ELNERIA.Licensing.Model
+{
+    public enum LicenseState
+    {
+        Valid,
+        Notice,
+        Grace,
+        Expired,
+        BuildNotCovered,
+        ClockTampered,
+        WrongBinding,
+        WrongProduct,
+        Invalid,
+        Missing
+    }
+}

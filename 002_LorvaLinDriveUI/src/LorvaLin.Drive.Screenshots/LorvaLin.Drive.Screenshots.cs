@@ -1,0 +1,6 @@
+namespace LorvaLin.Drive.Screenshots;
+
+enum Placement
+{
+    Center, BottomRight
+}

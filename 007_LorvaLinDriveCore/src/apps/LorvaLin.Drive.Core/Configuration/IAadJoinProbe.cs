@@ -1,0 +1,6 @@
+namespace LorvaLin.Drive.Core.Configuration;
+
+public interface IAadJoinProbe
+{
+    AadJoinState Query();
+}

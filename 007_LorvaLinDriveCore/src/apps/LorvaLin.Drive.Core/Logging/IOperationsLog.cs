@@ -1,0 +1,58 @@
+namespace LorvaLin.Drive.Core.Logging;
+
+public interface IOperationsLog
+{
+    void Write(OperationsEvent id, LogSeverity severity, string message, long? count = null, long? bytes = null);
+}
+
+public enum OperationsEvent
+{
+    SessionStart = 3000,
+    PendingTakenOver = 3001,
+    ContentOnOtherHost = 3002,
+    LogoffStarted = 3003,
+    LogoffDelayed = 3004,
+    UncleanEnd = 3005,
+    SessionDisconnected = 3006,
+    SessionReconnected = 3007,
+    JournalCheckOk = 3008,
+    JournalEntriesWithoutContent = 3009,
+    JournalContentWithoutEntry = 3010,
+    ProfileContainerAlmostFull = 3011,
+    UnsentOnNonPersistentProfile = 3012,
+    JournalOnNetworkShare = 3013,
+    ExcludedFromContainer = 3014,
+    UnsentOverflowToHost = 3015,
+    MigrationCompleted = 3016,
+    MigrationFailed = 3017,
+    ProfileReadOnly = 3018,
+    BrakeActive = 3020,
+    BrakeReleased = 3021,
+    MassCopyDetected = 3022,
+    HardLimitReached = 3023,
+    SingleFileTooLarge = 3024,
+    EmergencyStopExecuted = 3030,
+    QuarantineReimported = 3031,
+    QuarantineDeleted = 3032,
+    OrphanedUploadsExported = 3033,
+    OrphanedUploadsImported = 3034,
+    MappingRefreshCompleted = 3040,
+    MappingRefreshFailed = 3041,
+    MappingRemovalBlocked = 3042,
+    MappingRemoved = 3043,
+    WorkplaceJoinOnSharedHost = 3050,
+    HybridJoinFailed = 3051,
+    WamPolicyIgnored = 3052,
+    LicenseStatus = 3060,
+    LicenseExpiring = 3061,
+    LicenseBlocksNewDrives = 3062,
+    NamedUsersExceeded = 3063,
+    LicenseKeyProblem = 3064,
+    EditionActive = 3065,
+    EditionDriveRestricted = 3066,
+    EditionExpiring = 3067,
+    EditionExpired = 3068,
+    CacheRootFallback = 3070,
+    UnsentContentUnreachable = 3071,
+    UnsentContentReachableAgain = 3072,
+}

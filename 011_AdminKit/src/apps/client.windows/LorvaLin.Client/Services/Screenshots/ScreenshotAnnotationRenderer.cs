@@ -1,0 +1,7 @@
+namespace LorvaLin.Drive.Screenshots;
+
+internal enum Placement
+{
+    Center,
+    BottomRight,
+}

@@ -1,0 +1,28 @@
+using System;
+
+namespace LorvaLin.Drive.FileSystem.Write;
+
+/// <summary>Per-entry pending data kept in VirtualDisk.pending.</summary>
+public sealed record PendingInfo(
+    long Bytes,
+    bool Staged,
+    string? ContentHost,
+    bool MissingContent,
+    DateTime LastChangeUtc);
+
+#pragma warning disable CS1591
+
+/// <summary>
+/// Thrown by CreateFile and others in the namespace interface when the path already exists somewhere
+/// on the non-host branches. This ties the new entry into an existing directory tree on another branch,
+/// which we consider a name conflict. Currently this means that branches are not siloed anymore.
+/// </summary>
+public sealed class ElsewhereException : NamespaceException
+{
+    /// <summary>The completely formed URL for the host where the path already exists.</summary>
+    public string Host { get; }
+
+    /// <summary>The path on the remote host where the path already exists.</summary>
+    public string Path { get; }
+}
+#pragma warning restore CS1591

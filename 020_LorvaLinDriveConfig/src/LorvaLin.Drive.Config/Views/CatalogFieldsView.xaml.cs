@@ -1,0 +1,6 @@
+namespace LorvaLin.Drive.Config.Views;
+
+public partial class CatalogFieldsView
+{
+    public CatalogFieldsView() => InitializeComponent();
+}

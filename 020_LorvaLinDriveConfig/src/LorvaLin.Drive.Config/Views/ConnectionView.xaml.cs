@@ -1,0 +1,11 @@
+using System.Windows;
+using System.Windows.Controls;
+
+using LorvaLin.Drive.Config.ViewModels;
+
+namespace LorvaLin.Drive.Config.Views;
+
+public partial class ConnectionView
+{
+    public ConnectionView() => InitializeComponent();
+}

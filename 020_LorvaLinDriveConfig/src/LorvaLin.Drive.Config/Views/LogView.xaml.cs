@@ -1,0 +1,8 @@
+using System.Windows.Controls;
+
+namespace LorvaLin.Drive.Config.Views;
+
+public partial class LogView
+{
+    public LogView() => InitializeComponent();
+}
