@@ -24,7 +24,7 @@ public static class LicenseDescription
             ("Revision (rev)", p.Revision.ToString(System.Globalization.CultureInfo.InvariantCulture)),
             ("Schlüsselkennung (kid)", p.Kid),
             ("Ausgestellt (iat)", p.IssuedAt.ToUniversalTime().ToString("dd.MM.yyyy HH:mm 'UTC'", System.Globalization.CultureInfo.InvariantCulture)),
-            ("Bindung (bind)", p.Binding.Type == BindingMode.None ? "keine" : $"{p.Binding.Type}: {string.Join(", ", p.Binding.Values)}"),
+            ("Bindung (bind)", p.Binding.Type == BindingType.None ? "keine" : $"{p.Binding.Type}: {string.Join(", ", p.Binding.Values)}"),
             ("Benutzer (seats)", p.Seats?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "unbegrenzt"),
             ("Darf laufen bis (until)", D(p.Until, "unbegrenzt")),
             ("Läufe (runs)", p.Runs?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "unbegrenzt"),

@@ -25,7 +25,7 @@ public static class LicenseVerifier
         if (Cdl1Adapter.LooksLikeCdl1(compact))
             return VerifyCdl1(compact, keys, now);
 
-        if (LicenseKey.TryParse(compact, out var parsed) != InvalidReason.None)
+        if (LicenseKey.TryParse(compact, out var parsed) != KeyFormatError.None)
             return new VerificationResult { Compact = compact, Error = InvalidReason.Format };
         var payload = parsed.Payload;
         var result = new VerificationResult { Compact = compact, Payload = payload };
