@@ -4,5 +4,5 @@ namespace ELNERIA.Licensing.Client;
 public interface IMachineIdProvider
 {
     /// <summary>Gibt die Maschinen-Kennung zurück (die MachineGuid ohne geschweifte Klammern, Kleinschrift).</summary>
-    string GetMachineGuid();
+    string? GetMachineGuid();
 }

@@ -11,6 +11,7 @@ namespace ELNERIA.Licensing.Model
         RevokedKid,
         BadSignature,
         TrialRuleViolated,
-        LegacyFormatRetired
+        LegacyFormatRetired,
+        EmbeddedIntegrityViolation
     }
 }

@@ -80,7 +80,7 @@ public sealed class LicenseService : IDisposable
     public SaveKeyResult SaveKey(string key, LicenseScope scope, BindingContext? binding = null)
     {
         var check = EvaluateKey(key, binding);
-        if (check.State is LicenseState.Invalid or LicenseState.WrongProduct or LicenseState.NotFound)
+        if (check.State is LicenseState.Invalid or LicenseState.WrongProduct or LicenseState.Missing)
         {
             return new SaveKeyResult(false, Messages.Format("Save_Rejected", check.Message), check);
         }
@@ -116,7 +116,7 @@ public sealed class LicenseService : IDisposable
 
         if (candidates.Count == 0)
         {
-            return Make(LicenseState.NotFound, InvalidReason.None, null, null, false, null, 0, now);
+            return Make(LicenseState.Missing, InvalidReason.None, null, null, false, null, 0, now);
         }
 
         var verified = candidates
@@ -155,7 +155,7 @@ public sealed class LicenseService : IDisposable
                 .GroupBy(x => x.V.V.Payload!.LicenseId)
                 .Select(g => g.OrderByDescending(x => x.V.V.Payload!.Revision).ThenBy(x => x.V.Stored.Scope).ThenBy(x => x.Index).First())
                 .Select(x => (x.V, x.Index, Eval: EvaluateOne(x.V.V.Payload!)))
-                .OrderByDescending(x => x.Eval.State is LicenseState.Licensed or LicenseState.Expired or LicenseState.InGrace)
+                .OrderByDescending(x => x.Eval.State is LicenseState.Valid or LicenseState.Expired or LicenseState.Grace)
                 .ThenByDescending(x => rank(x.V.V.Payload!.Edition))
                 .ThenBy(x => x.Index)
                 .First();
