@@ -29,6 +29,8 @@ public sealed class TransferMetrics
         }
     }
 
+    internal void Queued(bool small, int delta) => Interlocked.Add(ref small ? ref _queuedSmall : ref _queuedLarge, delta);
+    internal void Active(bool small, int delta) => Interlocked.Add(ref small ? ref _activeSmall : ref _activeLarge, delta);
     internal void Resumed() => Interlocked.Increment(ref _resumed);
     internal void SessionCreated() => Interlocked.Increment(ref _sessions);
     internal void Throttled(DateTimeOffset now)
