@@ -299,7 +299,7 @@ internal sealed class Worker
         var target = PickFile(f => f.Value.Size <= 64 * 1024 * 1024); // große Dateien werden nur erzeugt
         if (target == null) return (null, null);
         var size = Math.Min(PickSize(), 64L * 1024 * 1024);
-        var info = WriteNew(target.Value.Key, size, target.Value.OpenXml ? OfficeContent(target.Value.Key) : null);
+        var info = WriteNew(target.Value.Key, size, target.Value.Value.OpenXml ? OfficeContent(target.Value.Key) : null);
         _run.State.SetFile(target.Value.Key, info);
         return (target.Value.Key, H(info));
     }
@@ -318,8 +318,8 @@ internal sealed class Worker
     {
         var target = PickFile(f => f.Value.Shadow != null && !f.Value.OpenXml && f.Value.Size > 10);
         if (target == null) return (null, null);
-        var offset = _rng.NextInt64(0, target.Value.Size - 1);
-        var patch = ContentFactory.RandomBytes(_rng, (int)Math.Min(_rng.Next(1, 65536), target.Value.Size - offset));
+        var offset = _rng.NextInt64(0, target.Value.Value.Size - 1);
+        var patch = ContentFactory.RandomBytes(_rng, (int)Math.Min(_rng.Next(1, 65536), target.Value.Value.Size - offset));
         using (var fs = new FileStream(_run.Full(T(target.Value.Key)), FileMode.Open, FileAccess.Write, FileShare.None))
         {
             fs.Seek(offset, SeekOrigin.Begin);
@@ -357,12 +357,12 @@ internal sealed class Worker
         File.Copy(_run.Full(target.Value.Key), _run.Full(T(name)));
         var info = new ExpectedFile
         {
-            Sha256 = target.Value.Sha256, QuickXor = target.Value.QuickXor, Size = target.Value.Size,
-            Shadow = target.Value.Shadow != null
+            Sha256 = target.Value.Value.Sha256, QuickXor = target.Value.Value.QuickXor, Size = target.Value.Value.Size,
+            Shadow = target.Value.Value.Shadow != null
                 ? _run.Shadow(Guid.NewGuid().ToString("N")) : null,
-            OpenXml = target.Value.OpenXml,
+            OpenXml = target.Value.Value.OpenXml,
         };
-        if (info.Shadow != null) File.Copy(target.Value.Shadow!, info.Shadow);
+        if (info.Shadow != null) File.Copy(target.Value.Value.Shadow!, info.Shadow);
         _run.State.SetFile(name, info);
         return (target.Value.Key, name);
     }
@@ -655,10 +655,10 @@ internal sealed class Worker
         if (target == null) return null;
         var full = _run.Full(target.Value.Key);
         var actual = Hashes.OfFile(full);
-        if (ContentCompare.Compare(target.Value, actual, full) == ContentCompare.Result.Different)
+        if (ContentCompare.Compare(target.Value.Value, actual, full) == ContentCompare.Result.Different)
         {
             _run.LocalMismatches.Add($"{target.Value.Key}: gelesen {actual.Size:N0} Bytes, quickXorHash {actual.QuickXor}, " +
-                $"erwartet {target.Value.Size:N0} Bytes, {target.Value.QuickXor}");
+                $"erwartet {target.Value.Value.Size:N0} Bytes, {target.Value.Value.QuickXor}");
             throw new InvalidOperationException("Gelesener Inhalt weicht vom Soll ab.");
         }
         return target.Value.Key;
@@ -702,7 +702,7 @@ internal sealed class Worker
         _run.State.MarkUndetermined(new[] { target.Value.Key });
         _run.State.AllowConflict(target.Value.Key);
         var seeds = new[] { _rng.Next(), _rng.Next() };
-        var size = target.Value.Size;
+        var size = target.Value.Value.Size;
         Task.WaitAll(seeds.Select(seed => Task.Run(() =>
         {
             var rng = new Random(seed);

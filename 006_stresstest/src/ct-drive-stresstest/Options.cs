@@ -133,6 +133,7 @@ internal sealed class Options
                 case "--abmelden": options.Logout = true; break;
                 case "--datenrate": options.DataRateMbMin = double.Parse(Next(), CultureInfo.InvariantCulture); break;
                 case "--tempo": options.OpsPerMinute = int.Parse(Next(), CultureInfo.InvariantCulture); break;
+                case "--stoerungen-aufraeumen": break; // wertet StressProgram.MainAsync vor allen anderen Modi aus
                 case "--hilfe": case "--help": case "-h": case "/?": options.Help = true; break;
                 default: throw new ArgumentException($"Unbekannter Parameter: {args[i]}");
             }

@@ -33,10 +33,10 @@ internal static class StressProgram
                 "massenkopie: kopiert --vielfaches (Standard 10) mal das Cache-Budget des Agenten (über die Pipe) bzw. --datenmenge <GB>;\r\n" +
                 "„Datenträger voll“ gilt dort als erwartete Antwort. Gemessen werden Bremse, gemeldeter freier Platz und abgelehnte Schreibvorgänge.\r\n" +
                 "--quelle-unc: Kopien „von außen“ kommen von dieser Freigabe (z. B. umgeleiteter Ordner Dokumente); das Werkzeug legt dort nur\r\n" +
-                "_cyvotor-stresstest-quelle\\<Lauf-ID>\\ an. Empfohlen für das Profil abmeldung auf Terminalservern mit Ordnerumleitung.\r\n" +
+                "_ctd-stresstest-quelle\\<Lauf-ID>\\ an. Empfohlen für das Profil abmeldung auf Terminalservern mit Ordnerumleitung.\r\n" +
                 "Drosselung gegen ein Laufwerk (Standard): höchstens 300 MB je Minute insgesamt und 120 Vorgänge je Minute und Faden\r\n" +
                 "(--datenrate, --tempo; 0 = unbegrenzt). Sonst schreibt das Profil gemischt in Minuten mehr, als SharePoint in einer Stunde aufnimmt.\r\n" +
-                "Sicherheitssperre: läuft nur, wenn die Ziel-URL „CYVOTOR-Stresstest“ enthält UND im Stamm des Laufwerks „_STRESSTEST-ZIEL.txt“ liegt.\r\n" +
+                "Sicherheitssperre: läuft nur, wenn die Ziel-URL „CTD-Stresstest“ enthält UND im Stamm des Laufwerks „_STRESSTEST-ZIEL.txt“ liegt.\r\n" +
                 "Gearbeitet wird ausschließlich unter X:\\_stress\\<Lauf-ID>\\.\r\n" +
                 "Anmeldung: zuerst still aus dem eigenen Token-Cache (%LOCALAPPDATA%\\LorvaLin.Drive.Stresstest, DPAPI), sonst im Browser.\r\n" +
                 "Läufe über 1 Stunde und Läufe ohne angemeldeten Benutzer melden sich nie im Browser an: ohne gültigen Token Abbruch beim Start.\r\n" +
@@ -66,10 +66,10 @@ internal static class StressProgram
                 "massenkopie: kopiert --vielfaches (Standard 10) mal das Cache-Budget des Agenten (über die Pipe) bzw. --datenmenge <GB>;\r\n" +
                 "„Datenträger voll“ gilt dort als erwartete Antwort. Gemessen werden Bremse, gemeldeter freier Platz und abgelehnte Schreibvorgänge.\r\n" +
                 "--quelle-unc: Kopien „von außen“ kommen von dieser Freigabe (z. B. umgeleiteter Ordner Dokumente); das Werkzeug legt dort nur\r\n" +
-                "_cyvotor-stresstest-quelle\\<Lauf-ID>\\ an. Empfohlen für das Profil abmeldung auf Terminalservern mit Ordnerumleitung.\r\n" +
+                "_ctd-stresstest-quelle\\<Lauf-ID>\\ an. Empfohlen für das Profil abmeldung auf Terminalservern mit Ordnerumleitung.\r\n" +
                 "Drosselung gegen ein Laufwerk (Standard): höchstens 300 MB je Minute insgesamt und 120 Vorgänge je Minute und Faden\r\n" +
                 "(--datenrate, --tempo; 0 = unbegrenzt). Sonst schreibt das Profil gemischt in Minuten mehr, als SharePoint in einer Stunde aufnimmt.\r\n" +
-                "Sicherheitssperre: läuft nur, wenn die Ziel-URL „CYVOTOR-Stresstest“ enthält UND im Stamm des Laufwerks „_STRESSTEST-ZIEL.txt“ liegt.\r\n" +
+                "Sicherheitssperre: läuft nur, wenn die Ziel-URL „CTD-Stresstest“ enthält UND im Stamm des Laufwerks „_STRESSTEST-ZIEL.txt“ liegt.\r\n" +
                 "Gearbeitet wird ausschließlich unter X:\\_stress\\<Lauf-ID>\\.\r\n" +
                 "Anmeldung: zuerst still aus dem eigenen Token-Cache (%LOCALAPPDATA%\\LorvaLin.Drive.Stresstest, DPAPI), sonst im Browser.\r\n" +
                 "Läufe über 1 Stunde und Läufe ohne angemeldeten Benutzer melden sich nie im Browser an: ohne gültigen Token Abbruch beim Start.\r\n" +
@@ -283,7 +283,7 @@ internal static class StressProgram
         else
         {
             ITargetView view = o.IsDryRun ? new FileSystemView(run.RunRoot) : graph!;
-            result = await Verifier.RunAsync(run, view, graphWasUsed: !o.IsDryRun, CancellationToken.None);
+            result = await Verifier.RunAsync(run, view, waitForQueue: !o.IsDryRun, CancellationToken.None);
         }
 
         metrics.Dispose();
@@ -321,7 +321,7 @@ internal static class StressProgram
         {
             if (!o.IsDryRun && graph == null) return 2;
             ITargetView view = o.IsDryRun ? new FileSystemView(run.RunRoot) : graph!;
-            var result = await Verifier.RunAsync(run, view, graphWasUsed: !o.IsDryRun, CancellationToken.None);
+            var result = await Verifier.RunAsync(run, view, waitForQueue: !o.IsDryRun, CancellationToken.None);
             var (txt, _) = Report.Write(run, result, []);
             var ampel = result.Ampel(run);
             Console.WriteLine("Ampel: " + ampel);

@@ -56,7 +56,7 @@ internal static class NotausRunner
         var muster = new
         {
             Ids = (string[]?)null, DriveLetter = o.Drive?.TrimEnd(':'), All = false, OnlyStuck = true,
-            WithPaths = false, Count = stuck, Reason = "Stresstest " + run.RunId, QuarantineRoot = (string?)null
+            WithPaths = false, ConfirmedCount = stuck, Reason = "Stresstest " + run.RunId, QuarantineRoot = (string?)null
         };
         var vorschau = AdminPipe.Send("AdminStopPreview", JsonSerializer.Serialize(muster, Camel));
         if (vorschau == null) { run.RecordFinding("Admin-Kanal nicht erreichbar (Werkzeug nicht mit erhöhten Rechten gestartet?). Not-Aus nicht geprüft."); return; }
@@ -64,7 +64,7 @@ internal static class NotausRunner
         {
             var treffer = doc.RootElement.GetProperty("count").GetInt32();
             run.Note($"Not-Aus-Vorschau: {treffer} Einträge, {doc.RootElement.GetProperty("bytes").GetInt64():N0} Bytes.");
-            muster = muster with { Count = treffer };
+            muster = muster with { ConfirmedCount = treffer };
         }
 
         var antwort = AdminPipe.Send("AdminEmergencyStop", JsonSerializer.Serialize(muster, Camel));
@@ -107,6 +107,6 @@ internal static class NotausRunner
         using var doc = JsonDocument.Parse(por);
         var marker = Path.GetFileName(folder);
         return doc.RootElement.EnumerateArray().Count(e =>
-            e.TryGetProperty("localPath", out var p) && (p.GetString() ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase));
+            e.TryGetProperty("path", out var p) && (p.GetString() ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase));
     }
 }
