@@ -177,7 +177,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             final = page.GetProperty("@odata.deltaLink").GetString()!;
             break;
         }
-        return new DeltaResult(items, final, DeltaIsFull: deltaLink is null);
+        return new DeltaResult(items, final, FullResync: deltaLink is null);
     }
 
     /// <inheritdoc />
@@ -630,7 +630,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             DriveName = drive.TryGetProperty("name", out JsonElement driveName) ? driveName.GetString() : null,
         }, ToItem(root), DisplayName: me.TryGetProperty("displayName", out JsonElement d)
             && d.ValueKind == JsonValueKind.String ? d.GetString() : null,
-           AccountName: me.TryGetProperty("userPrincipalName", out JsonElement u)
+           Upn: me.TryGetProperty("userPrincipalName", out JsonElement u)
             && u.ValueKind == JsonValueKind.String ? u.GetString() : null);
     }
 

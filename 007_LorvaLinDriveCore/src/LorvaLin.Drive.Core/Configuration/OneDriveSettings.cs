@@ -13,9 +13,9 @@ public sealed record OneDriveSettings
 
     public string DisplayNameTemplate { get; init; } = DefaultDisplayName;
 
-    public AccessMode AccessMode { get; init; } = AccessMode.WriteUpload;
+    public AccessMode AccessMode { get; init; } = AccessMode.ReadWrite;
 
-    public SyncClientMode SyncClientMode { get; init; } = SyncClientMode.Auto;
+    public SyncClientMode SyncClientMode { get; init; } = SyncClientMode.Warn;
 
     public IReadOnlyDictionary<string, string> Sources { get; init; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 

@@ -25,7 +25,7 @@ public sealed record SiteSearchSettings
     public int MaxSites { get; init; } = DefaultMaxSites;
 
     public int RefreshMinutes { get; init; } = DefaultRefreshMinutes;
-    public LibraryMode LibraryMode { get; init; } = LibraryMode.SingleDefault;
+    public LibraryMode LibraryMode { get; init; } = LibraryMode.DefaultLibrary;
 
     public bool HideWithoutMembership { get; init; } = true;
 

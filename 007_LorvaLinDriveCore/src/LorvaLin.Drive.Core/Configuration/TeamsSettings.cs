@@ -22,7 +22,7 @@ public sealed record TeamsSettings
 
     public int RefreshMinutes { get; init; } = DefaultRefreshMinutes;
 
-    public AccessMode AccessMode { get; init; } = AccessMode.WriteUpload;
+    public AccessMode AccessMode { get; init; } = AccessMode.ReadWrite;
 
     public bool ShowArchived { get; init; } = true;
 

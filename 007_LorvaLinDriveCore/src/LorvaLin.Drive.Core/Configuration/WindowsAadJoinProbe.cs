@@ -80,10 +80,10 @@ public sealed class WindowsAadJoinProbe : IAadJoinProbe
     }
 
     /// <summary>Fragt den Join-Zustand unter dem aktuellen Konto ab.</summary>
-    public AadJoinState Read()
+    public AadJoinState Query()
     {
         string? tenant = null;
-        AadJoinType type = AadJoinType.NotJoined;
+        AadJoinType type = AadJoinType.None;
         int err = NetGetAadJoinInformation(null, out nint infoPtr);
         if (err == 0 && infoPtr != nint.Zero)
         {
@@ -96,7 +96,7 @@ public sealed class WindowsAadJoinProbe : IAadJoinProbe
             finally { NetFreeAadJoinInformation(infoPtr); }
         }
         tenant ??= UserWorkplaceTenant();
-        if (type == AadJoinType.NotJoined && tenant is not null) type = AadJoinType.Workplace;
+        if (type == AadJoinType.None && tenant is not null) type = AadJoinType.Workplace;
         return new AadJoinState(type, tenant, DomainJoined(), HybridConfigured());
     }
 }

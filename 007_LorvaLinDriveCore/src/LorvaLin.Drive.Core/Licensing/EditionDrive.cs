@@ -8,7 +8,7 @@ public sealed record EditionDrive(
     string Kind,
     bool Central,
     bool ConfiguredReadOnly,
-    bool Blocked)
+    bool Blocked = false)
 {
     public string Identity => LicensedDrives.Identity(ConfigKey);
 }

@@ -6,10 +6,10 @@ public sealed record EditionDriveDecision(
     EditionMount Mount,
     EditionDriveReason Reason)
 {
-    public bool Writable => Mount is EditionMount.ReadWrite
+    public bool Writable => Mount is EditionMount.Unchanged
         && !Drive.ConfiguredReadOnly && !Drive.Blocked;
 
-    public bool Counted => Mount is EditionMount.ReadWrite && !Drive.Blocked;
+    public bool Counted => Mount is EditionMount.Unchanged && !Drive.Blocked;
 
     public bool Selectable => Counted || Reason is EditionDriveReason.Count;
 

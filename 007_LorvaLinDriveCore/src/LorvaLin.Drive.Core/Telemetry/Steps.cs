@@ -257,7 +257,7 @@ public static class Steps
     }
 
     public static ValueTask WaitAsync(SemaphoreSlim semaphore,
-        CancellationToken ct = default) => WaitAsync(semaphore, Step.RestSlot, ct);
+        CancellationToken ct = default) => WaitAsync(semaphore, Step.HttpSlotWait, ct);
 
     public static ValueTask WaitAsync(SemaphoreSlim semaphore, Step step,
         CancellationToken ct = default)
@@ -371,7 +371,7 @@ public static class Steps
             result.Add(new LockHoldStat(
                 Holder: HolderNames[i],
                 Count: count,
-                AvgMs: Math.Round(Telemetry.Ms(Interlocked.Read(in HoldTicks[i])) / count, 3),
+                MeanMs: Math.Round(Telemetry.Ms(Interlocked.Read(in HoldTicks[i])) / count, 3),
                 P99Ms: Math.Round(Telemetry.Ms(Math.Min(p99, max)), 3),
                 MaxMs: Math.Round(Telemetry.Ms(max), 3),
                 JournalMs: Math.Round(Telemetry.Ms(Interlocked.Read(in HoldJournal[i])), 1)));

@@ -1,17 +1,4 @@
 namespace LorvaLin.Drive.Core.Configuration;
 
-/// <summary>Domänenbeitritt-Typ des Geräts.</summary>
-public enum AadJoinType
-{
-    /// <summary>Nicht Entra-verbunden.</summary>
-    None = 0,
-    /// <summary>Nur Entra-ID-joined.</summary>
-    AadJoined = 1,
-    /// <summary>Entra-ID-Registrierung (Workplace).</summary>
-    AadRegistered = 2,
-    /// <summary>Hybrid Entra-ID-joined.</summary>
-    Hybrid = 3
-}
-
 /// <summary>Zusammenfassung des Domänenbeitritts.</summary>
 public sealed record AadJoinState(AadJoinType Type, string? TenantId, bool DomainJoined, bool HybridConfigured);

@@ -29,4 +29,40 @@ internal static class SessionCounter
         public nint WinStationName;
         public int State; // WTS_CONNECTSTATE_CLASS
     }
+
+    private const int WTSActive = 0;
+    private const int WTSUserName = 5;
+
+    /// <summary>Aktive Sitzungen mit angemeldetem Benutzer; 1 (die eigene), wenn die Aufzählung scheitert.</summary>
+    public static int Count()
+    {
+        if (!WTSEnumerateSessions(nint.Zero, 0, 1, out nint sessions, out int count))
+        {
+            return 1;
+        }
+        try
+        {
+            int size = Marshal.SizeOf<WTS_SESSION_INFO>();
+            int active = 0;
+            for (int i = 0; i < count; i++)
+            {
+                var info = Marshal.PtrToStructure<WTS_SESSION_INFO>(sessions + i * size);
+                if (info.State != WTSActive
+                    || !WTSQuerySessionInformation(nint.Zero, info.SessionId, WTSUserName, out nint name, out _))
+                {
+                    continue;
+                }
+                if (!string.IsNullOrEmpty(Marshal.PtrToStringUni(name)))
+                {
+                    active++;
+                }
+                WTSFreeMemory(name);
+            }
+            return active;
+        }
+        finally
+        {
+            WTSFreeMemory(sessions);
+        }
+    }
 }

@@ -1,22 +1,5 @@
 namespace LorvaLin.Drive.Core.Licensing;
 
-public enum LicenseStatus
-{
-    Pilot,
-    Valid,
-    Missing,
-    Expired,
-    Trial,
-    TrialExpired,
-    Notice,
-    Grace,
-    WrongTenant,
-    Invalid,
-    ClockTampered,
-    BuildNotCovered,
-    TrialGrace,
-}
-
 public enum Feature
 {
     Migration,

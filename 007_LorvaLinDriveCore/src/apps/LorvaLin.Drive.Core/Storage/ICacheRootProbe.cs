@@ -8,7 +8,8 @@ public enum CacheRootProblem
     NotNtfs,
     DriveMissing,
     NotWritable,
-    Invalid
+    Invalid,
+    NotConfigured
 }
 
 public interface ICacheRootProbe

@@ -4,11 +4,11 @@ namespace LorvaLin.Drive.Core.Remote;
 
 public sealed record UploadRequest(
     string DriveId,
-    string ItemId,
+    string? ItemId,
     string ParentId,
     string Name,
     long Length,
-    string IfMatch);
+    string? IfMatch = null);
 
 public interface IUploadSessionStore
 {

@@ -14,8 +14,8 @@ public sealed record VersioningInfo(bool Enabled, int MajorVersionLimit);
 public sealed class RemoteException : Exception
 {
     public RemoteException(RemoteErrorKind kind, string message,
-        int? statusCode = null, Exception? inner = null, string? errorCode = null)
-        : base(message, inner)
+        int? statusCode = null, Exception? innerException = null, string? errorCode = null)
+        : base(message, innerException)
     {
         Kind = kind;
         StatusCode = statusCode;

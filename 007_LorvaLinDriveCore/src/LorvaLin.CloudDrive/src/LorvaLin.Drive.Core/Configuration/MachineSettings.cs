@@ -30,12 +30,12 @@ public sealed record MachineSettings
     public int LogMaxMB { get; init; } = 200;
     public string ClientId { get; init; } = "";
     public string TenantId { get; init; } = "";
-    public FileDatabaseMode FileDatabaseMode { get; init; } = FileDatabaseMode.LocalAppData;
+    public FileDatabaseMode FileDatabaseMode { get; init; } = FileDatabaseMode.Warn;
     public string BackupRoot { get; init; } = "";
     public bool DebugLogging { get; init; } = false;
-    public VersioningMode VersioningMode { get; init; } = VersioningMode.Off;
+    public VersioningMode VersioningMode { get; init; } = VersioningMode.Warn;
     public ResourceProfile ResourceProfile { get; init; } = ResourceProfile.Standard;
-    public LoginMethod LoginMethod { get; init; } = LoginMethod.Windows;
+    public LoginMethod LoginMethod { get; init; } = LoginMethod.Automatisch;
     public bool ClearReadCacheOnLogoff { get; init; } = false;
     public bool ShowTray { get; init; } = true;
     public int PendingNotifyMinutes { get; init; } = 15;

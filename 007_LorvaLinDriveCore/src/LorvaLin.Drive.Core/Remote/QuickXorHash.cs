@@ -1,13 +1,13 @@
 using System.Buffers.Binary;
 using System.Security.Cryptography;
 
-namespace LorvaLin.Drive.Stresstest;
+namespace LorvaLin.Drive.Core.Remote;
 
 /// <summary>
 /// Microsoft-QuickXorHash (160 Bit, Länge Little-Endian in die letzten acht Bytes eingemischt).
 /// Rotation um elf Bit weiter je Byte, Ergebnis als Base64.
 /// </summary>
-internal sealed class QuickXorHash : HashAlgorithm
+public sealed class QuickXorHash : HashAlgorithm
 {
     private const int Width = 160;
     private const int Shift = 11;
@@ -77,5 +77,17 @@ internal sealed class QuickXorHash : HashAlgorithm
     {
         using var h = new QuickXorHash();
         return Convert.ToBase64String(h.ComputeHash(data.ToArray()));
+    }
+
+    public static string OfStream(Stream stream)
+    {
+        using var h = new QuickXorHash();
+        return Convert.ToBase64String(h.ComputeHash(stream));
+    }
+
+    public static string OfFile(string path)
+    {
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan);
+        return OfStream(stream);
     }
 }
