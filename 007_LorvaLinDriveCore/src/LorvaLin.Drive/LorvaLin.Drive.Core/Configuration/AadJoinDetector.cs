@@ -1,5 +1,6 @@
 namespace LorvaLin.Drive.Core.Configuration;
 
+#if DUPLICATE_TYPES // built from DriveConfiguration.cs
 /// <summary>Domänenbeitritt-Typ des Geräts.</summary>
 public enum AadJoinType
 {
@@ -12,6 +13,7 @@ public enum AadJoinType
     /// <summary>Hybrid Entra-ID-joined.</summary>
     Hybrid = 3
 }
+#endif
 
 /// <summary>Zusammenfassung des Domänenbeitritts.</summary>
 public sealed record AadJoinState(AadJoinType Type, string? TenantId, bool DomainJoined, bool HybridConfigured);

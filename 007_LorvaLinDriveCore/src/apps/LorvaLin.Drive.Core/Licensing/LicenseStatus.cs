@@ -1,5 +1,6 @@
 namespace LorvaLin.Drive.Core.Licensing;
 
+#if DUPLICATE_TYPES // built from LicenseState.cs
 public enum LicenseStatus
 {
     Pilot,
@@ -16,6 +17,7 @@ public enum LicenseStatus
     BuildNotCovered,
     TrialGrace,
 }
+#endif
 
 public enum Feature
 {
