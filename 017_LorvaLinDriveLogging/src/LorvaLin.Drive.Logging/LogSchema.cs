@@ -63,7 +63,7 @@ internal static class LogSchema
     /// <summary>Anzeigename der Kategorie für Ansicht und Export.</summary>
     public static string CategoryName(LogCategory c) => c switch
     {
-        LogCategory.Lifecycle => "Agent-Lebenszyklus",
+        LogCategory.AgentLifecycle => "Agent-Lebenszyklus",
         LogCategory.Configuration => "Konfiguration",
         LogCategory.Authentication => "Anmeldung",
         LogCategory.Mount => "Mount",
@@ -76,20 +76,20 @@ internal static class LogSchema
         LogCategory.Backup => "Sicherung",
         LogCategory.Throttling => "Drosselung",
         LogCategory.Connection => "Verbindung",
-        LogCategory.CachePurge => "Cache-Verdrängung",
-        LogCategory.Database => "Dateidatenbank",
+        LogCategory.CacheEviction => "Cache-Verdrängung",
+        LogCategory.FileDatabase => "Dateidatenbank",
         LogCategory.Error => "Fehler",
         LogCategory.TeamsAutomation => "Teams-Automatik",
         LogCategory.OneDrive => "OneDrive",
         LogCategory.Performance => "Leistung",
-        LogCategory.Aggregate => "Sammellaufwerk",
+        LogCategory.CollectionDrive => "Sammellaufwerk",
         _ => c.ToString(),
     };
 
     public static string SeverityName(LogSeverity s) => s switch
     {
         LogSeverity.Debug => "Debug",
-        LogSeverity.Information => "Information",
+        LogSeverity.Info => "Information",
         LogSeverity.Warning => "Warnung",
         LogSeverity.Error => "Fehler",
         LogSeverity.Critical => "Kritisch",

@@ -22,6 +22,7 @@ public enum LogCategory
     OneDrive = 18,
     Performance = 19,
     CollectionDrive = 20,
+    LogDropped = 21,
 }
 
 public enum LogSeverity
