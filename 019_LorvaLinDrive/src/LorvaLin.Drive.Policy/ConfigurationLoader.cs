@@ -102,7 +102,7 @@ public sealed class ConfigurationLoader
             ClientId = String("ClientId", json, sources),
             TenantId = String("TenantId", json, sources),
             FileDatabaseMode = Int("FileDatabaseMode", json, sources, 0, 0, 1, warnings) == 1
-                ? FileDatabaseMode.RoamingAppData : FileDatabaseMode.LocalAppData,
+                ? FileDatabaseMode.Block : FileDatabaseMode.Warn,
             BackupRoot = String("BackupRoot", json, sources),
             DebugLogging = Int("DebugLogging", json, sources, 0, 0, 1, warnings) == 1,
             VersioningMode = (VersioningMode)Int("VersioningMode", json, sources, 0, 0, 1, warnings),
@@ -582,14 +582,14 @@ public sealed class ConfigurationLoader
     {
         int number => number switch
         {
-            0 => LibraryMode.Default,
-            1 => LibraryMode.All,
+            0 => LibraryMode.DefaultLibrary,
+            1 => LibraryMode.AllLibraries,
             _ => null
         },
         string text => text.Trim().ToLowerInvariant().Replace(" ", "", StringComparison.Ordinal) switch
         {
-            "standardbibliothek" or "default" or "defaultlibrary" or "0" => LibraryMode.Default,
-            "allebibliotheken" or "all" or "alllibraries" or "1" => LibraryMode.All,
+            "standardbibliothek" or "default" or "defaultlibrary" or "0" => LibraryMode.DefaultLibrary,
+            "allebibliotheken" or "all" or "alllibraries" or "1" => LibraryMode.AllLibraries,
             _ => null
         },
         _ => null
@@ -672,7 +672,7 @@ public sealed class ConfigurationLoader
         if (libraryMode == null)
         {
             warnings.Add($"Website-Suche: Bibliotheken „{Str(rawLibraries)}“ unbekannt (erlaubt: Standardbibliothek, AlleBibliotheken), es gilt Standardbibliothek.");
-            libraryMode = LibraryMode.Default;
+            libraryMode = LibraryMode.DefaultLibrary;
         }
 
         var hideWithoutMembership = Value("HideWithoutMembership") switch

@@ -118,12 +118,12 @@ public static class RegExport
             if (++i > 10) { notes.Add($"Zuordnung {mapping.Letter}: übersteigt die 10 Laufwerksplätze der Richtlinie und wurde nicht exportiert."); continue; }
             var values = new List<RegValue>
             {
-                new(nameof(DriveMapping.Enabled), 1),
+                new("Enabled", 1),
                 new(nameof(DriveMapping.Letter), mapping.Letter),
                 new(nameof(DriveMapping.Url), mapping.Url),
             };
             if (!string.IsNullOrEmpty(mapping.DisplayName)) values.Add(new RegValue(nameof(DriveMapping.DisplayName), mapping.DisplayName!));
-            values.Add(new RegValue(nameof(DriveMapping.AccessMode), mapping.AccessMode == AccessMode.ReadWrite ? 1 : 0));
+            values.Add(new RegValue(nameof(DriveMapping.AccessMode), mapping.AccessMode == AccessMode.ReadOnly ? 1 : 0));
             keys.Add(new RegKey(UserKey + @"\Drives\" + Str(i), values));
         }
 
@@ -138,7 +138,7 @@ public static class RegExport
                 teams.Add(new RegValue(nameof(TeamsSettings.Letter), t.Letter));
                 teams.Add(new RegValue(nameof(TeamsSettings.DisplayName), t.DisplayName));
                 teams.Add(new RegValue(nameof(TeamsSettings.RefreshMinutes), t.RefreshMinutes));
-                teams.Add(new RegValue(nameof(TeamsSettings.AccessMode), t.AccessMode == AccessMode.ReadWrite ? 1 : 0));
+                teams.Add(new RegValue(nameof(TeamsSettings.AccessMode), t.AccessMode == AccessMode.ReadOnly ? 1 : 0));
             }
         }
         if (!string.IsNullOrEmpty(t.IncludePattern)) teams.Add(new RegValue(nameof(TeamsSettings.IncludePattern), t.IncludePattern!));
@@ -157,7 +157,7 @@ public static class RegExport
             {
                 values.Add(new RegValue(nameof(OneDriveSettings.Letter), o.Letter));
                 values.Add(new RegValue("DisplayName", o.DisplayNameTemplate));
-                values.Add(new RegValue(nameof(OneDriveSettings.AccessMode), o.AccessMode == AccessMode.ReadWrite ? 1 : 0));
+                values.Add(new RegValue(nameof(OneDriveSettings.AccessMode), o.AccessMode == AccessMode.ReadOnly ? 1 : 0));
                 values.Add(new RegValue(nameof(OneDriveSettings.SyncClientMode), (int)o.SyncClientMode));
             }
             keys.Add(new RegKey(UserKey + @"\OneDrive", values));
@@ -173,15 +173,15 @@ public static class RegExport
             {
                 sites.Add(new RegValue(nameof(SiteSearchSettings.Letter), w.Letter));
                 sites.Add(new RegValue(nameof(SiteSearchSettings.DisplayName), w.DisplayName));
-                sites.Add(new RegValue(nameof(SiteSearchSettings.AccessMode), w.AccessMode == AccessMode.ReadWrite ? 1 : 0));
+                sites.Add(new RegValue(nameof(SiteSearchSettings.AccessMode), w.AccessMode == AccessMode.ReadOnly ? 1 : 0));
                 sites.Add(new RegValue(nameof(SiteSearchSettings.RefreshMinutes), w.RefreshMinutes));
                 sites.Add(new RegValue(nameof(SiteSearchSettings.MaxSites), w.MaxSites));
             }
         }
-        if (WSet(nameof(SiteSearchSettings.SiteTypes)) || w.SiteTypes != SiteTypes.SharePoint) sites.Add(new RegValue(nameof(SiteSearchSettings.SiteTypes), (int)w.SiteTypes));
+        if (WSet(nameof(SiteSearchSettings.SiteTypes)) || w.SiteTypes != SiteTypes.Team) sites.Add(new RegValue(nameof(SiteSearchSettings.SiteTypes), (int)w.SiteTypes));
         if (w.IncludePatterns.Count > 0) sites.Add(new RegValue(nameof(SiteSearchSettings.IncludePatterns), w.IncludePatterns.ToArray()));
         if (w.ExcludePatterns.Count > 0) sites.Add(new RegValue(nameof(SiteSearchSettings.ExcludePatterns), w.ExcludePatterns.ToArray()));
-        if (WSet(nameof(SiteSearchSettings.LibraryMode)) || w.LibraryMode != LibraryMode.Ask) sites.Add(new RegValue(nameof(SiteSearchSettings.LibraryMode), (int)w.LibraryMode));
+        if (WSet(nameof(SiteSearchSettings.LibraryMode)) || w.LibraryMode != LibraryMode.DefaultLibrary) sites.Add(new RegValue(nameof(SiteSearchSettings.LibraryMode), (int)w.LibraryMode));
         if (WSet(nameof(SiteSearchSettings.HideWithoutMembership)) || !w.HideWithoutMembership) sites.Add(new RegValue(nameof(SiteSearchSettings.HideWithoutMembership), w.HideWithoutMembership ? 1 : 0));
         if (sites.Count > 0) keys.Add(new RegKey(UserKey + @"\SiteSearch", sites));
 
@@ -192,7 +192,7 @@ public static class RegExport
             if (++li > 5) { notes.Add($"SharePoint-Liste {list.Letter}: übersteigt die 5 Listenplätze der Richtlinie und wurde nicht exportiert."); continue; }
             var values = new List<RegValue>
             {
-                new(nameof(ListSourceSettings.Enabled), 1),
+                new("Enabled", 1),
                 new(nameof(ListSourceSettings.Letter), list.Letter),
                 new(nameof(ListSourceSettings.SiteUrl), list.SiteUrl),
                 new(nameof(ListSourceSettings.List), list.List),
@@ -202,7 +202,7 @@ public static class RegExport
             };
             if (!string.IsNullOrEmpty(list.ExtraCaml)) values.Add(new RegValue(nameof(ListSourceSettings.ExtraCaml), list.ExtraCaml!));
             if (!string.IsNullOrEmpty(list.DisplayName)) values.Add(new RegValue(nameof(ListSourceSettings.DisplayName), list.DisplayName!));
-            values.Add(new RegValue(nameof(ListSourceSettings.AccessMode), list.AccessMode == AccessMode.ReadWrite ? 1 : 0));
+            values.Add(new RegValue(nameof(ListSourceSettings.AccessMode), list.AccessMode == AccessMode.ReadOnly ? 1 : 0));
             values.Add(new RegValue(nameof(ListSourceSettings.RefreshMinutes), list.RefreshMinutes));
             keys.Add(new RegKey(UserKey + @"\Lists\" + Str(li), values));
         }
