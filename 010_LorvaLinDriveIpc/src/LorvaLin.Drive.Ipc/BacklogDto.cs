@@ -10,5 +10,5 @@ public sealed record BacklogDto(
     string Reason,
     int Attempts,
     DateTime SinceUtc,
-    DateTime? NextAttemptUtc,
-    string? Error);
+    DateTime? NextAttemptUtc = null,
+    string? Error = null);

@@ -7,14 +7,14 @@ public sealed record DriveStatusDto
     public required string Url { get; init; }
     public required string State { get; init; }
     public required string Message { get; init; }
-    public string WebUrl { get; init; } = "";
+    public string? WebUrl { get; init; }
     public bool? VersioningEnabled { get; init; }
     public DateTime? LastSyncUtc { get; init; }
     public int ItemCount { get; init; }
 
     public string Source { get; init; } = "";
     public string Kind { get; init; } = "Zuordnung";
-    public string Hint { get; init; } = "";
+    public string? Hint { get; init; }
     public string AccessMode { get; init; } = "NurLesen";
     public IReadOnlyList<string> Folders { get; init; } = [];
     public IReadOnlyList<string> MarkedForRemoval { get; init; } = [];
@@ -24,7 +24,7 @@ public sealed record DriveStatusDto
     // Offene Cloud-Uploads nach einem Netzausfall.
     public int PendingUploads { get; init; }
     // Kurze Zeile "auf welchem Wissen dies beruht" - leer, wenn die Edition keins erlaubt.
-    public string EditionNote { get; init; } = "";
+    public string? EditionNote { get; init; }
     // Anzeige-Zustand fehlerhaft - die UI faerbt die Zeile rot.
     public bool IsError { get; init; }
 }

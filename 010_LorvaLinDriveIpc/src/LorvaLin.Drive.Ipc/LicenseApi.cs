@@ -49,11 +49,11 @@ public sealed record LicenseDto
 
     public IReadOnlyList<string> HeldBackDrives { get; init; } = Array.Empty<string>();
 
-    public string LimitedEdition { get; init; } = "";
+    public string? LimitedEdition { get; init; }
 
-    public string EditionLimits { get; init; } = "";
+    public string? EditionLimits { get; init; }
 
-    public string EditionSummary { get; init; } = "";
+    public string? EditionSummary { get; init; }
 
     public IReadOnlyList<EditionDriveDto> EditionDrives { get; init; } = Array.Empty<EditionDriveDto>();
     public string? SupportNote { get; init; }
@@ -64,4 +64,4 @@ public sealed record LicenseDto
     public string? OfferText { get; init; }
 }
 
-public sealed record EditionDriveDto(string Letter, string Name, string Identity, bool Chosen, bool Selectable, string State, string Reason);
+public sealed record EditionDriveDto(string Letter, string Name, string Identity, bool Chosen, bool Selectable, string State, string? Reason);

@@ -7,7 +7,7 @@ public sealed record OperationDto(
     string Path,
     string Operation,
     string Result,
-    string Version,
+    string? Version,
     long? DurationMs,
-    Guid? CorrelationId,
-    bool IsError);
+    Guid? CorrelationId = null,
+    bool IsError = false);
