@@ -45,7 +45,7 @@ public sealed partial class DriveLicenseKeyStore : ILicenseKeyStore
     {
         var found = new List<StoredKey>();
         var inner = Inner.ReadAll();
-        found.AddRange(inner.Where(k => k.Scope == LicenseScope.GroupPolicy));
+        found.AddRange(inner.Where(k => k.Scope == LicenseScope.Policy));
 
         LicenseFileProblem = null;
         if (PolicyLicenseFile is { } path)
@@ -54,7 +54,7 @@ public sealed partial class DriveLicenseKeyStore : ILicenseKeyStore
             {
                 var key = ExtractKey(File.ReadAllText(path));
                 if (key is not null)
-                    found.Add(new StoredKey(LicenseScope.GroupPolicy, key));
+                    found.Add(new StoredKey(LicenseScope.Policy, key));
                 else
                     LicenseFileProblem = $"Die Lizenzdatei aus der Richtlinie „Lizenz“ enthält keinen Lizenzschlüssel ({path}).";
             }
@@ -64,7 +64,7 @@ public sealed partial class DriveLicenseKeyStore : ILicenseKeyStore
             }
         }
 
-        found.AddRange(inner.Where(k => k.Scope != LicenseScope.GroupPolicy));
+        found.AddRange(inner.Where(k => k.Scope != LicenseScope.Policy));
         return found;
     }
 
@@ -86,9 +86,9 @@ public sealed partial class DriveLicenseKeyStore : ILicenseKeyStore
 
     public static string ScopeText(LicenseScope? scope) => scope switch
     {
-        LicenseScope.GroupPolicy => "Gruppenrichtlinie (Lizenzschlüssel bzw. Lizenzdatei)",
-        LicenseScope.MachineFile => "Lizenzdatei für alle Benutzer des Computers",
-        LicenseScope.UserFile => "Lizenzdatei dieses Benutzers",
+        LicenseScope.Policy => "Gruppenrichtlinie (Lizenzschlüssel bzw. Lizenzdatei)",
+        LicenseScope.Machine => "Lizenzdatei für alle Benutzer des Computers",
+        LicenseScope.User => "Lizenzdatei dieses Benutzers",
         LicenseScope.Direct => "direkt übergeben",
         _ => "–",
     };

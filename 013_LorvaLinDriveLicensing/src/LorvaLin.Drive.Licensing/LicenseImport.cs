@@ -32,8 +32,8 @@ public static class LicenseImport
             return new LicenseImportResult(false,
                 "Im eingefügten Text bzw. in der Datei wurde kein Lizenzschlüssel gefunden (er beginnt mit „UBL1.“).");
         var status = license.EvaluateKey(key, new BindingContext { TenantId = tenantId });
-        if (status.State is LicenseState.KeyInvalid
-            or LicenseState.WrongProduct or LicenseState.KeySetInvalid)
+        if (status.State is LicenseState.Invalid
+            or LicenseState.WrongProduct or LicenseState.Missing)
             return new LicenseImportResult(false, "Der Lizenzschlüssel wurde nicht gespeichert: " + status.MessageDe);
 
         try { license.KeyStore.Save(scope, key); }
@@ -43,7 +43,7 @@ public static class LicenseImport
         }
         license.Invalidate();
 
-        var suffix = status.State == LicenseState.WrongTenant
+        var suffix = status.State == LicenseState.WrongBinding
             ? " Hinweis: Der Schlüssel gilt nicht für den derzeit eingestellten Tenant; " + status.MessageDe
             : " " + status.MessageDe;
 

@@ -41,6 +41,7 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
             TrialKid = null, // Testzeitraum macht LorvaLin.Drive selbst
             NoticeDays = 14,
             GraceDays = 30,
+            EditionRank = LicenseEditions.Rank,
         };
         descriptor = descriptor with
         {
@@ -90,12 +91,12 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
     public LicenseStatus EvaluateKey(string key, BindingContext? binding = null)
     {
         var r = _service.EvaluateKey(key, binding);
-        if (r.State != ModelLicenseState.Invalid || r.InvalidReason != InvalidReason.WrongProduct)
+        if (r.State != ModelLicenseState.Invalid || r.InvalidReason != InvalidReason.UnknownKid)
             return r;
         foreach (var e in _editionServices)
         {
             var x = e.Service.EvaluateKey(key, binding);
-            if (x.State != ModelLicenseState.Invalid || x.InvalidReason != InvalidReason.WrongProduct)
+            if (x.State != ModelLicenseState.Invalid || x.InvalidReason != InvalidReason.UnknownKid)
                 return x;
         }
         return r;
@@ -110,7 +111,7 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
     }
 
     /// <summary>Effektiver Zustand für die Anzeige (Tenant: Subjekt, dann konfigurierter Tenant).</summary>
-    public LicenseState Current(LicenseSubject? subject) => Evaluate(subject).State;
+    public LicenseState Current(LicenseSubject? subject = null) => Evaluate(subject).State;
 
     public (LicenseState State, LicenseStatus Raw) Evaluate(LicenseSubject? subject)
     {
@@ -146,15 +147,15 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
         return (state, raw);
     }
 
-    private static bool IsActive(ModelLicenseState s) => s is ModelLicenseState.Licensed or ModelLicenseState.Renewal or ModelLicenseState.Grace;
+    private static bool IsActive(ModelLicenseState s) => s is ModelLicenseState.Valid or ModelLicenseState.Notice or ModelLicenseState.Grace;
 
     /// <summary>Je größer, desto besser.</summary>
     private static int Quality(ModelLicenseState s) => s switch
     {
-        ModelLicenseState.Licensed or ModelLicenseState.Renewal or ModelLicenseState.Grace => 5,
-        ModelLicenseState.GraceActive or ModelLicenseState.GraceOver or ModelLicenseState.ClockTampered => 4,
-        ModelLicenseState.NotBound => 3,
-        ModelLicenseState.Revoked => 2,
+        ModelLicenseState.Valid or ModelLicenseState.Notice or ModelLicenseState.Grace => 5,
+        ModelLicenseState.Expired or ModelLicenseState.BuildNotCovered or ModelLicenseState.ClockTampered => 4,
+        ModelLicenseState.WrongBinding => 3,
+        ModelLicenseState.WrongProduct => 2,
         ModelLicenseState.Invalid => 1,
         _ => 0,
     };
@@ -165,8 +166,8 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
         var p = s.Payload;
 
         // Eine vorhandene, aber nicht passende Lizenz zählt nicht; der Testzeitraum gilt als Zugabe.
-        var noLicense = s.State is ModelLicenseState.NotBound or ModelLicenseState.Revoked or ModelLicenseState.Invalid;
-        if (s.State == ModelLicenseState.NotLicensed || noLicense)
+        var noLicense = s.State is ModelLicenseState.WrongBinding or ModelLicenseState.WrongProduct or ModelLicenseState.Invalid;
+        if (s.State == ModelLicenseState.Missing || noLicense)
         {
             var t = _trial.Evaluate(_options.PersistTrial);
             var keyProblem = noLicense ? KeyProblemText(s) : null;
@@ -174,11 +175,11 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
             if (file != null)
                 keyProblem = keyProblem is null ? file : keyProblem + " " + file;
             var trial = TrialState(t, subject, keyProblem);
-            if (s.State == ModelLicenseState.NotLicensed || t.Active || t.InGrace)
+            if (s.State == ModelLicenseState.Missing || t.Active || t.InGrace)
                 return trial;
             return new LicenseState(
-                s.State == ModelLicenseState.NotBound && p is { Binding.Type: BindingType.Tenant }
-                    ? LorvaLin.Drive.Core.Licensing.LicenseStatus.TenantMismatch
+                s.State == ModelLicenseState.WrongBinding && p is { Binding.Type: BindingType.Tenant }
+                    ? LorvaLin.Drive.Core.Licensing.LicenseStatus.WrongTenant
                     : LorvaLin.Drive.Core.Licensing.LicenseStatus.Expired,
                 subject, [], null, s.MessageDe)
             {
@@ -191,11 +192,11 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
 
         var status = s.State switch
         {
-            ModelLicenseState.Licensed => LorvaLin.Drive.Core.Licensing.LicenseStatus.Licensed,
-            ModelLicenseState.Renewal => LorvaLin.Drive.Core.Licensing.LicenseStatus.Renewal,
+            ModelLicenseState.Valid => LorvaLin.Drive.Core.Licensing.LicenseStatus.Valid,
+            ModelLicenseState.Notice => LorvaLin.Drive.Core.Licensing.LicenseStatus.Notice,
             ModelLicenseState.Grace => LorvaLin.Drive.Core.Licensing.LicenseStatus.Grace,
-            ModelLicenseState.GraceActive => LorvaLin.Drive.Core.Licensing.LicenseStatus.GraceReadOnly,
-            ModelLicenseState.GraceOver => LorvaLin.Drive.Core.Licensing.LicenseStatus.GraceOver,
+            ModelLicenseState.Expired => LorvaLin.Drive.Core.Licensing.LicenseStatus.Expired,
+            ModelLicenseState.BuildNotCovered => LorvaLin.Drive.Core.Licensing.LicenseStatus.BuildNotCovered,
             ModelLicenseState.ClockTampered => LorvaLin.Drive.Core.Licensing.LicenseStatus.ClockTampered,
             _ => LorvaLin.Drive.Core.Licensing.LicenseStatus.Expired,
         };
@@ -275,15 +276,15 @@ public sealed class DriveLicenseService : ILicenseService, IDisposable
     // Grund, warum die hinterlegte Lizenz hier nicht gilt, damit er sichtbar wird.
     private static string KeyProblemText(LicenseStatus s) => s.State switch
     {
-        ModelLicenseState.NotBound =>
+        ModelLicenseState.WrongBinding =>
             "Der hinterlegte Lizenzschlüssel gilt nicht für diesen Tenant: " + s.MessageDe,
-        ModelLicenseState.Revoked =>
+        ModelLicenseState.WrongProduct =>
             "Der hinterlegte Lizenzschlüssel gehört zu einem anderen Produkt.",
         _ => $"Der hinterlegte Lizenzschlüssel ist ungültig ({s.InvalidReason}): {s.MessageDe}",
     };
 
     /// <summary>Abschnitt für die Diagnose.</summary>
-    public string DiagnosticsSection(LicenseSubject? subject)
+    public string DiagnosticsSection(LicenseSubject? subject = null)
     {
         var (state, raw) = Evaluate(subject);
         var sb = new System.Text.StringBuilder();
