@@ -41,6 +41,29 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         (_uploader, _downloader) = CreateTransfer(transfer ?? new TransferOptions(), null);
     }
 
+    /// <summary>
+    /// Dienst für den Agent: Anfragen tragen das Token für ihren Host, teilen sich
+    /// <paramref name="maxConcurrentRequests"/> Plätze und werden bei Drosselung nach Retry-After
+    /// wiederholt; jede Drosselung geht an <paramref name="onThrottle"/>. Die vorab authentifizierten
+    /// Download- und Upload-Adressen gehen ohne Token über dieselben Plätze.
+    /// </summary>
+    public GraphDriveService(ITokenProvider tokens, Action<TimeSpan?>? onThrottle, int maxConcurrentRequests,
+        TransferEngine? transfer)
+    {
+        ThrottlingHandler throttling = new(maxConcurrentRequests, onThrottle)
+        {
+            InnerHandler = new MetricsHandler { InnerHandler = NewSocketsHandler() },
+        };
+        _api = new HttpClient(new AuthenticationHandler(tokens) { InnerHandler = throttling })
+        {
+            BaseAddress = new Uri(GraphBase),
+        };
+        _download = new HttpClient(throttling, disposeHandler: false);
+        _api.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", UserAgent);
+        _download.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", UserAgent);
+        (_uploader, _downloader) = CreateTransfer(transfer?.Options ?? new TransferOptions(), transfer);
+    }
+
     // UB.Transfer-Bausteine aufbauen; Fehlerantworten werden über ToException übersetzt.
     private (GraphUploader, GraphDownloader) CreateTransfer(TransferOptions options, TransferEngine? engine)
     {
@@ -89,7 +112,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                     ? $"sites/{parsed.Host}:{EscapePath(sitePath)}?$select=id,webUrl"
                     : $"sites/{parsed.Host}?$select=id,webUrl", ct).ConfigureAwait(false);
             }
-            catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.NotFound or RemoteErrorKind.Forbidden)
+            catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.NotFound or RemoteErrorKind.AccessDenied)
             {
                 lastError ??= ex;
                 continue;
@@ -162,7 +185,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             catch (RemoteException ex) when (ex.StatusCode == 410 && deltaLink is not null)
             {
                 // 410 Gone: Token abgelaufen, vollständiger Abgleich erforderlich
-                throw new RemoteException(RemoteErrorKind.SyncStateNotFound,
+                throw new RemoteException(RemoteErrorKind.ResyncRequired,
                     "Delta-Token abgelaufen, vollständiger Abgleich erforderlich.", 410, ex);
             }
             foreach (JsonElement e in page.GetProperty("value").EnumerateArray())
@@ -198,7 +221,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             string? etag = item.TryGetProperty("eTag", out JsonElement e) ? e.GetString() : null;
             if (!item.TryGetProperty("@microsoft.graph.downloadUrl", out JsonElement url))
             {
-                throw new RemoteException(RemoteErrorKind.Forbidden,
+                throw new RemoteException(RemoteErrorKind.AccessDenied,
                     "Graph liefert keine Download-URL (fehlende Leseberechtigung?).");
             }
             long? size = item.TryGetProperty("size", out JsonElement s) && s.ValueKind == JsonValueKind.Number
@@ -219,8 +242,54 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             : null;
     }
 
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DownloadSource Source, string ETag, DateTime Used)>
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DownloadSource Source, string ETag, string QuickXorHash, DateTime Used)>
         _rangeSources = new(StringComparer.Ordinal);
+
+    /// <summary>Wie lange eine aufgelöste Download-URL für Bereichszugriffe genutzt wird (sie verfällt nach etwa 60 min).</summary>
+    private static readonly TimeSpan RangeSourceLifetime = TimeSpan.FromMinutes(30);
+
+    /// <inheritdoc />
+    public async Task<RemoteRange> DownloadRangeAsync(string driveId, string itemId, string expectedETag,
+        long offset, long length, Stream destination, CancellationToken ct)
+    {
+        string key = driveId + "/" + itemId;
+        if (!_rangeSources.TryGetValue(key, out var known) || known.ETag != expectedETag
+            || DateTime.UtcNow - known.Used > RangeSourceLifetime)
+        {
+            JsonElement item = await GetJsonAsync($"drives/{driveId}/items/{itemId}", ct).ConfigureAwait(false);
+            RemoteItem meta = ToItem(item);
+            string etag = meta.ETag ?? "";
+            if (!GraphDownloader.SameVersion(etag, expectedETag))
+            {
+                throw new RemoteException(RemoteErrorKind.PreconditionFailed,
+                    "Die Datei wurde seit dem Öffnen verändert.", 412);
+            }
+            if (!item.TryGetProperty("@microsoft.graph.downloadUrl", out JsonElement url))
+            {
+                throw new RemoteException(RemoteErrorKind.AccessDenied,
+                    "Graph liefert keine Download-URL (fehlende Leseberechtigung?).");
+            }
+            known = (new DownloadSource(new Uri(url.GetString()!), etag, meta.Size), expectedETag,
+                meta.QuickXorHash ?? "", DateTime.UtcNow);
+            _rangeSources[key] = known;
+        }
+        try
+        {
+            long written = await _downloader.DownloadRangeAsync(known.Source, offset, length, destination, ct)
+                .ConfigureAwait(false);
+            return new RemoteRange(known.Source.ETag!, known.Source.Size ?? 0, known.QuickXorHash, written);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            // abgelaufene URL oder geänderte Datei: beim nächsten Zugriff neu auflösen
+            _rangeSources.TryRemove(key, out _);
+            if (ex is VersionChangedException)
+            {
+                throw new RemoteException(RemoteErrorKind.PreconditionFailed, ex.Message, 412, ex);
+            }
+            throw;
+        }
+    }
 
     // ------------------------------------------------------------------ Richtlinie
 
@@ -428,10 +497,10 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
     /// Reihenfolge wie in der Eingabe.
     /// </summary>
     public async Task<IReadOnlyList<RemoteResult<RemoteTarget>>> ResolveChannelFoldersAsync(
-        IReadOnlyList<(string TeamId, string ChannelId)> channels, CancellationToken ct)
+        IReadOnlyList<(string GroupId, string ChannelId)> channels, CancellationToken ct)
     {
         var folders = await BatchGetAsync(channels
-            .Select(c => $"teams/{Uri.EscapeDataString(c.TeamId)}/channels/{Uri.EscapeDataString(c.ChannelId)}/filesFolder")
+            .Select(c => $"teams/{Uri.EscapeDataString(c.GroupId)}/channels/{Uri.EscapeDataString(c.ChannelId)}/filesFolder")
             .ToList(), ct).ConfigureAwait(false);
         List<int> resolved = Enumerable.Range(0, channels.Count)
             .Where(i => folders[i].Error is null
@@ -450,7 +519,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             .ToDictionary(x => x.Index, x => drives[x.Position]);
         return channels.Select((c, i) =>
         {
-            string key = c.TeamId + "/" + c.ChannelId;
+            string key = c.GroupId + "/" + c.ChannelId;
             if (folders[i].Error is { } folderError)
             {
                 return new RemoteResult<RemoteTarget>(key, null, folderError);
@@ -602,7 +671,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
             || ex.Message.Contains("mysite", StringComparison.OrdinalIgnoreCase))
         {
             // OneDrive des Kontos nicht eingerichtet
-            throw new RemoteException(RemoteErrorKind.OneDriveNotProvisioned,
+            throw new RemoteException(RemoteErrorKind.NotProvisioned,
                 ex.Message, ex.StatusCode, ex);
         }
         string driveId = drive.GetProperty("id").GetString()!;
@@ -856,13 +925,13 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         RemoteErrorKind kind = status switch
         {
             HttpStatusCode.Unauthorized => RemoteErrorKind.Unauthorized,
-            HttpStatusCode.Forbidden => RemoteErrorKind.Forbidden,
+            HttpStatusCode.Forbidden => RemoteErrorKind.AccessDenied,
             HttpStatusCode.NotFound => RemoteErrorKind.NotFound,
             HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable => RemoteErrorKind.Throttled,
             HttpStatusCode.Conflict => RemoteErrorKind.Conflict,
             HttpStatusCode.PreconditionFailed => RemoteErrorKind.PreconditionFailed,
-            HttpStatusCode.Locked => RemoteErrorKind.ResourceLocked,
-            HttpStatusCode.RequestEntityTooLarge or HttpStatusCode.InsufficientStorage => RemoteErrorKind.LimitExceeded,
+            HttpStatusCode.Locked => RemoteErrorKind.Locked,
+            HttpStatusCode.RequestEntityTooLarge or HttpStatusCode.InsufficientStorage => RemoteErrorKind.InsufficientStorage,
             HttpStatusCode.InternalServerError or HttpStatusCode.BadGateway or HttpStatusCode.GatewayTimeout
                 => RemoteErrorKind.ServerError,
             _ => RemoteErrorKind.Unknown,
@@ -920,7 +989,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         }
         return template.ToUpperInvariant() switch
         {
-            "GROUP" => (SiteTypes.Groups, null),
+            "GROUP" => (SiteTypes.Team, null),
             "SITEPAGEPUBLISHING" => (SiteTypes.Communication, null),
             _ => (SiteTypes.Classic, null),
         };
@@ -933,7 +1002,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         if (!types.HasFlag(SiteTypes.Classic))
         {
             List<string> templates = [];
-            if (types.HasFlag(SiteTypes.Groups))
+            if (types.HasFlag(SiteTypes.Team))
             {
                 templates.Add("WebTemplate:GROUP");
             }
@@ -1058,7 +1127,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                 .ConfigureAwait(false);
         }
         catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.Unknown
-            or RemoteErrorKind.Forbidden or RemoteErrorKind.NotFound)
+            or RemoteErrorKind.AccessDenied or RemoteErrorKind.NotFound)
         {
         }
         try
@@ -1068,7 +1137,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                 ids.Add(team.GroupId);
             }
         }
-        catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.Forbidden or RemoteErrorKind.NotFound)
+        catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.AccessDenied or RemoteErrorKind.NotFound)
         {
         }
         return ids;
@@ -1183,7 +1252,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                 return target;
             }
         }
-        catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.NotFound or RemoteErrorKind.Forbidden)
+        catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.NotFound or RemoteErrorKind.AccessDenied)
         {
             wrongKind = ex;
         }
@@ -1204,7 +1273,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                 return ToGroupTarget(await GetJsonAsync(
                     SiteDriveUrl(site.GetProperty("id").GetString()!), ct).ConfigureAwait(false));
             }
-            catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.NotFound or RemoteErrorKind.Forbidden)
+            catch (RemoteException ex) when (ex.Kind is RemoteErrorKind.NotFound or RemoteErrorKind.AccessDenied)
             {
                 if (wrongKind?.StatusCode is null)
                 {
@@ -1214,7 +1283,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         }
         throw new RemoteException(
             wrongKind?.Kind ?? RemoteErrorKind.NotFound,
-            wrongKind?.Kind == RemoteErrorKind.Forbidden
+            wrongKind?.Kind == RemoteErrorKind.AccessDenied
                 ? $"Kein Zugriff auf die Website bzw. Bibliothek, oder sie existiert nicht ({wrongKind.ShortText})."
                 : $"Weder Bibliothek noch Website gefunden{(wrongKind is { StatusCode: not null } ? $" ({wrongKind.ShortText})" : "")}. Website gelöscht, URL falsch oder kein Zugriff.",
             wrongKind?.StatusCode ?? 404, wrongKind, wrongKind?.ErrorCode);
@@ -1294,7 +1363,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         RemoteListField titleField = Find(query.TitleField, "Titelfeld");
         string[] viewFields = ["ID", titleField.InternalName, urlField.InternalName];
         string firstXml = CamlFilter.BuildViewXml(person.InternalName, person.IsMultiPerson,
-            query.ExtraCaml, viewFields, after: 0);
+            query.ExtraCaml, viewFields, afterId: 0);
         List<RemoteListItem> items = [];
         int after = 0;
         for (int page = 0; page < 200; page++)
@@ -1449,7 +1518,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         RemoteErrorKind kind = status switch
         {
             HttpStatusCode.Unauthorized => RemoteErrorKind.Unauthorized,
-            HttpStatusCode.Forbidden => RemoteErrorKind.Forbidden,
+            HttpStatusCode.Forbidden => RemoteErrorKind.AccessDenied,
             HttpStatusCode.NotFound => RemoteErrorKind.NotFound,
             HttpStatusCode.TooManyRequests or HttpStatusCode.ServiceUnavailable => RemoteErrorKind.Throttled,
             HttpStatusCode.InternalServerError or HttpStatusCode.BadGateway or HttpStatusCode.GatewayTimeout

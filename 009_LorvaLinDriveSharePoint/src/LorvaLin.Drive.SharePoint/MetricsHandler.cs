@@ -18,9 +18,9 @@ public sealed class MetricsHandler : DelegatingHandler {
     /// </summary>
     private static Step StepOf(RequestKind kind) =>
         kind switch {
-            RequestKind.Graph => Step.RequestGraph,
-            RequestKind.SharePoint => Step.RequestSharePoint,
-            _ => Step.RequestOther,
+            RequestKind.Graph => Step.HttpGraph,
+            RequestKind.Rest => Step.HttpRest,
+            _ => Step.HttpContent,
         };
 
     /// <summary>
@@ -29,7 +29,7 @@ public sealed class MetricsHandler : DelegatingHandler {
     /// </summary>
     public static RequestKind Classify(Uri uri) {
         if (uri == null) {
-            return RequestKind.Other;
+            return RequestKind.Content;
         }
 
         if (uri.Host.Equals("graph.microsoft.com", StringComparison.OrdinalIgnoreCase)) {
@@ -37,10 +37,10 @@ public sealed class MetricsHandler : DelegatingHandler {
         }
 
         if (uri.AbsolutePath.Contains("/_api/", StringComparison.OrdinalIgnoreCase)) {
-            return RequestKind.SharePoint;
+            return RequestKind.Rest;
         }
 
-        return RequestKind.Other;
+        return RequestKind.Content;
     }
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,

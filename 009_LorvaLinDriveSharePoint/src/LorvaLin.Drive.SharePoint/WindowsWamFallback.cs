@@ -7,4 +7,13 @@ public sealed record LoginFallback(string Context, string? BrokerErrorCode, stri
     public string Text =>
         $"{Context}: Fehler des WAM-Brokers ({BrokerErrorCode}: {BrokerMessage}). {Fallback}." +
         (CorrelationId != Guid.Empty ? $" Korrelations-ID {CorrelationId}." : "");
+
+    /// <summary>Fehler des WAM-Brokers.</summary>
+    public string Reason => $"{BrokerErrorCode}: {BrokerMessage}";
+
+    /// <summary>Anmeldeweg, der statt WAM verwendet wurde.</summary>
+    public string UsedMethod => "die Anmeldung im Systembrowser";
+
+    /// <summary>Vorgang und Korrelations-ID.</summary>
+    public string Detail => Context + (CorrelationId != Guid.Empty ? $", Korrelations-ID {CorrelationId}" : "");
 }

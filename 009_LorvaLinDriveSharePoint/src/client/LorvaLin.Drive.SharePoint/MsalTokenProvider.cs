@@ -38,7 +38,7 @@ public sealed class MsalTokenProvider : ITokenProvider
 
     /// <summary>Entscheidungsregel für <see cref="SwitchedFromWam"/>: wirksam ist der Browser, und gespeichert ist WAM oder es gibt keine gespeicherte Methode, aber einen Anmeldezustand.</summary>
     public static bool SwitchedFromWamRule(LoginMethod effective, string? recorded, bool cacheExists)
-        => effective == LoginMethod.Browser && (recorded == "WAM" || (recorded is null && cacheExists));
+        => effective == LoginMethod.NurBrowser && (recorded == "WAM" || (recorded is null && cacheExists));
 
     /// <summary>Gewählte Anmeldemethode.</summary>
     public LoginMethod Method { get; }
@@ -50,14 +50,14 @@ public sealed class MsalTokenProvider : ITokenProvider
     private volatile bool _brokerFailed;
 
     public MsalTokenProvider(string clientId, string tenantId,
-        Func<System.IntPtr>? parentWindow = null, LoginMethod method = LoginMethod.Auto,
+        Func<System.IntPtr>? parentWindow = null, LoginMethod method = LoginMethod.Automatisch,
         bool? sharedHost = null)
     {
         TenantKey = tenantId;
         ClientKey = clientId;
         Method = method;
         EffectiveMethod = sharedHost is { } sh ? LoginMethodRules.Effective(method, sh) : LoginMethodRules.Effective(method);
-        if (EffectiveMethod != LoginMethod.Browser)
+        if (EffectiveMethod != LoginMethod.NurBrowser)
             _broker = PublicClientApplicationBuilder.Create(clientId)
                 .WithAuthority(AzureCloudInstance.AzurePublic, tenantId)
                 .WithDefaultRedirectUri()
@@ -69,7 +69,7 @@ public sealed class MsalTokenProvider : ITokenProvider
                 })
                 .WithParentActivityOrWindow(parentWindow ?? (() => System.IntPtr.Zero))
                 .Build();
-        if (EffectiveMethod != LoginMethod.Win)
+        if (EffectiveMethod != LoginMethod.NurWam)
             _browser = PublicClientApplicationBuilder.Create(clientId)
                 .WithAuthority(AzureCloudInstance.AzurePublic, tenantId)
                 .WithRedirectUri(BrowserRedirectUri)
@@ -151,7 +151,7 @@ public sealed class MsalTokenProvider : ITokenProvider
 
         var scopes = resource == GraphResource ? new[] { GraphResource + "/.default" } : new[] { resource + "/.default" };
         bool force;
-        using (Steps.Lock(_forceRefresh, LockHolder.ForceRefresh, 0))
+        using (Steps.Lock(_forceRefresh, LockHolder.Token, 0))
             force = _forceRefresh.Remove(resource) | _forceRefresh.Remove("*");
         var broker = !UsesBrowser;
         return await SilentAsync(broker ? _broker! : _browser!, scopes, force, broker, ct).ConfigureAwait(false);
@@ -167,7 +167,7 @@ public sealed class MsalTokenProvider : ITokenProvider
             var account = accounts.FirstOrDefault()
                           ?? (broker ? PublicClientApplication.OperatingSystemAccount : null);
             if (account is null)
-                throw new RemoteException(RemoteErrorKind.SignInRequired, "Keine gespeicherte Anmeldung. Eine einmalige Anmeldung im Browser ist erforderlich.");
+                throw new RemoteException(RemoteErrorKind.LoginRequired, "Keine gespeicherte Anmeldung. Eine einmalige Anmeldung im Browser ist erforderlich.");
             var sw = Stopwatch.GetTimestamp();
             var result = await app.AcquireTokenSilent(scopes, account).WithForceRefresh(force).ExecuteAsync(ct).ConfigureAwait(false);
             if (result.AuthenticationResultMetadata?.TokenSource != TokenSource.Cache)
@@ -179,11 +179,11 @@ public sealed class MsalTokenProvider : ITokenProvider
         }
         catch (MsalUiRequiredException ex)
         {
-            throw new RemoteException(RemoteErrorKind.SignInRequired, "Stille Anmeldung nicht möglich (" + ex.ErrorCode + "). Eine einmalige Anmeldung ist erforderlich.", innerException: ex);
+            throw new RemoteException(RemoteErrorKind.LoginRequired, "Stille Anmeldung nicht möglich (" + ex.ErrorCode + "). Eine einmalige Anmeldung ist erforderlich.", innerException: ex);
         }
         catch (MsalClientException ex) when (ex.ErrorCode is "failed_to_acquire_token_silently_from_broker" or "no_account_for_login_hint")
         {
-            throw new RemoteException(RemoteErrorKind.SignInRequired, "Stille Anmeldung nicht möglich. Eine einmalige Anmeldung ist erforderlich.", innerException: ex);
+            throw new RemoteException(RemoteErrorKind.LoginRequired, "Stille Anmeldung nicht möglich. Eine einmalige Anmeldung ist erforderlich.", innerException: ex);
         }
         catch (MsalException ex) when (IsBrokerError(ex))
         {
@@ -328,7 +328,7 @@ public sealed class MsalTokenProvider : ITokenProvider
     /// <summary>Erzwingt beim nächsten Zugriff ein neues Zugriffstoken.</summary>
     public void RefreshOnNextRequest()
     {
-        using (Steps.Lock(_forceRefresh, LockHolder.ForceRefresh, 0))
+        using (Steps.Lock(_forceRefresh, LockHolder.Token, 0))
         {
             _forceRefresh.Clear();
             _forceRefresh.Add(GraphResource);

@@ -33,5 +33,7 @@ public enum RemoteErrorKind
     PreconditionFailed,
     Locked,
     InsufficientStorage,
-    NotProvisioned
+    NotProvisioned,
+    ServerError,
+    Auth
 }
