@@ -115,13 +115,13 @@ internal static class DemoData
             new EditionDriveDto("O", "OneDrive – Erika Muster", @"ZUORDNUNG|O|HTTPS://MUSTERFIRMA-MY.SHAREPOINT.COM/PERSONAL/ERIKA_MUSTER_MUSTERFIRMA_DE/DOCUMENTS", true, true, "beschreibbar", null),
             new EditionDriveDto("Q", "Qualität", @"ZUORDNUNG|Q|HTTPS://MUSTERFIRMA.SHAREPOINT.COM/SITES/QUALITAET/DOKUMENTE", false, true, "nur lesend", CountReason),
             new EditionDriveDto("T", "Meine Teams", @"TEAMS|T", false, false, "nur lesend", AutomaticReason),
-            new EditionDriveDto("W", "Websites", @"WEBSITES|W", false, false, "nicht eingebunden", AutomaticNotMountedReason),
+            new EditionDriveDto("W", "Websites", @"WEBSITES|W", false, false, "NichtEingebunden", AutomaticNotMountedReason),
         }
     };
 
     public static AgentStatus ExpressStatus()
     {
-        var status = Status(Express, AgentState.Running, OverallState.Ok, "Synchron");
+        var status = Status(Express, AgentState.Running, OverallState.Synchronized, "Synchron");
         var onedrive = Library("O", "OneDrive – Erika Muster", "", "", 912) with
         {
             Url = "https://musterfirma-my.sharepoint.com/personal/erika_muster_musterfirma_de/Documents",
@@ -154,7 +154,7 @@ internal static class DemoData
         new NoticeDto(2, Ago(120), "Info", "LorvaLin.Drive", "3 Dateien aus der letzten Sitzung werden hochgeladen.")
     };
 
-    public static AgentStatus Status(LicenseDto? license = null, AgentState state = AgentState.Running, OverallState overall = OverallState.Restricted, string? message = null)
+    public static AgentStatus Status(LicenseDto? license = null, AgentState state = AgentState.Running, OverallState overall = OverallState.Loading, string? message = null)
     {
         var drives = Drives();
         return new AgentStatus

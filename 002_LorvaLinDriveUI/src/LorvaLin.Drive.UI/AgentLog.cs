@@ -14,7 +14,7 @@ internal static class AgentLog
         {
             try
             {
-                await PipeClient.SendAsync(new AgentRequest(AgentCommand.UiLog)
+                await PipeClient.SendAsync(new AgentRequest(AgentCommand.UiReport)
                 {
                     Text = $"{severity}|{operation}|{message}",
                 }, TimeSpan.FromSeconds(5));

@@ -1,5 +1,4 @@
 using LorvaLin.Drive.Core;
-using LorvaLin.Drive.Core.Diagnostics;
 using LorvaLin.Drive.Ipc;
 using System.Diagnostics;
 using System.IO;
@@ -50,11 +49,11 @@ public partial class App : Application
         {
             var states = new[]
             {
-                MkStatus(OverallState.Ok),
-                MkStatus(OverallState.Ok, 3, 12L << 20, transfers: 1),
-                MkStatus(OverallState.Ok, 5, 40000, 5),
-                MkStatus(OverallState.Offline, 5, 40000),
-                MkStatus(OverallState.Ok, 2, 2048, errors: 1)
+                MkStatus(OverallState.Synchronized),
+                MkStatus(OverallState.Synchronized, 3, 12L << 20, transfers: 1),
+                MkStatus(OverallState.Synchronized, 5, 40000, 5),
+                MkStatus(OverallState.NoConnection, 5, 40000),
+                MkStatus(OverallState.Synchronized, 2, 2048, errors: 1)
             };
             File.WriteAllLines(e.Args[1], states.Select(c => $"{TrayController.IconState(c),-12} {TrayController.ToolTipFor(c)}"));
             Shutdown(0);

@@ -17,13 +17,13 @@ public partial class LoginWindow
     private readonly string _tenantId;
     private readonly LoginMethod _method;
 
-    public LoginWindow(string clientId, string tenantId, LoginMethod method = LoginMethod.Automatic)
+    public LoginWindow(string clientId, string tenantId, LoginMethod method = LoginMethod.Automatisch)
     {
         _clientId = clientId;
         _tenantId = tenantId;
         _method = method;
         InitializeComponent();
-        if (LoginMethodRules.Effective(method) == LoginMethod.SystemBrowser)
+        if (LoginMethodRules.Effective(method) == LoginMethod.NurBrowser)
         {
             ShowInfo("Die Anmeldung öffnet Ihren Browser. Melden Sie sich dort an und kehren Sie danach hierher zurück.");
             return;
@@ -92,7 +92,7 @@ public partial class LoginWindow
     {
         try
         {
-            _ = await PipeClient.SendAsync(new AgentRequest(AgentCommand.ReportLog)
+            _ = await PipeClient.SendAsync(new AgentRequest(AgentCommand.UiReport)
             {
                 Text = $"{severity}|{operation}|{text}"
             }, TimeSpan.FromSeconds(5));

@@ -182,7 +182,7 @@ internal static class ScreenshotMode
 
     private static void Login(ScreenshotKit kit)
     {
-        var window = new LoginWindow("11111111-2222-3333-4444-555555555555", "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeeeee", LoginMethod.Automatic)
+        var window = new LoginWindow("11111111-2222-3333-4444-555555555555", "aaaaaaaa-bbbb-cccc-dddd-eeeeeeeeeeee", LoginMethod.Automatisch)
         {
             Left = -20000, Top = -20000, ShowActivated = false, Topmost = false, WindowStartupLocation = System.Windows.WindowStartupLocation.Manual,
         };
@@ -199,12 +199,12 @@ internal static class ScreenshotMode
             foreach (var entry in new LogEntry[]
             {
                 Entry(0.5, LogCategory.Upload, LogSeverity.Info, "Hochladen", "OK", "P:\\Halle 3\\Protokoll Baubesprechung.docx", "WINWORD.EXE", "Version 3.0 in SharePoint gespeichert."),
-                Entry(0.6, LogCategory.FileOpen, LogSeverity.Info, "Öffnen zum Schreiben", "OK", "P:\\Halle 3\\Protokoll Baubesprechung.docx", "WINWORD.EXE", "Zugriff 0x12019F, Freigabe 0x3, Anlageart 1"),
+                Entry(0.6, LogCategory.FileOperation, LogSeverity.Info, "Öffnen zum Schreiben", "OK", "P:\\Halle 3\\Protokoll Baubesprechung.docx", "WINWORD.EXE", "Zugriff 0x12019F, Freigabe 0x3, Anlageart 1"),
                 Entry(1.2, LogCategory.Download, LogSeverity.Info, "Öffnen (Download)", "OK", "S:\\Preise\\Preisliste 2026.xlsx", "EXCEL.EXE", "1,1 MB in 410 ms geladen."),
                 Entry(3, LogCategory.Upload, LogSeverity.Info, "Hochladen", "OK", "T:\\Vertrieb Nord\\Angebote\\Kalkulation Muster Logistik.xlsx", "EXCEL.EXE", "Version 12.0 in SharePoint gespeichert."),
                 Entry(7, LogCategory.Conflict, LogSeverity.Warning, "Hochladen", "Konflikt", "P:\\Halle 3\\Projektplan Halle 3.xlsx", "EXCEL.EXE", "Die Datei wurde gleichzeitig in SharePoint geändert; die lokale Fassung liegt als Konfliktkopie daneben."),
-                Entry(42, LogCategory.Cache, LogSeverity.Info, "Read-Cache aufräumen", "OK", null, null, "37 Dateien (412 MB) entfernt, länger als 14 Tage nicht benutzt."),
-                Entry(95, LogCategory.Agent, LogSeverity.Info, "Agent gestartet", "OK", null, null, "LorvaLin.Drive 60.0.0.0, Sitzung 3."),
+                Entry(42, LogCategory.CacheEviction, LogSeverity.Info, "Read-Cache aufräumen", "OK", null, null, "37 Dateien (412 MB) entfernt, länger als 14 Tage nicht benutzt."),
+                Entry(95, LogCategory.AgentLifecycle, LogSeverity.Info, "Agent gestartet", "OK", null, null, "LorvaLin.Drive 60.0.0.0, Sitzung 3."),
             })
             {
                 log.Write(entry);
@@ -265,7 +265,7 @@ internal static class ScreenshotMode
     {
         var font = new FontFamily("Segoe UI Variable Text, Segoe UI");
         var header = new DockPanel { Margin = new System.Windows.Thickness(0, 0, 0, 10) };
-        header.Children.Add(new Image { Source = TrayIcons.For(OverallState.Healthy), Width = 16, Height = 16, Margin = new System.Windows.Thickness(0, 0, 8, 0) });
+        header.Children.Add(new Image { Source = TrayIcons.For(OverallState.Synchronized), Width = 16, Height = 16, Margin = new System.Windows.Thickness(0, 0, 8, 0) });
         var close = new System.Windows.Controls.TextBlock { Text = "✕", FontSize = 11, Foreground = new SolidColorBrush(Media.Color.FromRgb(0x5c, 0x5c, 0x5c)), VerticalAlignment = System.Windows.VerticalAlignment.Center };
         DockPanel.SetDock(close, System.Windows.Controls.Dock.Right);
         header.Children.Add(close);

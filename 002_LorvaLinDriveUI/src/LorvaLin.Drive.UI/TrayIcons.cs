@@ -15,9 +15,9 @@ internal static class TrayIcons
         if (Cache.TryGetValue(state, out var cached)) return cached;
         var name = state switch
         {
-            OverallState.Ok => "ok",
+            OverallState.Synchronized => "ok",
             OverallState.Loading => "loading",
-            OverallState.Offline => "offline",
+            OverallState.NoConnection => "offline",
             _ => "error"
         };
         var frame = BitmapFrame.Create(

@@ -170,7 +170,7 @@ public partial class StatusWindow : Wpf.Ui.Controls.FluentWindow
             var query = new CacheQueryDto(
                 string.IsNullOrWhiteSpace(CacheFilter.Text) ? null : CacheFilter.Text.Trim(),
                 _cacheSort, _cacheDescending, _cacheLoaded, CachePageSize);
-            var response = await PipeClient.SendAsync(new AgentRequest(AgentCommand.QueryCache) { Cache = query }, TimeSpan.FromSeconds(20));
+            var response = await PipeClient.SendAsync(new AgentRequest(AgentCommand.GetCache) { Cache = query }, TimeSpan.FromSeconds(20));
             if (response.Cache is not { } page)
             {
                 CachePageText.Text = "Der Agent ist nicht erreichbar.";
@@ -337,9 +337,9 @@ public partial class StatusWindow : Wpf.Ui.Controls.FluentWindow
         var state = TrayController.IconState(s);
         (StateDot.Background, StateText.Text) = state switch
         {
-            OverallState.Ok => (new SolidColorBrush(Color.FromRgb(16, 176, 60)), "Synchron"),
-            OverallState.Busy => (new SolidColorBrush(Color.FromRgb(242, 183, 5)), TrayController.ToolTipFor(s).Replace("LorvaLin.Drive – ", "", StringComparison.Ordinal)),
-            OverallState.Paused => (Brushes.Gray, TrayController.ToolTipFor(s).Replace("LorvaLin.Drive – ", "", StringComparison.Ordinal)),
+            OverallState.Synchronized => (new SolidColorBrush(Color.FromRgb(16, 176, 60)), "Synchron"),
+            OverallState.Loading => (new SolidColorBrush(Color.FromRgb(242, 183, 5)), TrayController.ToolTipFor(s).Replace("LorvaLin.Drive – ", "", StringComparison.Ordinal)),
+            OverallState.NoConnection => (Brushes.Gray, TrayController.ToolTipFor(s).Replace("LorvaLin.Drive – ", "", StringComparison.Ordinal)),
             _ => (Brushes.IndianRed, TrayController.ToolTipFor(s).Replace("LorvaLin.Drive – ", "", StringComparison.Ordinal)),
         };
 
@@ -372,11 +372,11 @@ public partial class StatusWindow : Wpf.Ui.Controls.FluentWindow
         {
             warnings.Insert(0, $"Edition: {s.License.LimitedEdition} – {s.License.EditionSummary}. {s.License.SupportNote}");
             warnings.AddRange(s.Drives.Where(d => d.EditionNote is not null).Select(d => $"{d.Letter}: {d.EditionNote}"));
-            warnings.AddRange(s.License.EditionDrives.Where(d => d.State == "nicht eingebunden").Select(d => $"{d.Letter}: nicht eingebunden. {d.Reason}"));
+            warnings.AddRange(s.License.EditionDrives.Where(d => d.State == "NichtEingebunden").Select(d => $"{d.Letter}: nicht eingebunden. {d.Reason}"));
         }
         WarningsText.Text = warnings.Count > 0 ? "Hinweise:\n• " + string.Join("\n• ", warnings) : "";
 
-        LoginButton.Visibility = s.State == AgentState.SignInRequired ? Visibility.Visible : Visibility.Collapsed;
+        LoginButton.Visibility = s.State == AgentState.LoginRequired ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>Upload volume, transfers with percentages and rates, the recent operations, and the upload backlog.</summary>
@@ -516,7 +516,7 @@ public partial class StatusWindow : Wpf.Ui.Controls.FluentWindow
     /// <summary>Copies the counter path to the clipboard and opens the Performance Monitor.</summary>
     private void Perfmon_Click(object sender, RoutedEventArgs e)
     {
-        try { System.Windows.Clipboard.SetText(@"\CosyTrack.Drive(*)\*"); } catch (COMException) { }
+        try { System.Windows.Clipboard.SetText(@"\LorvaLin.Drive(*)\*"); } catch (COMException) { }
         try
         {
             Process.Start(new ProcessStartInfo("perfmon.exe", "/sys") { UseShellExecute = true });
