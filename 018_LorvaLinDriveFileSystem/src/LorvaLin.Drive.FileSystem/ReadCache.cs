@@ -126,8 +126,8 @@ public sealed class ReadCache : IDisposable
             var cachedHandle = Acquire(path, request.ETag, request.Size, fromCache: true);
             Telemetry.Drive(request.DriveLetter).ReadCacheLookup(hit: true);
             await TouchAsync(request.DriveId, request.ItemId).ConfigureAwait(false);
-            Steps.End(Step.Lookup, ref total);
-            _log.Write(request.ToLog(LogSeverity.Information, "Lesen aus Read-Cache", "Cache-Treffer"));
+            Steps.End(Step.CacheLookup, ref total);
+            _log.Write(request.ToLog(LogSeverity.Info, "Lesen aus Read-Cache", "Cache-Treffer"));
             return cachedHandle;
         }
 
@@ -137,11 +137,11 @@ public sealed class ReadCache : IDisposable
         {
             var stale = Acquire(path, request.ETag, new FileInfo(path).Length, fromCache: true);
             Telemetry.Drive(request.DriveLetter).ReadCacheLookup(hit: true);
-            Steps.End(Step.Lookup, ref total);
-            _log.Write(request.ToLog(LogSeverity.Information, "Lesen aus Read-Cache", "Geschützte ältere Fassung"));
+            Steps.End(Step.CacheLookup, ref total);
+            _log.Write(request.ToLog(LogSeverity.Info, "Lesen aus Read-Cache", "Geschützte ältere Fassung"));
             return stale;
         }
-        Steps.End(Step.Lookup, ref total);
+        Steps.End(Step.CacheLookup, ref total);
 
         var key = $"{request.DriveId}|{request.ItemId}|{request.ETag}";
         var metrics = Telemetry.Drive(request.DriveLetter);
@@ -149,7 +149,7 @@ public sealed class ReadCache : IDisposable
         if (streaming && UseStreaming(request))
         {
             var join = Steps.Continue(ref total);
-            Steps.End(Step.Hydrate, ref join);
+            Steps.End(Step.CacheLoad, ref join);
             return OpenPartial(request, key, fileName);
         }
 
@@ -163,7 +163,7 @@ public sealed class ReadCache : IDisposable
             // nicht den mit anderen Aufrufern geteilten Download.
             var file = await lazy.Value.WaitAsync(ct).ConfigureAwait(false);
             metrics.OpenWait(start);
-            Steps.End(Step.Hydrate, ref hydrating);
+            Steps.End(Step.CacheLoad, ref hydrating);
             return Acquire(file, request.ETag, new FileInfo(file).Length, fromCache: false);
         }
         finally
@@ -180,7 +180,7 @@ public sealed class ReadCache : IDisposable
         var workPath = path + "." + Guid.NewGuid().ToString("N")[..8] + ".part";
         var log = _log;
         var pegel = Stopwatch.StartNew();
-        log.Write(request.ToLog(LogSeverity.Information, "Download gestartet", "Gestartet"));
+        log.Write(request.ToLog(LogSeverity.Info, "Download gestartet", "Gestartet"));
         using var transfer = Transfers?.Begin(request.LocalPath, $"{request.DriveLetter}:", false, request.Size);
         var meter = Telemetry.Drive(request.DriveLetter);
         var count = new MeteredProgress(meter, false, transfer != null ? new TransferProgress(transfer) : null);
@@ -218,7 +218,7 @@ public sealed class ReadCache : IDisposable
         if (IOFile.Exists(path)) TryDelete(workPath);
         else IOFile.Move(workPath, path);
         await RegisterAsync(request, etag, fileName, written).ConfigureAwait(false);
-        log.Write(request.ToLog(LogSeverity.Information, "Download", "OK", pegel.ElapsedMilliseconds) with
+        log.Write(request.ToLog(LogSeverity.Info, "Download", "OK", pegel.ElapsedMilliseconds) with
         {
             ETagAfter = etag,
             Message = $"{written:N0} Bytes in {pegel.ElapsedMilliseconds} ms geladen.",
@@ -232,7 +232,7 @@ public sealed class ReadCache : IDisposable
         string superseded = null;
         var timer = Steps.Start();
         await Steps.WaitAsync(_dbLock, default).ConfigureAwait(false);
-        var lockHold = Steps.BeginHold(LockHolder.ReadCache);
+        var lockHold = Steps.BeginHold(LockHolder.CacheIndex);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);
@@ -253,7 +253,7 @@ public sealed class ReadCache : IDisposable
             await db.SaveChangesAsync(CancellationToken.None).ConfigureAwait(false);
         }
         finally { Steps.EndHold(ref lockHold); _dbLock.Release(); }
-        Steps.End(Step.Register, ref timer);
+        Steps.End(Step.CacheWrite, ref timer);
         if (superseded != null) DeleteIfUnused(IOPath.Combine(_directory, superseded));
         _ = Task.Run(() => EnforceLimitsAsync(CancellationToken.None));
     }
@@ -272,7 +272,7 @@ public sealed class ReadCache : IDisposable
         var stamped = DateTime.UtcNow;
         string superseded = null;
         await Steps.WaitAsync(_dbLock, default).ConfigureAwait(false);
-        var lockHold = Steps.BeginHold(LockHolder.ReadCache);
+        var lockHold = Steps.BeginHold(LockHolder.CacheIndex);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);
@@ -293,7 +293,7 @@ public sealed class ReadCache : IDisposable
             await db.SaveChangesAsync(default).ConfigureAwait(false);
         }
         finally { Steps.EndHold(ref lockHold); _dbLock.Release(); }
-        Steps.End(Step.Register, ref timer);
+        Steps.End(Step.CacheWrite, ref timer);
         if (superseded != null) DeleteIfUnused(IOPath.Combine(_directory, superseded));
     }
 
@@ -303,7 +303,7 @@ public sealed class ReadCache : IDisposable
         var pinned = Pinned();
         var evictionTotal = Steps.Start();
         await Steps.WaitAsync(_dbLock, ct).ConfigureAwait(false);
-        var lockHold = Steps.BeginHold(LockHolder.ReadCache);
+        var lockHold = Steps.BeginHold(LockHolder.CacheIndex);
         try
         {
             try
@@ -330,7 +330,7 @@ public sealed class ReadCache : IDisposable
                         freedCount++;
                         _log.Write(new LogEntry
                         {
-                            Category = LogCategory.Cache, Severity = LogSeverity.Information,
+                            Category = LogCategory.CacheEviction, Severity = LogSeverity.Info,
                             Operation = "Verdrängung",
                             Result = all ? "Abmeldung (Read-Cache leeren)" : expired ? "Haltedauer abgelaufen" : "Kontingent überschritten",
                             DriveId = entry.DriveId, ItemId = entry.ItemId,
@@ -355,7 +355,7 @@ public sealed class ReadCache : IDisposable
             {
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.Cache, Severity = LogSeverity.Warning,
+                    Category = LogCategory.CacheEviction, Severity = LogSeverity.Warning,
                     Operation = "Verdrängung", Result = "Fehler", ErrorText = ex.Message,
                 });
             }
@@ -364,7 +364,7 @@ public sealed class ReadCache : IDisposable
         {
             Steps.EndHold(ref lockHold);
             _dbLock.Release();
-            Steps.End(Step.Eviction, ref evictionTotal);
+            Steps.End(Step.CacheEvict, ref evictionTotal);
         }
     }
 
@@ -467,7 +467,7 @@ public sealed class ReadCache : IDisposable
     private async Task<ReadCacheEntity> FindAsync(string driveId, string itemId)
     {
         await Steps.WaitAsync(_dbLock, default).ConfigureAwait(false);
-        var lockHold = Steps.BeginHold(LockHolder.ReadCache);
+        var lockHold = Steps.BeginHold(LockHolder.CacheIndex);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);
@@ -479,7 +479,7 @@ public sealed class ReadCache : IDisposable
     private async Task TouchAsync(string driveId, string itemId)
     {
         await Steps.WaitAsync(_dbLock, default).ConfigureAwait(false);
-        var lockHold = Steps.BeginHold(LockHolder.ReadCache);
+        var lockHold = Steps.BeginHold(LockHolder.CacheIndex);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);

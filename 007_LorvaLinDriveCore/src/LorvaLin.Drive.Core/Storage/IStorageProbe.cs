@@ -17,6 +17,7 @@ public enum StorageMode
     HostBecauseNetwork,
     HostBecauseNotPersistent,
     Legacy,
+    Portable,
 }
 
 /// <summary>Every place the store has to know something about its environment

@@ -16,29 +16,29 @@ public static class StuckClassifier
     public static StuckReason Classify(OverlayNode n)
     {
         if (n.ContentUnreachable)        return StuckReason.ContentUnreachable;
-        if (n.ElsewhereHost != null)     return StuckReason.HostElsewhere;
+        if (n.ElsewhereHost != null)     return StuckReason.OtherHost;
         // VOR den Fehlertexten: ein Knoten ohne Inhalt ist kein Fehlversuch, sondern ein fehlender Wirkmittel – es gibt
         // nichts, was man „später nochmal versuchen" sagen dürfte, bevor die Datei wieder da ist.
-        if (n.MissingContent)            return StuckReason.ContentMissing;
+        if (n.MissingContent)            return StuckReason.MissingContent;
 
         var e = n.LastError ?? "";
         bool Has(params string[] words) => words.Any(w => e.Contains(w, StringComparison.OrdinalIgnoreCase));
 
         return Has("Name in SharePoint nicht zulässig", "Name nicht zulässig", "invalidName", "Pfad zu lang")
-            ? StuckReason.NameRejected
+            ? StuckReason.InvalidName
             : Has("blockedFileType", "Dateityp", "file type", "blocked")
                 ? StuckReason.FileTypeBlocked
                 : Has("507", "quota", "Kontingent", "insufficientStorage")
-                    ? StuckReason.OutOfSpace
+                    ? StuckReason.Quota
                     : Has("413", "tooLarge", "zu groß", "maxFileSize")
                         ? StuckReason.TooLarge
                         : Has("423", "locked", "gesperrt", "checked out", "ausgecheckt")
                             ? StuckReason.Locked
                             : Has("403", "accessDenied", "Berechtigung", "Forbidden")
-                                ? StuckReason.AccessDenied
+                                ? StuckReason.PermissionMissing
                                 : Has("404", "itemNotFound", "nicht mehr vorhanden", "not found")
-                                    ? StuckReason.RemoteGone
-                                    : StuckReason.Unknown;
+                                    ? StuckReason.SiteGone
+                                    : StuckReason.Other;
     }
 
     /// <summary>Stuck: was von allein nicht wird – ein anderer Host, fehlender Inhalt, zu viele Fehlversuche oder ein
@@ -47,7 +47,7 @@ public static class StuckClassifier
         => n.ElsewhereHost != null
            || n.MissingContent
            || n.Attempts >= 3
-           || (n.LastError != null && Classify(n) != StuckReason.Unknown);
+           || (n.LastError != null && Classify(n) != StuckReason.Other);
 
     /// <summary>Was für ein Upload das war – in der Sprache des Menschen, nicht in der des Dateisystems.</summary>
     public static string OperationOf(OverlayNode n)

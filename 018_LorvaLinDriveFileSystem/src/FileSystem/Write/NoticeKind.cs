@@ -10,4 +10,5 @@ public enum NoticeKind
     TargetChange = 5,
     OneDrive = 6,
     License = 7,
+    RootRecovered = 8,
 }

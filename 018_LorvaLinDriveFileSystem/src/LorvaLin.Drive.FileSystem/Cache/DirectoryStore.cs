@@ -1,9 +1,10 @@
 using System.Globalization;
 using LorvaLin.Drive.Core.Remote;
 using LorvaLin.Drive.Core.Telemetry;
-using LorvaLin.Drive.Core.Telemetry.Steps;
+using static LorvaLin.Drive.Core.Telemetry.Steps;
 using LorvaLin.Drive.FileSystem.Persistence;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 
 namespace LorvaLin.Drive.FileSystem;
 
@@ -27,7 +28,7 @@ public sealed class DirectoryStore
     {
         var scope = ScopeKey(target);
         await Steps.WaitAsync(Gate, ct).ConfigureAwait(false);
-        var __hold = Steps.BeginHold(LockHolder.DirectoryStoreGate);
+        var __hold = Steps.BeginHold(LockHolder.DirStore);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);
@@ -67,7 +68,7 @@ public sealed class DirectoryStore
     {
         var scope = ScopeKey(target);
         await Steps.WaitAsync(Gate, ct).ConfigureAwait(false);
-        var __hold = Steps.BeginHold(LockHolder.DirectoryStoreGate);
+        var __hold = Steps.BeginHold(LockHolder.DirStore);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);

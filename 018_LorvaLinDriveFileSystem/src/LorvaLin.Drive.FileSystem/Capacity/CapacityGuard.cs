@@ -152,7 +152,7 @@ public sealed partial class CapacityGuard
             {
                 var text = $"Die Datei ist größer als der Cache von LorvaLin.Drive ({Gb(s.BudgetBytes)} GB) und kann nicht angenommen werden. Bitte über das Webportal hochladen oder die IT bitten, den Cache zu vergrößern.";
                 _notices.Add(NoticeKind.UploadProblem, "LorvaLin.Drive – Datei zu groß", text);
-                _ops.Write(OperationsEvent.SingleFileRejected, LogSeverity.Warning,
+                _ops.Write(OperationsEvent.SingleFileTooLarge, LogSeverity.Warning,
                     $"Einzeldatei über dem Cache-Budget abgelehnt ({Gb(newSize)} GB > {Gb(s.BudgetBytes)} GB).",
                     1, newSize);
             }
@@ -167,7 +167,7 @@ public sealed partial class CapacityGuard
             {
                 var text = $"Der Datenträger des Caches ist fast voll (Reserve {Gb(s.ReserveBytes)} GB erreicht). Neue Änderungen werden abgelehnt, bis hochgeladen ist; bereits gespeicherte Änderungen bleiben erhalten.";
                 _notices.Add(NoticeKind.UploadProblem, "LorvaLin.Drive – Datenträger voll", text);
-                _ops.Write(OperationsEvent.ReserveReached, LogSeverity.Error,
+                _ops.Write(OperationsEvent.HardLimitReached, LogSeverity.Error,
                     $"Volume-Reserve erreicht ({Gb(Math.Max(0, hostFree))} GB frei, Reserve {Gb(s.ReserveBytes)} GB); neue Schreibvorgänge abgelehnt.",
                     bytes: UnsentBytes);
                 _log.Write(new Core.Logging.LogEntry
@@ -239,7 +239,7 @@ public sealed partial class CapacityGuard
         var text = $"Kopieren wird gebremst, Upload läuft ({Gb(UnsentBytes)} von {Gb(s.UnsentLimit)} GB).";
         if (changed)
         {
-            _ops.Write(nowClosed ? OperationsEvent.BrakeClosed : OperationsEvent.BrakeOpened,
+            _ops.Write(nowClosed ? OperationsEvent.BrakeActive : OperationsEvent.BrakeReleased,
                 nowClosed ? LogSeverity.Warning : LogSeverity.Info,
                 nowClosed
                     ? $"Bremse aktiv: {occupancy:P0} des Budgets mit ungesendeten Daten belegt (obere Marke {s.BrakeHigh:P0})."

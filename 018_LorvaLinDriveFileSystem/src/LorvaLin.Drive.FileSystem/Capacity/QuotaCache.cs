@@ -47,7 +47,7 @@ public sealed class QuotaCache
         {
             try
             {
-                var remaining = await _remote.GetQuotaRemainingAsync(id).ConfigureAwait(false);
+                var remaining = await _remote.GetQuotaRemainingAsync(id, CancellationToken.None).ConfigureAwait(false);
                 _values[id] = (remaining, DateTime.UtcNow);
             }
             catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -18,7 +18,7 @@ public sealed class SqliteStepInterceptor : IDbCommandInterceptor, IDbTransactio
     public DbDataReader ReaderExecuted(
         DbCommand command, CommandExecutedEventData eventData, DbDataReader result)
     {
-        Steps.Record(Step.EfLeseAbfrageAusgefuehrt, Ticks(eventData.Duration));
+        Steps.Record(Step.SqliteQuery, Ticks(eventData.Duration));
         return result;
     }
 
@@ -26,14 +26,14 @@ public sealed class SqliteStepInterceptor : IDbCommandInterceptor, IDbTransactio
         DbCommand command, CommandExecutedEventData eventData, DbDataReader result,
         CancellationToken cancellationToken = default)
     {
-        Steps.Record(Step.EfLeseAbfrageAusgefuehrt, Ticks(eventData.Duration));
+        Steps.Record(Step.SqliteQuery, Ticks(eventData.Duration));
         return ValueTask.FromResult(result);
     }
 
     public object? ScalarExecuted(
         DbCommand command, CommandExecutedEventData eventData, object? result)
     {
-        Steps.Record(Step.EfLeseAbfrageAusgefuehrt, Ticks(eventData.Duration));
+        Steps.Record(Step.SqliteQuery, Ticks(eventData.Duration));
         return result;
     }
 
@@ -41,18 +41,18 @@ public sealed class SqliteStepInterceptor : IDbCommandInterceptor, IDbTransactio
         DbCommand command, CommandExecutedEventData eventData, object? result,
         CancellationToken cancellationToken = default)
     {
-        Steps.Record(Step.EfLeseAbfrageAusgefuehrt, Ticks(eventData.Duration));
+        Steps.Record(Step.SqliteQuery, Ticks(eventData.Duration));
         return ValueTask.FromResult(result);
     }
 
     public void TransactionCommitted(DbTransaction transaction, TransactionEndEventData eventData) =>
-        Steps.Record(Step.EfSchreibAbfrageAusgefuehrt, Ticks(eventData.Duration));
+        Steps.Record(Step.SqliteCommit, Ticks(eventData.Duration));
 
     public Task TransactionCommittedAsync(
         DbTransaction transaction, TransactionEndEventData eventData,
         CancellationToken cancellationToken = default)
     {
-        Steps.Record(Step.EfSchreibAbfrageAusgefuehrt, Ticks(eventData.Duration));
+        Steps.Record(Step.SqliteCommit, Ticks(eventData.Duration));
         return Task.CompletedTask;
     }
 }

@@ -93,7 +93,7 @@ public sealed class LocalNamespace
             {
                 node.LocalOnly = false;
                 node.LastChangeUtc = DateTime.UtcNow;
-                _log.Write(new LogEntry { Category = LogCategory.Overlay, Severity = LogSeverity.Warning,
+                _log.Write(new LogEntry { Category = LogCategory.PatternDetection, Severity = LogSeverity.Warning,
                     Operation = "Journal laden", Result = "Umbenannte Fassung wird hochgeladen",
                     DriveLetter = context.DriveLetter, DriveId = context.DriveId, LocalPath = node.LocalPath,
                     CorrelationId = node.CorrelationId,
@@ -121,7 +121,7 @@ public sealed class LocalNamespace
     /// Bereichskontext.</summary>
     public void AttachRemote(DirectoryTree tree, JournalContext context)
     {
-        using (Gate(LockHolder.AttachRemote))
+        using (Gate(LockHolder.Mount))
         {
             _remote = tree;
             Context = context;
@@ -137,7 +137,7 @@ public sealed class LocalNamespace
 
     public void WriterStarted(string key)
     {
-        using (Gate(LockHolder.Lifecycle))
+        using (Gate(LockHolder.NsHandle))
         {
             _writers[key] = _writers.GetValueOrDefault(key) + 1;
         }
@@ -145,7 +145,7 @@ public sealed class LocalNamespace
 
     public void WriterEnded(string key)
     {
-        using (Gate(LockHolder.Lifecycle))
+        using (Gate(LockHolder.NsHandle))
         {
             int remaining = _writers.GetValueOrDefault(key) - 1;
             if (remaining <= 0)
@@ -269,17 +269,17 @@ public sealed class LocalNamespace
 
     public ViewNode? Find(string path)
     {
-        using var _ = Gate(LockHolder.DriveRequest); return Resolve(path).Entry;
+        using var _ = Gate(LockHolder.NsLookup); return Resolve(path).Entry;
     }
 
     /// <summary>
     /// Die Remote-Kennungen der Ordner auf dem Weg zu <paramref name="path"/>, jeweils mit der Angabe,
     /// ob der nächste Pfadteil gefunden wurde.
     /// </summary>
-    public List<(string ItemId, bool Wanted)> RemoteFolderChain(string path, bool includeTarget = true)
+    public List<(string ItemId, bool Listed)> RemoteFolderChain(string path, bool includeTarget = true)
     {
-        using var _ = Gate(LockHolder.DriveRequest);
-        var chain = new List<(string ItemId, bool Wanted)>();
+        using var _ = Gate(LockHolder.NsLookup);
+        var chain = new List<(string ItemId, bool Listed)>();
         var folder = RootView();
         if (folder is null) return chain;
         foreach (var part in path.Split('\\', StringSplitOptions.RemoveEmptyEntries))
@@ -301,7 +301,7 @@ public sealed class LocalNamespace
     /// <summary>Ordnerinhalt; null, wenn der Pfad kein Ordner ist.</summary>
     public List<ViewNode>? List(string path)
     {
-        using var _ = Gate(LockHolder.List);
+        using var _ = Gate(LockHolder.NsEnumerate);
         var entry = Resolve(path).Entry;
         return entry is { IsFolder: true } folder ? ChildrenOf(folder) : null;
     }
@@ -309,7 +309,7 @@ public sealed class LocalNamespace
     /// <summary>Merkt eine Objektöffnung.</summary>
     public void HandleOpened(string key)
     {
-        using (Gate(LockHolder.Lifecycle))
+        using (Gate(LockHolder.NsHandle))
         {
             _open[key] = _open.GetValueOrDefault(key) + 1;
         }
@@ -317,7 +317,7 @@ public sealed class LocalNamespace
 
     public void HandleClosed(string key)
     {
-        using (Gate(LockHolder.Lifecycle))
+        using (Gate(LockHolder.NsHandle))
         {
             int remaining = _open.GetValueOrDefault(key) - 1;
             if (remaining <= 0)
@@ -344,7 +344,7 @@ public sealed class LocalNamespace
     /// <summary>Zahl offener Objektöffnungen.</summary>
     public int OpenHandleCount
     {
-        get { using var _ = Gate(LockHolder.DriveRequest); return _open.Values.Sum(); }
+        get { using var _ = Gate(LockHolder.NsLookup); return _open.Values.Sum(); }
     }
 
     // ─────────────────────────────────── Änderungen ───────────────────────────────────
@@ -356,7 +356,7 @@ public sealed class LocalNamespace
     public ViewNode Create(string path, bool isFolder, Guid corr, string? process)
     {
         ViewNode result;
-        using (Gate(LockHolder.Create))
+        using (Gate(LockHolder.NsCreate))
         {
             var (folder, existing) = Resolve(path);
             if (folder is null) throw new NamespaceException(3, "Ordner nicht gefunden");
@@ -409,7 +409,7 @@ public sealed class LocalNamespace
     /// </summary>
     public void Rename(string src, string dst, Guid corr, string? process)
     {
-        using (Gate(LockHolder.Rename))
+        using (Gate(LockHolder.NsRename))
         {
             var (srcFolder, srcNode) = Resolve(src);
             if (srcNode is null || srcFolder is null) throw new NamespaceException(2, "Quelle nicht gefunden");
@@ -505,7 +505,7 @@ public sealed class LocalNamespace
 
         _log.Write(new LogEntry
         {
-            Category = LogCategory.Operation, Severity = LogSeverity.Warning, Operation = operation,
+            Category = LogCategory.FileOperation, Severity = LogSeverity.Warning, Operation = operation,
             Result = code == 123 ? "Name nicht zulässig" : "Pfad zu lang", DriveLetter = Context.DriveLetter,
             DriveId = Context.DriveId, LocalPath = LocalPath(path), ProcessName = process,
             ErrorCode = code.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -531,7 +531,7 @@ public sealed class LocalNamespace
     /// <summary>Löscht lokal; Einträge mit Remote-Kennung bleiben als Tombstone für die SharePoint-Seite.</summary>
     public void Delete(string path, Guid corr, string? process)
     {
-        using (Gate(LockHolder.Delete))
+        using (Gate(LockHolder.NsDelete))
         {
             var (folder, entry) = Resolve(path);
             if (entry is null || folder is null) throw new NamespaceException(2, "nicht gefunden");
@@ -564,7 +564,7 @@ public sealed class LocalNamespace
     /// </summary>
     public int CanDelete(string path)
     {
-        using var _ = Gate(LockHolder.DriveRequest);
+        using var _ = Gate(LockHolder.NsLookup);
         var node = Resolve(path).Entry;
         if (node is null) return 2;
         return node.IsFolder && ChildrenOf(node).Count > 0 ? 145 : 0;
@@ -592,7 +592,7 @@ public sealed class LocalNamespace
     /// oder noch zurückgehalten wird.</summary>
     public bool TryBeginRemoteDelete(OverlayNode n)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         if (!n.Deleted || !_nodes.TryGetValue(n.Key, out var current) || current != n) return false;
         if (DateTime.UtcNow < DeleteHoldUntilUnlocked()) return false;
         _sending.Add(n.Key);
@@ -601,7 +601,7 @@ public sealed class LocalNamespace
 
     public void EndRemoteDelete(OverlayNode n)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         _sending.Remove(n.Key);
     }
 
@@ -612,7 +612,7 @@ public sealed class LocalNamespace
     /// </summary>
     public OverlayNode BeginWrite(string path, Guid corr)
     {
-        using var _ = Gate(LockHolder.Write);
+        using var _ = Gate(LockHolder.NsWrite);
         var (folder, entry) = Resolve(path);
         if (entry is null || folder is null) throw new NamespaceException(2, "nicht gefunden");
         ThrowIfElsewhere(path);
@@ -624,7 +624,7 @@ public sealed class LocalNamespace
 
     public OverlayNode? Node(string key)
     {
-        using var _ = Gate(LockHolder.DriveRequest); return _nodes.GetValueOrDefault(key);
+        using var _ = Gate(LockHolder.NsLookup); return _nodes.GetValueOrDefault(key);
     }
 
     /// <summary>Liefert die Staging-Datei des Eintrags und legt sie bei Bedarf an (leer oder als Kopie der Quelle).</summary>
@@ -632,7 +632,7 @@ public sealed class LocalNamespace
     {
         // Die Quelle wird ohne Sperre geholt — ein langsamer Abruf blockiert sonst den Namensraum.
         string? fileName;
-        using (Gate(LockHolder.Write)) fileName = node.StagingFile;
+        using (Gate(LockHolder.NsWrite)) fileName = node.StagingFile;
         if (fileName is not null) return fileName;
         var file = NewStagingPath(node.Key + "-" + Guid.NewGuid().ToString("N")[..8]);
         string? content = truncate ? null : source();
@@ -640,7 +640,7 @@ public sealed class LocalNamespace
             File.Copy(content, file, overwrite: true);
         else
             using (File.Create(file)) { }
-        using var _ = Gate(LockHolder.Write);
+        using var _ = Gate(LockHolder.NsWrite);
         if (node.StagingFile is not null)
         {
             TryDelete(file);
@@ -659,7 +659,7 @@ public sealed class LocalNamespace
     /// <summary>Nach einem Schreibvorgang: Größe, Version und Änderungszeit.</summary>
     public void Written(OverlayNode node, long newSize)
     {
-        using var _ = Gate(LockHolder.Write);
+        using var _ = Gate(LockHolder.NsWrite);
         node.Size = newSize;
         node.ModifiedUtc = DateTime.UtcNow;
         node.ContentVersion++;
@@ -670,7 +670,7 @@ public sealed class LocalNamespace
     /// <summary>Setzt Anlage-/Änderungszeit (Werte bis zum Jahr 1601 werden ignoriert).</summary>
     public void SetTimes(string path, DateTime? created, DateTime? modified)
     {
-        using var _ = Gate(LockHolder.Write);
+        using var _ = Gate(LockHolder.NsWrite);
         var (_, entry) = Resolve(path);
         if (entry is null || !_nodes.TryGetValue(entry.Key, out var node)) return;
         if (created is { } c && c.Year > 1601) node.CreatedUtc = c.ToUniversalTime();
@@ -681,7 +681,7 @@ public sealed class LocalNamespace
     /// <summary>Schreibt ungesicherte Metadaten ins Journal.</summary>
     public void Flush(OverlayNode node)
     {
-        using var _ = Gate(LockHolder.Write);
+        using var _ = Gate(LockHolder.NsWrite);
         if (!node.UnsavedMetadata) return;
         node.UnsavedMetadata = false;
         Persist(node);
@@ -806,7 +806,7 @@ public sealed class LocalNamespace
                         && o.BaseParentId == parentRemote
                         && (o.Deleted || (o.LocalOnly && IsVacatedUnlocked(o))))
             .OrderByDescending(o => o.LastChangeUtc).FirstOrDefault();
-        Steps.End(Step.FindVacated, ref timer);
+        Steps.End(Step.SafeSaveDetect, ref timer);
         return result;
     }
 
@@ -837,7 +837,7 @@ public sealed class LocalNamespace
     /// <summary>Cache-Dateien, auf die Überlagerungseinträge ohne eigene Staging-Datei verweisen.</summary>
     public List<string> PinnedCacheFiles()
     {
-        using var _ = Gate(LockHolder.AttachRemote);
+        using var _ = Gate(LockHolder.Mount);
         return _nodes.Values
             .Where(o => !o.Deleted && o.StagingFile is null && o.ContentItemId is not null)
             .Select(o => ReadCache.FileNameFor(Context.DriveId, o.ContentItemId!, o.ContentETag)).ToList();
@@ -846,7 +846,7 @@ public sealed class LocalNamespace
     /// <summary>ETags, unter denen Einträge Inhalt des Elements <paramref name="itemId"/> referenzieren.</summary>
     public List<string> ReferencedContent(string itemId)
     {
-        using var _ = Gate(LockHolder.AttachRemote);
+        using var _ = Gate(LockHolder.Mount);
         return _nodes.Values.Where(o => !o.Deleted && o.StagingFile is null
                                         && o.ContentItemId == itemId)
             .Select(o => o.ContentETag!).Distinct().ToList();
@@ -891,7 +891,7 @@ public sealed class LocalNamespace
 
         _log.Write(new LogEntry
         {
-            Category = LogCategory.Overlay, Severity = LogSeverity.Info, Operation = "Speichermuster erkannt",
+            Category = LogCategory.PatternDetection, Severity = LogSeverity.Info, Operation = "Speichermuster erkannt",
             Result = pattern, SavePattern = pattern, DriveLetter = Context.DriveLetter,
             DriveId = Context.DriveId, ItemId = remoteId, LocalPath = target.LocalPath, ProcessName = process,
             CorrelationId = target.CorrelationId, ETagBefore = target.BaseETag,
@@ -929,19 +929,19 @@ public sealed class LocalNamespace
     /// <summary>Einträge, deren Inhalt auf einem anderen Host liegt.</summary>
     public IReadOnlyList<OverlayNode> Elsewhere
     {
-        get { using var _ = Gate(LockHolder.AttachRemote); return _elsewhere.Select(n => n.Clone()).ToList(); }
+        get { using var _ = Gate(LockHolder.Mount); return _elsewhere.Select(n => n.Clone()).ToList(); }
     }
 
     /// <summary>Einträge, deren Inhalt fehlt.</summary>
     public IReadOnlyList<OverlayNode> MissingContent
     {
-        get { using var _ = Gate(LockHolder.AttachRemote); return _nodes.Values.Where(n => n.MissingContent).Select(n => n.Clone()).ToList(); }
+        get { using var _ = Gate(LockHolder.Mount); return _nodes.Values.Where(n => n.MissingContent).Select(n => n.Clone()).ToList(); }
     }
 
     /// <summary>Alle Staging-Dateien des Namensraums.</summary>
     public IReadOnlyList<string> StagingFiles
     {
-        get { using var _ = Gate(LockHolder.AttachRemote); return _nodes.Values.Where(n => n.StagingFile is not null).Select(n => n.StagingFile!).ToList(); }
+        get { using var _ = Gate(LockHolder.Mount); return _nodes.Values.Where(n => n.StagingFile is not null).Select(n => n.StagingFile!).ToList(); }
     }
 
     /// <summary>
@@ -949,7 +949,7 @@ public sealed class LocalNamespace
     /// </summary>
     public string? ElsewhereHostFor(string path)
     {
-        using var _ = Gate(LockHolder.DriveRequest);
+        using var _ = Gate(LockHolder.NsLookup);
         return ElsewhereHostForUnlocked(path);
     }
 
@@ -982,7 +982,7 @@ public sealed class LocalNamespace
     public IReadOnlyList<(OverlayNode Node, bool Open, string Path)> PendingSnapshot()
     {
         List<(OverlayNode, bool)> pending;
-        using (Gate(LockHolder.ContentUpload))
+        using (Gate(LockHolder.QueueScan))
         {
             pending = _nodes.Values.Where(NeedsSync).Select(n => (n.Clone(), _open.GetValueOrDefault(n.Key) > 0)).ToList();
         }
@@ -996,7 +996,7 @@ public sealed class LocalNamespace
     /// </summary>
     public bool AdminClose(string key, long expectedContentVersion)
     {
-        using (Gate(LockHolder.Commit))
+        using (Gate(LockHolder.QueueSynced))
         {
             if (!_nodes.TryGetValue(key, out var node) || node.ContentVersion != expectedContentVersion
                 || _open.GetValueOrDefault(key) > 0)
@@ -1019,7 +1019,7 @@ public sealed class LocalNamespace
     /// <summary>Verwirft einen Eintrag, dessen Inhalt auf einem anderen Host liegt.</summary>
     public bool AdminCloseElsewhere(string key)
     {
-        using (Gate(LockHolder.Commit))
+        using (Gate(LockHolder.QueueSynced))
         {
             var node = _elsewhere.FirstOrDefault(x => x.Key == key);
             if (node is null)
@@ -1041,7 +1041,7 @@ public sealed class LocalNamespace
     /// </summary>
     public bool AdoptElsewhere(string key, string stagingFile, string hostName)
     {
-        using (Gate(LockHolder.Maintenance))
+        using (Gate(LockHolder.QueueUpdate))
         {
             var node = _elsewhere.FirstOrDefault(x => x.Key == key);
             if (node is null || _nodes.ContainsKey(key))
@@ -1068,7 +1068,7 @@ public sealed class LocalNamespace
     public int RecheckUnreachable()
     {
         int taken = 0;
-        using (Gate(LockHolder.Maintenance))
+        using (Gate(LockHolder.QueueUpdate))
         {
             foreach (var node in _elsewhere.Where(x => x.ContentUnreachable && x.StagingFile is not null && File.Exists(x.StagingFile)).ToList())
             {
@@ -1102,7 +1102,7 @@ public sealed class LocalNamespace
     /// <summary>Setzt die Fehlversuche zurück; <c>true</c>, wenn der Eintrag besteht.</summary>
     public bool ResetAttempts(string key)
     {
-        using (Gate(LockHolder.Maintenance))
+        using (Gate(LockHolder.QueueUpdate))
         {
             if (!_nodes.TryGetValue(key, out var node)) return false;
             node.Attempts = 0;
@@ -1126,7 +1126,7 @@ public sealed class LocalNamespace
     private void LogOp(OverlayNode n, string operation, string? process, string? message = null)
         => _log.Write(new LogEntry
         {
-            Category = LogCategory.Operation, Severity = LogSeverity.Info, Operation = operation,
+            Category = LogCategory.FileOperation, Severity = LogSeverity.Info, Operation = operation,
             Result = "Lokal ausgeführt, im Journal", DriveLetter = Context.DriveLetter, DriveId = Context.DriveId,
             ItemId = n.RemoteId, LocalPath = n.LocalPath, ProcessName = process, CorrelationId = n.CorrelationId,
             Message = message ?? ((n.LocalOnly && n.RemoteId is null)
@@ -1164,7 +1164,7 @@ public sealed class LocalNamespace
     /// <summary>Alle ausstehenden Einträge mit ihren Planungsdaten.</summary>
     public List<SyncItem> PendingItems()
     {
-        using var _ = Gate(LockHolder.ContentUpload);
+        using var _ = Gate(LockHolder.QueueScan);
         var pending = _nodes.Values.Where(NeedsSync).ToList();
         var parentsWithPending = pending.Select(n => n.ParentKey).ToHashSet(StringComparer.Ordinal);
         var deleteHold = DeleteHoldUntilUnlocked();
@@ -1192,7 +1192,7 @@ public sealed class LocalNamespace
     /// <summary>Planungsdaten eines Eintrags; null, wenn er nicht (mehr) aussteht.</summary>
     public SyncItem? PendingItem(string key)
     {
-        using var _ = Gate(LockHolder.ContentUpload);
+        using var _ = Gate(LockHolder.QueueScan);
         if (!_nodes.TryGetValue(key, out var node) || !NeedsSync(node))
         {
             return null;
@@ -1217,13 +1217,13 @@ public sealed class LocalNamespace
     /// <summary>Zahl der ausstehenden Einträge.</summary>
     public int PendingCount
     {
-        get { using var _ = Gate(LockHolder.ContentUpload); return _nodes.Values.Count(NeedsSync); }
+        get { using var _ = Gate(LockHolder.QueueScan); return _nodes.Values.Count(NeedsSync); }
     }
 
     /// <summary>Kurzinfo zu allen ausstehenden Einträgen.</summary>
     public IReadOnlyList<PendingInfo> PendingNodes()
     {
-        using var _ = Gate(LockHolder.ContentUpload);
+        using var _ = Gate(LockHolder.QueueScan);
         return _nodes.Values.Where(NeedsSync)
             .Select(n => new PendingInfo(n.StagingFile is not null ? n.Size : 0, n.StagingFile is not null,
                 n.ContentHost, n.MissingContent, n.LastChangeUtc))
@@ -1246,20 +1246,20 @@ public sealed class LocalNamespace
 
     public T Locked<T>(Func<T> action)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         return action();
     }
 
     public void Locked(Action action)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         action();
     }
 
     /// <summary>Übernimmt das Ergebnis eines erfolgreichen Uploads.</summary>
     public void Synced(OverlayNode n, RemoteItem item, long uploadedContentVersion)
     {
-        using (Gate(LockHolder.Commit))
+        using (Gate(LockHolder.QueueSynced))
         {
             SyncedUnlocked(n, item, uploadedContentVersion);
         }
@@ -1272,7 +1272,7 @@ public sealed class LocalNamespace
 
     public bool IsCurrent(OverlayNode n)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         return IsCurrentUnlocked(n);
     }
 
@@ -1282,7 +1282,7 @@ public sealed class LocalNamespace
     /// <summary>Ist der erste Upload eines Eintrags inzwischen überholt (verworfen, gelöscht, schon hochgeladen, nur lokal)?</summary>
     public bool FirstUploadObsolete(OverlayNode n)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         return FirstUploadObsoleteUnlocked(n);
     }
 
@@ -1294,7 +1294,7 @@ public sealed class LocalNamespace
         bool renameToUploadedName = false)
     {
         FirstUploadOutcome outcome;
-        using (Gate(LockHolder.Commit))
+        using (Gate(LockHolder.QueueSynced))
         {
             if (!FirstUploadObsoleteUnlocked(n))
             {
@@ -1432,7 +1432,7 @@ public sealed class LocalNamespace
     /// <summary>Abschluss einer gesendeten Löschung.</summary>
     public void DeleteDone(OverlayNode n, RemoteItem? deletedItem)
     {
-        using (Gate(LockHolder.Commit))
+        using (Gate(LockHolder.QueueSynced))
         {
             if (deletedItem is not null)
             {
@@ -1448,7 +1448,7 @@ public sealed class LocalNamespace
     /// <summary>Verwirft die lokale Änderung und übernimmt den aktuellen Serverstand.</summary>
     public void Revert(OverlayNode n, RemoteItem? current)
     {
-        using (Gate(LockHolder.Commit))
+        using (Gate(LockHolder.QueueSynced))
         {
             if (current is not null)
             {
@@ -1463,7 +1463,7 @@ public sealed class LocalNamespace
 
     public void RenameLocal(OverlayNode n, string newName)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         if (!IsCurrentUnlocked(n))
         {
             return;
@@ -1477,7 +1477,7 @@ public sealed class LocalNamespace
 
     public void SaveState(OverlayNode n)
     {
-        using var _ = Gate(LockHolder.Maintenance);
+        using var _ = Gate(LockHolder.QueueUpdate);
         Persist(n);
     }
 
@@ -1504,13 +1504,13 @@ public sealed class LocalNamespace
 
     public bool HasLocalChildren(string key)
     {
-        using var _ = Gate(LockHolder.DriveRequest);
+        using var _ = Gate(LockHolder.NsLookup);
         return HasOverlayChildren(key);
     }
 
     public void SweepAll()
     {
-        using var _ = Gate(LockHolder.Sweep);
+        using var _ = Gate(LockHolder.QueueSweep);
         foreach (var node in _nodes.Values.ToList())
         {
             if (_nodes.ContainsKey(node.Key))
@@ -1523,7 +1523,7 @@ public sealed class LocalNamespace
     /// <summary>Protokollpfad eines Knotens; ohne geladenen Remote-Stamm der zuletzt bekannte Pfad.</summary>
     public string PathOf(OverlayNode n)
     {
-        using (Gate(LockHolder.DriveRequest))
+        using (Gate(LockHolder.NsLookup))
         {
             if (_remote.GetById(_remote.RootItemId) is null && n.LocalPath is not null)
             {
@@ -1537,7 +1537,7 @@ public sealed class LocalNamespace
     /// <summary>Pfad des Knotens relativ zum Stamm.</summary>
     public string RelativePathOf(OverlayNode n)
     {
-        using var _ = Gate(LockHolder.DriveRequest);
+        using var _ = Gate(LockHolder.NsLookup);
         var parts = new List<string> { n.Name };
         string key = n.ParentKey;
         for (int depth = 0; depth < 256 && key != _remote.RootItemId && key != Context.RootItemId; depth++)
@@ -1578,7 +1578,7 @@ public sealed class LocalNamespace
     {
         var changes = new List<TreeChange>();
         int restored = 0, alreadySent = 0, dropped = 0;
-        using (Gate(LockHolder.TreeChangeReplay))
+        using (Gate(LockHolder.NsRollback))
         {
             // Oberste Einträge zuerst, damit Kinder ihren Elternordner wieder vorfinden.
             var removed = _nodes.Values.Where(n => n.Deleted).OrderBy(Depth).ToList();
@@ -1643,7 +1643,7 @@ public sealed class LocalNamespace
         {
             _log.Write(new LogEntry
             {
-                Category = LogCategory.Safety, Severity = LogSeverity.Error, Operation = "Sicherung",
+                Category = LogCategory.Backup, Severity = LogSeverity.Error, Operation = "Sicherung",
                 Result = "Fehler", DriveLetter = Context.DriveLetter, DriveId = Context.DriveId,
                 ItemId = n.RemoteId, LocalPath = folderPath, CorrelationId = n.CorrelationId,
                 ErrorText = ex.Message,
@@ -1678,7 +1678,7 @@ public sealed class LocalNamespace
         Persist(n);
         _log.Write(new LogEntry
         {
-            Category = LogCategory.Safety, Severity = LogSeverity.Warning, Operation = "Löschen zurücknehmen",
+            Category = LogCategory.Backup, Severity = LogSeverity.Warning, Operation = "Löschen zurücknehmen",
             Result = "Unter eigenem Namen wiederhergestellt",
             DriveLetter = Context.DriveLetter, DriveId = Context.DriveId, ItemId = n.RemoteId,
             LocalPath = n.LocalPath, CorrelationId = n.CorrelationId,

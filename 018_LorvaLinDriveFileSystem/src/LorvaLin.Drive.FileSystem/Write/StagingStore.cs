@@ -40,6 +40,25 @@ public sealed class StagingStore
         => new(null, directory, Environment.MachineName, UnsentPlacement.HostOnly, () => 0L)
            { IsLegacy = true };
 
+    /// <summary>
+    /// The store for a storage layout: <paramref name="writeRoot"/> is the preferred root and
+    /// <paramref name="overflowRoot"/> the host overflow. Without an overflow root, or while the write
+    /// root is only hydrated on demand (cloud placeholders keep no local bytes), everything goes to
+    /// one root; rows stamped Profil are still read from the write root.
+    /// </summary>
+    public static StagingStore Build(string writeRoot, Func<bool> demandHydrated, UnsentPlacement placementDefault,
+                                     string? overflowRoot, long policyLimitBytes,
+                                     IReadOnlyList<string>? alternateCacheRoots = null, string? unreachableCacheRoot = null)
+    {
+        var placement = overflowRoot is null || demandHydrated() ? UnsentPlacement.HostOnly : placementDefault;
+        return new(writeRoot, overflowRoot ?? writeRoot, Environment.MachineName, placement, () => policyLimitBytes)
+        {
+            ReadProfileDirectory = overflowRoot is null ? null : writeRoot,
+            AlternateHostDirectories = alternateCacheRoots ?? Array.Empty<string>(),
+            UnreachableHostDirectory = unreachableCacheRoot,
+        };
+    }
+
     public string? ProfileDirectory { get; }
     public string HostDirectory { get; }
     public string HostName { get; }

@@ -138,12 +138,12 @@ public sealed partial class UploadQueue
             new QuarantineManifest(DateTime.UtcNow, Environment.MachineName, session, adminSid, reason, discard ? "Verworfen ohne Auslagerung (kein Platz)" : "Ausgelagert", entries).Save(dir);
             var done = 0;
             foreach (var (r, i, version) in resolved)
-                if (i.Reason == StuckReason.Elsewhere && !r.Ns.PendingSnapshot().Any(p => p.Item1.Key == i.Key)
+                if (i.Reason == StuckReason.OtherHost && !r.Ns.PendingSnapshot().Any(p => p.Item1.Key == i.Key)
                         ? r.Ns.AdminCloseElsewhere(i.Key)
                         : r.Ns.AdminClose(i.Key, version)) done++;
             var summary = $"Not-Aus: {done} von {items.Count} Einträgen ({bytes / 1048576.0:N1} MB) {(discard ? "ohne Auslagerung verworfen (kein Platz am Ziel)" : "ausgelagert")}; Laufwerke {string.Join(", ", items.Select(i => i.DriveLetter).Distinct())}; Begründung: {reason}; Administrator {adminSid}; Ziel {dir}.";
             _log.Write(new LogEntry { Category = LogCategory.Backup, Severity = LogSeverity.Warning, Operation = "Not-Aus", Result = discard ? "Verworfen" : "Ausgelagert", Message = summary });
-            Operations.Write(OperationsEvent.AuditEmergencyStop, LogSeverity.Warning, $"Not-Aus durch {adminSid}: {done} Einträge {(discard ? "verworfen (kein Platz)" : "ausgelagert")}, Laufwerke {string.Join(", ", items.Select(i => i.DriveLetter).Distinct())}, Begründung „{reason}“.", done, bytes);
+            Operations.Write(OperationsEvent.EmergencyStopExecuted, LogSeverity.Warning, $"Not-Aus durch {adminSid}: {done} Einträge {(discard ? "verworfen (kein Platz)" : "ausgelagert")}, Laufwerke {string.Join(", ", items.Select(i => i.DriveLetter).Distinct())}, Begründung „{reason}“.", done, bytes);
             return new(true, done == items.Count ? null : $"{items.Count - done} Einträge haben sich während des Vorgangs geändert und bleiben im Journal (Inhalt trotzdem in der Quarantäne).", done, bytes, dir, items.Count - done);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
@@ -167,7 +167,7 @@ public sealed partial class UploadQueue
         foreach (var e in manifest.WithContent)
         {
             var file = Path.Combine(directory, e.File);
-            if (!File.Exists(file) || QuarantineFiles.Hashes(file).sha256 != e.Sha256) { skipped.Add(e.OriginalPath + ": Datei fehlt oder Prüfsumme weicht ab"); continue; }
+            if (!File.Exists(file) || QuarantineFiles.Hashes(file).Sha256 != e.Sha256) { skipped.Add(e.OriginalPath + ": Datei fehlt oder Prüfsumme weicht ab"); continue; }
             if (!_regs.TryGetValue(e.Scope, out var r) || !r.Mounted) { skipped.Add(e.OriginalPath + ": Laufwerk nicht eingebunden"); continue; }
             var ns = r.Ns;
             var relative = e.OriginalPath.StartsWith(ns.LocalPrefix, StringComparison.OrdinalIgnoreCase)
@@ -195,7 +195,7 @@ public sealed partial class UploadQueue
         }
         File.WriteAllText(Path.Combine(directory, $"reimport-{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.json"),
             System.Text.Json.JsonSerializer.Serialize(new { time = DateTime.Now, host = Environment.MachineName, imported = done, skipped }, new System.Text.Json.JsonSerializerOptions { WriteIndented = true }));
-        Operations.Write(OperationsEvent.AuditReimport, LogSeverity.Info, $"Re-Import aus der Quarantäne: {done} Dateien, {skipped.Count} übersprungen.", done, bytes);
+        Operations.Write(OperationsEvent.QuarantineReimported, LogSeverity.Info, $"Re-Import aus der Quarantäne: {done} Dateien, {skipped.Count} übersprungen.", done, bytes);
         _log.Write(new LogEntry { Category = LogCategory.Upload, Severity = LogSeverity.Info, Operation = "Re-Import", Result = "OK",
             Message = $"{done} Dateien aus {directory} neu angelegt, {skipped.Count} übersprungen: {string.Join("; ", skipped.Take(20))}" });
         _wake.Release(); // Warteschlange überträgt die neu angelegten Dateien
@@ -224,7 +224,7 @@ public sealed partial class UploadQueue
                 var from = Path.Combine(folder, "ungesendet", entry.RelativePath);
                 try
                 {
-                    if (!File.Exists(from) || QuarantineFiles.Hashes(from).sha256 != entry.Sha256) { skipped.Add(node.LocalPath + ": Export fehlt oder Prüfsumme weicht ab"); continue; }
+                    if (!File.Exists(from) || QuarantineFiles.Hashes(from).Sha256 != entry.Sha256) { skipped.Add(node.LocalPath + ": Export fehlt oder Prüfsumme weicht ab"); continue; }
                     var into = staging.NewPath(Path.GetFileName(Path.GetDirectoryName(node.StagingFile)) ?? "import", Path.GetFileName(node.StagingFile!));
                     if (File.Exists(into)) into = staging.NewPath("import", Guid.NewGuid().ToString("N") + ".dat");
                     QuarantineFiles.CopyVerified(from, into);
@@ -235,7 +235,7 @@ public sealed partial class UploadQueue
             }
         if (done > 0 || skipped.Count > 0)
         {
-            Operations.Write(OperationsEvent.AuditImport, skipped.Count == 0 ? LogSeverity.Info : LogSeverity.Warning, $"Verwaiste Uploads übernommen: {done} Einträge, {skipped.Count} Probleme.", done, bytes);
+            Operations.Write(OperationsEvent.OrphanedUploadsImported, skipped.Count == 0 ? LogSeverity.Info : LogSeverity.Warning, $"Verwaiste Uploads übernommen: {done} Einträge, {skipped.Count} Probleme.", done, bytes);
             _log.Write(new LogEntry { Category = LogCategory.Upload, Severity = LogSeverity.Info, Operation = "Verwaiste Uploads", Result = "Importiert", Message = $"{done} Inhalte aus {mine} übernommen. {string.Join("; ", skipped.Take(20))}" });
             _wake.Release(); // Warteschlange überträgt die übernommenen Inhalte
         }

@@ -40,7 +40,7 @@ public sealed partial class UploadQueue
                     }
                     if (heal > 0) // wieder erreichbare Inhalte werden hochgeladen
                     {
-                        Operations.Write(OperationsEvent.PipelineRecovered, LogSeverity.Info, $"Cache-Stammverzeichnis wieder erreichbar: {heal} ungesendete Inhalte werden hochgeladen.", heal);
+                        Operations.Write(OperationsEvent.UnsentContentReachableAgain, LogSeverity.Info, $"Cache-Stammverzeichnis wieder erreichbar: {heal} ungesendete Inhalte werden hochgeladen.", heal);
                         _notices.Add(NoticeKind.RootRecovered, "LorvaLin.Drive – Speicherort wieder erreichbar", $"{heal} gespeicherte {(heal == 1 ? "Änderung wird" : "Änderungen werden")} jetzt hochgeladen.");
                     }
                 }
@@ -48,7 +48,7 @@ public sealed partial class UploadQueue
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
             catch (Exception ex) // Loop darf nie sterben: nach 5 s weiter
             {
-                _log.Write(new LogEntry { Category = LogCategory.Throttle, Severity = LogSeverity.Error, Operation = "Upload-Warteschlange", Result = "Fehler",
+                _log.Write(new LogEntry { Category = LogCategory.Throttling, Severity = LogSeverity.Error, Operation = "Upload-Warteschlange", Result = "Fehler",
                     ErrorText = ex.ToString() });
                 await Task.Delay(TimeSpan.FromSeconds(5), ct).ConfigureAwait(false);
             }
@@ -117,7 +117,7 @@ public sealed partial class UploadQueue
         {
             try { await Scheduler.RunAsync(flight, size, TryReconcileAsync, ct).ConfigureAwait(false); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception ex) { _log.Write(new LogEntry { Category = LogCategory.Throttle, Severity = LogSeverity.Error, Operation = "Upload-Warteschlange", Result = "Fehler", ErrorText = ex.ToString() }); }
+            catch (Exception ex) { _log.Write(new LogEntry { Category = LogCategory.Throttling, Severity = LogSeverity.Error, Operation = "Upload-Warteschlange", Result = "Fehler", ErrorText = ex.ToString() }); }
             finally { _inFlight.TryRemove(flight, out _); done.SetResult(); _wake.Release(); }
         }
 

@@ -31,7 +31,7 @@ public sealed partial class UploadQueue
         if (changed) conflict = "Die Datei wurde inzwischen in SharePoint geändert; sie wird nicht gelöscht und erscheint wieder.";
         else if (snap.IsFolder && await _remote.HasChildrenAsync(ctx.DriveId, snap.RemoteId!, ct).ConfigureAwait(false))
             conflict = "Der Ordner enthält in SharePoint Elemente, die hier nicht bekannt waren; er wird nicht gelöscht und erscheint wieder.";
-        Steps.End(Step.DeleteCheck, ref timer);
+        Steps.End(Step.ConflictCheck, ref timer);
         if (conflict != null)
         {
             // Vor dem Rückstellen wird der lokale Inhalt gesichert
@@ -56,16 +56,16 @@ public sealed partial class UploadQueue
         var ctx = reg.Ns.Context;
         RemoteItem item;
         try { item = await _remote.CreateFolderAsync(ctx.DriveId, parentRemote!, snap.Name, ct).ConfigureAwait(false); }
-        catch (RemoteException ex) when (ex.Kind == RemoteErrorKind.AlreadyExists)
+        catch (RemoteException ex) when (ex.Kind == RemoteErrorKind.Conflict)
         {
             var existing = await _remote.GetChildAsync(ctx.DriveId, parentRemote!, snap.Name, ct).ConfigureAwait(false);
             if (existing == null || !existing.IsFolder) throw;
-            reg.Ns.Synced(n, existing);
+            reg.Ns.Synced(n, existing, -1);
             Log(LogCategory.Upload, LogSeverity.Info, "Ordner anlegen in SharePoint", "Zusammengeführt", ctx, snap, path, "In SharePoint gab es bereits einen gleichnamigen Ordner.", itemId: existing.ItemId);
             return;
         }
         var outcome = reg.Ns.FirstUploadDone(n, item, -1);
-        if (outcome != LocalNamespace.FirstUploadOutcome.Done) { LogOvertaken(ctx, snap, path, item, outcome); return; } // lokal inzwischen überholt
+        if (outcome != LocalNamespace.FirstUploadOutcome.Synced) { LogOvertaken(ctx, snap, path, item, outcome); return; } // lokal inzwischen überholt
         Log(LogCategory.Upload, LogSeverity.Info, "Ordner anlegen in SharePoint", "OK", ctx, snap, path, null, itemId: item.ItemId);
     }
 
@@ -83,7 +83,7 @@ public sealed partial class UploadQueue
         try
         {
             try { up = await UploadFileAsync(reg.Ns, n, new UploadRequest(ctx.DriveId, null, parentRemote!, name, length), snapshot, ct, firstUpload: true).ConfigureAwait(false); }
-            catch (RemoteException ex) when (ex.Kind == RemoteErrorKind.AlreadyExists)
+            catch (RemoteException ex) when (ex.Kind == RemoteErrorKind.Conflict)
             {
                 // Gleichnamige Datei existiert bereits: lokale Fassung unter Konfliktnamen
                 conflictName = ConflictName(name);
@@ -98,7 +98,7 @@ public sealed partial class UploadQueue
         catch (ContentMismatchException bad)
         {
             var first = conflictName != null ? reg.Ns.RelativePathOf(n) : null;
-            if (reg.Ns.FirstUploadDone(n, bad.Item, -1, conflictName != null) == LocalNamespace.FirstUploadOutcome.Done && conflictName != null)
+            if (reg.Ns.FirstUploadDone(n, bad.Item, -1, conflictName != null) == LocalNamespace.FirstUploadOutcome.Synced && conflictName != null)
             {
                 reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Removed, first!, false), new TreeChange(TreeChangeKind.Added, reg.Ns.RelativePathOf(n), false) });
                 Conflict(reg, snap, path, $"In SharePoint gibt es inzwischen eine andere Datei „{name}“. Die lokale Fassung wurde als „{conflictName}“ gespeichert.");
@@ -108,7 +108,7 @@ public sealed partial class UploadQueue
         var item = up.Item;
         var first2 = conflictName != null ? reg.Ns.RelativePathOf(n) : null;
         var firstUploadDone = reg.Ns.FirstUploadDone(n, item, version, conflictName != null);
-        if (firstUploadDone != LocalNamespace.FirstUploadOutcome.Done) { LogOvertaken(ctx, snap, path, item, firstUploadDone); return; }
+        if (firstUploadDone != LocalNamespace.FirstUploadOutcome.Synced) { LogOvertaken(ctx, snap, path, item, firstUploadDone); return; }
         if (conflictName != null)
         {
             reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Removed, first2!, false), new TreeChange(TreeChangeKind.Added, reg.Ns.RelativePathOf(n), false) });
@@ -194,7 +194,7 @@ public sealed partial class UploadQueue
         // Erst nach vollständiger Konfliktkopie den Knoten auf den Stand in SharePoint zurückstellen
         var oldRel = reg.Ns.RelativePathOf(n);
         reg.Ns.Revert(n, current);
-        reg.Ns.Locked(() => reg.Ns.Remote.Apply(new[] { copy }));
+        reg.Ns.Locked(() => reg.Ns.Remote.Apply(new[] { copy }, false));
         var dir = oldRel[..Math.Max(0, oldRel.LastIndexOf('\\'))];
         reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Modified, oldRel, false), new TreeChange(TreeChangeKind.Added, dir + "\\" + conflictName, false) });
         Conflict(reg, snap, path, $"„{snap.Name}“ wurde gleichzeitig in SharePoint geändert. Ihre Fassung wurde als „{conflictName}“ gespeichert, unter dem Originalnamen steht die Fassung aus SharePoint. Nichts wurde überschrieben.");
@@ -211,7 +211,7 @@ public sealed partial class UploadQueue
         {
             item = await _remote.MoveAsync(ctx.DriveId, snap.RemoteId!, newParent, newName ?? snap.Name, ct).ConfigureAwait(false);
         }
-        catch (RemoteException ex) when (ex.Kind == RemoteErrorKind.AlreadyExists)
+        catch (RemoteException ex) when (ex.Kind == RemoteErrorKind.Conflict)
         {
             // Am Ziel gibt es den Namen bereits: das verschobene Element erhält einen Konfliktnamen
             var conflictName = ConflictName(snap.Name);
@@ -228,7 +228,7 @@ public sealed partial class UploadQueue
             return false;
         }
         var content = snap.StagingFile;
-        reg.Ns.Synced(n, item);
+        reg.Ns.Synced(n, item, -1);
         Log(LogCategory.Upload, LogSeverity.Info, newParent != null ? "Verschieben in SharePoint" : "Umbenennen in SharePoint", "OK",
             ctx, snap, path, $"„{snap.BaseName}“ › „{item.Name}“", itemId: item.ItemId);
         return content != null;

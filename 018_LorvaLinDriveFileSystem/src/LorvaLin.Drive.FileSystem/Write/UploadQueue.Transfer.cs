@@ -84,10 +84,10 @@ public sealed partial class UploadQueue
             reg.Ns.SaveState(n);
             return;
         }
-        var permanent = kind is RemoteErrorKind.Forbidden or RemoteErrorKind.NotFound || ex is RemoteException { StatusCode: 400 };
+        var permanent = kind is RemoteErrorKind.AccessDenied or RemoteErrorKind.NotFound || ex is RemoteException { StatusCode: 400 };
         if (permanent)
         {
-            var reason = kind == RemoteErrorKind.Forbidden ? "Keine Schreibberechtigung in SharePoint (403)"
+            var reason = kind == RemoteErrorKind.AccessDenied ? "Keine Schreibberechtigung in SharePoint (403)"
                 : kind == RemoteErrorKind.NotFound ? "Ziel in SharePoint nicht mehr vorhanden (z. B. Ordner gelöscht oder Mitgliedschaft entfallen)"
                 : "SharePoint hat den Upload als ungültig abgelehnt (400)";
             TryBackup(reg, n, snap, path, reason, ex.Message);

@@ -34,7 +34,7 @@ namespace LorvaLin.Drive.FileSystem.Write
         public Notice Add(NoticeKind kind, string title, string message,
             string? path = null, Guid? correlation = null)
         {
-            using var held = Lock(_sync, LockHolder.NoticeBoard);
+            using var held = Lock(_sync, LockHolder.Notices);
             var next = new Notice(++_next, DateTime.UtcNow, kind, title,
                 message, path, correlation);
             _items.AddFirst(next);
@@ -50,7 +50,7 @@ namespace LorvaLin.Drive.FileSystem.Write
         /// </summary>
         public IReadOnlyList<Notice> Recent(int max = 50)
         {
-            using var held = Lock(_sync, LockHolder.NoticeBoard);
+            using var held = Lock(_sync, LockHolder.Notices);
             return _items.Take(max).ToList();
         }
     }

@@ -8,7 +8,8 @@ public enum JournalState
     Failed,
     Conflict,
     BackedUp,
-    Superseded
+    Superseded,
+    LocalOnly
 }
 
 public enum JournalStepType

@@ -22,6 +22,9 @@ public enum LogCategory
     OneDrive = 18,
     Performance = 19,
     CollectionDrive = 20,
+    Journal = 21,
+    Storage = 22,
+    Fallback = 23,
 }
 
 public enum LogSeverity

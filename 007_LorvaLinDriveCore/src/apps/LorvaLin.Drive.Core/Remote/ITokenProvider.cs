@@ -33,5 +33,8 @@ public enum RemoteErrorKind
     PreconditionFailed,
     Locked,
     InsufficientStorage,
-    NotProvisioned
+    NotProvisioned,
+    ServerError,
+    Timeout,
+    Transient
 }

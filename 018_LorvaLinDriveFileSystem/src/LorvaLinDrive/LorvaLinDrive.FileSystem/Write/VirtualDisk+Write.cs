@@ -19,6 +19,13 @@ public sealed record PendingInfo(
 /// </summary>
 public sealed class ElsewhereException : NamespaceException
 {
+    public ElsewhereException(string host, string path)
+        : base(AccessDenied, $"Die noch nicht hochgeladene Fassung liegt auf {host}; hier ist die Datei schreibgeschützt.")
+    {
+        Host = host;
+        Path = path;
+    }
+
     /// <summary>The completely formed URL for the host where the path already exists.</summary>
     public string Host { get; }
 

@@ -30,7 +30,7 @@ internal sealed class ReportedErrors
     }
 
     public static bool IsTransient(RemoteException? ex) => ex?.Kind is RemoteErrorKind.Unknown
-        or RemoteErrorKind.RateLimited
+        or RemoteErrorKind.Throttled
         or RemoteErrorKind.Transient;
 
     /// <summary>Menschlich lesbarer Text je Fehlerart; Rest- und Systemfehler mit lokalem Kurztext.</summary>
@@ -38,7 +38,7 @@ internal sealed class ReportedErrors
     {
         RemoteErrorKind.AccessDenied => ex.StatusCode is null ? ex.Message : $"kein Zugriff ({ex.ShortText})",
         RemoteErrorKind.NotFound => ex.StatusCode is null ? ex.Message : $"nicht gefunden ({ex.ShortText})",
-        RemoteErrorKind.RateLimited => $"gedrosselt ({ex.ShortText}), wird erneut versucht",
+        RemoteErrorKind.Throttled => $"gedrosselt ({ex.ShortText}), wird erneut versucht",
         RemoteErrorKind.Transient => $"Verbindungs- bzw. Serverfehler ({ex.ShortText}), wird erneut versucht",
         _ => $"Fehler {ex.ShortText}",
     };
@@ -76,7 +76,7 @@ internal sealed class ReportedErrors
             this._log.Write(new LogEntry
             {
                 Category = this._category,
-                Severity = LogSeverity.Information,
+                Severity = LogSeverity.Info,
                 Operation = this._fixedOperation,
                 Result = "OK",
                 Message = "Behoben bzw. entfallen: " + this._reported[key],

@@ -27,5 +27,8 @@ public sealed record BacklogItem(
 
 public sealed class ScopeInUseException : InvalidOperationException
 {
+    public ScopeInUseException(string mountedAt)
+        : base($"Das Ziel ist bereits unter {mountedAt} eingehängt.") => MountedAt = mountedAt;
+
     public string MountedAt { get; } = null!;
 }

@@ -201,14 +201,14 @@ public sealed class JournalStore
         if (TestDelays.SqliteCommitMs > 0) Thread.Sleep(TestDelays.SqliteCommitMs);
         tx.Commit();
         Steps.End(SqliteCommit, ref tCommit);
-        Steps.End(SqliteWrite, ref tSql);
+        Steps.End(SqliteJournal, ref tSql);
     }
     private T Query<T>(Func<SqliteConnection, T> read)
     {
         var t = Steps.Start();
         using var conn = Open();
         var r = read(conn);
-        Steps.End(SqliteRead, ref t);
+        Steps.End(SqliteQuery, ref t);
         return r;
     }
 
@@ -217,9 +217,9 @@ public sealed class JournalStore
         DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
 
     private static JournalStepType StepOf(OverlayNode n) =>
-        n.Deleted ? JournalStepType.Remove :
+        n.Deleted ? JournalStepType.Delete :
         n.RemoteId is null && n.IsFolder ? JournalStepType.CreateFolder :
-        n.StagingFile is null && n.RemoteId is not null ? JournalStepType.Update :
+        n.StagingFile is null && n.RemoteId is not null ? JournalStepType.SetMetadata :
         JournalStepType.Upload;
 
     public void Upsert(JournalContext ctx, OverlayNode n)
