@@ -51,8 +51,9 @@ public sealed class ScopeRegistry
             if (lease.Scope.Views.Count > 0) return;
             if (_scopes.TryGetValue(lease.Scope.ScopeKey, out var current) && ReferenceEquals(current, lease.Scope))
                 _scopes.Remove(lease.Scope.ScopeKey);
+            // Unter der Sperre: sonst meldete ein verspätetes Aushängen ein inzwischen neu eingehängtes Ziel ab.
+            lease.Scope.Detach();
         }
-        lease.Scope.Detach();
     }
 }
 
