@@ -23,6 +23,9 @@ public enum LogCategory
     Performance = 19,
     CollectionDrive = 20,
     LogDropped = 21,
+    Journal = 22,
+    Storage = 23,
+    Fallback = 24,
 }
 
 public enum LogSeverity

@@ -35,5 +35,7 @@ public enum RemoteErrorKind
     InsufficientStorage,
     NotProvisioned,
     ServerError,
-    Auth
+    Auth,
+    Timeout,
+    Transient
 }
