@@ -25,6 +25,9 @@ internal static class Program
     private const int DriverStopped = 1;
     private const int DriverRunning = 4;
 
+    /// <summary>Lesezugriff auf HKLM (Profilliste, Installationswerte); Tests setzen einen eigenen.</summary>
+    internal static IRegistryReader RegistryReader = new WindowsRegistryReader();
+
     private static int Main(string[] args)
     {
         // Umlaute in der Konsolenausgabe als UTF-8.
@@ -181,7 +184,7 @@ internal static class Program
     /// Die Journals unter allen Stämmen und in allen Benutzerprofilen, jeweils mit der SID des Besitzers.
     /// Zählt Profile, die nicht eingebunden sind, und meldet nicht lesbare Stämme.
     /// </summary>
-    private static List<(string Journal, string Sid)> Journals(IReadOnlyList<string> roots, out int notMounted,
+    internal static List<(string Journal, string Sid)> Journals(IReadOnlyList<string> roots, out int notMounted,
         out bool rootUnreadable)
     {
         var all = new List<(string Journal, string Sid)>();
@@ -239,7 +242,7 @@ internal static class Program
                 if (Convert.ToInt64(has.ExecuteScalar()) == 0) continue;
                 using var cmd = db.CreateCommand();
                 cmd.CommandText = "SELECT created_utc FROM journal WHERE state NOT IN ($done, $superseded)";
-                cmd.Parameters.AddWithValue("$done", (int)JournalState.Done);
+                cmd.Parameters.AddWithValue("$done", (int)JournalState.Completed);
                 cmd.Parameters.AddWithValue("$superseded", (int)JournalState.Superseded);
                 using var r = cmd.ExecuteReader();
                 while (r.Read())
@@ -248,7 +251,7 @@ internal static class Program
                     if (!r.IsDBNull(0) && DateTime.TryParse(r.GetString(0), CultureInfo.InvariantCulture,
                             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var c))
                     {
-                        if (c < cutoff)
+                        if (c >= cutoff)
                             recent++;
                         oldest = Math.Max(oldest, (DateTime.UtcNow - c).TotalDays);
                     }
@@ -301,15 +304,23 @@ internal static class Program
         var journals = Journals(roots, out var notMounted, out var rootUnreadable);
         var warnings = rootUnreadable ? 1 : 0;
         foreach (var root in roots.Where(Directory.Exists))
-            foreach (var userDir in Directory.EnumerateDirectories(root))
+            try
             {
-                var backup = Path.Combine(userDir, "ungesendet");
-                if (!Directory.Exists(backup)) continue;
-                var n = Directory.EnumerateFiles(backup, "*.dat", SearchOption.AllDirectories).Count();
-                if (n == 0) continue;
-                found += n;
-                Console.WriteLine($"AUSSTEHEND  Benutzer {UserName(Path.GetFileName(userDir))}  {n} ungesendete Inhalte "
-                    + $"im Überlauf auf diesem Host ({backup})");
+                foreach (var userDir in Directory.EnumerateDirectories(root))
+                {
+                    var backup = Path.Combine(userDir, "ungesendet");
+                    if (!Directory.Exists(backup)) continue;
+                    var n = Directory.EnumerateFiles(backup, "*.dat", SearchOption.AllDirectories).Count();
+                    if (n == 0) continue;
+                    found += n;
+                    Console.WriteLine($"AUSSTEHEND  Benutzer {UserName(Path.GetFileName(userDir))}  {n} ungesendete Inhalte "
+                        + $"im Überlauf auf diesem Host ({backup})");
+                }
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
+            {
+                warnings++;
+                Console.WriteLine($"WARNUNG  Überlauf unter {root} nicht lesbar: {ex.Message}");
             }
         foreach (var (file, sid) in journals)
         {
@@ -326,7 +337,7 @@ internal static class Program
                 using var cmd = db.CreateCommand();
                 cmd.CommandText = "SELECT local_path, drive_letter, target_url, state, updated_utc FROM journal "
                                   + "WHERE state NOT IN ($done, $superseded) ORDER BY id";
-                cmd.Parameters.AddWithValue("$done", (int)JournalState.Done);
+                cmd.Parameters.AddWithValue("$done", (int)JournalState.Completed);
                 cmd.Parameters.AddWithValue("$superseded", (int)JournalState.Superseded);
                 using var r = cmd.ExecuteReader();
                 while (r.Read())
@@ -364,13 +375,10 @@ internal static class Program
     /// </summary>
     private static IEnumerable<(string Sid, string Home)> Profiles()
     {
-        using var key = Registry.LocalMachine.OpenSubKey(
-            @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList");
-        if (key is null) yield break;
-        foreach (var sid in key.GetSubKeyNames().Where(s => s.StartsWith("S-1-5-21-", StringComparison.Ordinal)))
+        const string key = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList";
+        foreach (var sid in RegistryReader.GetSubKeyNames(SettingsHive.LocalMachine, key).Where(s => s.StartsWith("S-1-5-21-", StringComparison.Ordinal)))
         {
-            using var p = key.OpenSubKey(sid);
-            if (p?.GetValue("ProfileImagePath") is string path)
+            if (RegistryReader.GetValue(SettingsHive.LocalMachine, key + "\\" + sid, "ProfileImagePath") is string path)
                 yield return (sid, Environment.ExpandEnvironmentVariables(path));
         }
     }
