@@ -8,8 +8,8 @@ namespace LorvaLin.Drive.AdminKit;
 /// </summary>
 public interface IConnectionTarget
 {
-    /// <summary>Dauer und Organisation.</summary>
-    Task<(double Ms, string Org)> PingGraphAsync(CancellationToken ct);
+    /// <summary>Dauer und antwortender Microsoft-Knoten.</summary>
+    Task<(double Ms, string? FrontDoor)> PingGraphAsync(CancellationToken ct);
     /// <summary>SharePoint-Zugriff selbst, nicht nur sein Token.</summary>
     Task<double> PingSharePointAsync(CancellationToken ct);
     Task<double> PingLoginAsync(CancellationToken ct);
@@ -22,6 +22,8 @@ public interface IConnectionTarget
 /// <summary>Ampelfarbe der Aufstellung: neutral oder Grün, Gelb, Rot.</summary>
 public enum Light
 {
+    /// <summary>Ohne Ampel; ein Bericht nur mit solchen Punkten gilt als Grün.</summary>
+    None,
     Info,
     Green,
     Yellow,

@@ -187,6 +187,7 @@ public static class DiagnosticPackage
             anon.AddKnown(machineRaw);
             anon.AddKnown(machineRaw?.Split('\\').LastOrDefault());
             anon.AddKnown(upnRaw);
+            anon.AddKnown(S(2));
             string?[] v =
             [
                 S(0), S(1), anon.Hash(S(2)), S(3), S(4), Csv(S(6)), S(7), Csv(S(8)),
@@ -195,7 +196,7 @@ public static class DiagnosticPackage
             ];
             var line = string.Join(';', v) + "\r\n";
             csv.Append(line);
-            if (rd.GetInt32(5) == (int)OperationalEventCategory.Slow)
+            if (rd.GetInt32(5) == (int)LorvaLin.Drive.Core.Logging.LogCategory.Performance)
                 slow.Append(line);
         }
         return (csv.ToString(), slow.ToString());

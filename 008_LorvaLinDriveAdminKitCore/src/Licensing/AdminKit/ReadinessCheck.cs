@@ -175,7 +175,7 @@ public static class ReadinessCheck
                 $"Grenze für ungesendete Daten im Profil {m.UnsentProfileMaxMB / 1024.0:N0} GB; wirksam höchstens die Hälfte des freien Containerplatzes (bei leerem Container etwa {cap:N0} GB).",
                 sizeMb / 1024.0 < 2 * m.UnsentProfileMaxMB / 1024.0 ? "Container vergrößern oder die Grenze verkleinern, damit der Überlauf auf den Host die Ausnahme bleibt." : null));
             items.Add(storage.ExcludedByRedirections
-                ? new ReportItem(Light.Red, "FSLogix-Ausschlüsse", "redirections.xml schließt " + storage.ExclusionRule + @" aus – %LOCALAPPDATA%\CosyTrack.Drive liegt dann nicht im Container (Ereignis 3014).", @"Ausschluss entfernen bzw. Include für AppData\Local\LorvaLin.Drive ergänzen.")
+                ? new ReportItem(Light.Red, "FSLogix-Ausschlüsse", "redirections.xml schließt " + storage.ExclusionRule + @" aus – %LOCALAPPDATA%\LorvaLin.Drive liegt dann nicht im Container (Ereignis 3014).", @"Ausschluss entfernen bzw. Include für AppData\Local\LorvaLin.Drive ergänzen.")
                 : new ReportItem(Light.Green, "FSLogix-Ausschlüsse", @"AppData\Local\LorvaLin.Drive liegt im Container."));
             var profileType = env.Value(RegistryHive.LocalMachine, FsLogixKey, "ProfileType") is int pt ? pt : 0;
             items.Add(new ReportItem(profileType == 0 ? Light.Green : Light.Yellow, "Gleichzeitige Sitzungen (FSLogix ProfileType)",
@@ -194,7 +194,7 @@ public static class ReadinessCheck
         bool deleteRoaming = env.Value(RegistryHive.LocalMachine,
             @"SOFTWARE\Policies\Microsoft\Windows\System", "DeleteRoamingCache") is int d && d == 1;
         bool volatileProfile = mandatory > 0 || (deleteRoaming && !fslogix)
-            || storage.Profile is ProfileKind.VolatileUser or ProfileKind.TemporaryProfile;
+            || storage.Profile is ProfileKind.DiscardedAtLogoff or ProfileKind.Temporary;
         items.Add(!volatileProfile
             ? new ReportItem(Light.Green, "Verbindliche bzw. temporäre Profile", "Keine gefunden.")
             : new ReportItem(o.HostPersistent == false ? Light.Red : Light.Yellow,
@@ -233,7 +233,7 @@ public static class ReadinessCheck
         var now = DateTimeOffset.UtcNow;
         if (EditionDrives.LimitedEditionName(l, now) is not { } edition) { yield break; }
         yield return new ReportItem(Light.Info, "Edition", edition + ": " + EditionDrives.LimitsText(l, now));
-        if (!l.Has(Feature.ServerLogin, now))
+        if (!l.Has(Feature.MultiUserHost, now))
         {
             // Diese Edition läuft auf einem mehrbenutzerfähigen Windows nur lesend.
             if (env.IsServer || env.IsSessionHost)
@@ -242,7 +242,7 @@ public static class ReadinessCheck
                     edition + " läuft auf diesem Rechner (Windows Server bzw. Windows für mehrere Sitzungen) nur lesend.", "Für diesen Einsatz ist die Edition Standard nötig.");
             }
         }
-        if (!l.Has(Feature.Automations, now))
+        if (!l.Has(Feature.CentralDriveAssignment, now))
         {
             var cfg = env.Configuration();
             bool on(string? source) => ConfigurationLoader.IsPolicy(source) || source == "Installation";
@@ -268,7 +268,7 @@ public static class ReadinessCheck
                     "Für diesen Einsatz ist die Edition Standard nötig.");
             }
         }
-        if (!l.Has(Feature.MultiUserEdition, now))
+        if (!l.Has(Feature.UnlimitedDrives, now))
         {
             int manual = env.Configuration().Drives.Count(d => !ConfigurationLoader.IsPolicy(d.Source) && d.Source != "Installation");
             if (manual > 3)
@@ -292,9 +292,9 @@ public static class ReadinessCheck
         {
             var light = lic.Status switch
             {
-                LicenseStatus.Valid or LicenseStatus.Unlicensed => Light.Green,
+                LicenseStatus.Valid or LicenseStatus.Pilot => Light.Green,
                 LicenseStatus.Expired => lic.DaysLeft is { } dl && dl <= 7 ? Light.Yellow : Light.Info,
-                LicenseStatus.GracePeriod or LicenseStatus.Exceeded or LicenseStatus.WrongEdition => Light.Yellow,
+                LicenseStatus.Grace or LicenseStatus.Exceeded or LicenseStatus.WrongEdition => Light.Yellow,
                 _ => Light.Red
             };
             var text = $"{lic.StatusText}. {lic.Message}"
@@ -342,7 +342,7 @@ public static class ReadinessCheck
                        || (n.Contains("LorvaLin", StringComparison.OrdinalIgnoreCase) && path.Contains("LorvaLin", StringComparison.OrdinalIgnoreCase)));
         if (names.Count == 0 && env.SubKeys(RegistryHive.LocalMachine, @"SOFTWARE\Microsoft\Windows Defender").Count == 0)
         {
-            return [new ReportItem(Light.Yellow, "Ausnahmen für Cache und Journal", "Microsoft Defender nicht gefunden; anderer Virenscanner?", @"Ausnahmen für das Cache-Stammverzeichnis und %LOCALAPPDATA%\CosyTrack.Drive von Hand prüfen.")];
+            return [new ReportItem(Light.Yellow, "Ausnahmen für Cache und Journal", "Microsoft Defender nicht gefunden; anderer Virenscanner?", @"Ausnahmen für das Cache-Stammverzeichnis und %LOCALAPPDATA%\LorvaLin.Drive von Hand prüfen.")];
         }
         var root = Environment.ExpandEnvironmentVariables(m.CacheRoot);
         var journal = StorageLayout.ProfileDataDirectory(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData));
@@ -364,14 +364,14 @@ public static class ReadinessCheck
                 ? new ReportItem(Light.Green, "BlockAADWorkplaceJoin", "Gesetzt (1).")
                 : new ReportItem(Light.Red, "BlockAADWorkplaceJoin", "Nicht 1 auf einem Mehrbenutzer-Host.",
                     @"Vor dem Einsatz Pflicht: HKLM\SOFTWARE\Policies\Microsoft\Windows\WorkplaceJoin, BlockAADWorkplaceJoin (DWORD) = 1 per Gruppenrichtlinie (Registrierungseinstellung bzw. Musterrichtlinie „Terminalserver“)."));
-            items.Add(m.LoginMethod is LoginMethod.Automatic or LoginMethod.BrowserOnly
+            items.Add(m.LoginMethod is LoginMethod.Automatisch or LoginMethod.NurBrowser
                 ? new ReportItem(Light.Green, "Anmeldemethode auf dem Mehrbenutzer-Host",
                     LoginMethodText.DisplayName(m.LoginMethod) + " – wirksam: Nur Browser.")
                 : new ReportItem(Light.Red, "Anmeldemethode auf dem Mehrbenutzer-Host",
                     LoginMethodText.DisplayName(m.LoginMethod) + " eingestellt (wird ab 0.7.0 ignoriert, angemeldet wird im Browser).",
                     "Richtlinie „Anmeldemethode“ auf „Automatisch“ oder „Nur Browser“ stellen."));
             var join = env.AadJoin();
-            items.Add(join.Type == AadJoinType.AzureAdJoined
+            items.Add(join.Type == AadJoinType.Workplace
                 ? new ReportItem(Light.Red, "Arbeitsplatzregistrierung (Benutzer, der den Check ausführt)", "Das Konto ist auf diesem Host in Entra ID registriert (WorkplaceJoined : YES).",
                     "Bereinigen nach ANMELDUNG-TERMINALSERVER.md (Konto trennen, Office-Lizenzordner leeren, dann Geräteobjekt in Entra löschen); andere Benutzer in ihrer Sitzung mit dsregcmd /status prüfen.")
                 : new ReportItem(Light.Green, "Arbeitsplatzregistrierung (Benutzer, der den Check ausführt)",

@@ -230,7 +230,7 @@ public sealed class LicenseUsageRunner
     {
         if (o.Comparison == SeatComparison.Above)
         {
-            ops.Write(LorvaLin.Drive.Core.Logging.OperationsEvent.LicenseExceeded,
+            ops.Write(LorvaLin.Drive.Core.Logging.OperationsEvent.NamedUsersExceeded,
                 LorvaLin.Drive.Core.Logging.LogSeverity.Warning,
                 $"Mindestens {o.MinimumUsers} aktive Benutzer in {o.Days} Tagen, lizenziert {o.Seats}: Lizenzierung prüfen. Hinweis, keine Sperre.",
                 o.MinimumUsers);

@@ -30,7 +30,11 @@ public enum LicenseStatus
     /// <summary>Die laufende Produktversion ist nach dem Ende der Wartung erschienen und nicht umfasst.</summary>
     BuildNotCovered = 11,
     /// <summary>Der Testzeitraum ist abgelaufen; die Schonfrist läuft noch.</summary>
-    TrialGrace = 12
+    TrialGrace = 12,
+    /// <summary>Mehr Benutzer als lizenziert.</summary>
+    Exceeded = 13,
+    /// <summary>Die Lizenz gilt für eine andere Edition.</summary>
+    WrongEdition = 14
 }
 
 /// <summary>

@@ -2,6 +2,7 @@ using System;
 
 namespace LorvaLin.Drive.AdminKit.LicenseUsage;
 
+#if DUPLICATE_TYPES // built from Settings.cs
 /// Failure classes. They distinguish "no matching audit entry" from
 /// "the tenant has no premium license" (documented by Microsoft: HTTP 403,
 /// InvalidLicense, 'Neither tenant is B2C or tenant doesn't have premium license')
@@ -22,6 +23,7 @@ public enum LicenseUsageErrorKind
     /// Source service returned other HTTP status.
     Http,
 }
+#endif
 
 /// Failure that carries a <see cref="LicenseUsageErrorKind"/> for the caller.
 public sealed class LicenseUsageException : Exception

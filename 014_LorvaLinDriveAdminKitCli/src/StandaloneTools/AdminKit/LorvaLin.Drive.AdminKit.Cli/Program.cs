@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using LorvaLin.Drive.AdminKit.Core;
 using LorvaLin.Drive.Core.Admin;
 using LorvaLin.Drive.Core.Configuration;
 using LorvaLin.Drive.Core.Licensing;
@@ -98,7 +97,7 @@ internal static class Program {
                 case "lizenz":
                     return License(a);
                 case "lizenznutzung":
-                    return await LicenseUsage.RunAsync(a);
+                    return await LicenseUsage.LicenseUsageCommand.RunAsync(args[1..], Console.Out);
                 case "vorlagen":
                     return TemplatesExport(a);
                 case "intune-paket":
@@ -461,9 +460,9 @@ internal static class Program {
                 : import;
             // Ziel wählen: Standard alle Benutzer (LocalMachine), optional eigener Benutzer
             var scope = a.Has("--nur-benutzer")
-                ? LicenseScope.LocalUser
-                : LicenseScope.LocalMachine;
-            if (scope == LicenseScope.LocalMachine && !AdminOps.IsElevatedAdmin)
+                ? LicenseScope.User
+                : LicenseScope.Machine;
+            if (scope == LicenseScope.Machine && !AdminOps.IsElevatedAdmin)
                 return Fail("Für alle Benutzer speichern braucht erhöhte Administratorrechte " +
                     "(oder --nur-benutzer).");
 
@@ -475,8 +474,8 @@ internal static class Program {
 
         Console.WriteLine(svc.DiagnosticsSection());
         var state = svc.Current();
-        return LicensePermissions.AllowsNewDrives(state.Status) ? state.Status is LicenseStatus.EvaluationExpired
-            or LicenseStatus.ExpiresSoon or LicenseStatus.GraceExpired ? 1 : 0 : 3;
+        return LicensePermissions.AllowsNewDrives(state.Status) ? state.Status is LicenseStatus.TrialGrace
+            or LicenseStatus.Notice or LicenseStatus.Grace ? 1 : 0 : 3;
     }
 
     private static ProcessStartInfo WithArgs(this ProcessStartInfo psi, IEnumerable<string> args) {

@@ -14,8 +14,10 @@ namespace LorvaLin.Drive.AdminKit.LicenseUsage;
 /// <summary>Ein Eintrag der Protokollspur.</summary>
 public sealed record ProtocolEntry(DateTimeOffset TimeUtc, string Account, string Action, string Detail);
 
+#if DUPLICATE_TYPES // built from CoverageInfo.cs
 /// <summary>Voll und lückenlos durch ein Lesen erfasster Zeitraum.</summary>
 public sealed record CoveredInterval(DateTimeOffset FromUtc, DateTimeOffset ToUtc);
+#endif
 
 /// <summary>
 /// Lokale Datenbank der Lizenznutzung.
