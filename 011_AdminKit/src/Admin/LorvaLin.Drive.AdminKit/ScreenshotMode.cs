@@ -61,11 +61,11 @@ internal static class ScreenshotMode
     }
 
     /// <summary>Gültige kundengebundene Lizenz der Ausgabe Express.</summary>
-    private static LorvaLin.Drive.Core.Licensing.LicenseState ExpressLicense() => new(
+    private static LorvaLin.Drive.Core.Licensing.LicenseState ExpressLicense() => new LorvaLin.Drive.Core.Licensing.LicenseState(
         LorvaLin.Drive.Core.Licensing.LicenseStatus.Valid,
         Subject: null,
         Features: Array.Empty<LorvaLin.Drive.Core.Licensing.FeatureFlag>(),
-        ValidUntil: new DateTimeOffset(2027, 8, 22, 22, 0, 0, TimeSpan.Zero),
+        ExpiresUtc: new DateTimeOffset(2027, 8, 22, 22, 0, 0, TimeSpan.Zero),
         Message: "Die Lizenz ist gültig.") { Customer = "Musterfirma GmbH" } with
     {
         Edition = LorvaLin.Drive.Core.Licensing.LicenseEditions.Parse("Express", out _)
@@ -167,9 +167,9 @@ internal static class ScreenshotMode
                 v.StuckGrid.ItemsSource = new[]
                 {
                     new UploadsView.Row(new PreviewItem("1", "S:", "b!1", "(ausgeblendet)", "Neue Version hochladen", 2_400_000,
-                        Now.AddHours(-3).ToUniversalTime(), 0, null, StuckReason.LocalFileMissing, "RDS-02", false)),
+                        Now.AddHours(-3).ToUniversalTime(), 0, null, StuckReason.OtherHost, "RDS-02", false)),
                     new UploadsView.Row(new PreviewItem("2", "P:", "b!2", "(ausgeblendet)", "Neu hochladen", 9_800_000,
-                        Now.AddHours(-26).ToUniversalTime(), 0, null, StuckReason.MachineLimit, null, false))
+                        Now.AddHours(-26).ToUniversalTime(), 0, null, StuckReason.ContentUnreachable, null, false))
                 };
                 v.PreviewText.Text = "Vorschau Not-Aus: 2 Einträge (11,7 MB) auf P:, S:; "
                     + "Gründe: Inhalt auf anderem Host 1, Inhalt nicht erreichbar 1.";
@@ -303,7 +303,7 @@ internal static class ScreenshotMode
         public bool IsNetworkPath(string path) => path.StartsWith(@"\\", StringComparison.Ordinal);
 
         public StorageReport Storage() => new(@"C:\Users\emuster\AppData\Local", false, true, true,
-            30_064_771_072, 32_212_254_720, false, null, ProfileKind.Local, true);
+            30_064_771_072, 32_212_254_720, false, null, ProfileKind.Normal, true);
 
         public LorvaLin.Drive.Core.Licensing.LicenseState? LicenseOverride { get; init; }
 
@@ -326,7 +326,7 @@ internal static class ScreenshotMode
             LorvaLin.Drive.Core.Licensing.LicenseStatus.Valid,
             Subject: null,
             Features: Array.Empty<LorvaLin.Drive.Core.Licensing.FeatureFlag>(),
-            ValidUntil: new DateTimeOffset(2027, 9, 30, 22, 0, 0, TimeSpan.Zero),
+            ExpiresUtc: new DateTimeOffset(2027, 9, 30, 22, 0, 0, TimeSpan.Zero),
             Message: "Die Lizenz ist gültig.")
         {
             Seats = 45,
@@ -335,12 +335,12 @@ internal static class ScreenshotMode
 
         public LicenseUsageSnapshot LicenseUsage() => new(
             Now.ToUniversalTime(),
-            MinimumConcurrentUsers: 41,
-            LicensedSeats: 45,
+            DistinctUsers: 41,
+            Seats: 45,
             Days: 30,
             Source: "Microsoft Graph");
 
         public CacheRootResult CacheRoot(string configured) => new(configured, configured,
-            CacheRootProblem.Available, null);
+            CacheRootProblem.None, null);
     }
 }

@@ -4,8 +4,6 @@ using System.Net.Http;
 using System.Windows;
 using LorvaLin.Drive.AdminKit.LicenseUsage;
 using LorvaLin.Drive.Core.Configuration;
-using LorvaLin.Drive.Core.Sharing;
-using LorvaLin.Drive.Graph;
 using LorvaLin.Drive.Policy;
 using Microsoft.Data.Sqlite;
 using Microsoft.Identity.Client;

@@ -27,7 +27,7 @@ public partial class TemplatesView : UserControl
                              "LorvaLin.Drive", "PolicyDefinitions")
             }.FirstOrDefault(Directory.Exists);
 
-            Written.ItemsSource = Templates.Export(TargetBox.Text.Trim(), admx);
+            Written.ItemsSource = Templates.Export(TargetBox.Text.Trim(), admx).Select(t => t.RelativePath).ToList();
             OpenButton.IsEnabled = true;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using LorvaLin.Drive.AdminKit.Core;
 using LorvaLin.Drive.Core.Configuration;
 
 namespace LorvaLin.Drive.AdminKit.Views;
@@ -35,7 +34,7 @@ public partial class ReadinessView : UserControl
                     throw new InvalidOperationException("Keine Laufwerkszuordnungen konfiguriert; Bibliotheken lassen sich nicht prüfen.");
                 var siteUrl = new Uri(drives[0].Url).GetLeftPart(UriPartial.Authority);
                 report.Sections.Insert(0, await GraphReadiness.RunAsync(new AdminAuth(machine.ClientId, machine.TenantId) { Interactive = true },
-                    machine.ClientId, siteUrl, drives));
+                    machine.ClientId, siteUrl, drives, CancellationToken.None));
             }
             Grid.ItemsSource = report.Sections.SelectMany(s => s.Items.Select(i => new Row(Report.LightText(i.Light),
                 s.Heading, i.Title, i.Detail, i.Recommendation ?? ""))).ToList();

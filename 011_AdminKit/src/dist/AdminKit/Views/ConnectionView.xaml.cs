@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using LorvaLin.Drive.Core.Connection;
 
 namespace LorvaLin.Drive.AdminKit.Views
 {
@@ -62,7 +61,7 @@ namespace LorvaLin.Drive.AdminKit.Views
                         Log($"Nächste Kurzmessung um {DateTime.Now.AddMinutes(15):HH:mm}.");
                         try { await Task.Delay(TimeSpan.FromMinutes(15), ct); } catch (OperationCanceledException) { break; }
                         using var short_ = new GraphConnectionTarget(auth, site, TenantBox.Text.Trim());
-                        day.Add((DateTime.Now, await new ConnectionCheck(short_).MeasureAsync(1, fileCount: 20, probe: 5, ct)));
+                        day.Add((DateTime.Now, await new ConnectionCheck(short_).MeasureAsync(1, smallFiles: 20, largeMB: 5, ct)));
                     }
                 }
 

@@ -282,7 +282,7 @@ public partial class LicenseUsageView : IBusy
         _result = r;
         HeadlineText.Text = r.Headline;
         ComparisonText.Text = (r.Seats is { } s ? $"Lizenzierte Named User: {s}. " : "") + r.ComparisonText;
-        ComparisonText.Foreground = r.Comparison == SeatComparison.AboveSeats
+        ComparisonText.Foreground = r.Comparison == SeatComparison.Above
             ? new SolidColorBrush(Color.FromRgb(0xC6, 0x28, 0x28))
             : (System.Windows.Media.Brush)FindResourceOrDefault("TextFillColorPrimaryBrush");
         DetailsText.Text = $"Quelle: {r.Source}; Modus: {r.Mode}. Zeitraum: {r.FromUtc.ToLocalTime():dd.MM.yyyy} bis {r.QueriedAtUtc.ToLocalTime():dd.MM.yyyy}. Abgefragt: {r.QueriedAtUtc.ToLocalTime():dd.MM.yyyy HH:mm}.";
@@ -326,7 +326,7 @@ public partial class LicenseUsageView : IBusy
         {
             names = await runner.ShowNamesAsync(source, Request(),
                 () => LicenseUsageDialogs.ConfirmNamesFirst(owner),
-                () => LicenseUsageDialogs.ConfirmNamesSecond(owner));
+                () => LicenseUsageDialogs.ConfirmNamesSecond(owner), CancellationToken.None);
         }, msg => { failed = true; ResultText.Text = msg; });
         if (names is null)
         {
