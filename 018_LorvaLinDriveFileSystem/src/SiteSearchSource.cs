@@ -28,14 +28,14 @@ public sealed class SiteSearchSource : ICollectionSource
         _settings = settings;
         _services = services;
         _driveStore = new TeamDriveStore(services.JournalDatabase);
-        _errors = new ReportedErrors(services.Log, LogCategory.SiteSearch, () => _settings.Letter,
+        _errors = new ReportedErrors(services.Log, LogCategory.CollectionDrive, () => _settings.Letter,
             "Website nicht eingebunden", "Website wieder eingebunden");
         Texts = new CollectionTexts
         {
             Kind = "Website-Suche",
             DriveNoun = "Websites-Laufwerk",
             StatusUrl = "SharePoint-Suche",
-            Category = LogCategory.SiteSearch,
+            Category = LogCategory.CollectionDrive,
             StartedOperation = "Website-Suche gestartet",
             AccessDeniedText = "Die SharePoint-Suche ist für diesen Benutzer nicht erlaubt (fehlende Berechtigung AllSites.Read bzw. AllSites.Write in der App-Registrierung?). Das Websites-Laufwerk wird nicht eingebunden.",
             RefreshOperation = "Websites suchen",
@@ -270,7 +270,7 @@ public sealed class SiteSearchSource : ICollectionSource
                         candidate.Libraries = libraries.ToList();
                         if (candidate.Libraries.Count == 0)
                         {
-                            candidate.Error = new RemoteException(RemoteErrorKind.Permanent,
+                            candidate.Error = new RemoteException(RemoteErrorKind.NotFound,
                                 "keine zugängliche Dokumentbibliothek");
                         }
                     }
@@ -425,13 +425,13 @@ public sealed class SiteSearchSource : ICollectionSource
         var shown = entries.Count(o => o.State == TeamEntryState.Shown && !o.IsChild);
         var hiddenCount = state.Hidden.Count;
         var notShown = entries.Count(o => o.State == TeamEntryState.Error);
-        Counts = (plan.Found, hiddenCount, shown);
+        Counts = (plan.Found, shown, hiddenCount);
         var overLimit = state.Hidden.Count(h => h.State == TeamEntryState.OverLimit);
         var noMembership = state.Hidden.Count(h => h.Reason.StartsWith(NoMembershipReason, StringComparison.Ordinal));
         HiddenWithoutMembership = noMembership;
         _services.Log.Write(new LogEntry
         {
-            Category = LogCategory.SiteSearch,
+            Category = LogCategory.CollectionDrive,
             Severity = LogSeverity.Info,
             Operation = "Websites gesucht",
             Result = "OK",
@@ -478,7 +478,7 @@ public sealed class SiteSearchSource : ICollectionSource
         bool cached, long ms, Guid corr) =>
         _services.Log.Write(new LogEntry
         {
-            Category = LogCategory.SiteSearch,
+            Category = LogCategory.CollectionDrive,
             Severity = LogSeverity.Info,
             Operation = sub == null ? "Website-Ordner geladen" : "Bibliotheksordner geladen",
             Result = "OK",

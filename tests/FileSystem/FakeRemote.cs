@@ -79,19 +79,55 @@ internal sealed class FakeRemote : IRemoteDriveService
     public Task<RemoteItem> MoveAsync(string driveId, string itemId, string newParentId, string newName, CancellationToken ct)
     { lock (Items) { var (item, content) = Items[itemId]; return Task.FromResult(Put(item with { ParentId = newParentId ?? item.ParentId, Name = newName }, content)); } }
 
-    public Task DeleteAsync(string driveId, string itemId, string? ifMatch, CancellationToken ct) { lock (Items) Items.Remove(itemId); return Task.CompletedTask; }
+    public Task DeleteAsync(string driveId, string itemId, string? ifMatch, CancellationToken ct) { lock (Items) { Items.Remove(itemId); Deleted[itemId] = ++_version; } return Task.CompletedTask; }
     public Task<bool> HasChildrenAsync(string driveId, string itemId, CancellationToken ct) { lock (Items) return Task.FromResult(Items.Values.Any(v => v.Item.ParentId == itemId)); }
     public Task<string?> GetVersionLabelAsync(string driveId, string itemId, CancellationToken ct) => Task.FromResult<string?>(Get(itemId).ETag);
     public Task<VersioningInfo> GetVersioningAsync(RemoteTarget target, CancellationToken ct) => Task.FromResult(new VersioningInfo(true, 500));
 
-    public Task<RemoteTarget> ResolveAsync(string browserUrl, CancellationToken ct) => throw new NotSupportedException();
-    public Task<DeltaResult> GetDeltaAsync(string driveId, string? deltaLink, CancellationToken ct) => throw new NotSupportedException();
-    public Task<IReadOnlyList<RemoteTeam>> GetJoinedTeamsAsync(CancellationToken ct) => throw new NotSupportedException();
-    public Task<RemoteTarget> ResolveGroupDriveAsync(string groupId, CancellationToken ct) => throw new NotSupportedException();
-    public Task<IReadOnlyList<RemoteResult<RemoteTarget>>> ResolveGroupDrivesAsync(IReadOnlyList<string> groupIds, CancellationToken ct) => throw new NotSupportedException();
-    public Task<IReadOnlyList<RemoteResult<IReadOnlyList<RemoteChannel>>>> GetTeamChannelsAsync(IReadOnlyList<string> groupIds, CancellationToken ct) => throw new NotSupportedException();
-    public Task<IReadOnlyList<RemoteResult<RemoteTarget>>> ResolveChannelFoldersAsync(IReadOnlyList<(string GroupId, string ChannelId)> channels, CancellationToken ct) => throw new NotSupportedException();
-    public Task<MyDrive> ResolveMyDriveAsync(CancellationToken ct) => throw new NotSupportedException();
+    // ---- Delta: everything changed (ETag version) or deleted after the version in the delta link ----
+    public readonly Dictionary<string, int> Deleted = new();
+    public int DeltaCalls;
+    /// <summary>Answers the next delta with a stale link as Graph does with 410 (history dropped).</summary>
+    public bool DropHistory;
+    public Task<DeltaResult> GetDeltaAsync(string driveId, string? deltaLink, CancellationToken ct)
+    {
+        Interlocked.Increment(ref DeltaCalls);
+        if (deltaLink is not null && DropHistory) { DropHistory = false; throw new RemoteException(RemoteErrorKind.ResyncRequired, "Delta-Token abgelaufen", 410); }
+        var since = deltaLink is null ? 0 : int.Parse(deltaLink);
+        lock (Items)
+            return Task.FromResult(new DeltaResult(Items.Values.Select(v => v.Item).Where(i => deltaLink is null || int.Parse(i.ETag![1..]) > since)
+                .Concat(Deleted.Where(d => deltaLink is not null && d.Value > since).Select(d => new RemoteItem { ItemId = d.Key, Deleted = true })).ToList(),
+                _version.ToString(), FullResync: deltaLink is null));
+    }
+
+    // ---- Targets: this library for any URL, one drive per group, channel, site or list entry ----
+    public readonly List<string> Resolved = [];
+    public static readonly RemoteTarget Library = new() { DriveId = Drive, RootItemId = Root, WebUrl = "https://contoso.sharepoint.com/sites/team/Dokumente", SiteUrl = "https://contoso.sharepoint.com/sites/team", DriveName = "Dokumente" };
+    public static RemoteTarget TargetFor(string key) => Library with { DriveId = "drive-" + key, WebUrl = "https://contoso.sharepoint.com/sites/" + key + "/Dokumente" };
+    private static IReadOnlyList<RemoteResult<RemoteTarget>> Targets(IEnumerable<string> keys) => keys.Select(k => new RemoteResult<RemoteTarget>(k, TargetFor(k), null)).ToList();
+    public Task<RemoteTarget> ResolveAsync(string browserUrl, CancellationToken ct) { lock (Resolved) Resolved.Add(browserUrl); return Task.FromResult(Library); }
+    public RemoteException? MyDriveError;
+    public Task<MyDrive> ResolveMyDriveAsync(CancellationToken ct) =>
+        MyDriveError is { } e ? Task.FromException<MyDrive>(e) : Task.FromResult(new MyDrive(Library with { DriveName = "OneDrive" }, Get(Root), "Erika Muster", "erika@contoso.com"));
+
+    public List<RemoteTeam> Teams = [];
+    public Dictionary<string, List<RemoteChannel>> Channels = new();
+    public Task<IReadOnlyList<RemoteTeam>> GetJoinedTeamsAsync(CancellationToken ct) => Task.FromResult<IReadOnlyList<RemoteTeam>>(Teams.ToList());
+    public Task<RemoteTarget> ResolveGroupDriveAsync(string groupId, CancellationToken ct) => Task.FromResult(TargetFor(groupId));
+    public Task<IReadOnlyList<RemoteResult<RemoteTarget>>> ResolveGroupDrivesAsync(IReadOnlyList<string> groupIds, CancellationToken ct) => Task.FromResult(Targets(groupIds));
+    public Task<IReadOnlyList<RemoteResult<IReadOnlyList<RemoteChannel>>>> GetTeamChannelsAsync(IReadOnlyList<string> groupIds, CancellationToken ct) =>
+        Task.FromResult<IReadOnlyList<RemoteResult<IReadOnlyList<RemoteChannel>>>>(groupIds.Select(g => new RemoteResult<IReadOnlyList<RemoteChannel>>(g, Channels.GetValueOrDefault(g) ?? [], null)).ToList());
+    public Task<IReadOnlyList<RemoteResult<RemoteTarget>>> ResolveChannelFoldersAsync(IReadOnlyList<(string GroupId, string ChannelId)> channels, CancellationToken ct) => Task.FromResult(Targets(channels.Select(c => c.ChannelId)));
+
+    public List<RemoteSite> Sites = [];
+    public Task<SiteSearchResult> SearchSitesAsync(SiteTypes types, CancellationToken ct) => Task.FromResult(new SiteSearchResult(Sites.ToList(), false, "*"));
+    public Task<IReadOnlyList<RemoteResult<RemoteTarget>>> ResolveSiteDrivesAsync(IReadOnlyList<string> siteIds, CancellationToken ct) => Task.FromResult(Targets(siteIds));
+    public Task<IReadOnlySet<string>> GetMyGroupIdsAsync(CancellationToken ct) => Task.FromResult<IReadOnlySet<string>>(new HashSet<string>());
+    public Task<bool> IsSiteMemberAsync(string siteUrl, CancellationToken ct) => Task.FromResult(true);
+
+    public List<RemoteListItem> ListItems = [];
+    public Task<ListQueryResult> QueryListItemsAsync(ListQuery query, CancellationToken ct) => Task.FromResult(new ListQueryResult(ListItems.ToList(), "<View/>", "list1", "Kundenakten", false));
+    public Task<RemoteTarget> ResolveEntryUrlAsync(string url, CancellationToken ct) => Task.FromResult(TargetFor(SiteSearchSource.UrlSlug(url)));
 }
 
 internal sealed class FakeLog : IActivityLog, IEventLogWriter, IOperationsLog
@@ -127,6 +163,13 @@ internal sealed class DriveFixture : IAsyncDisposable
     }
 
     public string Journal => Path.Combine(Dir, "journal.db");
+
+    /// <summary>What the agent hands every drive session, over this fixture.</summary>
+    public MountServices Services() => new()
+    {
+        Remote = Remote, Cache = Cache, Store = new DirectoryStore(Path.Combine(Dir, "cache.db")), Log = Log, EventLog = Log,
+        JournalDatabase = Path.Combine(Dir, "cache.db"), Uploads = Queue, Notices = Notices, Operations = Log, AllowWrite = true,
+    };
 
     /// <summary>Mounts the library: the tree from the remote, the namespace from the queue.</summary>
     public LocalNamespace Mount(List<TreeChange>? changes = null)

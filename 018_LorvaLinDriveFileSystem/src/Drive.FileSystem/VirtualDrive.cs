@@ -162,7 +162,7 @@ public sealed partial class VirtualDrive : IDisposable
             {
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.SharePoint, Severity = LogSeverity.Debug,
+                    Category = LogCategory.Connection, Severity = LogSeverity.Debug,
                     Operation = "Änderungsmeldung", Result = "Fehler", LocalPath = LocalPath(path), ErrorText = ex.Message,
                     DriveLetter = _letter});
             }
@@ -238,7 +238,7 @@ public sealed partial class VirtualDrive : IDisposable
         var scope = Wait(mount.Scope);
         if (!scope.IsLoaded)
         {
-            Wait(scope.EnsureLoadedAsync(cancellationToken: CancellationToken.None));
+            Wait(scope.EnsureLoadedAsync(null, ct: CancellationToken.None));
         }
 
         return (scope, mount.RelativePath);
@@ -292,7 +292,7 @@ public sealed partial class VirtualDrive : IDisposable
         state.Loading = Wait(scope.BeginListAsync(rel, CancellationToken.None));
         _meter.DirectoryListing(started);
 
-        Steps.End(Step.DirectoryListing, ref steps);
+        Steps.End(Step.DirLoad, ref steps);
         var list = scope.Namespace.List(rel);
         if (list == null)
         {
@@ -417,7 +417,7 @@ public sealed partial class VirtualDrive : IDisposable
         {
             _log.Write(new LogEntry
             {
-                Category = LogCategory.Handle, Severity = LogSeverity.Warning, Operation = "Schreiben",
+                Category = LogCategory.FileOperation, Severity = LogSeverity.Warning, Operation = "Schreiben",
                 Result = "Datenträger voll", DriveLetter = _letter, DriveId = file.Scope.Target.DriveId, LocalPath = LocalPath(file.MountPath),
                 ProcessName = file.ProcessName, CorrelationId = file.CorrelationId,
                 Message = $"Abgelehnt: {decision.Reason}. Bereits gespeicherte Daten bleiben unverändert.",
@@ -640,7 +640,7 @@ public sealed partial class VirtualDrive : IDisposable
                 + ").";
             _log.Write(new LogEntry
             {
-                Category = LogCategory.Handle, Severity = LogSeverity.Warning, Operation = "Löschen zurückgenommen",
+                Category = LogCategory.FileOperation, Severity = LogSeverity.Warning, Operation = "Löschen zurückgenommen",
                 Result = "Wiederhergestellt", Message = message, DriveLetter = _letter, LocalPath = location,
                 ProcessName = process, ProcessId = pid, CorrelationId = correlation,
             });
@@ -671,7 +671,7 @@ public sealed partial class VirtualDrive : IDisposable
         var (process, pid) = Creator(handleInfo);
         _log.Write(new LogEntry
         {
-            Category = LogCategory.Handle, Severity = LogSeverity.Warning, Operation = operation,
+            Category = LogCategory.FileOperation, Severity = LogSeverity.Warning, Operation = operation,
             Result = "Abgewiesen (schreibgeschützt)", Message = reason,
             ErrorCode = ErrorAccessDenied.ToString(CultureInfo.InvariantCulture), ErrorText = "Zugriff verweigert",
             DriveLetter = _letter, LocalPath = LocalPath(path), ProcessName = process, ProcessId = pid,
@@ -753,26 +753,26 @@ public sealed partial class VirtualDrive : IDisposable
     private void WireTimingBegin()
     {
         var drive = char.ToUpperInvariant(_letter[0]);
-        _cbfs.OnCreateFile += (_, _) => Steps.BeginOperation(Step.CreateFile, drive);
-        _cbfs.OnOpenFile += (_, _) => Steps.BeginOperation(Step.OpenFile, drive);
+        _cbfs.OnCreateFile += (_, _) => Steps.BeginOperation(Step.CbfsCreate, drive);
+        _cbfs.OnOpenFile += (_, _) => Steps.BeginOperation(Step.CbfsOpen, drive);
         _cbfs.OnCloseFile += (_, e) =>
         {
-            var ctx = Steps.BeginOperation(Step.CloseFile, drive);
+            var ctx = Steps.BeginOperation(Step.CbfsClose, drive);
             if (SlowOperations.ThresholdTicks > 0)
             {
                 ctx.Correlation = Get<HandleState>(e.HandleContext)?.CorrelationId ?? default;
             }
         };
-        _cbfs.OnReadFile += (_, e) => Steps.BeginOperation(Step.Read, drive).Size = e.BytesToRead;
-        _cbfs.OnWriteFile += (_, e) => Steps.BeginOperation(Step.Write, drive).Size = e.BytesToWrite;
-        _cbfs.OnGetFileInfo += (_, _) => Steps.BeginOperation(Step.GetFileInfo, drive);
-        _cbfs.OnEnumerateDirectory += (_, _) => Steps.BeginOperation(Step.EnumerateDirectory, drive);
-        _cbfs.OnCanFileBeDeleted += (_, _) => Steps.BeginOperation(Step.CanDelete, drive);
-        _cbfs.OnDeleteFile += (_, _) => Steps.BeginOperation(Step.Delete, drive);
-        _cbfs.OnRenameOrMoveFile += (_, _) => Steps.BeginOperation(Step.Rename, drive);
-        _cbfs.OnSetFileSize += (_, e) => Steps.BeginOperation(Step.SetSize, drive).Size = e.Size;
-        _cbfs.OnSetFileAttributes += (_, _) => Steps.BeginOperation(Step.SetSize, drive);
-        _cbfs.OnFlushFile += (_, _) => Steps.BeginOperation(Step.Flush, drive);
+        _cbfs.OnReadFile += (_, e) => Steps.BeginOperation(Step.CbfsRead, drive).Size = e.BytesToRead;
+        _cbfs.OnWriteFile += (_, e) => Steps.BeginOperation(Step.CbfsWrite, drive).Size = e.BytesToWrite;
+        _cbfs.OnGetFileInfo += (_, _) => Steps.BeginOperation(Step.CbfsGetInfo, drive);
+        _cbfs.OnEnumerateDirectory += (_, _) => Steps.BeginOperation(Step.CbfsEnumerate, drive);
+        _cbfs.OnCanFileBeDeleted += (_, _) => Steps.BeginOperation(Step.CbfsCanDelete, drive);
+        _cbfs.OnDeleteFile += (_, _) => Steps.BeginOperation(Step.CbfsDelete, drive);
+        _cbfs.OnRenameOrMoveFile += (_, _) => Steps.BeginOperation(Step.CbfsRename, drive);
+        _cbfs.OnSetFileSize += (_, e) => Steps.BeginOperation(Step.CbfsSetInfo, drive).Size = e.Size;
+        _cbfs.OnSetFileAttributes += (_, _) => Steps.BeginOperation(Step.CbfsSetInfo, drive);
+        _cbfs.OnFlushFile += (_, _) => Steps.BeginOperation(Step.CbfsFlush, drive);
     }
 
     private void WireTimingEnd()
@@ -910,7 +910,7 @@ public sealed partial class VirtualDrive : IDisposable
                 {
                     _log.Write(new LogEntry
                     {
-                        Category = LogCategory.SharePoint, Severity = LogSeverity.Warning, Operation = "Ordner laden",
+                        Category = LogCategory.Connection, Severity = LogSeverity.Warning, Operation = "Ordner laden",
                         Result = "Fehler", DriveLetter = _letter, LocalPath = LocalPath(Normalize(e.DirectoryName)),
                         ErrorText = ex.Message, Message = "Der Ordnerinhalt konnte nicht aus SharePoint geladen werden."
                     });
@@ -969,7 +969,7 @@ public sealed partial class VirtualDrive : IDisposable
                 var file = AttachFile(e.FileContext, n, scope, rel, path, out var context);
                 e.FileContext = context;
 
-                using (Steps.Lock(file.Sync, LockHolder.FileState))
+                using (Steps.Lock(file.Sync, LockHolder.FileHandle))
                 {
                     file.Handles++;
                     file.CorrelationId = correlation;
@@ -1050,7 +1050,7 @@ public sealed partial class VirtualDrive : IDisposable
                 e.FileContext = context;
                 e.HandleContext = Alloc(handle);
 
-                using (Steps.Lock(file.Sync, LockHolder.FileState))
+                using (Steps.Lock(file.Sync, LockHolder.FileHandle))
                 {
                     file.Handles++;
                     file.CorrelationId = id;
@@ -1073,8 +1073,8 @@ public sealed partial class VirtualDrive : IDisposable
                 bool readsData = (e.DesiredAccess & ReadDataAccess) != 0;
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.Handle,
-                    Severity = wantsWrite || readsData ? LogSeverity.Information : LogSeverity.Debug,
+                    Category = LogCategory.FileOperation,
+                    Severity = wantsWrite || readsData ? LogSeverity.Info : LogSeverity.Debug,
                     Operation = wantsWrite ? "Öffnen zum Schreiben" : readsData ? "Öffnen zum Lesen" : "Öffnen (Eigenschaften)",
                     Result = "OK",
                     DriveLetter = _letter, DriveId = scope.Target.DriveId, ItemId = node.RemoteId,
@@ -1106,7 +1106,7 @@ public sealed partial class VirtualDrive : IDisposable
             {
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.Handle, Severity = LogSeverity.Debug, Operation = "Schließen",
+                    Category = LogCategory.FileOperation, Severity = LogSeverity.Debug, Operation = "Schließen",
                     Result = handle is { Writable: true } ? "Schreib-Handle" : "Lese-Handle",
                     DriveLetter = _letter, LocalPath = LocalPath(file.MountPath), ProcessName = handle?.ProcessName,
                     CorrelationId = handle?.CorrelationId,
@@ -1115,7 +1115,7 @@ public sealed partial class VirtualDrive : IDisposable
             }
 
             bool last;
-            using (Steps.Lock(file.Sync, LockHolder.FileState))
+            using (Steps.Lock(file.Sync, LockHolder.FileHandle))
             {
                 file.Handles--;
                 last = file.Handles <= 0;
@@ -1130,7 +1130,7 @@ public sealed partial class VirtualDrive : IDisposable
             if (handle?.Wrote == true)
             {
                 file.Scope.Namespace.WriterEnded(handle.Key ?? file.Key);
-                Echo(file.Scope, new TreeChange(TreeChangeKind.Modified, file.Relative));
+                Echo(file.Scope, new TreeChange(TreeChangeKind.Modified, file.Relative, false));
             }
             file.Scope.Namespace.HandleClosed(handle?.Key ?? file.Key);
 
@@ -1190,7 +1190,7 @@ public sealed partial class VirtualDrive : IDisposable
                 e.ResultCode = ErrorFor(ex);
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.Hydration, Severity = LogSeverity.Error, Operation = "Lesen",
+                    Category = LogCategory.Download, Severity = LogSeverity.Error, Operation = "Lesen",
                     Result = "Fehler", DriveLetter = _letter, DriveId = file.Scope.Target.DriveId, ItemId = file.Node.RemoteId, LocalPath = LocalPath(file.MountPath),
                     ProcessName = file.ProcessName, ProcessId = file.ProcessId, CorrelationId = file.CorrelationId,
                     ErrorCode = e.ResultCode.ToString(CultureInfo.InvariantCulture), ErrorText = ex.Message,
@@ -1273,7 +1273,7 @@ public sealed partial class VirtualDrive : IDisposable
             {
                 return;
             }
-            using (Steps.Lock(file.Sync, LockHolder.FileState))
+            using (Steps.Lock(file.Sync, LockHolder.FileHandle))
             {
                 if (file.Staging != null)
                 {
@@ -1352,8 +1352,9 @@ public sealed partial class VirtualDrive : IDisposable
                 var (process, _) = Creator(0);
                 var correlation = Guid.NewGuid();
                 Steps.Annotate(-1, correlation);
+                var isFolder = scope.Namespace.Find(rel)?.IsFolder ?? false;
                 scope.Namespace.Delete(rel, correlation, process);
-                Echo(scope, new TreeChange(TreeChangeKind.Removed, rel));
+                Echo(scope, new TreeChange(TreeChangeKind.Removed, rel, isFolder));
             }
             catch (Exception ex)
             {
@@ -1386,7 +1387,7 @@ public sealed partial class VirtualDrive : IDisposable
                 {
                     _log.Write(new LogEntry
                     {
-                        Category = LogCategory.Handle, Severity = LogSeverity.Information,
+                        Category = LogCategory.FileOperation, Severity = LogSeverity.Info,
                         Operation = "Verschieben zwischen Bibliotheken", Result = "STATUS_NOT_SAME_DEVICE",
                         DriveLetter = _letter, LocalPath = LocalPath(path),
                         Message = $"Ziel {LocalPath(newPath)} liegt in einer anderen Bibliothek; die Anwendung kopiert und löscht selbst.",
@@ -1398,7 +1399,8 @@ public sealed partial class VirtualDrive : IDisposable
                 var correlation = Guid.NewGuid();
                 Steps.Annotate(-1, correlation);
                 fromScope.Namespace.Rename(fromRel, toRel, correlation, process);
-                Echo(fromScope, new TreeChange(TreeChangeKind.Removed, fromRel), new TreeChange(TreeChangeKind.Added, toRel));
+                var isFolder = fromScope.Namespace.Find(toRel)?.IsFolder ?? false;
+                Echo(fromScope, new TreeChange(TreeChangeKind.Removed, fromRel, isFolder), new TreeChange(TreeChangeKind.Added, toRel, isFolder));
             }
             catch (Exception ex)
             {
@@ -1409,7 +1411,7 @@ public sealed partial class VirtualDrive : IDisposable
 
         _cbfs.OnError += (_, e) => _log.Write(new LogEntry
         {
-            Category = LogCategory.VirtualFileSystem, Severity = LogSeverity.Error, Operation = "CBFS",
+            Category = LogCategory.FileOperation, Severity = LogSeverity.Error, Operation = "CBFS",
             Result = "Fehler", ErrorCode = e.ErrorCode.ToString(CultureInfo.InvariantCulture),
             ErrorText = e.Description, DriveLetter = _letter
         });
@@ -1431,7 +1433,7 @@ public sealed partial class VirtualDrive : IDisposable
         catch (Exception) when (cached.IsFailed)
         {
             // fehlgeschlagene Kopie zurückstellen und neu öffnen
-            using (Steps.Lock(file.Sync, LockHolder.FileState))
+            using (Steps.Lock(file.Sync, LockHolder.FileHandle))
             {
                 if (ReferenceEquals(file.Cached, cached))
                 {
@@ -1451,7 +1453,7 @@ public sealed partial class VirtualDrive : IDisposable
     private CachedFile EnsureCached(FileState file, OverlayNode? overlay, HandleState? handle)
     {
         Task<CachedFile> waiting;
-        using (Steps.Lock(file.Sync, LockHolder.FileState))
+        using (Steps.Lock(file.Sync, LockHolder.FileHandle))
         {
             if (file.Cached != null)
             {
@@ -1474,7 +1476,7 @@ public sealed partial class VirtualDrive : IDisposable
         }
         catch
         {
-            using (Steps.Lock(file.Sync, LockHolder.FileState))
+            using (Steps.Lock(file.Sync, LockHolder.FileHandle))
             {
                 if (ReferenceEquals(file.Pending, waiting))
                 {
@@ -1483,7 +1485,7 @@ public sealed partial class VirtualDrive : IDisposable
             }
             throw;
         }
-        using (Steps.Lock(file.Sync, LockHolder.FileState))
+        using (Steps.Lock(file.Sync, LockHolder.FileHandle))
         {
             file.Cached ??= result;
             file.Pending = null;
@@ -1526,7 +1528,7 @@ public sealed partial class VirtualDrive : IDisposable
     /// <summary>Handle auf die Arbeitskopie; bleibt offen, solange sich der Pfad nicht ändert.</summary>
     private SafeFileHandle StagingHandle(FileState file, string staging)
     {
-        using (Steps.Lock(file.Sync, LockHolder.FileState))
+        using (Steps.Lock(file.Sync, LockHolder.FileHandle))
         {
             if (file.Staging != null && file.StagingPath == staging)
             {
@@ -1545,7 +1547,7 @@ public sealed partial class VirtualDrive : IDisposable
     {
         _log.Write(new LogEntry
         {
-            Category = LogCategory.VirtualFileSystem, Severity = LogSeverity.Error, Operation = operation,
+            Category = LogCategory.FileOperation, Severity = LogSeverity.Error, Operation = operation,
             Result = "Fehler", DriveLetter = _letter, LocalPath = LocalPath(Normalize(path)),
             ErrorCode = ex.GetType().Name, ErrorText = ex.ToString()
         });

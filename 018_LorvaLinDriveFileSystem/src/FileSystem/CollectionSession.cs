@@ -138,7 +138,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         _withheldReported = plan.Withheld.Count;
         if (plan.Withheld.Count > 0)
         {
-            Log(LogSeverity.Information, Source.Texts.RefreshOperation, "Zurückgehalten",
+            Log(LogSeverity.Info, Source.Texts.RefreshOperation, "Zurückgehalten",
                 $"{plan.Withheld.Count} neue Einträge nicht eingebunden: {held}", corr);
         }
     }
@@ -149,7 +149,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         var ct = _cts.Token;
         var corr = Guid.NewGuid();
         var sw = Stopwatch.StartNew();
-        Log(LogSeverity.Information, Source.Texts.StartedOperation, "Gestartet",
+        Log(LogSeverity.Info, Source.Texts.StartedOperation, "Gestartet",
             $"Laufwerk {_letter}: „{_displayName}“, {Source.SettingsText}, Zugriffsmodus {(_accessMode == AccessMode.ReadOnly ? "NurLesen" : "LesenSchreiben")}.", corr);
 
         if (_blockedReason is not null)
@@ -180,8 +180,8 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             SetStatus(DriveState.Mounted, FoldersText());
             Services.Log.Write(new LogEntry
             {
-                Category = LogCategory.SyncMount,
-                Severity = LogSeverity.Information,
+                Category = LogCategory.Mount,
+                Severity = LogSeverity.Info,
                 Operation = "Einbinden",
                 Result = "OK",
                 DriveLetter = _letter,
@@ -199,8 +199,8 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         }
         catch (Exception ex)
         {
-            var needsSignIn = ex is RemoteException { Kind: RemoteErrorKind.AuthRequired };
-            var restartHint = ex is HttpRequestException or RemoteException { Kind: RemoteErrorKind.Throttled or RemoteErrorKind.ServerUnavailable };
+            var needsSignIn = ex is RemoteException { Kind: RemoteErrorKind.LoginRequired };
+            var restartHint = ex is HttpRequestException or RemoteException { Kind: RemoteErrorKind.Throttled or RemoteErrorKind.ServerError };
             var message = needsSignIn
                 ? "Anmeldung erforderlich. Bitte über das Tray-Symbol anmelden."
                 : ex is RemoteException { Kind: RemoteErrorKind.AccessDenied } ? Source.Texts.AccessDeniedText
@@ -226,7 +226,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             var existing = _layout.Folders.ToDictionary(f => f.Key, StringComparer.OrdinalIgnoreCase);
             var planStep = Steps.Start();
             var plan = await Source.PlanAsync(existing, corr, ct).ConfigureAwait(false);
-            Steps.End(Step.MappingPlan, ref planStep);
+            Steps.End(Step.RefreshQuery, ref planStep);
             ApplyEntryFilter(plan, existing, corr);
             _lastRefreshUtc = DateTime.UtcNow;
             var applyStep = Steps.Start();
@@ -236,7 +236,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             // Eine leere Antwort, während noch Ordner angezeigt werden, gilt als Fehlschlag.
             if (plan.Shown.Count == 0 && plan.KeepKeys.Count == 0 && existing.Values.Any(f => !f.RemovalPending))
             {
-                Steps.End(Step.MappingApply, ref applyStep);
+                Steps.End(Step.RefreshDiff, ref applyStep);
                 Log(LogSeverity.Warning, Source.Texts.RefreshOperation, "Leere Antwort",
                     "Die Quelle lieferte keinen einzigen Eintrag. Das gilt als fehlgeschlagener Durchlauf; es wird nichts entfernt.", corr);
                 return new RefreshOutcome { Success = false, Error = "leere Antwort der Quelle", DurationMs = sw.ElapsedMilliseconds };
@@ -362,7 +362,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
                 var message = $"Laufwerk {_letter}: {candidates.Count} von {total} Ordnern wären entfernt worden. Zum Schutz wurde nichts entfernt (Plausibilitätsbremse). Vorgemerkte Ordner lassen sich über das Infobereichsmenü bewusst entfernen.";
                 Log(LogSeverity.Warning, "Plausibilitätsbremse", "Nichts entfernt", message, corr);
                 Services.Notices.Add(NoticeKind.TargetChange, "LorvaLin.Drive – Entfernen verhindert", message, null, null);
-                Services.Operations.Write(OperationsEvent.MappingBrake, LogSeverity.Warning,
+                Services.Operations.Write(OperationsEvent.MappingRemovalBlocked, LogSeverity.Warning,
                     $"Laufwerk {_letter}: Plausibilitätsbremse, {candidates.Count} von {total} Einträgen wären entfernt worden.", candidates.Count);
                 Telemetry.MappingRefresh.Blocked(candidates.Count);
             }
@@ -388,7 +388,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             {
                 _settingsChanged = false;
             }
-            Steps.End(Step.MappingApply, ref applyStep);
+            Steps.End(Step.RefreshDiff, ref applyStep);
 
             var publishStep = Steps.Start();
             _layout.Replace(folders);
@@ -402,38 +402,38 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             Source.Report(plan, result, sw.ElapsedMilliseconds, corr);
             if (result.Added.Count > 0 && _drive is not null)
             {
-                Log(LogSeverity.Information, "Ordner hinzugekommen", "OK", $"Neue Ordner: {string.Join(", ", result.Added)}.", corr);
+                Log(LogSeverity.Info, "Ordner hinzugekommen", "OK", $"Neue Ordner: {string.Join(", ", result.Added)}.", corr);
             }
             if (renamed.Count > 0)
             {
-                Log(LogSeverity.Information, "Ordner umbenannt", "OK", $"Umbenannt: {string.Join(", ", renamed)}.", corr);
+                Log(LogSeverity.Info, "Ordner umbenannt", "OK", $"Umbenannt: {string.Join(", ", renamed)}.", corr);
             }
             if (renameDeferred.Count > 0)
             {
-                Log(LogSeverity.Information, "Umbenennen zurückgestellt", "Wartet", $"Im bisherigen Ordner ist eine Datei geöffnet; umbenannt wird nach dem Schließen: {string.Join(", ", renameDeferred)}.", corr);
+                Log(LogSeverity.Info, "Umbenennen zurückgestellt", "Wartet", $"Im bisherigen Ordner ist eine Datei geöffnet; umbenannt wird nach dem Schließen: {string.Join(", ", renameDeferred)}.", corr);
             }
             var removed = result.Removed
                 .Where(n => !n.Contains('\\') && !renamed.Any(r => r.StartsWith(n + " ›", StringComparison.Ordinal)))
                 .ToList();
             if (removed.Count > 0)
             {
-                Log(LogSeverity.Information, "Ordner entfernt", "OK",
+                Log(LogSeverity.Info, "Ordner entfernt", "OK",
                     $"Ordner entfernt ({Source.Texts.RemovedReasons}): {string.Join(", ", removed)}.", corr);
-                Services.Operations.Write(OperationsEvent.MappingRemoved, LogSeverity.Information,
+                Services.Operations.Write(OperationsEvent.MappingRemoved, LogSeverity.Info,
                     $"Laufwerk {_letter}: {removed.Count} Einträge entfernt (zweimal in Folge nicht mehr gemeldet, nichts ausstehend).", removed.Count);
             }
             if (marked.Count > 0)
             {
-                Log(LogSeverity.Information, "Entfernung vorgemerkt", "Vorgemerkt",
+                Log(LogSeverity.Info, "Entfernung vorgemerkt", "Vorgemerkt",
                     $"Nicht mehr gemeldet; entfernt wird erst, wenn sie auch beim nächsten erfolgreichen Durchlauf fehlen{(policy.AutoRemove ? "" : " (automatisches Entfernen per Richtlinie aus)")}: {string.Join(", ", marked)}.", corr);
             }
             if (result.Deferred.Count > 0)
             {
-                Log(LogSeverity.Information, "Entfernen zurückgestellt", "Wartet",
+                Log(LogSeverity.Info, "Entfernen zurückgestellt", "Wartet",
                     $"Ordner entfällt, aber es sind noch Dateien geöffnet bzw. Änderungen nicht hochgeladen; er verschwindet danach: {string.Join(", ", result.Deferred)}.", corr);
             }
             SetStatus(_drive is not null ? DriveState.Mounted : _status.State, FoldersText());
-            Steps.End(Step.MappingPublish, ref publishStep);
+            Steps.End(Step.RefreshApply, ref publishStep);
 
             return new RefreshOutcome
             {
@@ -480,7 +480,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             {
                 if (DateTime.UtcNow - _lastManualUtc < MappingRefreshSettings.ManualMinimum)
                 {
-                    return Task.FromResult(new RefreshOutcome { Skipped = $"Laufwerk {_letter}: höchstens eine manuelle Aktualisierung je 30 Sekunden." });
+                    return Task.FromResult(new RefreshOutcome { Success = false, Skipped = $"Laufwerk {_letter}: höchstens eine manuelle Aktualisierung je 30 Sekunden." });
                 }
                 _lastManualUtc = DateTime.UtcNow;
             }
@@ -512,7 +512,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            return new RefreshOutcome { Skipped = "Laufwerk wird beendet." };
+            return new RefreshOutcome { Success = false, Skipped = "Laufwerk wird beendet." };
         }
         catch (Exception ex)
         {
@@ -535,12 +535,12 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         else
         {
             _failures++;
-            Services.Operations.Write(OperationsEvent.MappingFailed, LogSeverity.Warning,
+            Services.Operations.Write(OperationsEvent.MappingRefreshFailed, LogSeverity.Warning,
                 $"Laufwerk {_letter} ({reason}): {Agentless(outcome.Error)}; nichts entfernt, Fehlversuch {_failures}.");
         }
         if (outcome.Success && outcome.Added.Count + outcome.Renamed.Count + outcome.Removed.Count + outcome.Marked.Count > 0)
         {
-            Services.Operations.Write(OperationsEvent.MappingApplied, LogSeverity.Information,
+            Services.Operations.Write(OperationsEvent.MappingRefreshCompleted, LogSeverity.Info,
                 $"Laufwerk {_letter} ({reason}): {outcome.Added.Count} neu, {outcome.Renamed.Count} umbenannt, {outcome.Removed.Count} entfernt, {outcome.Marked.Count} vorgemerkt, {outcome.Deferred.Count} zurückgestellt.",
                 outcome.Added.Count + outcome.Removed.Count);
         }
@@ -592,8 +592,8 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             }
             _drive?.Notify(due.Select(f => new TreeChange(TreeChangeKind.Removed, @"\" + f.FolderName, true)));
             var removed = due.Select(f => f.FolderName).ToList();
-            Log(LogSeverity.Information, "Ordner entfernt", "Manuell", "Vorgemerkte Ordner auf Wunsch des Benutzers sofort entfernt: " + string.Join(", ", removed) + ".", corr);
-            Services.Operations.Write(OperationsEvent.MappingRemoved, LogSeverity.Information,
+            Log(LogSeverity.Info, "Ordner entfernt", "Manuell", "Vorgemerkte Ordner auf Wunsch des Benutzers sofort entfernt: " + string.Join(", ", removed) + ".", corr);
+            Services.Operations.Write(OperationsEvent.MappingRemoved, LogSeverity.Info,
                 $"Laufwerk {_letter}: {removed.Count} vorgemerkte Einträge manuell entfernt.", removed.Count);
             SetStatus(_status.State, FoldersText());
             return removed;
@@ -686,7 +686,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         var prefix = @"\" + folder.FolderName;
         var lease = await LoadScopeAsync(target, folder.Title, prefix, corr, ct, async () =>
         {
-            var (fresh, _) = await Source.ResolveAsync(folder, null, force: true, ct).ConfigureAwait(false);
+            var (fresh, _) = await Source.ResolveAsync(folder, null, fresh: true, ct).ConfigureAwait(false);
             folder.Target = fresh;
             return fresh;
         }, cached).ConfigureAwait(false);
@@ -705,7 +705,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         sub.Target = target;
         var lease = await LoadScopeAsync(target, folder.Title + " › " + sub.Title, prefix, corr, ct, async () =>
         {
-            var (fresh, _) = await Source.ResolveAsync(folder, sub, force: true, ct).ConfigureAwait(false);
+            var (fresh, _) = await Source.ResolveAsync(folder, sub, fresh: true, ct).ConfigureAwait(false);
             sub.Target = fresh;
             return fresh;
         }, cached).ConfigureAwait(false);
@@ -725,7 +725,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         {
             await lease.Scope.EnsureLoadedAsync(corr, ct).ConfigureAwait(false);
         }
-        catch (RemoteException ex) when (cached && ex.Kind == RemoteErrorKind.GoneTarget)
+        catch (RemoteException ex) when (cached && ex.Kind == RemoteErrorKind.NotFound)
         {
             lease.Dispose();
             var fresh = await reresolve().ConfigureAwait(false);
@@ -788,15 +788,15 @@ public class CollectionSession : IMountSession, IAsyncDisposable
                     {
                         try
                         {
-                            await scope.SyncAsync(null, quiet: true, ct,
-                                maxCatchUp: interval / 2).ConfigureAwait(false);
+                            await scope.SyncAsync(null, notify: true, ct,
+                                throttleInterval: interval / 2).ConfigureAwait(false);
                         }
                         catch (Exception ex) when (ex is not OperationCanceledException)
                         {
                             offline = true;
                             Services.Log.Write(new LogEntry
                             {
-                                Category = LogCategory.SyncDelta,
+                                Category = LogCategory.Connection,
                                 Severity = LogSeverity.Debug,
                                 Operation = "Delta-Abgleich",
                                 Result = "Fehler",
@@ -853,7 +853,7 @@ public class CollectionSession : IMountSession, IAsyncDisposable
         }
         _drive?.Notify(closed.Select(f => new TreeChange(TreeChangeKind.Removed, @"\" + f.FolderName, true))
             .Concat(removedSubs.Select(p => new TreeChange(TreeChangeKind.Removed, @"\" + p, true))));
-        Log(LogSeverity.Information, "Ordner entfernt", "OK",
+        Log(LogSeverity.Info, "Ordner entfernt", "OK",
             $"Zurückgestellte Ordner nach dem Schließen der letzten Datei entfernt: {string.Join(", ", closed.Select(f => f.FolderName).Concat(removedSubs))}.", null);
         SetStatus(_status.State, FoldersText());
     }
@@ -876,8 +876,8 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             _drive.Dispose();
             Services.Log.Write(new LogEntry
             {
-                Category = LogCategory.SyncMount,
-                Severity = LogSeverity.Information,
+                Category = LogCategory.Mount,
+                Severity = LogSeverity.Info,
                 Operation = "Aushängen",
                 Result = "OK",
                 DriveLetter = _letter,

@@ -8,4 +8,5 @@ public enum TeamEntryState
     Error = 3,
     Duplicate = 4,
     OverLimit = 5,
+    Unknown = 6,
 }

@@ -1,3 +1,5 @@
+using LorvaLin.Drive.Core.Remote;
+
 namespace LorvaLin.Drive.FileSystem;
 
 /// <summary>
@@ -27,7 +29,7 @@ public interface ICollectionSource
     void Report(CollectionPlan plan, CollectionApplyResult result, long ms, Guid corr);
 
     /// <summary>Resolve target and ACL source for one on-demand load ("fresh" after a timeout = re-read).</summary>
-    Task<(RemoteTarget Target, bool Fresh)> ResolveAsync(CollectionFolder folder, CollectionSubFolder? sub, bool fresh, CancellationToken ct);
+    Task<(RemoteTarget Target, bool Cached)> ResolveAsync(CollectionFolder folder, CollectionSubFolder? sub, bool fresh, CancellationToken ct);
 
     /// <summary>Log line and/or logbook entries for a finished on-demand load.</summary>
     void Loaded(CollectionFolder folder, CollectionSubFolder? sub, LibraryScope scope, bool cached, long ms, Guid corr);

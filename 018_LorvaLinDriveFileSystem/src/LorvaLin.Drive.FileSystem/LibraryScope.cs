@@ -103,7 +103,7 @@ public sealed partial class LibraryScope
     /// <summary>Lädt Stamm und Ordnerbaum (von allen Aufrufern gemeinsam genutzt; ein gescheiterter Ladevorgang wird neu gestartet).</summary>
     public Task EnsureLoadedAsync(Guid? corr, CancellationToken ct)
     {
-        using (Steps.Lock(_loadSync, LockHolder.LibraryLoad))
+        using (Steps.Lock(_loadSync, LockHolder.ScopeLoad))
         {
             if (_load == null || _load.IsFaulted || _load.IsCanceled)
                 _load = LoadAsync(corr ?? Guid.NewGuid(), ct);
@@ -116,7 +116,7 @@ public sealed partial class LibraryScope
         var (items, saved) = await _store.LoadAsync(Target, ct).ConfigureAwait(false);
         if (saved != null)
         {
-            Tree.Apply(items, clearComplete: false);
+            Tree.Apply(items, collectChanges: false);
             _deltaLink = saved;
             _complete = true;
         }
@@ -127,7 +127,7 @@ public sealed partial class LibraryScope
             // nur die oberste Ebene, die Ordner werden lazy nachgeladen, der vollständige Abgleich folgt im Hintergrund.
             var sw = Stopwatch.StartNew();
             var root = await _remote.GetItemAsync(Target.DriveId, Target.RootItemId, ct).ConfigureAwait(false);
-            Tree.Apply([root], clearComplete: false);
+            Tree.Apply([root], collectChanges: false);
             // Die oberste Ebene wird vor dem Einbinden geladen (anderenfalls meldet der Explorer „Leerer Ordner"),
             // aber seitenweise: die Seiten erreichen den Baum einzeln.
             await EnsureListedAsync(Target.RootItemId, corr, ct).ConfigureAwait(false);
@@ -215,7 +215,7 @@ public sealed partial class LibraryScope
         }
 
         string loaded;
-        using (Steps.Lock(_listing, LockHolder.ScopeListing))
+        using (Steps.Lock(_listing, LockHolder.DirListing))
         {
             loaded = string.Join(" ", _listing.Select(l => $"{l.Key}={l.Value.Status}"));
         }
@@ -272,7 +272,7 @@ public sealed partial class LibraryScope
 
     private bool IsListed(string folderId)
     {
-        using (Steps.Lock(_listing, LockHolder.ScopeListing))
+        using (Steps.Lock(_listing, LockHolder.DirListing))
             return _listing.TryGetValue(folderId, out var load) && load.IsCompletedSuccessfully;
     }
 
@@ -299,7 +299,7 @@ public sealed partial class LibraryScope
 
     private Task EnsureListedAsync(string folderId, Guid? corr, CancellationToken ct)
     {
-        using (Steps.Lock(_listing, LockHolder.ScopeListing))
+        using (Steps.Lock(_listing, LockHolder.DirListing))
         {
             // Eine abgebrochene Auflistung wird erneut versucht; gelungene bleiben gespeichert.
             if (!_listing.TryGetValue(folderId, out var load) || load.IsFaulted || load.IsCanceled)
@@ -346,7 +346,7 @@ public sealed partial class LibraryScope
             else
             {
                 var message = $"In der Bibliothek „{Label}“ ({Letter}:) ist die Versionierung ausgeschaltet. Überschriebene Fassungen lassen sich dort nicht wiederherstellen."
-                    + (_services.VersioningMode == VersioningMode.WriteRequiresVersioning
+                    + (_services.VersioningMode == VersioningMode.ReadOnly
                         ? " Schreiben ist dort per Einstellung „Bibliotheken ohne Versionierung: nur lesen“ gesperrt."
                         : "");
                 _log.Write(new LogEntry

@@ -21,12 +21,12 @@ public sealed class ListSource : ICollectionSource
         Settings = settings;
         _services = services;
         _driveStore = new TeamDriveStore(services.JournalDatabase);
-        _errors = new ReportedErrors(services.Log, LogCategory.List, () => Settings.Letter,
+        _errors = new ReportedErrors(services.Log, LogCategory.CollectionDrive, () => Settings.Letter,
             "Listeneintrag nicht eingebunden", "Listeneintrag wieder eingebunden");
         Texts = new CollectionTexts
         {
             Kind = "SharePoint-Liste", DriveNoun = "Listen-Laufwerk", StatusUrl = $"{settings.SiteUrl} › {settings.List}",
-            Category = LogCategory.List, StartedOperation = "SharePoint-Liste gestartet",
+            Category = LogCategory.CollectionDrive, StartedOperation = "SharePoint-Liste gestartet",
             AccessDeniedText = $"Die Liste „{settings.List}“ ({settings.SiteUrl}) kann nicht gelesen werden: kein Zugriff bzw. " +
                                $"fehlende Berechtigung AllSites.Read/AllSites.Write in der App-Registrierung. Das Laufwerk " +
                                $"{settings.Letter}: wird nicht eingebunden.",
@@ -189,8 +189,8 @@ public sealed class ListSource : ICollectionSource
         int notShown = overview.Count - shown;
         _services.Log.Write(new LogEntry
         {
-            Category = LogCategory.List,
-            Severity = LogSeverity.Notice,
+            Category = LogCategory.CollectionDrive,
+            Severity = LogSeverity.Info,
             Operation = "Liste abgefragt",
             Result = "OK",
             DriveLetter = Settings.Letter,
@@ -203,7 +203,7 @@ public sealed class ListSource : ICollectionSource
         if (_services.Log.DebugEnabled && LastViewXml is not null)
             _services.Log.Write(new LogEntry
             {
-                Category = LogCategory.List,
+                Category = LogCategory.CollectionDrive,
                 Severity = LogSeverity.Debug,
                 Operation = "CAML-Abfrage",
                 Result = "OK",
@@ -216,11 +216,11 @@ public sealed class ListSource : ICollectionSource
             .ToDictionary(o => o.Key, o => $"„{o.Name}“ ({o.Origin}): {o.Reason}."), corr);
     }
 
-    public async Task<(RemoteTarget Target, bool Restored)> ResolveAsync(
+    public async Task<(RemoteTarget Target, bool Cached)> ResolveAsync(
         CollectionFolder folder, CollectionSubFolder? sub, bool fresh, CancellationToken ct)
     {
         if (folder.Tag is not RemoteListItem item)
-            throw new RemoteException(RemoteErrorKind.InvalidOperation, "Listeneintrag unbekannt.");
+            throw new RemoteException(RemoteErrorKind.NotFound, "Listeneintrag unbekannt.");
         string lid = folder.Key[..folder.Key.LastIndexOf(':')];
         string key = StoreKey(lid, item.Id, item.Url ?? "");
         if (fresh)
@@ -236,8 +236,8 @@ public sealed class ListSource : ICollectionSource
     {
         _services.Log.Write(new LogEntry
         {
-            Category = LogCategory.List,
-            Severity = LogSeverity.Notice,
+            Category = LogCategory.CollectionDrive,
+            Severity = LogSeverity.Info,
             Operation = "Listenordner geladen",
             Result = "OK",
             DriveLetter = Settings.Letter,

@@ -37,7 +37,7 @@ public sealed class ScopeRegistry
                 scope = new LibraryScope(target, letter, label, targetUrl, localPrefix, _services, onDemand: isSelf);
                 _scopes[key] = scope;
             }
-            var lease = new ScopeLease(this, scope, letter);
+            var lease = new ScopeLease(this, scope, letter, localPrefix);
             scope.AddView(lease);
             return lease;
         }
@@ -63,15 +63,18 @@ public sealed class ScopeLease : IDisposable
     private readonly ScopeRegistry _registry;
     private int _released;
 
-    internal ScopeLease(ScopeRegistry registry, LibraryScope scope, string letter)
+    internal ScopeLease(ScopeRegistry registry, LibraryScope scope, string letter, string localPrefix)
     {
         _registry = registry;
         Scope = scope;
         Letter = letter;
+        LocalPrefix = localPrefix;
     }
 
     public LibraryScope Scope { get; }
     public string Letter { get; }
+    /// <summary>Wo die Ansicht die Bibliothek zeigt, z. B. <c>T:\Team</c>.</summary>
+    public string LocalPrefix { get; }
 
     /// <summary>Empfänger der Baumänderungen dieser Ansicht.</summary>
     public Action<IReadOnlyCollection<TreeChange>>? Notifier { get; set; }

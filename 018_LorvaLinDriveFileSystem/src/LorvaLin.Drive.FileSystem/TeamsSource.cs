@@ -116,7 +116,7 @@ internal sealed class TeamsSource : ICollectionSource
 
     private static string ErrorText(RemoteException ex) => ex.Kind switch
     {
-        RemoteErrorKind.Forbidden => "kein Zugriff (" + ex.ShortText + ")",
+        RemoteErrorKind.AccessDenied => "kein Zugriff (" + ex.ShortText + ")",
         RemoteErrorKind.NotFound => "nicht gefunden (" + ex.ShortText + ")",
         RemoteErrorKind.Throttled => "gedrosselt (" + ex.ShortText + "), wird erneut versucht",
         RemoteErrorKind.ServerError
@@ -299,7 +299,7 @@ internal sealed class TeamsSource : ICollectionSource
 
         // Scheitert der Abruf bei allen Teams an der Berechtigung, genügt ein gemeinsamer Hinweis.
         string? hint = results.All(r =>
-            r.Error?.Kind == RemoteErrorKind.Forbidden) ? ChannelPermissionHint : null;
+            r.Error?.Kind == RemoteErrorKind.AccessDenied) ? ChannelPermissionHint : null;
 
         // Ein freigegebener Kanal kann in mehreren Teams erscheinen; er wird nur einem davon zugeordnet.
         foreach (var group in candidates.Zip(results)
@@ -347,7 +347,7 @@ internal sealed class TeamsSource : ICollectionSource
                 else
                 {
                     u.Ch.Transient = IsTransient(r.Error);
-                    u.Ch.Reason = r.Error!.Kind == RemoteErrorKind.Forbidden
+                    u.Ch.Reason = r.Error!.Kind == RemoteErrorKind.AccessDenied
                         ? "kein Zugriff auf die Dateien des Kanals (" + r.Error.ShortText + ")"
                         : "Dateiordner nicht auflösbar: " + ErrorText(r.Error);
                 }
@@ -426,13 +426,13 @@ internal sealed class TeamsSource : ICollectionSource
         if (c.ChannelError is not null)
         {
             // Fehlende Berechtigung steht im gemeinsamen Hinweis und wird nicht je Team wiederholt.
-            if (_channelHint is not null && c.ChannelError.Kind == RemoteErrorKind.Forbidden)
+            if (_channelHint is not null && c.ChannelError.Kind == RemoteErrorKind.AccessDenied)
             {
                 return list;
             }
 
             list.Add(new ChannelOverview("(Kanäle)", ChannelKind.Standard, null, TeamEntryState.Error,
-                c.ChannelError.Kind == RemoteErrorKind.Forbidden
+                c.ChannelError.Kind == RemoteErrorKind.AccessDenied
                     ? "Kanäle nicht lesbar (" + c.ChannelError.ShortText + "); fehlt Channel.ReadBasic.All?"
                     : "Kanäle nicht lesbar: " + ErrorText(c.ChannelError)));
             return list;
@@ -464,7 +464,7 @@ internal sealed class TeamsSource : ICollectionSource
         _services.Log.Write(new LogEntry
         {
             Category = LogCategory.TeamsAutomation,
-            Severity = LogSeverity.Information,
+            Severity = LogSeverity.Info,
             Operation = "Mitgliedschaften gelesen",
             Result = "OK",
             Message =
@@ -521,7 +521,7 @@ internal sealed class TeamsSource : ICollectionSource
 
         foreach (var id in _reportedErrors.Keys.Except(problems.Keys, StringComparer.OrdinalIgnoreCase).ToList())
         {
-            Log(LogSeverity.Information, "Team wieder vollständig eingebunden", "OK",
+            Log(LogSeverity.Info, "Team wieder vollständig eingebunden", "OK",
                 "Behoben: " + _reportedErrors[id], corr);
         }
 
@@ -602,7 +602,7 @@ internal sealed class TeamsSource : ICollectionSource
             _services.Log.Write(new LogEntry
             {
                 Category = LogCategory.TeamsAutomation,
-                Severity = LogSeverity.Information,
+                Severity = LogSeverity.Info,
                 Operation = "Kanalordner geladen",
                 Result = "OK",
                 Message =
@@ -623,7 +623,7 @@ internal sealed class TeamsSource : ICollectionSource
         _services.Log.Write(new LogEntry
         {
             Category = LogCategory.TeamsAutomation,
-            Severity = LogSeverity.Information,
+            Severity = LogSeverity.Info,
             Operation = "Team-Ordner geladen",
             Result = "OK",
             Message =

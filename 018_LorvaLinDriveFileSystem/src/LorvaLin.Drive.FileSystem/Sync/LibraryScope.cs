@@ -41,7 +41,7 @@ internal sealed class LazyScope
     /// <summary>Der Stand; die erste Anfrage startet das Laden.</summary>
     public Task<LibraryScope> Get()
     {
-        using var band = Steps.Lock(_sync, LockHolder.Shard);
+        using var band = Steps.Lock(_sync, LockHolder.ScopeLoad);
         if (_lease is null || _lease.IsFaulted || _lease.IsCanceled)
         {
             // Nach einem Abbruch wird neu geladen; einmal getane Arbeit ist kein Grund, sie für immer
@@ -57,7 +57,7 @@ internal sealed class LazyScope
     {
         var owned = await lease.ConfigureAwait(false);
         bool released;
-        using (Steps.Lock(_sync, LockHolder.Shard)) released = _released;
+        using (Steps.Lock(_sync, LockHolder.ScopeLoad)) released = _released;
         if (released) { owned.Dispose(); throw new ObjectDisposedException(nameof(LazyScope), "Der Ordner wurde entfernt."); }
         return owned.Scope;
     }
@@ -66,7 +66,7 @@ internal sealed class LazyScope
     public void Release()
     {
         ScopeLease owned;
-        using (Steps.Lock(_sync, LockHolder.Shard))
+        using (Steps.Lock(_sync, LockHolder.ScopeLoad))
         {
             _released = true;
             var lease = _lease;

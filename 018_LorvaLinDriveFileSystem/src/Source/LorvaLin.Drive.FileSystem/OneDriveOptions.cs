@@ -46,7 +46,7 @@ public sealed record OneDriveOptions(
         var blocked = DriveLetterRules.OneDriveBlocked(drives, teams, settings);
         if (blocked is not null) return new OneDriveOptions(settings, BlockedReason: blocked, BlockedIsError: true);
         if (!syncClientConfigured || settings.SyncClientMode == SyncClientMode.Ignore) return new OneDriveOptions(settings);
-        if (settings.SyncClientMode == SyncClientMode.BlockMounting)
+        if (settings.SyncClientMode == SyncClientMode.DoNotMount)
             return new OneDriveOptions(settings, BlockedReason:
                 "Der OneDrive-Client ist in dieser Sitzung für dasselbe Konto eingerichtet. Laut Richtlinie "
                 + "wird das OneDrive-Laufwerk deshalb nicht eingebunden; bitte den OneDrive-Ordner verwenden.");

@@ -74,7 +74,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
         if (_oneDrive is not null)
         {
             var s = _oneDrive.Settings;
-            LogOneDrive(LogSeverity.Information, "Einbinden gestartet", "Gestartet",
+            LogOneDrive(LogSeverity.Info, "Einbinden gestartet", "Gestartet",
                 $"OneDrive-Laufwerk {s.Letter}: (Anzeigename „{s.DisplayNameTemplate}“, Zugriffsmodus {(s.AccessMode == AccessMode.ReadOnly ? "NurLesen" : "LesenSchreiben")}, " +
                 $"Verhalten bei OneDrive-Client: {SyncClientText(s.SyncClientMode)}) aus {(_mapping.Source.Length > 0 ? _mapping.Source : "Standard")}.",
                 correlation);
@@ -92,7 +92,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
         }
         else
         {
-            LogMount(LogSeverity.Information, "Einbinden gestartet", "Gestartet",
+            LogMount(LogSeverity.Info, "Einbinden gestartet", "Gestartet",
                 $"Zuordnung aus {_mapping.Source}, Platz {_mapping.Slot}: {_mapping.Url}", correlation);
         }
 
@@ -141,7 +141,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 label = OneDriveSettings.FormatDisplayName(_oneDrive.Settings.DisplayNameTemplate, me.DisplayName, me.Upn);
                 _services.Log.Write(new LogEntry
                 {
-                    Category = LogCategory.OneDrive, Severity = LogSeverity.Information, Operation = "Bereitstellung", Result = "OK",
+                    Category = LogCategory.OneDrive, Severity = LogSeverity.Info, Operation = "Bereitstellung", Result = "OK",
                     DriveLetter = _mapping.Letter, TargetUrl = t.WebUrl, DriveId = t.DriveId, ItemId = t.RootItemId,
                     DurationMs = sw.ElapsedMilliseconds, CorrelationId = correlation,
                     Message = $"OneDrive von {me.DisplayName} ({me.Upn}) gefunden: {t.WebUrl}. Anzeigename „{label}“."
@@ -152,7 +152,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 t = await _services.Remote.ResolveAsync(_mapping.Url, ct).ConfigureAwait(false);
                 log.Write(new LogEntry
                 {
-                    Category = LogCategory.Mount, Severity = LogSeverity.Information, Operation = "Ziel aufgelöst", Result = "OK",
+                    Category = LogCategory.Mount, Severity = LogSeverity.Info, Operation = "Ziel aufgelöst", Result = "OK",
                     DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, DriveId = t.DriveId, ItemId = t.RootItemId,
                     Message = $"Bibliothek „{t.DriveName}“, {t.WebUrl}", CorrelationId = correlation
                 });
@@ -172,7 +172,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
 
             _drive = new VirtualDrive(_mapping.Letter, label,
                 VirtualDrive.ShareNameFor(_mapping.Letter, _oneDrive is not null ? "OneDrive" : _mapping.DisplayName, _services.SessionId),
-                readOnlyVolume: _mapping.ReadOnly, new SingleLibraryLayout(_scope),
+                readOnly: _mapping.ReadOnly, new SingleLibraryLayout(_scope),
                 _services);
             _lease.Notifier = changes => _drive?.Notify(changes);
             _drive.Mount();
@@ -180,14 +180,14 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
             SetStatus(DriveState.Mounted, ItemsText());
             log.Write(new LogEntry
             {
-                Category = LogCategory.Mount, Severity = LogSeverity.Information, Operation = "Einbinden", Result = "OK",
+                Category = LogCategory.Mount, Severity = LogSeverity.Info, Operation = "Einbinden", Result = "OK",
                 DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, DriveId = t.DriveId, ItemId = t.RootItemId,
                 LocalPath = $"{_mapping.Letter}:\\", DurationMs = sw.ElapsedMilliseconds, CorrelationId = correlation,
                 Message = $"Eingebunden als {_mapping.Letter}: „{label}“ ({_drive.UncPath}), {_scope.Tree.Count:N0} Elemente im Directory-Cache" +
                           (_scope.IsComplete ? "." : " (oberste Ebene; Ordner werden beim ersten Öffnen geladen).")
             });
             if (_oneDrive is not null)
-                LogOneDrive(LogSeverity.Information, "Einbinden", "OK",
+                LogOneDrive(LogSeverity.Info, "Einbinden", "OK",
                     $"OneDrive-Laufwerk eingebunden als {_mapping.Letter}: „{label}“, Zugriffsmodus {(WriteEnabled ? "LesenSchreiben" : "NurLesen")}" +
                     (_status.Hint is not null ? $". Hinweis: {_status.Hint}" : "."), correlation);
 
@@ -203,8 +203,8 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
             {
                 RemoteErrorKind.AccessDenied => ($"Keine Berechtigung für „{_mapping.Url}“. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden. Bitte die Berechtigung in SharePoint prüfen lassen.", 1402),
                 RemoteErrorKind.NotFound => ($"Die Bibliothek bzw. der Ordner „{_mapping.Url}“ wurde nicht gefunden oder Sie haben keinen Zugriff darauf. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden.", 1403),
-                RemoteErrorKind.Authentication => ("Anmeldung erforderlich. Bitte über das Tray-Symbol anmelden.", 1301),
-                RemoteErrorKind.AuthenticationRejected => ($"Anmeldung abgelehnt: {e.Message}", 1300),
+                RemoteErrorKind.LoginRequired => ("Anmeldung erforderlich. Bitte über das Tray-Symbol anmelden.", 1301),
+                RemoteErrorKind.Auth => ($"Anmeldung abgelehnt: {e.Message}", 1300),
                 _ => ($"Das Laufwerk {_mapping.Letter}: konnte nicht eingebunden werden: {e.Message}", 1400)
             };
             SetStatus(e.Kind is RemoteErrorKind.Network or RemoteErrorKind.Timeout ? DriveState.Offline : DriveState.Error, id);
@@ -215,7 +215,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 ErrorCode = e.StatusCode?.ToString() ?? e.Kind.ToString(), ErrorText = e.Message,
                 DurationMs = sw.ElapsedMilliseconds, CorrelationId = correlation
             });
-            if (e.Kind != RemoteErrorKind.Authentication)
+            if (e.Kind != RemoteErrorKind.LoginRequired)
                 _services.EventLog.Write(level, LogSeverity.Error, id);
         }
         catch (Exception e)
@@ -243,9 +243,9 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
             try
             {
                 await Task.Delay(wait, ct).ConfigureAwait(false);
-                await _scope!.SyncAsync(null, throttle: true, ct, throttleInterval: _services.Profile.DriveDeltaInterval / 2).ConfigureAwait(false);
+                await _scope!.SyncAsync(null, notify: true, ct, throttleInterval: _services.Profile.DriveDeltaInterval / 2).ConfigureAwait(false);
                 if (failures > 0)
-                    _services.Log.Write(new LogEntry { Category = LogCategory.Sync, Severity = LogSeverity.Information, Operation = "Verbindung", Result = "Wiederhergestellt", DriveLetter = _mapping.Letter, DriveId = _scope.Target.DriveId });
+                    _services.Log.Write(new LogEntry { Category = LogCategory.Connection, Severity = LogSeverity.Info, Operation = "Verbindung", Result = "Wiederhergestellt", DriveLetter = _mapping.Letter, DriveId = _scope.Target.DriveId });
                 failures = 0;
                 SetStatus(DriveState.Mounted, ItemsText());
             }
@@ -255,10 +255,10 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 failures++;
                 if (failures == 1)
                 {
-                    var auth = e is RemoteException { Kind: RemoteErrorKind.Authentication };
+                    var auth = e is RemoteException { Kind: RemoteErrorKind.LoginRequired };
                     _services.Log.Write(new LogEntry
                     {
-                        Category = auth ? LogCategory.Authentication : LogCategory.Sync, Severity = LogSeverity.Warning, Operation = "Abgleich", Result = "Keine Verbindung",
+                        Category = auth ? LogCategory.Authentication : LogCategory.Connection, Severity = LogSeverity.Warning, Operation = "Abgleich", Result = "Keine Verbindung",
                         DriveLetter = _mapping.Letter, DriveId = _scope?.Target.DriveId, ErrorText = e.Message,
                         Message = "Abgleich mit SharePoint nicht möglich; das Laufwerk zeigt den zuletzt bekannten Stand."
                     });
@@ -274,7 +274,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
 
     private static string SyncClientText(SyncClientMode mode) => mode switch
     {
-        SyncClientMode.SkipIfPresent => "Nicht einbinden",
+        SyncClientMode.DoNotMount => "Nicht einbinden",
         SyncClientMode.Ignore => "Ignorieren",
         _ => "Warnen"
     };
@@ -315,7 +315,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
         if (_drive is not null)
         {
             _drive.Dispose();
-            _services.Log.Write(new LogEntry { Category = LogCategory.Mount, Severity = LogSeverity.Information, Operation = "Aushängen", Result = "OK",
+            _services.Log.Write(new LogEntry { Category = LogCategory.Mount, Severity = LogSeverity.Info, Operation = "Aushängen", Result = "OK",
                 DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, DriveId = _scope?.Target.DriveId, LocalPath = $"{_mapping.Letter}:\\",
                 Message = _scope is { PendingUploads: > 0 } ? $"{_scope.PendingUploads} Änderung(en) werden weiter hochgeladen." : null });
         }

@@ -26,6 +26,8 @@ public enum LogCategory
     Journal = 22,
     Storage = 23,
     Fallback = 24,
+    Library = 25,
+    Versioning = 26,
 }
 
 public enum LogSeverity
