@@ -57,7 +57,7 @@ internal sealed class FakeRemote : IRemoteDriveService
     }
 
     public Task<IReadOnlyList<RemoteItem>> ListChildrenAsync(string driveId, string folderId, Action<IReadOnlyList<RemoteItem>>? onPage, CancellationToken ct)
-    { lock (Items) return Task.FromResult<IReadOnlyList<RemoteItem>>(Items.Values.Select(v => v.Item).Where(i => i.ParentId == folderId).ToList()); }
+    { List<RemoteItem> page; lock (Items) page = Items.Values.Select(v => v.Item).Where(i => i.ParentId == folderId).ToList(); onPage?.Invoke(page); return Task.FromResult<IReadOnlyList<RemoteItem>>(page); }
 
     public Task<RemoteItem?> GetChildAsync(string driveId, string parentId, string name, CancellationToken ct)
     { lock (Items) return Task.FromResult(Items.Values.Select(v => v.Item).FirstOrDefault(i => i.ParentId == parentId && i.Name == name)); }
