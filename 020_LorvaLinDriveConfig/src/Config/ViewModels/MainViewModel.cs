@@ -326,7 +326,7 @@ public sealed class MainViewModel : ObservableObject
             header.Add($"Ressourcenprofil: {ResourceProfileValues.DisplayName(m.ResourceProfile)} ({Origin("ResourceProfile")}).");
         if (IsFixed("UploadQuietSeconds"))
             header.Add($"Ruhezeit vor dem Hochladen: {m.UploadQuietSeconds} s ({Origin("UploadQuietSeconds")}).");
-        if (IsFixed("VersioningMode") && m.VersioningMode == VersioningMode.Off)
+        if (IsFixed("VersioningMode") && m.VersioningMode == VersioningMode.ReadOnly)
             header.Add("Bibliotheken ohne Versionierung: nur lesen (" + Origin("VersioningMode") + ").");
         if (IsFixed("PerfCountersEnabled") && !m.PerfCountersEnabled)
             header.Add("Leistungsindikatoren ausgeschaltet (" + Origin("PerfCountersEnabled") + ").");
@@ -420,7 +420,7 @@ public sealed class MainViewModel : ObservableObject
                 : string.Join(Environment.NewLine, new[] { $"{ed}: {agent!.License!.EditionSummary}." }
                     .Concat(agent.License.EditionDrives.Where(d => d.Reason is not null).Select(d => $"{d.Letter}: „{d.Name}“ in {ed} {d.State}. {d.Reason}")));
         }
-        foreach (var d in (agent?.License?.EditionDrives ?? []).Where(d => d.State == "nicht eingebunden"))
+        foreach (var d in (agent?.License?.EditionDrives ?? []).Where(d => d.State == "NichtEingebunden"))
             conflicts.Add($"Hinweis: {d.Letter}: „{d.Name}“ wird nicht eingebunden. {d.Reason}");
 
         if (!conflicts.SequenceEqual(Overview.Conflicts))
@@ -525,7 +525,7 @@ public sealed class MainViewModel : ObservableObject
     /// inventing indicator names here.
     public void OpenPerformanceMonitor()
     {
-        try { System.Windows.Clipboard.SetText(@"\CosyTrack.Drive(*)\*"); }
+        try { System.Windows.Clipboard.SetText(@"\LorvaLin.Drive(*)\*"); }
         catch (System.Runtime.InteropServices.COMException) { /* clipboard busy */ }
         try
         {
@@ -542,8 +542,8 @@ public sealed class MainViewModel : ObservableObject
     {
         AgentState.Running => "aktiv",
         AgentState.Starting => "startet",
-        AgentState.WaitingForSignIn => "Anmeldung erforderlich",
-        AgentState.ShuttingDown => "wird beendet",
+        AgentState.LoginRequired => "Anmeldung erforderlich",
+        AgentState.Stopping => "wird beendet",
         _ => "Fehler"
     };
 
@@ -1004,7 +1004,14 @@ public sealed class MainViewModel : ObservableObject
         Log.Message = "Diagnosepaket wird erstellt …";
         try
         {
-            var summary = await DiagnosticPackage.CreateAsync(path, Effective);
+            // Das Paket des Admin-Kits für diesen Benutzer; es entsteht im Zielordner und erhält den gewählten Namen.
+            var steps = new List<string>();
+            var zip = await Task.Run(() => LorvaLin.Drive.AdminKit.DiagnosticPackage.Create(
+                LorvaLin.Drive.AdminKit.DiagnosticSources.ForThisMachine(Environment.ExpandEnvironmentVariables(Effective.Machine.CacheRoot),
+                    System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value),
+                Path.GetDirectoryName(Path.GetFullPath(path))!, steps.Add));
+            File.Move(zip, path, overwrite: true);
+            var summary = "Inhalt: " + string.Join(", ", steps);
             Log.Message = "Diagnosepaket erstellt: " + path + "\n" + summary;
         }
         catch (Exception e)

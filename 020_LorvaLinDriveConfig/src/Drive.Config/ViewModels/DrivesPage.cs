@@ -37,7 +37,7 @@ public sealed class DriveItem : ObservableObject
 			o["DisplayName"] = DisplayName.Trim();
 		}
 
-		o["AccessMode"] = AccessMode == 1 ? nameof(LorvaLin.Drive.Core.Configuration.AccessMode.NurLesen) : nameof(LorvaLin.Drive.Core.Configuration.AccessMode.LesenSchreiben);
+		o["AccessMode"] = AccessMode == 1 ? nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly) : nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadWrite);
 		return o;
 	}
 }
@@ -174,7 +174,7 @@ public sealed class DrivesPage : PageViewModel
 		}
 
 		var issues = new List<string>();
-		if (Policy.ConfigurationLoader.Validate(1, Selected.Letter, Selected.Url, null, Core.Configuration.AccessMode.LesenSchreiben, "Prüfung", issues) is null)
+		if (Policy.ConfigurationLoader.Validate(1, Selected.Letter, Selected.Url, null, Core.Configuration.AccessMode.ReadWrite, "Prüfung", issues) is null)
 		{
 			Message = string.Join(" ", issues).Replace($"Laufwerksplatz 1 (Prüfung): ", "", StringComparison.Ordinal);
 			return;

@@ -17,7 +17,7 @@ public static class AgentClient
         if (Offline) return null;
         try
         {
-            var resp = await PipeClient.SendAsync(new AgentRequest(AgentCommand.Status) { Detail = detail }, TimeSpan.FromSeconds(3));
+            var resp = await PipeClient.SendAsync(new AgentRequest(AgentCommand.GetStatus) { Detail = detail }, TimeSpan.FromSeconds(3));
             return resp.Ok ? resp.Status : null;
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or UnauthorizedAccessException)
@@ -60,7 +60,7 @@ public static class AgentClient
     public static async Task<bool> ReloadAsync()
     {
         if (Offline) return false;
-        try { return (await PipeClient.SendAsync(AgentCommand.Reload, TimeSpan.FromSeconds(5))).Ok; }
+        try { return (await PipeClient.SendAsync(AgentCommand.ReloadConfiguration, TimeSpan.FromSeconds(5))).Ok; }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or UnauthorizedAccessException) { return false; }
     }
 
@@ -115,7 +115,7 @@ public static class AgentClient
     /// <summary>Meldet einen Anmeldefehler als Log-Eintrag an den Agenten. Fire & forget.</summary>
     public static async Task ReportLoginAsync(string text)
     {
-        try { await PipeClient.SendAsync(new AgentRequest(AgentCommand.LogReport) { Text = "Warning|Anmeldung|Einstellungen, " + text }, TimeSpan.FromSeconds(3)); }
+        try { await PipeClient.SendAsync(new AgentRequest(AgentCommand.UiReport) { Text = "Warning|Anmeldung|Einstellungen, " + text }, TimeSpan.FromSeconds(3)); }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException or UnauthorizedAccessException) { }
     }
 

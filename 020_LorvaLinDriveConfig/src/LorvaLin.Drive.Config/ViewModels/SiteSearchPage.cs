@@ -28,8 +28,10 @@ internal static class PreviewRows
         new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(196, 43, 28));
     public static string StateText(TeamEntryState s) => s switch
     {
-        TeamEntryState.Visible => "Angezeigt",
-        TeamEntryState.Hidden => "Ausgeblendet",
+        TeamEntryState.Shown => "Angezeigt",
+        TeamEntryState.HiddenArchived => "Ausgeblendet",
+        TeamEntryState.Filtered => "Gefiltert",
+        TeamEntryState.Duplicate => "Doppelt",
         TeamEntryState.OverLimit => "Über Höchstzahl",
         _ => "Fehler"
     };
@@ -42,7 +44,7 @@ internal static class PreviewRows
         string.IsNullOrEmpty(e.Reason) ? e.Origin
             : (e.Reason == e.Origin || e.Origin.Length == 0 ? e.Reason : e.Reason + " · " + e.Origin),
         e.IsChild,
-        e.State == TeamEntryState.Visible ? Ok : (e.State == TeamEntryState.InError ? Bad : Brushes.Gray));
+        e.State == TeamEntryState.Shown ? Ok : (e.State == TeamEntryState.Error ? Bad : Brushes.Gray));
 }
 
 /// <summary>Website-Suche: Filter, Anzeigename/Buchstabe, Einblenden/Ausblenden über Berechtigung,
@@ -154,7 +156,7 @@ public sealed class SiteSearchPage : PageViewModel
                 + (candidate.SiteSearch.HideWithoutMembership
                     ? $" · davon ohne eigene Mitgliedschaft ausgeblendet: {preview.HiddenWithoutMembership}" : "");
             Message = "Diese Ordner würden auf " + candidate.SiteSearch.Letter + ": entstehen (gleiche Suche, gleiche Filter und gleiche Namen wie im Agent)."
-                + (preview.Overview.Any(o => o.State == TeamEntryState.InError) ? " Rot: Bibliothek nicht auflösbar (Grund in der Zeile)." : "")
+                + (preview.Overview.Any(o => o.State == TeamEntryState.Error) ? " Rot: Bibliothek nicht auflösbar (Grund in der Zeile)." : "")
                 + (candidate.SiteSearch.Enabled ? "" : " Hinweis: Die Website-Suche ist ausgeschaltet; die Vorschau zeigt, was beim Einschalten entstünde.");
         }
         catch (Exception ex)

@@ -75,7 +75,7 @@ public sealed class StuckUploadsPage : CatalogPage
     {
         try
         {
-            var r = await PipeClient.SendAsync(new AgentRequest(AgentCommand.StuckList), TimeSpan.FromSeconds(10));
+            var r = await PipeClient.SendAsync(new AgentRequest(AgentCommand.GetStuckUploads), TimeSpan.FromSeconds(10));
             Rows.Clear();
             ReasonGroups.Clear();
             if (!r.Ok || r.Text is null)
@@ -102,7 +102,7 @@ public sealed class StuckUploadsPage : CatalogPage
         {
             var payload = JsonSerializer.Serialize(new { action, id = Selected?.Id, value }, IpcJson.Options);
             var r = await PipeClient.SendAsync(
-                new AgentRequest(AgentCommand.StuckAct) { Text = payload }, TimeSpan.FromMinutes(2));
+                new AgentRequest(AgentCommand.StuckAction) { Text = payload }, TimeSpan.FromMinutes(2));
             Message = r.Ok ? (r.Text is { Length: > 0 } t && t != "OK" ? t : "Erledigt.") : r.Error ?? "Fehler.";
         }
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException

@@ -279,7 +279,7 @@ internal static class ScreenshotMode
             [(SettingsHive.LocalMachine, key.ToUpperInvariant(), "LogoffUploadSeconds")] = 10,
         });
         MainViewModel model = new(store, registry);
-        model.UseDemo(DemoData.Status(DemoData.Valid, state: OverallState.Ok, stateTag: "Synchron"), Demo);
+        model.UseDemo(DemoData.Status(DemoData.Valid, overall: OverallState.Synchronized, message: "Synchron"), Demo);
         MainWindow window = Open(model);
 
         model.SelectedPage = model.Storage;

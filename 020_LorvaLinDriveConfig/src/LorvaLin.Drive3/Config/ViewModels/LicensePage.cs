@@ -51,7 +51,7 @@ public sealed class LicensePage : PageViewModel
     {
         Registry = registry;
         ImportFileCommand = new RelayCommand(ImportFile);
-        ImportForAllCommand = new AsyncCommand(() => ImportAsync(LicenseScope.Computer), () => Main.CanEditMachine);
+        ImportForAllCommand = new AsyncCommand(() => ImportAsync(LicenseScope.Machine), () => Main.CanEditMachine);
         ImportForMeCommand = new AsyncCommand(() => ImportAsync(LicenseScope.User));
         RefreshCommand = new RelayCommand(() => Refresh(Main.AgentLicense));
         CopyDiagnosticsCommand = new RelayCommand(CopyDiagnostics);
@@ -293,7 +293,7 @@ public sealed class LicensePage : PageViewModel
             Message = "Bitte zuerst einen Lizenzschlüssel einfügen oder eine Lizenzdatei öffnen (der Schlüssel beginnt mit „UBL1.“).";
             return;
         }
-        if (scope == LicenseScope.Computer && !Main.CanEditMachine)
+        if (scope == LicenseScope.Machine && !Main.CanEditMachine)
         {
             Message = ForAllHint;
             return;
