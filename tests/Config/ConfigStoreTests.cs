@@ -1,0 +1,71 @@
+using System.Text.Json.Nodes;
+using LorvaLin.Drive.Config;
+using LorvaLin.Drive.Config.Services;
+using LorvaLin.Drive.Config.ViewModels;
+using LorvaLin.Drive.Policy;
+using LorvaLin.Drive.Tests.Policy;
+
+namespace LorvaLin.Drive.Tests.Config;
+
+/// <summary>The configuration app's files: loading with source and lock, saving with backups.</summary>
+public class ConfigStoreTests
+{
+    private static LocalConfigStore Store()
+    {
+        var dir = Directory.CreateTempSubdirectory("lorvalin-config-").FullName;
+        return new LocalConfigStore(Path.Combine(dir, "machine", "config.json"), Path.Combine(dir, "user", "config.json"));
+    }
+
+    [Fact]
+    public void Loads_machine_and_user_file_and_policy_and_shows_each_value_with_its_source_and_lock()
+    {
+        var store = Store();
+        LocalConfigStore.Write(store.MachinePath, JsonNode.Parse("""{ "CacheQuotaMB": 4096 }""")!);
+        store.WriteUser(JsonNode.Parse("""{ "TeamsAutomatik": { "Enabled": true, "RefreshMinutes": 20 } }""")!.AsObject());
+        var registry = new TestRegistry().Set(SettingsHive.CurrentUser, TestRegistry.Policy + @"\Teams", "DisplayName", "Teams (GPO)");
+
+        var config = store.Loader(registry).Load();
+        var t = config.Teams;
+        // as the Teams page builds its fields
+        var name = new Setting<string>("DisplayName", "Anzeigename", t.DisplayName, t.Sources["DisplayName"], v => JsonValue.Create(v));
+        var refresh = new Setting<string>("RefreshMinutes", "Intervall", t.RefreshMinutes.ToString(), t.Sources["RefreshMinutes"], v => JsonValue.Create(v));
+
+        Assert.Equal((4096, "config.json"), (config.Machine.CacheQuotaMB, config.Machine.Sources["CacheQuotaMB"]));
+        Assert.Equal(("Teams (GPO)", true, false), (name.Value, name.IsLocked, name.IsEditable));
+        Assert.Equal("Von der Organisation festgelegt (Gruppenrichtlinie, Benutzer)", name.SourceText);
+        Assert.Equal(("20", false, true, "lokal (Benutzerkonfiguration)"), (refresh.Value, refresh.IsLocked, refresh.IsEditable, refresh.SourceText));
+
+        refresh.Value = "30";
+        Assert.True(refresh.Changed);
+        refresh.Value = "20";
+        Assert.False(refresh.Changed);
+        // a standard user reads the machine settings but may not change them: read-only, yet not locked
+        refresh.MakeReadOnly();
+        Assert.Equal((false, false), (refresh.IsEditable, refresh.IsLocked));
+    }
+
+    [Fact]
+    public void Saving_writes_config_json_keeps_five_backups_and_leaves_the_file_when_writing_fails()
+    {
+        var store = Store();
+        Assert.Equal((MachineConfigWriter.Result.Saved, ""), MachineConfigWriter.Write(store, new JsonObject { ["CacheQuotaMB"] = 1024 }));
+        var folder = Path.GetDirectoryName(store.MachinePath)!;
+        for (var i = 0; i < 6; i++) File.WriteAllText(store.MachinePath + $".2020010{i}-000000.bak", "alt");
+
+        Assert.Equal(MachineConfigWriter.Result.Saved, MachineConfigWriter.Write(store, new JsonObject { ["CacheQuotaMB"] = 2048 }).result);
+
+        Assert.Equal(2048, (int)store.ReadMachine()["CacheQuotaMB"]!);
+        var backups = Directory.GetFiles(folder, "config.json.*.bak");
+        Assert.Equal(5, backups.Length);
+        Assert.Contains(backups, b => File.ReadAllText(b).Contains("1024"));
+        Assert.DoesNotContain(backups, b => b.Contains("20200100") || b.Contains("20200101"));
+
+        // the new file cannot be written: the previous one stays as it was
+        Directory.CreateDirectory(store.MachinePath + ".neu");
+        Assert.NotEqual(MachineConfigWriter.Result.Saved, MachineConfigWriter.Write(store, new JsonObject()).result);
+        Assert.Equal(2048, (int)store.ReadMachine()["CacheQuotaMB"]!);
+
+        File.WriteAllText(store.MachinePath, "{ kaputt");
+        Assert.Contains(store.MachinePath, Assert.Throws<InvalidDataException>(store.ReadMachine).Message);
+    }
+}
