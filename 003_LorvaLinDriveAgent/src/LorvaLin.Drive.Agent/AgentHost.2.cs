@@ -3,17 +3,11 @@ using System.Text.RegularExpressions;
 using LorvaLin.Drive.Agent;
 using LorvaLin.Drive.Core;
 using LorvaLin.Drive.Core.Configuration;
-using LorvaLin.Drive.Core.Contracts;
-using LorvaLin.Drive.Core.Drives;
 using LorvaLin.Drive.Core.Logging;
 using LorvaLin.Drive.Core.Remote;
 using LorvaLin.Drive.Core.Storage;
-using LorvaLin.Drive.Core.Standort;
-using LorvaLin.Drive.Core.Updates;
 using LorvaLin.Drive.FileSystem;
-using LorvaLin.Drive.FileSystem.Mount;
 using LorvaLin.Drive.FileSystem.Persistence;
-using LorvaLin.Drive.FileSystem.SharingViolation;
 using LorvaLin.Drive.FileSystem.Write;
 using LorvaLin.Drive.Ipc;
 using LorvaLin.Drive.Logging;
@@ -41,7 +35,7 @@ internal sealed partial class AgentHost : IDisposable
         var gate = LicensePermissions.For(state);
         var now = DateTimeOffset.UtcNow;
         var limited = EditionDrives.LimitedEditionName(state, now);
-        var editionSettings = EditionSettings.Read(new WindowsRegistryReader());
+        var editionSettings = EditionSettings.Read(_registry);
         return new LicenseDto
         {
             LimitedEdition = limited,
@@ -49,8 +43,7 @@ internal sealed partial class AgentHost : IDisposable
             EditionSummary = limited is null || _editionPlan.Count == 0 ? null : EditionDrives.Summary(_editionPlan),
             EditionDrives = limited is null
                 ? []
-                : _editionPlan.Select(d => new EditionDriveDto(d.Drive.Letter, d.Drive.Name, d.Drive.Identity,
-                    d.Counted, d.Selectable, EditionState(d), d.ReasonText)).ToList(),
+                : EditionDriveDtos(),
             SupportNote = limited is null ? null
                 : $"{limited}: kein Herstellersupport, Dokumentation unter {editionSettings.DocsUrl}",
             UpgradeUrl = limited is null ? null : editionSettings.UpgradeUrl,
@@ -89,15 +82,15 @@ internal sealed partial class AgentHost : IDisposable
         {
             var text = $"Eingestellt ist „{LoginMethodText.DisplayName(m.LoginMethod)}“; auf diesem "
                        + "Mehrbenutzer-Host meldet sich LorvaLin.Drive nur im Browser an.";
-            _log?.Warn(LogCategory.Auth, "Anmeldemethode", text, corr);
-            Ops.Write(OperationsEvent.WamEingestelltAufMehrbenutzerhost, LogSeverity.Warning, text);
+            _log?.Warn(LogCategory.Authentication, "Anmeldemethode", text, corr);
+            Ops.Write(OperationsEvent.WamPolicyIgnored, LogSeverity.Warning, text);
         }
         if (!sharedHost) return; // die Bereinigung gilt nur Mehrbenutzer-Hosts
         AadJoinState state;
         try { state = JoinProbe.Query(); }
         catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception)
         {
-            _log?.Warn(LogCategory.Auth, "Entra-Registrierung",
+            _log?.Warn(LogCategory.Authentication, "Entra-Registrierung",
                 "Abfrage der Entra-Bindung nicht möglich: " + ex.Message, corr);
             return;
         }
@@ -107,8 +100,8 @@ internal sealed partial class AgentHost : IDisposable
             var text = "Das Konto des Benutzers ist auf diesem Mehrbenutzer-Host in Entra ID registriert (Tenant "
                        + $"{EventText.Hash(state.TenantId)}). Das kann die gemeinsame Office-Aktivierung "
                        + "stören; Bereinigung siehe ANMELDUNG-TERMINALSERVER.md. Nicht automatisch entfernt.";
-            _log?.Warn(LogCategory.Auth, "Entra-Registrierung", text, corr);
-            Ops.Write(OperationsEvent.EntraWorkplaceArbeitsplatzregistrierung, LogSeverity.Warning, text);
+            _log?.Warn(LogCategory.Authentication, "Entra-Registrierung", text, corr);
+            Ops.Write(OperationsEvent.WorkplaceJoinOnSharedHost, LogSeverity.Warning, text);
             var notice = Path.Combine(UserPaths.TokenCacheDirectory, WorkplaceNoticeMarker);
             if (!File.Exists(notice))
             {
@@ -125,10 +118,10 @@ internal sealed partial class AgentHost : IDisposable
         }
         if (AadJoinRules.HybridJoinFailed(state))
         {
-            _log?.Warn(LogCategory.Auth, "Entra-Registrierung",
+            _log?.Warn(LogCategory.Authentication, "Entra-Registrierung",
                 "Der Host ist Domänenmitglied und für Hybrid Join eingerichtet, aber nicht in Entra ID "
                 + "eingebunden (dsregcmd /status als Administrator prüfen).", corr);
-            Ops.Write(OperationsEvent.EntraHybridJoinFehlgeschlagen, LogSeverity.Warning,
+            Ops.Write(OperationsEvent.HybridJoinFailed, LogSeverity.Warning,
                 "Der Host ist Domänenmitglied und für Hybrid Join eingerichtet, aber nicht in Entra ID "
                 + "eingebunden (dsregcmd /status als Administrator prüfen).");
         }
@@ -199,7 +192,7 @@ internal sealed partial class AgentHost : IDisposable
         if (lines.Count == 0)
             lines.Add(letter is null ? "Keine automatisch ermittelten Laufwerke eingebunden."
                 : $"Laufwerk {letter}: nicht eingebunden.");
-        _log?.Info(LogCategory.Driver, "Zuordnungen aktualisieren", string.Join(" ", lines));
+        _log?.Info(LogCategory.Mount, "Zuordnungen aktualisieren", string.Join(" ", lines));
         return string.Join(Environment.NewLine, lines);
     }
 
@@ -264,8 +257,8 @@ internal sealed partial class AgentHost : IDisposable
         var text = $"Das Cache-Stammverzeichnis „{root.Expanded}“ ist nicht verwendbar ({root.Reason}). "
                    + $"LorvaLin.Drive verwendet stattdessen {_effectiveCacheRoot}. Bitte die Einstellung "
                    + "„Cache-Stammverzeichnis“ auf einen lokalen NTFS-Datenträger ändern.";
-        _log?.Warn(LogCategory.Driver, "Cache-Stammverzeichnis", text, corr);
-        Ops.Write(OperationsEvent.CacheStammordnerNichtVerwendbar, LogSeverity.Warning,
+        _log?.Warn(LogCategory.Mount, "Cache-Stammverzeichnis", text, corr);
+        Ops.Write(OperationsEvent.CacheRootFallback, LogSeverity.Warning,
             $"Grund: {root.Reason}. Herkunft der Einstellung: {_config?.Machine.Sources.GetValueOrDefault("CacheRoot", "Standard")}. "
             + "Ausweichort: %ProgramData%\\LorvaLin.Drive\\Users.");
         _notices.Add(NoticeKind.Info, "LorvaLin.Drive – Cache-Verzeichnis",
@@ -284,26 +277,19 @@ internal sealed partial class AgentHost : IDisposable
         _storage = StorageEnvironment.Detect(_probe);
         var layout = StorageLayout.For(_paths!, _storage);
         var placement = m.UnsentPlacement == 1
-            ? UnsentPlacement.LocalOnly : UnsentPlacement.PlacementDefault;
+            ? UnsentPlacement.HostOnly : UnsentPlacement.ProfileWithOverflow;
         var limitBytes = m.UnsentProfileMaxMB * 1024L * 1024L;
         // Caches anderer Windows-Konten (REQ-228) und Erreichbarkeit des eingestellten Stammordners (REQ-246).
         var (alternates, unreachable) = OtherOverflows(_paths!.Sid);
         StagingStore BuildStore(StorageLayout l) =>
-            StagingStore.Build(l.JournalDatabase, l.WriteRoot, () => _probe!.IsDemandHydrated(l.WriteRoot),
-                _log, placementDefault: placement,
-                overflowRoot: l.Mode == StorageMode.Normal
-                    && !string.Equals(l.HostRoot, _paths!.WriteRoot, StringComparison.OrdinalIgnoreCase)
-                        ? _paths!.WriteRoot : null,
+            StagingStore.Build(l.WriteRoot, () => _probe!.IsDemandHydrated(l.WriteRoot),
+                placementDefault: placement,
+                overflowRoot: l.Mode == StorageMode.Profile
+                    && !string.Equals(l.WriteRoot, l.HostUnsentDirectory, StringComparison.OrdinalIgnoreCase)
+                        ? l.HostUnsentDirectory : null,
                 policyLimitBytes: limitBytes,
-                durabilityNotice: $"Der Cache-Datenträger ({Path.GetPathRoot(l.HostRoot)!.TrimEnd('\\')}) meldet einen "
-                                  + "volatilen Schreibcache ohne Stromausfallschutz; die Antwort auf „geschrieben“ ist demnach "
-                                  + "nicht crash-sicher. Bitte die IT informieren (deviceaudit.exe erhöht auf Wunsch LORVALIN.EXE "
-                                  + $"am Sektor {_probe!.ProbeWriteCacheEnablement(l.HostRoot).Sector} den Sync-Anforderungsfaktor).",
                 alternateCacheRoots: alternates,
-                unreachableCacheRoot: unreachable,
-                // v0.26: atomare Drainsicherung + Eröffnungsprobe (Stromausfallgarantie; OB 15.17).
-                // Enthaltene ungesendete an einen FREMDEN C:-Agenten übernommen (OB 15.28).
-                indexVariants: l.SupportsCrashGuarantee ? PersistedIndexVariants.Load(l.IndexVariantsFile) : null);
+                unreachableCacheRoot: unreachable);
         var staging = BuildStore(layout);
         if (owner && JournalMigration.Needed(layout))
         {
@@ -318,11 +304,11 @@ internal sealed partial class AgentHost : IDisposable
                            + "die Übernahme beim nächsten Start erneut.";
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.Write, Severity = LogSeverity.Error,
+                    Category = LogCategory.Journal, Severity = LogSeverity.Error,
                     Operation = "Journal übernehmen", Result = "Fehlgeschlagen",
                     Message = text, CorrelationId = corr
                 });
-                Ops.Write(OperationsEvent.UebernahmeAbgebrochenAlteDatenUnveraendert, LogSeverity.Error,
+                Ops.Write(OperationsEvent.MigrationFailed, LogSeverity.Error,
                     "Übernahme abgebrochen, alte Daten unverändert, Rückfall auf den bisherigen Ort. "
                     + "Fehler: " + Anonymize(migration.Error!));
                 _notices.Add(NoticeKind.Info, "LorvaLin.Drive – Übernahme verschoben",
@@ -343,11 +329,11 @@ internal sealed partial class AgentHost : IDisposable
                            + "(journal.db.migriert-0.7, write\\).";
                 _log.Write(new LogEntry
                 {
-                    Category = LogCategory.Write, Severity = LogSeverity.Information,
+                    Category = LogCategory.Journal, Severity = LogSeverity.Info,
                     Operation = "Journal übernehmen", Result = "OK", Message = text,
                     CorrelationId = corr
                 });
-                Ops.Write(OperationsEvent.JournalOhneSchreibRueckstandUebernommen, LogSeverity.Information,
+                Ops.Write(OperationsEvent.MigrationCompleted, LogSeverity.Info,
                     $"Übernahme abgeschlossen ({migration.Entries} Einträge, {migration.Contents} Inhalte, "
                     + $"davon ohne Inhalt schon vorher: {migration.MissingContents}).",
                     migration.Entries, migration.Bytes);
@@ -356,18 +342,18 @@ internal sealed partial class AgentHost : IDisposable
         _layout = layout;
         _staging = staging;
         // Hinweis, sobald neue Arbeit in den Überlauf ausweicht.
-        _staging.Overflowed += (drive, free) =>
+        _staging.Overflowed += (used, limit) =>
         {
-            _log.Info(LogCategory.Write, "Überlauf",
-                $"{drive} hat nur noch {free} Byte frei – neue Ablösestränge und Inhalte werden auf "
+            _log.Info(LogCategory.Journal, "Überlauf",
+                $"Das Profil belegt {used} von höchstens {limit} Byte – neue Ablösestränge und Inhalte werden auf "
                 + $"{_layout!.Shadow!.WriteRoot} gehalten; die bestätigten Ablösestränge bleiben in {_layout.WriteRoot} "
                 + $"und werden automatisch zurückgeführt.");
-            Ops.Write(OperationsEvent.ImLorvaLinUeberlaufOrdnerNeueArbeitAufCDrive, LogSeverity.Warning,
-                $"Im LorvaLin.Drive-Überlauf-Ordner. {drive} hat nur noch {free} Byte frei – neue "
+            Ops.Write(OperationsEvent.UnsentOverflowToHost, LogSeverity.Warning,
+                $"Im LorvaLin.Drive-Überlauf-Ordner. Das Profil belegt {used} von höchstens {limit} Byte – neue "
                 + $"Ablösestränge und Inhalte werden auf {_layout!.Shadow!.WriteRoot} gehalten. Unverzüglichen "
                 + "Ablauf: die in Backup-Standort sind ganz besonders gefährdet (REQ-174). Die bestätigten "
                 + $"Ablösestränge bleiben in {_layout.WriteRoot} und werden automatisch zurückgeführt.",
-                freeBytes: free);
+                bytes: used);
         };
         if (owner)
             try
@@ -376,7 +362,7 @@ internal sealed partial class AgentHost : IDisposable
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or SqliteException)
             {
-                _log!.Error(LogCategory.Write, "Journal anlegen",
+                _log!.Error(LogCategory.Journal, "Journal anlegen",
                     $"Das Journal {layout.JournalDatabase} lässt sich nicht anlegen.", ex, corr);
             }
         ReportStorage(m, corr);

@@ -38,7 +38,7 @@ internal sealed partial class AgentHost : IDisposable
             string text = $"Abmeldung mit {plan.Count} offenen Einträgen ({plan.Bytes / (1024.0 * 1024):N1} MB), "
                         + $"geschätzte Restdauer {plan.Estimate.TotalSeconds:N0} s, Frist {logoff.Limit.TotalSeconds:N0} s: "
                         + (plan.Wait ? "wird fertig hochgeladen" : "Journal wird geschlossen, Rest folgt beim nächsten Start") + ".";
-            _log?.Info(LogCategory.Service, "Abmeldung eingeleitet", text);
+            _log?.Info(LogCategory.AgentLifecycle, "Abmeldung eingeleitet", text);
             Ops.Write(OperationsEvent.LogoffStarted, LogSeverity.Info, text, plan.Count, plan.Bytes);
 
             if (plan.Wait)
@@ -51,7 +51,7 @@ internal sealed partial class AgentHost : IDisposable
 
                 var (outcome, actual) = logoff.RunAsync(plan, CancellationToken.None).GetAwaiter().GetResult();
                 string verdict = $"Abmeldung {actual.TotalSeconds:N0} s aufgehalten, Ergebnis: {LogoffCoordinator.Describe(outcome)}.";
-                _log?.Info(LogCategory.Service, "Abmeldung aufgehalten", verdict);
+                _log?.Info(LogCategory.AgentLifecycle, "Abmeldung aufgehalten", verdict);
                 Ops.Write(OperationsEvent.LogoffFinished, LogSeverity.Info, verdict, _uploads?.Uploadable().Item1);
                 TryDelete(LogoffMarker!);
             }
@@ -88,7 +88,7 @@ internal sealed partial class AgentHost : IDisposable
         bool apply = !string.Equals(request.Text, "check", StringComparison.OrdinalIgnoreCase);
         if (dto.Accepted && apply && !_shutdown.Task.IsCompleted)
         {
-            _log?.Info(LogCategory.Service, "Beenden für Update", dto.Reason);
+            _log?.Info(LogCategory.AgentLifecycle, "Beenden für Update", dto.Reason);
             _eventLog.Write(1800, LogSeverity.Info, $"Der LorvaLin.Drive-Agent (Sitzung {_sessionId}) wird für ein Update beendet. {dto.Reason}");
             _ = Task.Run(StopForUpdateAsync);
         }
@@ -104,12 +104,12 @@ internal sealed partial class AgentHost : IDisposable
             if (plan.Count > 0 && plan.Wait)
             {
                 var (outcome, actual) = await logoff.RunAsync(plan, CancellationToken.None).ConfigureAwait(false);
-                _log?.Info(LogCategory.Service, "Beenden für Update", $"{actual.TotalSeconds:N0} s hochgeladen, Ergebnis: {LogoffCoordinator.Describe(outcome)}.");
+                _log?.Info(LogCategory.AgentLifecycle, "Beenden für Update", $"{actual.TotalSeconds:N0} s hochgeladen, Ergebnis: {LogoffCoordinator.Describe(outcome)}.");
             }
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or OperationCanceledException)
         {
-            _log?.Warn(LogCategory.Service, "Beenden für Update", "Hochladen vor dem Beenden abgebrochen ("
+            _log?.Warn(LogCategory.AgentLifecycle, "Beenden für Update", "Hochladen vor dem Beenden abgebrochen ("
                 + ex.Message + "); der Rest bleibt im Journal.");
         }
         _shutdown.TrySetResult();

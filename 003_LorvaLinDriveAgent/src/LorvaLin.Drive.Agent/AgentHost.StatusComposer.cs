@@ -1,7 +1,9 @@
 using System.Globalization;
+using LorvaLin.Drive.Core;
 using LorvaLin.Drive.Core.Configuration;
 using LorvaLin.Drive.FileSystem;
 using LorvaLin.Drive.Ipc;
+using LorvaLin.Drive.Policy;
 
 namespace LorvaLin.Drive.Agent;
 
@@ -16,20 +18,20 @@ internal sealed partial class AgentHost
             Kind = x.Status.Kind,
             State = x.Status.State switch
             {
-                DriveState.Waiting => "Wartet",
-                DriveState.Mounting => "Wird aufgelöst",
-                DriveState.LoadingTree => "Lädt Verzeichnis",
+                DriveState.Pending => "Wartet",
+                DriveState.Resolving => "Wird aufgelöst",
+                DriveState.Syncing => "Lädt Verzeichnis",
                 DriveState.Mounted => "Eingebunden",
-                DriveState.Unavailable => "Keine Verbindung",
+                DriveState.Offline => "Keine Verbindung",
                 DriveState.Error => "Fehler",
-                DriveState.NotMounted => "Nicht eingebunden",
+                DriveState.Skipped => "Nicht eingebunden",
                 _ => "Ausgehängt"
             },
             Message = x.Status.Message,
             Url = x.Status.Url,
             WebUrl = x.Status.WebUrl,
             AccessMode = x.Session.WriteEnabled || x.Status.State != DriveState.Mounted &&
-                x.Status.AccessMode == AccessMode.Editable && (_services?.AllowWrite ?? false)
+                x.Status.AccessMode == AccessMode.ReadWrite && (_services?.AllowWrite ?? false)
                     ? "LesenSchreiben" : "NurLesen",
             VersioningEnabled = x.Status.VersioningEnabled,
             LastSyncUtc = x.Status.LastSyncUtc,
@@ -41,59 +43,51 @@ internal sealed partial class AgentHost
                 : [],
             MarkedForRemoval = x.Status.MarkedForRemoval,
             IsMounted = x.Status.State == DriveState.Mounted ||
-                (x.Status.State == DriveState.Unavailable && !x.Session.NeedsRetry),
+                (x.Status.State == DriveState.Offline && !x.Session.NeedsRetry),
             IsError = x.Status.State == DriveState.Error,
             PendingUploads = x.Session.PendingUploads,
             Hint = x.Status.Hint,
             EditionNote = EditionNoteFor(x.Session.ConfigKey),
         }).ToList();
 
-        var overall = drives.Count == 0 ? OverallState.Stopped :
+        var overall = drives.Count == 0 ? (_state == AgentState.Error ? OverallState.Error : _state == AgentState.Running ? OverallState.Synchronized : OverallState.Loading) :
             drives.Any(d => d.IsError) ? OverallState.Error :
-            drives.Any(d => d.State == "Keine Verbindung") ? OverallState.Offline :
-            drives.All(d => d.IsMounted) ? OverallState.Running : OverallState.Partial;
+            drives.Any(d => d.State == "Keine Verbindung") ? OverallState.NoConnection :
+            drives.All(d => d.IsMounted) ? OverallState.Synchronized : OverallState.Loading;
 
-        AgentState state = overall switch
+        AgentState state = _state != AgentState.Running ? _state : overall switch
         {
-            OverallState.Running => AgentState.Running,
-            OverallState.Partial => AgentState.PartiallyRunning,
+            OverallState.Synchronized => AgentState.Running,
+            OverallState.Loading => AgentState.Running,
             _ => drives.Any(d => d.PendingUploads > 0) ? AgentState.Running : AgentState.Error
         };
+        var (pendingCount, pendingBytes) = _uploads?.Uploadable() ?? (0, 0L);
+        var activity = BuildActivity();
 
-        return new AgentStatus(state, overall, 0, drives, _conflicts.RecentByTime(200),
-            _operations.LastHundred().Select(o => new OperationDto(o.TimeUtc, o.Path, o.Operation, o.Result, o.Version,
-                o.DurationMs, o.CorrelationId, o.IsError)).ToList(),
-            _identity, _corr, _conflicts.Count, PurgeWarnings: [], paths: _paths,
-            startup: Elevation.StartupMode(_service?.Configuration.StartWithWindows ?? false),
-            mountMode: Elevation.MountMode(Elevation.Role(),
-                Elevation.MountUnderProfile(autoMount: _service?.Configuration.AutoMountOnLogon == true,
-                                            profileDows: _service?.Configuration.ProfileDows == true)),
-            skippedItems: RecentSkips(), editionDrives: EditionDrives(), editionIssue: EditionIssue(),
-            features: FeatureTexts(_license?.Value.Features ?? [], DateTimeOffset.UtcNow),
-            writeGate: Gate().Uploads ? WriteGateUploads.Open :
-                Gate().Reason is null ? WriteGateUploads.NotYetChecked : WriteGateUploads.Refused,
-            writeGateReason: Gate().Reason,
-            permissions: _license?.Value.Permissions,
-            licenseCheck: _license?.State,
-            licenseCheckError: _license?.Error,
-            testMode: _license?.Value.TestMode == true,
-            lastLicenseReport: _lastReport,
-            licensePath: _license?.File.Path,
-            backlog: Backlog().Select(b => new BacklogDto(b.LocalPath, b.Drive, b.Operation, b.Bytes, b.Reason,
-                b.Attempts, b.SinceUtc, b.NextAttemptUtc, b.Error)).ToList(),
-            notices: _notices.Since(_noticeSeenThrough).Select(n => new NoticeDto(
+        return new AgentStatus(state, overall, Environment.ProcessId, drives, ProductInfo.Version, _message,
+            _tokens?.Upn, _config?.Machine.ClientId, _config?.Machine.TenantId, _startedUtc,
+            pendingCount, pendingBytes, activity.Backlog.Select(b => (DateTime?)b.SinceUtc).Min(),
+            activity.Backlog.Count(b => b.Reason.StartsWith("Keine Verbindung", StringComparison.Ordinal)), activity.Backlog.Count(b => b.Error is not null),
+            activity.Transfers.Count, CacheBudgetBytes: _cache?.QuotaBytes ?? 0, UnsentBytes: _capacity?.UnsentBytes ?? 0,
+            LogDatabase: _paths?.LogDatabase, BackupDirectory: _paths?.BackupDirectory,
+            License: BuildLicenseDto(),
+            Activity: activity,
+            Performance: _perf?.Snapshot,
+            Notices: _notices.Recent().Select(n => new NoticeDto(
                 n.Id, n.TimeUtc, n.Kind.ToString(), n.Title, n.Message, n.Path)).ToList(),
-            activeMapping: _service?.ActiveMapping,
-            restartPending: _service?.RestartPending == true,
-            searchNoMatch: detail ? CurrentSearchSummary(_usersInternalDrive) : [],
-            statusLanguage: FileSystem.StatusFrame.Language,
-            shareHost: _writeGate?.Result?.ShareHost ?? PrefixStamp.ResolveHost(),
-            backupsLocked: _service?.Configuration.BackupsLocked ?? false);
+            Uploads: (_uploads?.Pending() ?? []).Select(u => new PendingUploadDto(u.LocalPath, u.Operation, u.State, u.SinceUtc, u.Error)).ToList(),
+            Backups: RecentBackups(),
+            Settings: detail && _config is { } c
+                ? SettingCatalog.All.Select(d => new SettingDto(d.Page, d.Label, SettingText(d, c.Machine),
+                    c.Machine.Sources.GetValueOrDefault(d.Key, "Standard"))).ToList()
+                : [],
+            Warnings: _warnings,
+            RestartPending: _restartPending);
     }
 
-    private List<EditionDriveDto> EditionDrives()
+    private List<EditionDriveDto> EditionDriveDtos()
     {
-        return _editionDecisions.Select(d => new EditionDriveDto(d.Drive.Letter, d.Drive.Name, d.Drive.Identity, d.Counted, d.Selectable,
+        return _editionPlan.Select(d => new EditionDriveDto(d.Drive.Letter, d.Drive.Name, d.Drive.Identity, d.Counted, d.Selectable,
             EditionState(d), d.ReasonText)).ToList();
 
         static string EditionState(Core.Licensing.EditionDriveDecision d) =>

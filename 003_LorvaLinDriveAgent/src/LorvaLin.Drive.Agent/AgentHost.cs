@@ -1,23 +1,15 @@
 using System.Security;
 using System.Text.Json;
-using LorvaLin.Drive.Core.Auth;
 using LorvaLin.Drive.Core.Configuration;
-using LorvaLin.Drive.Core.DeviceActivation;
-using LorvaLin.Drive.Core.Health;
 using LorvaLin.Drive.Core.Logging;
-using LorvaLin.Drive.Core.Updates;
 using LorvaLin.Drive.FileSystem;
 using LorvaLin.Drive.FileSystem.Write;
 using LorvaLin.Drive.Ipc;
 using LorvaLin.Drive.Logging;
 using LorvaLin.Drive.Policy;
 using LorvaLin.Drive.SharePoint;
-using LorvaLin.Drive.SharePoint.Auth;
 using LorvaLin.Drive.Core;
-using LorvaLin.Drive.Core.DataLocationPolicy;
 using LorvaLin.Drive.Core.Licensing;
-using LorvaLin.Drive.Core.Licensing.Cbfs;
-using LorvaLin.Drive.Core.Policy;
 using LorvaLin.Drive.Core.Storage;
 
 namespace LorvaLin.Drive.Agent;
@@ -35,7 +27,7 @@ internal sealed partial class AgentHost : IDisposable
         ApplyLicenseWriteBlock(state, corr);
         if (_licenseError is not null)
         {
-            _log?.Warn(LogCategory.Lifecycle, "Lizenz", _licenseError, correlationId: corr);
+            _log?.Warn(LogCategory.AgentLifecycle, "Lizenz", _licenseError, correlationId: corr);
             _licenseError = null;
         }
         var key = $"{state.Status}|{state.KeyProblem}|{state.Subject?.Key}|{string.Join(",", state.Ignored)}";
@@ -48,61 +40,61 @@ internal sealed partial class AgentHost : IDisposable
         var offers = LicensePermissions.AllowsNewDrives(state.Status);
         var message = $"Benutzerlizenz: {state.StatusText}. {state.Message}"
             + (state.Seats is { } seats ? $" Lizenzierte Named User: {seats}." : "");
-        if (offers) _log?.Info(LogCategory.Lifecycle, "Lizenz", message, correlationId: corr);
-        else _log?.Warn(LogCategory.Lifecycle, "Lizenz", message, correlationId: corr);
+        if (offers) _log?.Info(LogCategory.AgentLifecycle, "Lizenz", message, correlationId: corr);
+        else _log?.Warn(LogCategory.AgentLifecycle, "Lizenz", message, correlationId: corr);
         if (changed && state.Ignored.Count > 0)
-            _log?.Info(LogCategory.Lifecycle, "Lizenz",
+            _log?.Info(LogCategory.AgentLifecycle, "Lizenz",
                 "Die Lizenz enthält Angaben, die diese Version nicht kennt; sie werden ignoriert: " + string.Join(", ", state.Ignored) + ".", correlationId: corr);
         if (changed)
-            Ops.Write(OperationsEvent.AppLicenseChange, offers ? LogSeverity.Info : LogSeverity.Warning,
-                $"{state.Status} ({state.StatusText}). {state.Message}", daysLeft: state.DaysLeft);
+            Ops.Write(OperationsEvent.LicenseStatus, offers ? LogSeverity.Info : LogSeverity.Warning,
+                $"{state.Status} ({state.StatusText}). {state.Message}", count: state.DaysLeft);
 
-        var settings = EditionSettings.Read(new WindowsRegistryReader());
+        var settings = EditionSettings.Read(_registry);
         var now = DateTimeOffset.UtcNow;
         var limitedEdition = EditionDrives.LimitedEditionName(state, now);
         if (limitedEdition is not null && changed && offers)
-            Ops.Write(OperationsEvent.AppEditionFallback, LogSeverity.Info,
-                $"{limitedEdition}: {EditionDrives.LimitsText(state, now)}", daysLeft: state.DaysLeft);
-        if (limitedEdition is not null && changed && state.Status == LicenseStatus.MalformedKey)
-            Ops.Write(OperationsEvent.AppEditionFallbackBlocked, LogSeverity.Warning,
-                $"{limitedEdition}: {state.Message}", daysLeft: state.DaysLeft);
+            Ops.Write(OperationsEvent.EditionActive, LogSeverity.Info,
+                $"{limitedEdition}: {EditionDrives.LimitsText(state, now)}", count: state.DaysLeft);
+        if (limitedEdition is not null && changed && state.Status == LicenseStatus.Invalid)
+            Ops.Write(OperationsEvent.EditionFallbackBlocked, LogSeverity.Warning,
+                $"{limitedEdition}: {state.Message}", count: state.DaysLeft);
 
-        var days = state.Status is LicenseStatus.TrialDaysLeft or LicenseStatus.TrialEnded or LicenseStatus.DeviceLimitReached
-                   || (state.Status == LicenseStatus.TrialRunningDays && state.DaysLeft <= 7);
+        var days = state.Status is LicenseStatus.TrialGrace or LicenseStatus.TrialExpired or LicenseStatus.Exceeded
+                   || (state.Status == LicenseStatus.Trial && state.DaysLeft <= 7);
         if (days)
         {
-            Ops.Write(limitedEdition is not null ? OperationsEvent.AppEditionFallback : OperationsEvent.AppTrialExpiring,
-                LogSeverity.Warning, (limitedEdition is not null ? limitedEdition + ", " : "") + state.StatusText + ": " + state.Message, daysLeft: state.DaysLeft);
+            Ops.Write(limitedEdition is not null ? OperationsEvent.EditionActive : OperationsEvent.LicenseExpiring,
+                LogSeverity.Warning, (limitedEdition is not null ? limitedEdition + ", " : "") + state.StatusText + ": " + state.Message, count: state.DaysLeft);
             _notices.Add(NoticeKind.License,
-                state.Status == LicenseStatus.TrialRunningDays
+                state.Status == LicenseStatus.Trial
                     ? "LorvaLin.Drive – Testzeitraum endet bald"
-                    : state.Status == LicenseStatus.TrialEnded ? "LorvaLin.Drive – Testzeitraum abgelaufen"
+                    : state.Status == LicenseStatus.TrialExpired ? "LorvaLin.Drive – Testzeitraum abgelaufen"
                     : limitedEdition is not null ? "LorvaLin.Drive " + limitedEdition + " – Lizenz" : "LorvaLin.Drive – Lizenz",
                 limitedEdition is null
                     ? state.Message + (OfferText(state, settings) is { } due ? $" {due} {settings.RequestUrl}" : "")
                     : state.Message + " Verlängern: " + settings.RequestUrl,
-                correlationId: corr);
+                correlation: corr);
         }
 
         if (!offers)
         {
             var permissions = LicensePermissions.For(state);
             if (changed)
-                Ops.Write(OperationsEvent.AppLicenseWriteBlocked, LogSeverity.Warning,
+                Ops.Write(OperationsEvent.LicenseBlocksNewDrives, LogSeverity.Warning,
                     $"{state.Status} ({state.StatusText}).{(permissions.NewChanges ? "" : " Neue Änderungen sind gesperrt, Lesen und Hochladen ungesendeter Inhalte nicht.")}");
             var due = OfferText(state, settings) is { } d ? " " + d + " " + settings.RequestUrl : "";
             if (permissions.NewChanges)
                 _notices.Add(NoticeKind.License, "LorvaLin.Drive – Lizenz",
-                    permissions.Notice + " " + state.Message + due, correlationId: corr);
+                    permissions.Notice + " " + state.Message + due, correlation: corr);
             else
-                _notices.Add(NoticeKind.License, "LorvaLin.Drive – Lizenz abgelaufen", permissions.Notice + due, correlationId: corr);
+                _notices.Add(NoticeKind.License, "LorvaLin.Drive – Lizenz abgelaufen", permissions.Notice + due, correlation: corr);
         }
 
         if (state.KeyProblem is not null && changed)
         {
-            Ops.Write(OperationsEvent.AppLicenseKeyInvalid, LogSeverity.Warning, Anonymize(state.KeyProblem));
-            _log?.Warn(LogCategory.Lifecycle, "Lizenz", state.KeyProblem, correlationId: corr);
-            _notices.Add(NoticeKind.License, "LorvaLin.Drive – Lizenzschlüssel", state.KeyProblem, correlationId: corr);
+            Ops.Write(OperationsEvent.LicenseKeyProblem, LogSeverity.Warning, Anonymize(state.KeyProblem));
+            _log?.Warn(LogCategory.AgentLifecycle, "Lizenz", state.KeyProblem, correlationId: corr);
+            _notices.Add(NoticeKind.License, "LorvaLin.Drive – Lizenzschlüssel", state.KeyProblem, correlation: corr);
         }
     }
 
@@ -117,8 +109,8 @@ internal sealed partial class AgentHost : IDisposable
             : "Lizenz abgelaufen – Dateien können gelesen, aber nicht geändert werden. Bitte wenden Sie sich an Ihre IT.";
         if (reason == _services.LicenseWriteBlock) return;
         _services.LicenseWriteBlock = reason;
-        if (reason is not null) _log?.Warn(LogCategory.Lifecycle, "Lizenz", "Neue Änderungen sind gesperrt (" + s.StatusText + "). Die Laufwerke bleiben eingebunden und lesbar; bereits gespeicherte Änderungen werden weiter hochgeladen.", correlationId: corr);
-        else _log?.Info(LogCategory.Lifecycle, "Lizenz", "Neue Änderungen sind wieder erlaubt (" + s.StatusText + ").", correlationId: corr);
+        if (reason is not null) _log?.Warn(LogCategory.AgentLifecycle, "Lizenz", "Neue Änderungen sind gesperrt (" + s.StatusText + "). Die Laufwerke bleiben eingebunden und lesbar; bereits gespeicherte Änderungen werden weiter hochgeladen.", correlationId: corr);
+        else _log?.Info(LogCategory.AgentLifecycle, "Lizenz", "Neue Änderungen sind wieder erlaubt (" + s.StatusText + ").", correlationId: corr);
     }
 
     /// <summary>Welche Einträge aus noch nicht hochgeladenen Sammelaufträgen ein eingebundenes Laufwerk noch zeigt.</summary>
@@ -128,11 +120,11 @@ internal sealed partial class AgentHost : IDisposable
         _collectionEntries ??= new CollectionEntryStore(Path.Combine(_layout.ProfileRoot, "sammel-eintraege.txt"));
         var identity = LorvaLin.Drive.Core.Licensing.LicensedDrives.Identity(configKey);
         return new CollectionEntryFilter(_collectionEntries, identity,
-            FallbackNote: () => _editionPlan.Any(p => p.Reason == EditionDriveReason.NotSelected
+            WithheldReason: () => _editionPlan.Any(p => p.Reason == EditionDriveReason.Automatic
                     && string.Equals(p.Drive.Identity, identity, StringComparison.OrdinalIgnoreCase))
                 ? EditionDrives.EntriesWithheldText(EditionDrives.LimitedEditionName(SafeLicense(), DateTimeOffset.UtcNow) ?? "dieser Edition")
                 : null,
-            FallbackWritable: () => !_readOnly && _editionPlan.Count == 0 && LicensePermissions.For(SafeLicense()).NewDrives);
+            MayRemember: () => !_readOnly && _editionPlan.Count == 0 && LicensePermissions.For(SafeLicense()).NewDrives);
     }
 
     /// <summary>Die Datei mit den gewählten Laufwerken der Edition; null, solange kein Speicherort bekannt ist.</summary>
@@ -163,7 +155,7 @@ internal sealed partial class AgentHost : IDisposable
         var build = new List<(string, Func<IMountSession>)>();
         for (var idx = 0; idx < planned.Count; idx++)
         {
-            if (plan[idx].Mount == EditionMount.Writable) build.Add((planned[idx].Key, planned[idx].Create));
+            if (plan[idx].Mount == EditionMount.Unchanged) build.Add((planned[idx].Key, planned[idx].Create));
             else if (plan[idx].Mount == EditionMount.ReadOnly) build.Add((planned[idx].ReadOnlyKey, planned[idx].CreateReadOnly));
         }
         return build;
@@ -194,7 +186,7 @@ internal sealed partial class AgentHost : IDisposable
         {
             return new(false, "Die Auswahl konnte nicht gespeichert werden: " + ex.Message);
         }
-        _log?.Info(LogCategory.Lifecycle, "Lizenz", selected.Count == 0
+        _log?.Info(LogCategory.AgentLifecycle, "Lizenz", selected.Count == 0
             ? "Laufwerke der Edition: Auswahl gelöscht, es gilt die Reihenfolge der Anlage."
             : $"Laufwerke der Edition ausgewählt ({selected.Count}).");
         _ = Task.Run(() => RestartAsync("Auswahl der Laufwerke der Edition", updateEmbeddedCredentials: false));
@@ -204,19 +196,19 @@ internal sealed partial class AgentHost : IDisposable
     /// <summary>Meldet die eingeschränkten Laufwerke, sobald sich die Einschränkung ändert, im Ereignisprotokoll und in der Nachrichtenzentrale.</summary>
     private void ReportEditionPlan(LicenseState state, IReadOnlyList<EditionDriveDecision> plan, Guid? corr)
     {
-        var limited = plan.Where(p => p.Mount != EditionMount.Writable).ToList();
+        var limited = plan.Where(p => p.Mount != EditionMount.Unchanged).ToList();
         var key = string.Join(";", limited.Select(p => $"{p.Drive.Letter}|{p.Mount}|{p.Reason}"));
         if (key == _editionReportedKey) return;
         _editionReportedKey = key;
         if (limited.Count == 0) return;
         var name = EditionDrives.LimitedEditionName(state, DateTimeOffset.UtcNow);
         foreach (var p in limited)
-            _log?.Info(LogCategory.Lifecycle, "Lizenz", $"Laufwerk {p.Drive.Letter}: {(p.Mount == EditionMount.Unmounted ? "nicht eingebunden" : "nur lesend")}. {p.ReasonText}", correlationId: corr);
-        var body = string.Join(", ", limited.Select(p => $"{p.Drive.Letter}: {(p.Mount == EditionMount.Unmounted ? "nicht eingebunden" : "nur lesend")} ({EditionDrives.ReasonName(p.Reason)})"));
-        Ops.Write(OperationsEvent.AppEditionDrivesReduced, LogSeverity.Warning, $"{name}: {body}. {EditionDrives.Summary(plan)}.", limited.Count);
+            _log?.Info(LogCategory.AgentLifecycle, "Lizenz", $"Laufwerk {p.Drive.Letter}: {(p.Mount == EditionMount.NotMounted ? "nicht eingebunden" : "nur lesend")}. {p.ReasonText}", correlationId: corr);
+        var body = string.Join(", ", limited.Select(p => $"{p.Drive.Letter}: {(p.Mount == EditionMount.NotMounted ? "nicht eingebunden" : "nur lesend")} ({EditionDrives.ReasonName(p.Reason)})"));
+        Ops.Write(OperationsEvent.EditionDriveRestricted, LogSeverity.Warning, $"{name}: {body}. {EditionDrives.Summary(plan)}.", limited.Count);
         _notices.Add(NoticeKind.License, "LorvaLin.Drive " + name,
             EditionDrives.Summary(plan) + ". Nur lesend bzw. nicht eingebunden: " + body
-            + ". Ungesendete Änderungen werden weiter hochgeladen.", correlationId: corr);
+            + ". Ungesendete Änderungen werden weiter hochgeladen.", correlation: corr);
     }
 
     /// <summary>Der Hinweis in der Laufwerksliste, wenn die Edition dieses Laufwerk nur lesend einbindet.</summary>
@@ -230,14 +222,14 @@ internal sealed partial class AgentHost : IDisposable
 
     /// <summary>Der zweite Hinweis in der Benachrichtigung, wenn die Express-Lizenz angeboten wird.</summary>
     private static string? OfferText(LicenseState s, EditionSettings settings)
-        => settings.OfferEnabled && s.Status is LicenseStatus.Expired or LicenseStatus.TrialEnded
+        => settings.OfferEnabled && s.Status is LicenseStatus.Expired or LicenseStatus.TrialExpired
             ? "Testzeitraum beendet. Mit der kostenlosen Express-Lizenz arbeiten Sie mit bis zu 3 Laufwerken weiter. Express-Lizenz anfordern …"
             : null;
 
     private static string EditionState(EditionDriveDecision p) => p.Mount switch
     {
         EditionMount.ReadOnly => "nur lesend",
-        EditionMount.Unmounted => "nicht eingebunden",
+        EditionMount.NotMounted => "nicht eingebunden",
         _ => p.Writable ? "beschreibbar" : "wie konfiguriert",
     };
 }

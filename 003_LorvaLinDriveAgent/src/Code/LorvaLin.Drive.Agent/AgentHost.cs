@@ -2,11 +2,7 @@ using System.Globalization;
 using LorvaLin.Drive.Agent.Performance;
 using LorvaLin.Drive.Core;
 using LorvaLin.Drive.Core.Configuration;
-using LorvaLin.Drive.Core.Conflicts;
-using LorvaLin.Drive.Core.Fingerprint;
 using LorvaLin.Drive.Core.Logging;
-using LorvaLin.Drive.Core.Naming;
-using LorvaLin.Drive.Core.RemoteIndex;
 using LorvaLin.Drive.Core.Telemetry;
 using LorvaLin.Drive.Core.Storage;
 using LorvaLin.Drive.FileSystem;
@@ -80,7 +76,7 @@ internal sealed partial class AgentHost : IDisposable
             volumeFree = new DriveInfo(root!).AvailableFreeSpace;
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException) { }
-        var profileValues = ResourceProfileValues.For(_config?.Machine.ResourceProfile ?? ResourceProfile.Normal);
+        var profileValues = ResourceProfileValues.For(_config?.Machine.ResourceProfile ?? ResourceProfile.Standard);
         return new CachePageDto
         {
             TotalBytes = all.Sum(d => d.Item2),
@@ -90,19 +86,15 @@ internal sealed partial class AgentHost : IDisposable
             VolumeFreeBytes = volumeFree,
             CacheDirectory = _cache.CacheDirectory,
             Profile = $"{ResourceProfileValues.DisplayName(profileValues.Profile)}: {profileValues.Description}",
-            PerDrive = all.GroupBy(d => d.Item4).Select(g => new CacheUsageDto(g.Key, g.Sum(x => x.Item2), g.Sum(x => x.Item3)))
+            PerDrive = all.GroupBy(d => d.Item1).Select(g => new CacheUsageDto(g.Key, g.Sum(x => x.Item2), g.Sum(x => x.Item3)))
                 .OrderByDescending(d => d.Bytes).ToList(),
             Entries = page.Select(d =>
             {
-                Drive_Writer.WriteState state;
-                if (!d.Cached) state = Drive_Writer.WriteState.Remote;
-                else if (pending.Contains(d.RemoteKey)) state = Drive_Writer.WriteState.Pending;
-                else state = Drive_Writer.WriteState.Synced;
-                labels.TryGetValue(d.Drive, out var label);
-                return new CacheEntryDto(d.Key, d.Drive, state, d.LastAccessUtc, d.Size, d.Pinned,
-                    Drive_Writer.WriteStateText(state),
-                    Drive_Writer.WriteStateReason(state, d.Cached, pending.Contains(d.RemoteKey)),
-                    string.IsNullOrEmpty(label) ? d.Drive : label + " (" + d.Drive + ")");
+                var waiting = pending.Contains(d.DriveId + "|" + d.ItemId);
+                var state = d.IsOpen ? "geöffnet" : waiting ? "wartet auf Upload" : "zwischengespeichert";
+                labels.TryGetValue(d.DriveId, out var label);
+                return new CacheEntryDto(d.Name, string.IsNullOrEmpty(label) ? d.DriveId : label, d.Size, d.LastAccessUtc,
+                    state, d.IsOpen || waiting);
             }).ToList(),
         };
     }
@@ -117,7 +109,7 @@ internal sealed partial class AgentHost : IDisposable
         await _cache.EnforceLimitsAsync(CancellationToken.None, true).ConfigureAwait(false);
         var after = await _cache.GetSizeAsync().ConfigureAwait(false);
         var message = $"Read-Cache geleert: {(before - after) / 1048576.0:N1} MB freigegeben; {after / 1048576.0:N1} MB bleiben (geöffnete Dateien). Noch nicht hochgeladene Änderungen sind nicht betroffen.";
-        _log?.Info(LogCategory.Cache, "Read-Cache leeren", message);
+        _log?.Info(LogCategory.CacheEviction, "Read-Cache leeren", message);
         return new AgentResponse(true, message, null);
     }
 
@@ -203,7 +195,7 @@ internal sealed partial class AgentHost : IDisposable
         var value = SettingCatalog.Current(d, m);
         switch (d.Kind)
         {
-            case SettingKind.Bool:
+            case SettingKind.Toggle:
                 return value is bool on && on ? "an" : "aus";
             case SettingKind.Choice:
                 return value is int index && index >= 0 && index < d.Choices.Count

@@ -30,7 +30,7 @@ public sealed class PerfCounterPublisher : IDisposable
         {
             log.Write(new LogEntry
             {
-                Category = LogCategory.Agent,
+                Category = LogCategory.AgentLifecycle,
                 Severity = LogSeverity.Warning,
                 Operation = "Leistungsindikatoren",
                 Result = "Nicht registriert",
@@ -54,8 +54,8 @@ public sealed class PerfCounterPublisher : IDisposable
 
             log.Write(new LogEntry
             {
-                Category = LogCategory.Agent,
-                Severity = LogSeverity.Information,
+                Category = LogCategory.AgentLifecycle,
+                Severity = LogSeverity.Info,
                 Operation = "Leistungsindikatoren",
                 Result = "Aktiv",
                 Message = $"Kategorie „LorvaLin.Drive“ mit {PerfCounterCatalog.Counters.Length} Indikatoren."
@@ -66,7 +66,7 @@ public sealed class PerfCounterPublisher : IDisposable
         {
             log.Write(new LogEntry
             {
-                Category = LogCategory.Agent, Severity = LogSeverity.Warning,
+                Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Warning,
                 Operation = "Leistungsindikatoren", Result = "Fehler", ErrorText = ex.Message,
                 Message = "Die Leistungsindikatoren konnten nicht gestartet werden; der Agent arbeitet " +
                           "unverändert weiter (Messwerte im Tray und als .NET-Metriken)."
@@ -122,7 +122,7 @@ public sealed class PerfCounterPublisher : IDisposable
             _failed = true;
             _log.Write(new LogEntry
             {
-                Category = LogCategory.Agent, Severity = LogSeverity.Warning,
+                Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Warning,
                 Operation = "Leistungsindikatoren", Result = "Fehler", ErrorText = ex.Message,
                 Message = $"Instanz „{instance}“ konnte nicht geschrieben werden; die Leistungsindikatoren " +
                           "sind bis zum Neustart des Agents ausgeschaltet (Kategorie beschädigt?). Der " +

@@ -79,7 +79,7 @@ public sealed class PerformanceService : IDisposable
         else
             _log.Write(new LogEntry
             {
-                Category = LogCategory.Health, Severity = LogSeverity.Information,
+                Category = LogCategory.Performance, Severity = LogSeverity.Info,
                 Operation = "Leistungsindikatoren", Result = "Aus",
                 Message = "Per Richtlinie „Leistungsindikatoren aktiv“ ausgeschaltet; Messwerte nur im Tray und als .NET-Metriken."
             });

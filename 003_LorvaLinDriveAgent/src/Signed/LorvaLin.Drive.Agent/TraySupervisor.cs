@@ -43,8 +43,8 @@ internal sealed class TraySupervisor
         _userExited = true;
         _log.Write(new LogEntry
         {
-            Category = LogCategory.Update,
-            Severity = LogSeverity.Information,
+            Category = LogCategory.AgentLifecycle,
+            Severity = LogSeverity.Info,
             Operation = "Tray-Programm beendet",
             Result = "Vom Benutzer",
             Message = "Das Tray-Programm wurde vom Benutzer beendet und wird bis zur nächsten Anmeldung nicht neu gestartet.",
@@ -77,7 +77,7 @@ internal sealed class TraySupervisor
         if (!File.Exists(exe))
         {
             if (!_missingReported)
-                _log.Write(new LogEntry { Category = LogCategory.Update, Severity = LogSeverity.Warning, Operation = "Tray-Programm starten", Result = "Nicht gefunden", Message = exe + " fehlt; das Tray-Programm kann nicht gestartet werden." });
+                _log.Write(new LogEntry { Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Warning, Operation = "Tray-Programm starten", Result = "Nicht gefunden", Message = exe + " fehlt; das Tray-Programm kann nicht gestartet werden." });
             _missingReported = true;
             return;
         }
@@ -87,7 +87,7 @@ internal sealed class TraySupervisor
         {
             _gaveUp = true;
             var loop = "Das Tray-Programm wurde in den letzten 10 Minuten dreimal neu gestartet und ist erneut beendet worden. Es wird nicht mehr automatisch gestartet; die Laufwerke funktionieren weiter. Neustart über das Startmenü „LorvaLin.Drive“ oder bei der nächsten Anmeldung.";
-            _log.Write(new LogEntry { Category = LogCategory.Update, Severity = LogSeverity.Error, Operation = "Tray-Programm neu starten", Result = "Aufgegeben", Message = loop });
+            _log.Write(new LogEntry { Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Error, Operation = "Tray-Programm neu starten", Result = "Aufgegeben", Message = loop });
             _eventLog.Write(1010, LogSeverity.Error, loop);
             return;
         }
@@ -103,8 +103,8 @@ internal sealed class TraySupervisor
             _notBeforeUtc = nowUtc + (restart ? _budget.Backoff(nowUtc) : TimeSpan.FromSeconds(5));
             _log.Write(new LogEntry
             {
-                Category = LogCategory.Update,
-                Severity = restart ? LogSeverity.Warning : LogSeverity.Information,
+                Category = LogCategory.AgentLifecycle,
+                Severity = restart ? LogSeverity.Warning : LogSeverity.Info,
                 Operation = restart ? "Tray-Programm neu starten" : "Tray-Programm starten",
                 Result = "Gestartet",
                 ProcessId = process?.Id,
@@ -116,7 +116,7 @@ internal sealed class TraySupervisor
         catch (Exception ex) when (ex is Win32Exception or InvalidOperationException)
         {
             _notBeforeUtc = nowUtc + TimeSpan.FromMinutes(1);
-            _log.Write(new LogEntry { Category = LogCategory.Update, Severity = LogSeverity.Warning, Operation = "Tray-Programm starten", Result = "Fehler", ErrorText = ex.Message });
+            _log.Write(new LogEntry { Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Warning, Operation = "Tray-Programm starten", Result = "Fehler", ErrorText = ex.Message });
         }
     }
 }

@@ -19,7 +19,7 @@ internal sealed partial class AgentHost
             {
                 _log?.Write(new LogEntry
                 {
-                    Category = LogCategory.Agent,
+                    Category = LogCategory.AgentLifecycle,
                     Severity = LogSeverity.Warning,
                     Operation = "Tray-Programm überwachen",
                     Result = "Fehler",

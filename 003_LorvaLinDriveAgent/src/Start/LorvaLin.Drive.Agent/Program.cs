@@ -26,7 +26,7 @@ internal static class Program
         // die neue Version danach. Der Entwicklungsstart mit eigener Konfiguration bleibt davon unberührt.
         if (configPath is null && UpdateMarker.IsActive())
         {
-            eventLog.Write(1801, LogSeverity.Information,
+            eventLog.Write(1801, LogSeverity.Info,
                 "LorvaLin.Drive-Agent nicht gestartet (Sitzung " + sessionId + "): Gerade wird ein Update installiert; der Installer startet den Agent danach.");
             return 0;
         }

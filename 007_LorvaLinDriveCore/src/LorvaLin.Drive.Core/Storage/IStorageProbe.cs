@@ -18,6 +18,7 @@ public enum StorageMode
     HostBecauseNotPersistent,
     Legacy,
     Portable,
+    InMemory,
 }
 
 /// <summary>Every place the store has to know something about its environment
@@ -39,4 +40,7 @@ public interface IStorageProbe
 
     /// <summary>Whether the directory can be written.</summary>
     bool CanWrite(string directory);
+
+    /// <summary>Whether the directory is only hydrated on demand (cloud placeholder without local bytes).</summary>
+    bool IsDemandHydrated(string path);
 }

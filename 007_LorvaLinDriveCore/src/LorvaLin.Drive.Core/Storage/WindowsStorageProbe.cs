@@ -57,4 +57,13 @@ public sealed class WindowsStorageProbe : IStorageProbe
     }
 
     public bool CanWrite(string directory) => WindowsCacheRootProbe.CanWriteProbe(directory);
+
+    /// <summary>FILE_ATTRIBUTE_RECALL_ON_OPEN (0x40000) oder FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS (0x400000) am
+    /// Ordner oder am nächsten vorhandenen übergeordneten Ordner.</summary>
+    public bool IsDemandHydrated(string path)
+    {
+        var dir = new DirectoryInfo(path);
+        while (dir is { Exists: false }) dir = dir.Parent;
+        return dir is not null && ((int)dir.Attributes & (0x40000 | 0x400000)) != 0;
+    }
 }

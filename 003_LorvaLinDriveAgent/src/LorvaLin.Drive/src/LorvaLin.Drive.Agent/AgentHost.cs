@@ -42,7 +42,7 @@ internal sealed partial class AgentHost : IDisposable
             if (_log == null)
             {
                 _log = new SqliteActivityLog(_paths.LogDatabase, machine.LogRetentionDays, machine.LogMaxMB, _eventLog) { DebugEnabled = machine.DebugLogging };
-                _log.Write(new LogEntry { Category = LogCategory.Agent, Severity = LogSeverity.Info, Operation = "Agent gestartet", Result = "OK", CorrelationId = corr, Message = $"LorvaLin.Drive {ProductInfo.Version}, Sitzung {_sessionId}, PID {Environment.ProcessId}." });
+                _log.Write(new LogEntry { Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Info, Operation = "Agent gestartet", Result = "OK", CorrelationId = corr, Message = $"LorvaLin.Drive {ProductInfo.Version}, Sitzung {_sessionId}, PID {Environment.ProcessId}." });
                 _eventLog.Write(1000, LogSeverity.Info, $"LorvaLin.Drive-Agent {ProductInfo.Version} gestartet.");
                 if (_devConfigPath != null)
                 {
@@ -136,7 +136,7 @@ internal sealed partial class AgentHost : IDisposable
             var removedShares = ExplorerIntegration.RemoveStaleExplorerEntries(_sessionId, shareNames);
             if (removedShares.Count > 0)
             {
-                _log.Info(LogCategory.Explorer, "Explorer-Reste entfernt", $"Verwaiste Laufwerkseinträge aus früheren Läufen entfernt: {string.Join(", ", removedShares)}.", corr);
+                _log.Info(LogCategory.Mount, "Explorer-Reste entfernt", $"Verwaiste Laufwerkseinträge aus früheren Läufen entfernt: {string.Join(", ", removedShares)}.", corr);
             }
             if (_config.Drives.Count == 0 && !teamsSettings.Enabled && !oneDriveSettings.Enabled && !siteSettings.Enabled && _config.Lists.Count == 0)
             {
@@ -196,7 +196,7 @@ internal sealed partial class AgentHost : IDisposable
                 if (_uploads is not null) await _uploads.DisposeAsync().ConfigureAwait(false);
                 _readOnly = _writeLock?.IsOwner == false || (_storage?.ProfileWritable == false && layout.Mode == StorageMode.Legacy);
                 _cache.EvictionEnabled = !_readOnly;
-                _uploads = new UploadQueue(_remote, _cache, new JournalStore(layout.JournalDatabase, _staging) { ReadOnly = _readOnly }, _activity, _eventLog, _notices, layout.HostUnsentDirectory, () => _sessions.OfType<DriveSession>().FirstOrDefault()?.DisplayName ?? "LorvaLin.Drive", ConflictUserName)
+                _uploads = new UploadQueue(_remote, _cache, new JournalStore(layout.JournalDatabase, _staging) { ReadOnly = _readOnly }, _activity, _eventLog, _notices, layout.HostUnsentDirectory, () => _paths.BackupDirectory, ConflictUserName)
                 { Transfers = _activity, Scheduler = _transfer!.Scheduler, Operations = Ops };
                 _services = new MountServices
                 {
@@ -230,10 +230,10 @@ internal sealed partial class AgentHost : IDisposable
                 var key = DriveSession.KeyFor(mapping);
                 var readOnly = mapping with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(key,
-                    () => new DriveSession(mapping, services, _sessionId),
+                    () => new DriveSession(mapping, services),
                     new EditionDrive(key, mapping.Letter, mapping.Label, "Bibliothek", IsCentral(mapping.Source), mapping.ReadOnly),
                     DriveSession.KeyFor(readOnly),
-                    () => new DriveSession(readOnly, services, _sessionId)));
+                    () => new DriveSession(readOnly, services)));
             }
             if (teamsSettings.Enabled)
             {
@@ -242,30 +242,30 @@ internal sealed partial class AgentHost : IDisposable
                 var teamsBlocked = DriveLetterRules.TeamsBlocked(_config.Drives, teamsSettings);
                 if (teamsBlocked is not null)
                 {
-                    _log.Warn(LogCategory.Teams, "Buchstabenkonflikt", teamsBlocked, corr);
+                    _log.Warn(LogCategory.TeamsAutomation, "Buchstabenkonflikt", teamsBlocked, corr);
                 }
                 var readOnly = teamsSettings with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(
                     TeamsSession.KeyFor(teamsSettings, teamsBlocked is not null),
-                    () => new TeamsSession(teamsSettings, services, _sessionId, teamsBlocked is not null),
+                    () => new TeamsSession(teamsSettings, services, teamsBlocked),
                     new EditionDrive(TeamsSession.KeyFor(teamsSettings, teamsBlocked is not null), teamsSettings.Letter, teamsSettings.DisplayName, "Teams-Automatik",
                         IsCentral(teamsSettings.Sources.GetValueOrDefault("Enabled")), teamsSettings.AccessMode == AccessMode.ReadOnly, teamsBlocked is not null),
                     TeamsSession.KeyFor(readOnly, teamsBlocked is not null),
-                    () => new TeamsSession(readOnly, services, _sessionId, teamsBlocked is not null)));
+                    () => new TeamsSession(readOnly, services, teamsBlocked)));
             }
             OneDriveOptions? oneDriveOptions = null;
             if (oneDriveSettings.Enabled)
             {
                 var syncClient = DetectSyncClient(oneDriveSettings, corr);
                 oneDriveOptions = OneDriveOptions.Plan(oneDriveSettings, _config.Drives, teamsSettings, syncClient.Configured, corr);
-                var options = oneDriveOptions.Value;
+                var options = oneDriveOptions;
                 var readOnly = options with { Settings = options.Settings with { AccessMode = AccessMode.ReadOnly } };
                 desired.Add(new DesiredDrive(DriveSession.KeyFor(options),
-                    () => new OneDriveSession(options, services, _sessionId),
+                    () => new DriveSession(options, services),
                     new EditionDrive(DriveSession.KeyFor(options), oneDriveSettings.Letter, oneDriveSettings.DisplayNameTemplate, "OneDrive",
                         IsCentral(oneDriveSettings.Sources.GetValueOrDefault("Enabled")), oneDriveSettings.AccessMode == AccessMode.ReadOnly, options.BlockedReason is not null),
                     DriveSession.KeyFor(readOnly),
-                    () => new OneDriveSession(readOnly, services, _sessionId)));
+                    () => new DriveSession(readOnly, services)));
             }
             var now = _config;
             if (siteSettings.Enabled)
@@ -273,30 +273,30 @@ internal sealed partial class AgentHost : IDisposable
                 var siteBlocked = DriveLetterRules.SiteSearchBlocked(now);
                 if (siteBlocked is not null)
                 {
-                    _log.Warn(LogCategory.Sites, "Buchstabenkonflikt", siteBlocked, corr);
+                    _log.Warn(LogCategory.CollectionDrive, "Buchstabenkonflikt", siteBlocked, corr);
                 }
                 var readOnly = siteSettings with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(SiteSearchSession.KeyFor(siteSettings, siteBlocked is not null),
-                    () => new SiteSearchSession(siteSettings, services, _sessionId, siteBlocked is not null),
+                    () => new SiteSearchSession(siteSettings, services, siteBlocked),
                     new EditionDrive(SiteSearchSession.KeyFor(siteSettings, siteBlocked is not null), siteSettings.Letter, siteSettings.DisplayName, "Website-Suche",
                         IsCentral(siteSettings.Sources.GetValueOrDefault("Enabled")), siteSettings.AccessMode == AccessMode.ReadOnly, siteBlocked is not null),
                     SiteSearchSession.KeyFor(readOnly, siteBlocked is not null),
-                    () => new SiteSearchSession(readOnly, services, _sessionId, siteBlocked is not null)));
+                    () => new SiteSearchSession(readOnly, services, siteBlocked)));
             }
             foreach (var list in now.Lists)
             {
                 var listBlocked = DriveLetterRules.ListBlocked(now, list);
                 if (listBlocked is not null)
                 {
-                    _log.Warn(LogCategory.Sites, "Buchstabenkonflikt", listBlocked, corr);
+                    _log.Warn(LogCategory.CollectionDrive, "Buchstabenkonflikt", listBlocked, corr);
                 }
                 var readOnly = list with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(ListSession.KeyFor(list, listBlocked is not null),
-                    () => new ListSession(list, services, _sessionId, listBlocked is not null),
+                    () => new ListSession(list, services, listBlocked),
                     new EditionDrive(ListSession.KeyFor(list, listBlocked is not null), list.Letter, list.Label, "SharePoint-Liste",
                         IsCentral(list.Source), list.AccessMode == AccessMode.ReadOnly, listBlocked is not null),
                     ListSession.KeyFor(readOnly, listBlocked is not null),
-                    () => new ListSession(readOnly, services, _sessionId, listBlocked is not null)));
+                    () => new ListSession(readOnly, services, listBlocked)));
             }
 
             // Lizenz anwenden.
@@ -311,7 +311,7 @@ internal sealed partial class AgentHost : IDisposable
                 _deferredSwitch = true;
                 var text = $"Die Konfiguration von {session.Letter}: wurde geändert. Die Umstellung wartet, bis alle Dateien auf {session.Letter}: geschlossen sind.";
                 _log.Write(new LogEntry { Category = LogCategory.Mount, Severity = LogSeverity.Warning, Operation = "Umstellung zurückgestellt", Result = "Dateien geöffnet", DriveLetter = session.Letter, Message = text, CorrelationId = corr });
-                _notices.Add(NoticeKind.SwitchDeferred, $"Laufwerk {session.Letter}: Umstellung wartet", text, corr: corr);
+                _notices.Add(NoticeKind.Info, $"Laufwerk {session.Letter}: Umstellung wartet", text, correlation: corr);
             }
             await StopSessionsCoreAsync(session => !keys.Contains(session.ConfigKey)).ConfigureAwait(false);
             var started = new List<IMountSession>();
@@ -330,7 +330,7 @@ internal sealed partial class AgentHost : IDisposable
             {
                 var held_back_text = $"Wegen der Lizenz nicht eingebunden: {string.Join(", ", held_back)}. {permissions.Notice}";
                 _log.Warn(LogCategory.Configuration, "Lizenz", held_back_text, corr);
-                _notices.Add(NoticeKind.LimitReached, "LorvaLin.Drive – Lizenz", held_back_text, corr: corr);
+                _notices.Add(NoticeKind.License, "LorvaLin.Drive – Lizenz", held_back_text, correlation: corr);
             }
             _heldBackDrives = held_back;
 
@@ -361,7 +361,7 @@ internal sealed partial class AgentHost : IDisposable
             await Task.WhenAll(started.Select(s => s.StartAsync())).ConfigureAwait(false);
 
             // OneDrive-Laufwerke zeigen den aktuellen Hinweis zum Synchronisierungsclient.
-            foreach (var session in _sessions.OfType<DriveSession>().Where(s => s.Config.Kind == ConfigurationKind.OneDrive))
+            foreach (var session in _sessions.OfType<DriveSession>().Where(s => s.IsOneDrive))
             {
                 session.UpdateHint(oneDriveOptions?.SyncClientWarning);
             }
@@ -371,7 +371,7 @@ internal sealed partial class AgentHost : IDisposable
                 try { await teams.ApplySettingsAsync(teamsSettings, corr).ConfigureAwait(false); }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    _log.Warn(LogCategory.Teams, "Mitgliedschaften lesen", $"Die Teams-Mitgliedschaften konnten nicht neu gelesen werden: {ex.Message}", corr);
+                    _log.Warn(LogCategory.TeamsAutomation, "Mitgliedschaften lesen", $"Die Teams-Mitgliedschaften konnten nicht neu gelesen werden: {ex.Message}", corr);
                 }
             }
             foreach (var session in _sessions.Where(s => s is SiteSearchSession or ListSession && !started.Contains(s)).ToList())
@@ -389,7 +389,7 @@ internal sealed partial class AgentHost : IDisposable
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    _log.Warn(LogCategory.Sites, "Neu abfragen", $"Laufwerk {session.Letter}: konnte nicht neu abgefragt werden: {ex.Message}", corr);
+                    _log.Warn(LogCategory.CollectionDrive, "Neu abfragen", $"Laufwerk {session.Letter}: konnte nicht neu abgefragt werden: {ex.Message}", corr);
                 }
             }
             _message = "";
@@ -401,7 +401,7 @@ internal sealed partial class AgentHost : IDisposable
             // Wichtig: auch ein unerwarteter Fehler setzt den Zustand — sonst bleibt alles auf
             // "Startet …" hängen, ohne Hinweis für die IT.
             Fail($"Unerwarteter Fehler beim Start: {ex.Message}", 1900);
-            _log?.Error(LogCategory.System, "Start", ex.ToString(), ex);
+            _log?.Error(LogCategory.AgentLifecycle, "Start", ex.ToString(), ex);
         }
         finally
         {

@@ -55,4 +55,6 @@ public enum OperationsEvent
     CacheRootFallback = 3070,
     UnsentContentUnreachable = 3071,
     UnsentContentReachableAgain = 3072,
+    LogoffFinished = 3019,
+    EditionFallbackBlocked = 3069,
 }
