@@ -259,7 +259,7 @@ internal sealed partial class AgentHost : IDisposable
     /// <summary>Aktionen der Konfigurations-App auf einen hängenden Upload; Antwort „OK“ oder der Grund.</summary>
     private AgentResponse StuckAction(string? text)
     {
-        if (_uploads is null || _paths is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
+        if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
         StuckActionDto? dto;
         try { dto = JsonSerializer.Deserialize<StuckActionDto>(text ?? "", AdminJson); }
         catch (JsonException ex) { return new AgentResponse(false, "Ungültige Anfrage: " + ex.Message); }
@@ -270,7 +270,7 @@ internal sealed partial class AgentHost : IDisposable
             "retry" => _uploads.RetryStuck(id) ? null : "Der Eintrag wurde nicht gefunden.",
             "rename" => _uploads.RenameStuck(id, value),
             "copyto" => _uploads.CopyStuckTo(id, value),
-            "swapout" => _uploads.EmergencyStopAsync(new StopScope { Ids = [id] }, 1, "Vom Benutzer ausgelagert",
+            "swapout" when _paths is not null => _uploads.EmergencyStopAsync(new StopScope { Ids = [id] }, 1, "Vom Benutzer ausgelagert",
                     string.IsNullOrWhiteSpace(_config?.Machine.QuarantineRoot) ? _paths.BackupDirectory : _config.Machine.QuarantineRoot,
                     _paths.Sid, _sessionId).GetAwaiter().GetResult() is { Ok: false } swap ? swap.Error : null,
             "reimport" => _uploads.ReimportQuarantine(value) is { Ok: false } again ? again.Error : null,
