@@ -1,14 +1,21 @@
 using System.Text.Json;
 using ELNERIA.Licensing.Client;
 using ELNERIA.Licensing.Client.Storage;
+using LorvaLin.Drive.AdminKit;
 using LorvaLin.Drive.Agent;
+using LorvaLin.Drive.Agent.Session;
+using LorvaLin.Drive.Core;
+using LorvaLin.Drive.Core.Admin;
+using LorvaLin.Drive.Core.Configuration;
 using LorvaLin.Drive.Core.Licensing;
 using LorvaLin.Drive.Core.Logging;
 using LorvaLin.Drive.Core.Remote;
 using LorvaLin.Drive.Core.Storage;
 using LorvaLin.Drive.FileSystem;
+using LorvaLin.Drive.FileSystem.Capacity;
 using LorvaLin.Drive.Ipc;
 using LorvaLin.Drive.Licensing;
+using LorvaLin.Drive.Policy;
 using LorvaLin.Drive.Tests.FileSystem;
 using LorvaLin.Drive.Tests.Policy;
 
@@ -21,19 +28,20 @@ public class AgentHostTests : IDisposable
     private readonly string _dir = Directory.CreateTempSubdirectory("lorvalin-agent-").FullName;
     private readonly FakeLog _log = new();
 
-    private string Config()
+    private string Config(string more)
     {
         var file = Path.Combine(_dir, "config.json");
-        File.WriteAllText(file, """{ "ClientId": "", "TenantId": "" }""");
+        File.WriteAllText(file, $$"""{ "ClientId": "", "TenantId": ""{{more}} }""");
         return file;
     }
 
-    private AgentHost Host(ITrialStore? trial = null) => new(_log, 1, Config(), new TestRegistry(), new WindowsStorageProbe(),
+    private AgentHost Host(ITrialStore? trial = null, string config = "", IRegistryReader? registry = null, IVolumeProbe? volume = null) =>
+        new(_log, 1, Config(config), registry ?? new TestRegistry(), new WindowsStorageProbe(),
         new WindowsCacheRootProbe(), new DriveLicenseOptions
         {
             TrialStore = trial ?? new InMemoryTrialStore(),
             ServiceOptions = new LicenseServiceOptions { KeyStore = new InMemoryLicenseKeyStore(), StateStore = new InMemoryLicenseStateStore() },
-        }, _log);
+        }, _log, volume);
 
     private static async Task<AgentStatus> Status(AgentHost host, bool detail = true) =>
         (await host.HandleAsync(new AgentRequest(AgentCommand.GetStatus) { Detail = detail })).Status!;
@@ -128,6 +136,106 @@ public class AgentHostTests : IDisposable
         Assert.StartsWith("Unbekannte Aktion", await Act("löschen", id));
         Assert.Equal("OK", await Act("retry", id));
         Assert.Empty(f.Queue.Stuck());
+    }
+
+    /// <summary>Started as far as Linux lets it (the configuration is loaded), with the fixture's queue.</summary>
+    private async Task<(AgentHost Host, IAsyncDisposable Cleanup)> Started(DriveFixture f, string config = "", IRegistryReader? registry = null)
+    {
+        var host = Host(config: config, registry: registry);
+        await host.StartAsync("Start");
+        host._uploads = f.Queue;
+        return (host, new Cleanup(() => { host._uploads = null; host.Dispose(); })); // die Queue gehört der Fixture
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // ohne Computerrichtlinie „Not-Aus erlauben“: abgelehnt, nichts verändert
+    public async Task Admin_stop_preview_then_emergency_stop_with_the_confirmed_count_moves_stuck_uploads_into_quarantine(bool allowed)
+    {
+        await using var f = new DriveFixture();
+        var registry = new TestRegistry();
+        if (allowed) registry.Set(SettingsHive.LocalMachine, TestRegistry.Policy, "EmergencyStopAllowed", 1);
+        var (host, cleanup) = await Started(f, registry: registry);
+        await using var _ = cleanup;
+        f.Remote.Refuse = name => new RemoteException(RemoteErrorKind.Locked, "Die Datei ist gesperrt (423).", 423);
+        DriveFixture.Write(f.Mount(), @"\gesperrt.txt", "Inhalt");
+        await f.Queue.RunOnceAsync(force: true);
+
+        async Task<string> Admin(AgentCommand command, object? dto = null) => (await host.HandleAdminAsync(new AgentRequest(command)
+        { Text = dto is null ? null : JsonSerializer.Serialize(dto, IpcJson.Options), CallerSid = "S-1-5-21-9" })).Text!;
+        Assert.EndsWith("1 ungesendete Änderung(en), 1 hängend", await Admin(AgentCommand.AdminStatus));
+        // So wie AdminChannel (AdminKit, Kommandozeile) sendet und liest.
+        var scope = new StopRequestDto { DriveLetter = "X", QuarantineRoot = Path.Combine(_dir, "quarantaene") };
+        var preview = JsonSerializer.Deserialize<PreviewResult>(await Admin(AgentCommand.AdminStopPreview, scope), IpcJson.Options)!;
+        Assert.Equal((1, 6L, "X"), (preview.Count, preview.Bytes, Assert.Single(preview.Drives)));
+        var stop = JsonSerializer.Deserialize<AdminResult>(await Admin(AgentCommand.AdminEmergencyStop, scope with { ConfirmedCount = preview.Count, Reason = "Test" }), IpcJson.Options)!;
+
+        Assert.Equal((allowed, allowed ? 0 : 1), (stop.Ok, f.Queue.PendingTotal));
+        Assert.Equal(allowed, stop.Directory is { } quarantine && File.Exists(Path.Combine(quarantine, "manifest.json")));
+    }
+
+    [Fact]
+    public async Task PrepareUpdate_check_answers_whether_uploads_are_pending_and_otherwise_uploads_them_before_stopping()
+    {
+        await using var f = new DriveFixture();
+        var (host, cleanup) = await Started(f);
+        await using var _ = cleanup;
+        DriveFixture.Write(f.Mount(), @"\neu.txt", "Hallo");
+        var running = host.SubscribeAsync(r => Task.CompletedTask, CancellationToken.None);
+
+        async Task<UpdateReadinessDto> Prepare(string? text) => JsonSerializer.Deserialize<UpdateReadinessDto>(
+            (await host.HandleAdminAsync(new AgentRequest(AgentCommand.AdminPrepareUpdate) { Text = text })).Text!, IpcJson.Options)!;
+        Assert.Equal(new UpdateReadinessDto(true, "1 ungesendete Änderung(en) werden vor dem Beenden hochgeladen; was nicht fertig wird, bleibt im Journal."),
+            await Prepare("check"));
+        Assert.DoesNotContain(_log.Events, e => e.Id == 1800); // nur abgefragt
+
+        Assert.True((await Prepare(null)).Accepted);
+        f.Queue.Start();
+        await running.WaitAsync(TimeSpan.FromSeconds(20)); // beendet, nachdem hochgeladen ist
+        Assert.Equal("Hallo", f.Remote.Text("neu.txt"));
+        Assert.Contains(_log.Events, e => e.Id == 1800);
+    }
+
+    [Fact]
+    public async Task Logoff_drain_waits_for_pending_uploads_within_its_limit()
+    {
+        await using var f = new DriveFixture();
+        var (host, cleanup) = await Started(f, """, "LogoffUploadSeconds": 1""");
+        await using var _ = cleanup;
+        DriveFixture.Write(f.Mount(), @"\neu.txt", "Hallo");
+
+        var logoff = host.Logoff();
+        var plan = logoff.Plan();
+        Assert.Equal((1, 5L, true), (plan.Count, plan.Bytes, plan.Wait));
+        Assert.Equal(LogoffOutcome.TimedOut, (await logoff.RunAsync(plan, CancellationToken.None)).Outcome); // Warteschlange steht
+        f.Queue.Start();
+        Assert.Equal(LogoffOutcome.Finished, (await logoff.RunAsync(plan, CancellationToken.None)).Outcome);
+        Assert.Equal("Hallo", f.Remote.Text("neu.txt"));
+    }
+
+    private sealed class Volume : IVolumeProbe
+    {
+        public long FreeBytes(string path) => 25L << 30;
+        public long TotalBytes(string path) => 100L << 30;
+    }
+
+    [Fact]
+    public async Task ConfigureCapacity_lets_the_guard_refuse_writes_at_the_reserve_of_the_cache_volume()
+    {
+        await using var f = new DriveFixture();
+        using var host = Host(volume: new Volume());
+        var services = host._services = f.Services();
+        var layout = StorageLayout.Legacy(new UserPaths(_dir, _dir, "S-1-5-21-1"), "Test");
+
+        host.ConfigureCapacity(new MachineSettings(), layout); // Reserve 20 GB, Budget 20 % von 100 GB
+        var guard = services.Capacity!;
+        Assert.NotNull(services.Quota);
+        Assert.Equal(WriteDecision.Allow, guard.BeforeWrite(1L << 30, 1L << 30));
+        Assert.Equal("Volume-Reserve erreicht", guard.BeforeWrite(5L << 30, 5L << 30).Reason);
+
+        host.ConfigureCapacity(new MachineSettings { ReservePercent = 0, ReserveMinGB = 0 }, layout); // neue Richtlinie, derselbe Schutz
+        Assert.Same(guard, services.Capacity);
+        Assert.False(guard.BeforeWrite(5L << 30, 5L << 30).DiskFull);
     }
 
     private sealed class Cleanup(Action action) : IAsyncDisposable

@@ -5,11 +5,13 @@ using LorvaLin.Drive.Agent.Performance;
 using LorvaLin.Drive.Agent.Session;
 using LorvaLin.Drive.Cbfs;
 using LorvaLin.Drive.Core;
+using LorvaLin.Drive.Core.Admin;
 using LorvaLin.Drive.Core.Configuration;
 using LorvaLin.Drive.Core.Licensing;
 using LorvaLin.Drive.Core.Logging;
 using LorvaLin.Drive.Core.Remote;
 using LorvaLin.Drive.Core.Storage;
+using LorvaLin.Drive.Core.Telemetry;
 using LorvaLin.Drive.FileSystem;
 using LorvaLin.Drive.FileSystem.Admin;
 using LorvaLin.Drive.FileSystem.Capacity;
@@ -19,6 +21,7 @@ using LorvaLin.Drive.Licensing;
 using LorvaLin.Drive.Logging;
 using LorvaLin.Drive.Policy;
 using LorvaLin.Drive.SharePoint;
+using Microsoft.Win32;
 
 namespace LorvaLin.Drive.Agent;
 
@@ -40,6 +43,7 @@ internal sealed partial class AgentHost : IDisposable
     private readonly DriveLicenseOptions _licenseOptions;
     private readonly IStorageProbe _probe;
     private readonly ICacheRootProbe _cacheRootProbe;
+    private readonly IVolumeProbe _volume;
     private readonly NoticeBoard _notices = new();
     private readonly List<IMountSession> _sessions = [];
     private readonly Dictionary<IMountSession, Func<IMountSession>> _factories = [];
@@ -48,6 +52,8 @@ internal sealed partial class AgentHost : IDisposable
     private readonly TaskCompletionSource _stopped = new(TaskCreationOptions.RunContinuationsAsynchronously);
     private readonly DateTime _startedUtc = DateTime.UtcNow;
     private readonly List<FileSystemWatcher> _configWatchers = [];
+    // Geglättete Hochladegeschwindigkeit aller Laufwerke für die Abmeldeschätzung.
+    private readonly UploadRateMeter _uploadRate = new(() => Telemetry.AllDrives.Append(Telemetry.Session).Sum(d => Interlocked.Read(ref d.BytesUploaded)));
 
     private AgentConfiguration? _config;
     private IReadOnlyList<string> _warnings = [];
@@ -84,6 +90,7 @@ internal sealed partial class AgentHost : IDisposable
     private IOperationsLog? _ops;
     private IReadOnlyList<string>? _restartPending;
     private Timer? _reloadTimer;
+    private Timer? _rateTimer;
 
     // Lese-Cache, Upload-Warteschlange und Dienste der Laufwerke: setzt der Start; Tests setzen sie dort,
     // wohin der Start unter Linux nicht kommt (Windows-Identität, Schreibsperre).
@@ -99,9 +106,10 @@ internal sealed partial class AgentHost : IDisposable
     }
 
     /// <summary>Mit den Nahtstellen der Bibliotheken (Registry, Profil, Cache-Stammverzeichnis, Lizenzablagen,
-    /// Betriebsprotokoll); ohne Angabe gelten die Windows-Ablagen.</summary>
+    /// Betriebsprotokoll, Datenträger des Caches); ohne Angabe gelten die Windows-Ablagen.</summary>
     internal AgentHost(IEventLogWriter eventLog, int sessionId, string? devConfigPath, IRegistryReader registry,
-        IStorageProbe probe, ICacheRootProbe cacheRootProbe, DriveLicenseOptions? licenseOptions = null, IOperationsLog? ops = null)
+        IStorageProbe probe, ICacheRootProbe cacheRootProbe, DriveLicenseOptions? licenseOptions = null, IOperationsLog? ops = null,
+        IVolumeProbe? volume = null)
     {
         _eventLog = eventLog;
         _sessionId = sessionId;
@@ -110,6 +118,7 @@ internal sealed partial class AgentHost : IDisposable
         _probe = probe;
         _cacheRootProbe = cacheRootProbe;
         _ops = ops;
+        _volume = volume ?? new WindowsVolumeProbe();
         // Entwicklungsstart: nur die angegebene Datei, keine config.json aus %ProgramData% und keine Benutzerkonfiguration.
         _loader = new ConfigurationLoader(registry, devConfigPath);
         // Der Agent hält den Beginn des Testzeitraums fest, damit er endet.
@@ -130,10 +139,16 @@ internal sealed partial class AgentHost : IDisposable
         await using var pipe = new PipeServer(HandleAsync, SubscribeAsync);
         pipe.Rejected += reason => _log?.Warn(LogCategory.Connection, "Datenschnittstelle", reason);
         pipe.Start();
+        await using var admin = PipeServer.ForAdmin(HandleAdminAsync);
+        admin.Rejected += reason => _log?.Warn(LogCategory.Connection, "Admin-Kanal", reason);
+        admin.Start();
+        _rateTimer = new Timer(_ => _uploadRate.Sample(), null, TimeSpan.Zero, TimeSpan.FromSeconds(5));
 
         await StartAsync("Start").ConfigureAwait(false);
         WatchConfiguration();
         WireRefreshEvents();
+        // Abmeldung (WM_ENDSESSION): offene Uploads innerhalb der Frist hochladen, dann beenden.
+        SystemEvents.SessionEnded += (_, _) => EndSession(true);
         if (_config is { } config) CheckSignInEnvironment(config.Machine, Guid.NewGuid());
         var tray = SuperviseTrayAsync();
 
@@ -225,6 +240,57 @@ internal sealed partial class AgentHost : IDisposable
                 return new AgentResponse(false, $"„{request.Command}“ wird auf dieser Datenschnittstelle nicht angenommen.");
         }
     }
+
+    /// <summary>Der Admin-Kanal (erhöhte Administratoren, AdminKit und Kommandozeile): Status, Not-Aus hängender
+    /// Uploads über die Quarantäne, Re-Import, verwaiste Uploads und die Update-Bereitschaft.</summary>
+    internal async Task<AgentResponse> HandleAdminAsync(AgentRequest request)
+    {
+        switch (request.Command)
+        {
+            case AgentCommand.AdminPing:
+                return new AgentResponse(true);
+            case AgentCommand.AdminStatus:
+                var status = ComposeStatus(detail: false);
+                var drives = status.Drives.Count == 0 ? "keine" : string.Join(", ", status.Drives.Select(d => $"{d.Letter}: {d.State}"));
+                return new AgentResponse(true)
+                {
+                    Text = $"{status.Upn ?? "nicht angemeldet"}, {status.State}, Laufwerke: {drives}; {status.PendingUploadCount} ungesendete Änderung(en), {_uploads?.Stuck().Count ?? 0} hängend",
+                };
+            case AgentCommand.AdminPrepareUpdate:
+                return PrepareUpdate(request);
+        }
+        if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
+        switch (request.Command)
+        {
+            case AgentCommand.AdminReimport:
+                return AdminAnswer(_uploads.ReimportQuarantine(request.Text ?? ""));
+            case AgentCommand.AdminImportOrphans:
+                var share = string.IsNullOrWhiteSpace(request.Text) ? _config?.Machine.OrphanShare : request.Text;
+                return AdminAnswer(string.IsNullOrWhiteSpace(share) || _paths is null
+                    ? AdminResult.Fail("Keine Freigabe für verwaiste Uploads angegeben oder eingestellt.")
+                    : _uploads.ImportOrphans(share, _paths.Sid));
+            case AgentCommand.AdminStopPreview:
+            case AgentCommand.AdminEmergencyStop:
+                StopRequestDto? dto;
+                try { dto = JsonSerializer.Deserialize<StopRequestDto>(request.Text ?? "", IpcJson.Options); }
+                catch (JsonException ex) { return new AgentResponse(false, "Ungültige Anfrage: " + ex.Message); }
+                if (dto is null) return new AgentResponse(false, "Ungültige Anfrage.");
+                var scope = new StopScope { Ids = dto.Ids, DriveLetter = dto.DriveLetter, DriveId = dto.DriveId, All = dto.All, OnlyStuck = dto.OnlyStuck };
+                if (request.Command == AgentCommand.AdminStopPreview)
+                    return new AgentResponse(true) { Text = JsonSerializer.Serialize(_uploads.PreviewStop(scope, dto.WithPaths), AdminJson) };
+                if (_config?.Machine.EmergencyStopAllowed != true)
+                    return AdminAnswer(AdminResult.Fail("Der Not-Aus ist auf diesem Computer nicht freigegeben (Computerrichtlinie „Not-Aus erlauben“)."));
+                var quarantine = !string.IsNullOrWhiteSpace(dto.QuarantineRoot) ? dto.QuarantineRoot
+                    : !string.IsNullOrWhiteSpace(_config.Machine.QuarantineRoot) ? _config.Machine.QuarantineRoot : _paths?.BackupDirectory;
+                if (quarantine is null) return AdminAnswer(AdminResult.Fail("Kein Ziel für die Quarantäne angegeben oder eingestellt."));
+                return AdminAnswer(await _uploads.EmergencyStopAsync(scope, dto.ConfirmedCount, dto.Reason ?? "", quarantine,
+                    request.CallerSid ?? "", _sessionId, dto.DiscardWithoutQuarantine).ConfigureAwait(false));
+            default:
+                return new AgentResponse(false, $"„{request.Command}“ wird auf dem Admin-Kanal nicht angenommen.");
+        }
+    }
+
+    private static AgentResponse AdminAnswer(AdminResult result) => new(true) { Text = JsonSerializer.Serialize(result, AdminJson) };
 
     /// <summary>Der Status als Strom: bei jeder Änderung eine Antwort, bis der Client trennt.</summary>
     internal async Task SubscribeAsync(Func<AgentResponse, Task> push, CancellationToken ct)
@@ -580,8 +646,21 @@ internal sealed partial class AgentHost : IDisposable
     }
 
     /// <summary>Speicher-Schutz (Reserve, Budget, Bremse) und Kontingente für die Laufwerke.</summary>
-    private void ConfigureCapacity(MachineSettings m, StorageLayout layout)
+    internal void ConfigureCapacity(MachineSettings m, StorageLayout layout)
     {
+        var settings = CapacitySettings.From(m.CacheBudgetGB, m.CacheBudgetPercent, m.ReservePercent, m.ReserveMinGB, m.MaxUnsentGB,
+            m.BrakeHighPercent, m.BrakeLowPercent, m.MassCopyMode, m.MassCopyGB, m.MassCopyFiles, m.MassCopyMinutes,
+            _volume.TotalBytes(layout.HostUnsentDirectory));
+        if (_services!.Capacity is { } guard)
+        {
+            guard.Settings = settings;
+            return;
+        }
+        // Ungesendet ist, was die Warteschlange noch hochladen muss; das Profil nimmt bis zu seiner Grenze auf, der Rest geht auf den Host.
+        _capacity = _services.Capacity = new CapacityGuard(settings, () => _uploads?.Uploadable().Bytes ?? 0, _volume, layout.HostUnsentDirectory,
+            () => _staging?.ProfileDirectory is null ? 0 : _staging.ProfileLimitBytes - _staging.CachedProfileUsage(),
+            () => SafeLicense().Has(Feature.Migration, DateTimeOffset.UtcNow), Ops, _notices, _services.Log);
+        _services.Quota = new QuotaCache(_services.Remote);
     }
 
     /// <summary>Ob der OneDrive-Client in dieser Sitzung ein Geschäftskonto synchronisiert.</summary>
@@ -610,9 +689,9 @@ internal sealed partial class AgentHost : IDisposable
     }
 
     /// <summary>Abmeldung oder Update: offene Uploads innerhalb der eingestellten Frist fertig hochladen.</summary>
-    private LogoffCoordinator Logoff() => new(
+    internal LogoffCoordinator Logoff() => new(
         () => _uploads?.Uploadable() ?? (0, 0L),
-        () => 0,
+        () => _uploadRate.BytesPerSecond,
         DrainAsync,
         TimeSpan.FromSeconds(_config?.Machine.LogoffUploadSeconds ?? 0));
 
@@ -679,6 +758,7 @@ internal sealed partial class AgentHost : IDisposable
     public void Dispose()
     {
         _reloadTimer?.Dispose();
+        _rateTimer?.Dispose();
         foreach (var watcher in _configWatchers) watcher.Dispose();
         foreach (var session in _sessions.ToList())
         {

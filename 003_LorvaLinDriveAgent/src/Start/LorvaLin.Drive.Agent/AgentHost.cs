@@ -13,7 +13,8 @@ internal sealed partial class AgentHost
         {
             try
             {
-                _tray?.Tick(DateTime.UtcNow);
+                // Während der Abmeldung endet auch das Tray-Programm: dann nicht neu starten.
+                if (!_sessionEnding) _tray?.Tick(DateTime.UtcNow);
             }
             catch (Exception ex)
             {

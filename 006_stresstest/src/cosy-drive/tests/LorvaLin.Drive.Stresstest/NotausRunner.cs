@@ -107,6 +107,6 @@ internal static class NotausRunner
         using var doc = JsonDocument.Parse(por);
         var marker = Path.GetFileName(folder);
         return doc.RootElement.EnumerateArray().Count(e =>
-            e.TryGetProperty("path", out var p) && (p.GetString() ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase));
+            e.TryGetProperty("localPath", out var p) && (p.GetString() ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase));
     }
 }
