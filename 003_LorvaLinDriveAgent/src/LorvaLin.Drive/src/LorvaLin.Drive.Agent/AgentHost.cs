@@ -247,11 +247,11 @@ internal sealed partial class AgentHost : IDisposable
                 var readOnly = teamsSettings with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(
                     TeamsSession.KeyFor(teamsSettings, teamsBlocked is not null),
-                    () => new TeamsSession(teamsSettings, services, teamsBlocked),
+                    () => new TeamsSession(teamsSettings, services, teamsBlocked) { Entries = EntriesFor(TeamsSession.KeyFor(teamsSettings, teamsBlocked is not null)) },
                     new EditionDrive(TeamsSession.KeyFor(teamsSettings, teamsBlocked is not null), teamsSettings.Letter, teamsSettings.DisplayName, "Teams-Automatik",
                         IsCentral(teamsSettings.Sources.GetValueOrDefault("Enabled")), teamsSettings.AccessMode == AccessMode.ReadOnly, teamsBlocked is not null),
                     TeamsSession.KeyFor(readOnly, teamsBlocked is not null),
-                    () => new TeamsSession(readOnly, services, teamsBlocked)));
+                    () => new TeamsSession(readOnly, services, teamsBlocked) { Entries = EntriesFor(TeamsSession.KeyFor(readOnly, teamsBlocked is not null)) }));
             }
             OneDriveOptions? oneDriveOptions = null;
             if (oneDriveSettings.Enabled)
@@ -277,11 +277,11 @@ internal sealed partial class AgentHost : IDisposable
                 }
                 var readOnly = siteSettings with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(SiteSearchSession.KeyFor(siteSettings, siteBlocked is not null),
-                    () => new SiteSearchSession(siteSettings, services, siteBlocked),
+                    () => new SiteSearchSession(siteSettings, services, siteBlocked) { Entries = EntriesFor(SiteSearchSession.KeyFor(siteSettings, siteBlocked is not null)) },
                     new EditionDrive(SiteSearchSession.KeyFor(siteSettings, siteBlocked is not null), siteSettings.Letter, siteSettings.DisplayName, "Website-Suche",
                         IsCentral(siteSettings.Sources.GetValueOrDefault("Enabled")), siteSettings.AccessMode == AccessMode.ReadOnly, siteBlocked is not null),
                     SiteSearchSession.KeyFor(readOnly, siteBlocked is not null),
-                    () => new SiteSearchSession(readOnly, services, siteBlocked)));
+                    () => new SiteSearchSession(readOnly, services, siteBlocked) { Entries = EntriesFor(SiteSearchSession.KeyFor(readOnly, siteBlocked is not null)) }));
             }
             foreach (var list in now.Lists)
             {
@@ -292,11 +292,11 @@ internal sealed partial class AgentHost : IDisposable
                 }
                 var readOnly = list with { AccessMode = AccessMode.ReadOnly };
                 desired.Add(new DesiredDrive(ListSession.KeyFor(list, listBlocked is not null),
-                    () => new ListSession(list, services, listBlocked),
+                    () => new ListSession(list, services, listBlocked) { Entries = EntriesFor(ListSession.KeyFor(list, listBlocked is not null)) },
                     new EditionDrive(ListSession.KeyFor(list, listBlocked is not null), list.Letter, list.Label, "SharePoint-Liste",
                         IsCentral(list.Source), list.AccessMode == AccessMode.ReadOnly, listBlocked is not null),
                     ListSession.KeyFor(readOnly, listBlocked is not null),
-                    () => new ListSession(readOnly, services, listBlocked)));
+                    () => new ListSession(readOnly, services, listBlocked) { Entries = EntriesFor(ListSession.KeyFor(readOnly, listBlocked is not null)) }));
             }
 
             // Lizenz anwenden.
