@@ -127,7 +127,7 @@ public class AgentHostTests : IDisposable
         await f.Queue.RunOnceAsync(force: true);
         Assert.True((await host.HandleAsync(new AgentRequest(AgentCommand.FlushUploads))).Ok);
         var rows = JsonDocument.Parse((await host.HandleAsync(new AgentRequest(AgentCommand.GetStuckUploads))).Text!).RootElement;
-        Assert.Equal("Locked", rows[0].GetProperty("reason").GetString());
+        Assert.Equal("Datei in SharePoint gesperrt bzw. ausgecheckt", rows[0].GetProperty("reason").GetString()); // wie StuckRow der Konfigurations-App
         var id = rows[0].GetProperty("id").GetString();
 
         async Task<string?> Act(string action, string? stuckId) => (await host.HandleAsync(new AgentRequest(AgentCommand.StuckAction)

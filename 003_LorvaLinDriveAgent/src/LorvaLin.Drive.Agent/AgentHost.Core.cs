@@ -230,7 +230,9 @@ internal sealed partial class AgentHost : IDisposable
                 return new AgentResponse(true) { Text = await RemoveMarkedMappingsAsync(request.Text).ConfigureAwait(false) };
             case AgentCommand.GetStuckUploads:
                 if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
-                return new AgentResponse(true) { Text = JsonSerializer.Serialize(_uploads.Stuck(), AdminJson) };
+                // Die Zeilen der Konfigurations-App (StuckRow): der Grund als Text.
+                return new AgentResponse(true) { Text = JsonSerializer.Serialize(_uploads.Stuck().Select(u => new { u.Id, u.DriveLetter, u.LocalPath, u.Operation,
+                    u.Bytes, u.SinceUtc, u.Attempts, u.Error, Reason = StuckReasons.Text(u.Reason), u.Host, u.HasContent }), AdminJson) };
             case AgentCommand.StuckAction:
                 return StuckAction(request.Text);
             case AgentCommand.SetEditionWritable:

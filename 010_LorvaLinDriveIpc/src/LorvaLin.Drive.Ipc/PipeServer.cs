@@ -193,8 +193,9 @@ public sealed class PipeServer : IAsyncDisposable
             }
 
             var outBytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(response, IpcJson.Options) + "\n");
-            await stream.WriteAsync(outBytes, timeout.Token).ConfigureAwait(false);
-            await stream.FlushAsync(timeout.Token).ConfigureAwait(false);
+            // Die Frist gilt dem Lesen der Anfrage; lange Befehle (Not-Aus, Re-Import) antworten später.
+            await stream.WriteAsync(outBytes, ct).ConfigureAwait(false);
+            await stream.FlushAsync(ct).ConfigureAwait(false);
         }
         catch (Exception)
         {
