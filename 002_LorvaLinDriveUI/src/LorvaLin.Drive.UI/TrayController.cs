@@ -83,6 +83,8 @@ internal sealed partial class TrayController : IDisposable
         _status = status;
         _icon.IconSource = TrayIcons.For(status is null ? OverallState.Error : IconState(status));
         _icon.ToolTipText = status is null ? Product + NotRunning : ToolTipFor(status);
+        // Ein neu gestarteter Agent zählt seine Hinweise wieder ab 1.
+        if (status is not null && status.Notices.Select(n => n.Id).DefaultIfEmpty().Max() < _lastNotice) _lastNotice = 0;
         foreach (var notice in (status?.Notices ?? []).Where(n => n.Id > _lastNotice).OrderBy(n => n.Id))
         {
             _lastNotice = notice.Id;
