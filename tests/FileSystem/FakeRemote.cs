@@ -51,6 +51,7 @@ internal sealed class FakeRemote : IRemoteDriveService
         if (NoRanges) throw new NotSupportedException("Bereichs-Download nicht unterstützt.");
         byte[] content; lock (Items) content = Items[itemId].Content;
         var count = (int)Math.Min(length, content.Length - offset);
+        destination.Seek(offset, SeekOrigin.Begin); // as GraphDownloader: the range lands at its offset in the destination
         await destination.WriteAsync(content.AsMemory((int)offset, count), ct);
         var item = Get(itemId);
         return new RemoteRange(item.ETag!, item.Size, item.QuickXorHash!, count);

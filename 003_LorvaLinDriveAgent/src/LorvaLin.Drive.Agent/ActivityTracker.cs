@@ -45,7 +45,7 @@ internal sealed class ActivityTracker : IActivityLog, ITransferMonitor
                 case LogCategory.Connection when entry.Severity >= LogSeverity.Warning:
                     _disconnectedUtc = entry.TimestampUtc;
                     break;
-                case LogCategory.Connection:
+                case LogCategory.Connection when entry.Severity == LogSeverity.Info:
                     _disconnectedUtc = DateTime.MinValue; // Verbindung wiederhergestellt
                     break;
             }

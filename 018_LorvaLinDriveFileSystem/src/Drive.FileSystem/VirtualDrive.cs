@@ -424,6 +424,10 @@ public sealed partial class VirtualDrive : IDisposable
             });
             return ErrorDiskFull;
         }
+        if (quota != null)
+        {
+            _services.Quota?.Consumed(file.Scope.Target.DriveId, grows);
+        }
         if (decision.Delay > TimeSpan.Zero)
         {
             Thread.Sleep(decision.Delay);

@@ -228,17 +228,17 @@ internal sealed class PartialDownload
         await Task.Yield();
         var offset = (long)index * _chunk;
         var length = (int)Math.Min(_chunk, Size - offset);
-        using var buffer = new MemoryStream(length);
         try
         {
+            // Der Bereich landet an seiner Stelle im Teilstand (DownloadRangeAsync schreibt ab offset in das Ziel).
+            await using var target = new FileStream(PartPath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete, 0);
             var range = await _cache.Remote.DownloadRangeAsync(_request.DriveId, _request.ItemId, _request.ETag!,
-                offset, length, buffer, _cts.Token).ConfigureAwait(false);
+                offset, length, target, _cts.Token).ConfigureAwait(false);
             if (_request.ETag != null && range.ETag != null && range.ETag != _request.ETag)
                 throw new RemoteException(RemoteErrorKind.PreconditionFailed,
                     "Die Datei wurde während des Ladens in SharePoint geändert.");
-            if (buffer.Length != length)
-                throw new IOException($"Bereich {offset:N0} unvollständig geladen ({buffer.Length:N0} von {length:N0} Bytes).");
-            RandomAccess.Write(_write, buffer.GetBuffer().AsSpan(0, length), offset);
+            if (range.BytesWritten != length)
+                throw new IOException($"Bereich {offset:N0} unvollständig geladen ({range.BytesWritten:N0} von {length:N0} Bytes).");
             Interlocked.Add(ref _done, length);
         }
         catch (Exception ex) when (!_cts.IsCancellationRequested)
