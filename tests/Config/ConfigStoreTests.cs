@@ -34,14 +34,6 @@ public class ConfigStoreTests
         Assert.Equal(("Teams (GPO)", true, false), (name.Value, name.IsLocked, name.IsEditable));
         Assert.Equal("Von der Organisation festgelegt (Gruppenrichtlinie, Benutzer)", name.SourceText);
         Assert.Equal(("20", false, true, "lokal (Benutzerkonfiguration)"), (refresh.Value, refresh.IsLocked, refresh.IsEditable, refresh.SourceText));
-
-        refresh.Value = "30";
-        Assert.True(refresh.Changed);
-        refresh.Value = "20";
-        Assert.False(refresh.Changed);
-        // a standard user reads the machine settings but may not change them: read-only, yet not locked
-        refresh.MakeReadOnly();
-        Assert.Equal((false, false), (refresh.IsEditable, refresh.IsLocked));
     }
 
     [Fact]

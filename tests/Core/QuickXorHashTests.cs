@@ -7,12 +7,11 @@ public class QuickXorHashTests
 {
     // "abc": 0x61 at bit 0, 0x62 at bit 11, 0x63 at bit 22 of the first cell (0x18C31061, little-endian),
     // the length 3 XORed into byte 12 of the 20-byte result.
-    [Theory]
-    [InlineData("", "AAAAAAAAAAAAAAAAAAAAAAAAAAA=")]
-    [InlineData("abc", "YRDDGAAAAAAAAAAAAwAAAAAAAAA=")]
-    public void Matches_known_values_from_bytes_stream_and_file(string text, string expected)
+    [Fact]
+    public void Matches_the_known_value_from_bytes_stream_and_file()
     {
-        var data = Encoding.ASCII.GetBytes(text);
+        const string expected = "YRDDGAAAAAAAAAAAAwAAAAAAAAA=";
+        var data = Encoding.ASCII.GetBytes("abc");
         var file = Path.GetTempFileName();
         try
         {

@@ -69,9 +69,10 @@ public class UploadQueueTests
 
         Assert.Equal(0, f.Queue.PendingTotal);
         Assert.Null(ns.Find(@"\abgelehnt.txt"));
-        var root = Assert.Single(Directory.GetDirectories(Path.Combine(f.Dir, "sicherung")));
-        var csv = File.ReadAllLines(Path.Combine(root, UploadQueue.ManifestFileName));
-        Assert.Equal(3, csv.Length);
+        // ein Sicherungsordner je Sekunde: die beiden Sicherungen können in zwei Ordnern liegen
+        var csv = Directory.GetFiles(Path.Combine(f.Dir, "sicherung"), UploadQueue.ManifestFileName, SearchOption.AllDirectories)
+            .SelectMany(File.ReadAllLines).Where(l => !l.StartsWith("Originalpfad;")).ToArray();
+        Assert.Equal(2, csv.Length);
         Assert.Contains(csv, l => l.StartsWith("\"X:\\abgelehnt.txt\";") && l.Contains("abgelehnt (400)") && l.Contains(";6;"));
         Assert.Contains(csv, l => l.StartsWith("\"X:\\punkt.\";") && l.Contains("Name in SharePoint nicht zulässig"));
         Assert.Equal(2, new JournalStore(f.Journal).RecentBackups(5).Count);
