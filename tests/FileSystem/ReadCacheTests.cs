@@ -39,9 +39,10 @@ public class ReadCacheTests
     [Fact]
     public async Task An_open_file_is_not_evicted()
     {
-        await using var f = new DriveFixture(quotaMB: 0);
+        await using var f = new DriveFixture();
         var item = f.Remote.Add("offen.txt", "Inhalt");
         using var file = await f.Cache.OpenAsync(Request(item), default);
+        f.Cache.UpdateLimits(0, 30);
         await f.Cache.EnforceLimitsAsync(default);
         Assert.Equal("Inhalt", ReadAll(file));
         Assert.True(File.Exists(file.Path));

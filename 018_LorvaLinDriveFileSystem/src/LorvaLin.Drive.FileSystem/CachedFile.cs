@@ -248,6 +248,12 @@ internal sealed class PartialDownload
             Fail(ex);
             throw;
         }
+        catch (Exception) when (_completed.Task.IsFaulted)
+        {
+            // Ist der Download schon gescheitert, gilt dessen Fehler für jeden Bereich.
+            await _completed.Task.ConfigureAwait(false);
+            throw;
+        }
     }
 
     /// <summary>Lädt die übrigen Bereiche der Reihe nach und übernimmt die Datei in den Cache.</summary>
