@@ -16,7 +16,6 @@ public sealed class ReadinessTests
         public AadJoinType Join { get; init; }
         public Dictionary<string, object> Values { get; } = new() { [@"SOFTWARE\FSLogix\Profiles|Enabled"] = 1 };
 
-        public string MachineName => "RDS-01";
         public bool IsServer => true;
         public bool IsSessionHost => true;
         public object? Value(RegistryHive hive, string key, string name) => Values.GetValueOrDefault(key + "|" + name);

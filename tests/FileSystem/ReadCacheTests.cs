@@ -24,7 +24,7 @@ public class ReadCacheTests
         var second = f.Remote.Add("zwei.txt", big.Replace('a', 'b'));
 
         using (var file = await f.Cache.OpenAsync(Request(first), default)) Assert.Equal(big, ReadAll(file));
-        using (var file = await f.Cache.OpenAsync(Request(first), default)) { Assert.True(file.FromCache); Assert.Equal(big, ReadAll(file)); }
+        using (var file = await f.Cache.OpenAsync(Request(first), default)) Assert.Equal(big, ReadAll(file));
         Assert.Equal(1, f.Remote.Downloads);
 
         // zwei Dateien zu je 600 KB überschreiten 1 MB: die zuletzt weniger benutzte wird verdrängt
@@ -32,7 +32,7 @@ public class ReadCacheTests
         await f.Cache.EnforceLimitsAsync(default);
         Assert.False(File.Exists(Path.Combine(f.Cache.CacheDirectory, ReadCache.FileNameFor(FakeRemote.Drive, first.ItemId, first.ETag!))));
         Assert.True(File.Exists(Path.Combine(f.Cache.CacheDirectory, ReadCache.FileNameFor(FakeRemote.Drive, second.ItemId, second.ETag!))));
-        using (var again = await f.Cache.OpenAsync(Request(first), default)) Assert.False(again.FromCache);
+        (await f.Cache.OpenAsync(Request(first), default)).Dispose();
         Assert.Equal(3, f.Remote.Downloads);
     }
 
@@ -66,7 +66,7 @@ public class ReadCacheTests
             Assert.True(file.IsComplete);
         }
         Assert.Equal(0, f.Remote.Downloads);
-        using (var cached = await f.Cache.OpenAsync(Request(item), default, streaming: true)) Assert.True(cached.FromCache);
+        using (var cached = await f.Cache.OpenAsync(Request(item), default, streaming: true)) Assert.True(cached.IsComplete);
 
         f.Remote.NoRanges = true;
         var other = f.Remote.Add("anders.bin", "abcdefghijklmnopqrst");

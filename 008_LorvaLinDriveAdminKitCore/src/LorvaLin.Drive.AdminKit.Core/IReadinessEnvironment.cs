@@ -11,7 +11,6 @@ namespace LorvaLin.Drive.AdminKit;
 /// </summary>
 public interface IReadinessEnvironment
 {
-    string MachineName { get; }
     bool IsServer { get; }
     bool IsSessionHost { get; }
     object? Value(RegistryHive hive, string key, string name);

@@ -46,9 +46,7 @@ public sealed class CachedFile : IDisposable
     {
         _cache = cache;
         _path = path;
-        ETag = eTag;
         Size = size;
-        FromCache = fromCache;
     }
 
     internal CachedFile(ReadCache cache, PartialDownload partial, string? eTag)
@@ -56,7 +54,6 @@ public sealed class CachedFile : IDisposable
         _cache = cache;
         _partial = partial;
         _path = partial.PartPath;
-        ETag = eTag;
         Size = partial.Size;
         try { _handle = partial.OpenRead(); }
         catch { partial.Release(); throw; }
@@ -64,9 +61,7 @@ public sealed class CachedFile : IDisposable
 
     /// <summary>Lokaler Pfad; beim Teilstand nach Abschluss die fertige Cache-Datei.</summary>
     public string Path => _partial?.CurrentPath ?? _path;
-    public string? ETag { get; }
     public long Size { get; }
-    public bool FromCache { get; }
 
     /// <summary>Alle Bytes liegen lokal vor.</summary>
     public bool IsComplete => _partial is null || _partial.IsComplete;

@@ -34,11 +34,6 @@ public static class ApplicationThemeManager
             {
                 dictionary.Theme = theme;
             }
-
-            foreach (var window in app.Windows.OfType<FluentWindow>())
-            {
-                window.WindowBackdropType = backdrop;
-            }
         }
 
         Changed?.Invoke(theme, SystemParameters.WindowGlassColor);

@@ -14,22 +14,17 @@ public static class SystemThemeWatcher
 
     public static void Watch(Window window, WindowBackdropType backdrop = WindowBackdropType.Mica)
     {
-        if (window is FluentWindow fluent)
-        {
-            fluent.WindowBackdropType = backdrop;
-        }
-
         if (new WindowInteropHelper(window).Handle == IntPtr.Zero)
         {
-            window.SourceInitialized += (_, _) => Hook(window, backdrop);
+            window.SourceInitialized += (_, _) => Hook(window);
         }
         else
         {
-            Hook(window, backdrop);
+            Hook(window);
         }
     }
 
-    private static void Hook(Window window, WindowBackdropType backdrop) =>
+    private static void Hook(Window window) =>
         HwndSource.FromHwnd(new WindowInteropHelper(window).Handle)?.AddHook(
             (IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
             {
@@ -38,7 +33,7 @@ public static class SystemThemeWatcher
                     && ApplicationThemeManager.GetSystemTheme() is var theme
                     && theme != ApplicationThemeManager.GetAppTheme())
                 {
-                    ApplicationThemeManager.Apply(theme, backdrop);
+                    ApplicationThemeManager.Apply(theme);
                 }
 
                 return IntPtr.Zero;

@@ -6,10 +6,9 @@ using Wpf.Ui.Markup;
 
 namespace Wpf.Ui.Controls;
 
-/// <summary>Backdrop a window asks for (kept as a property only).</summary>
+/// <summary>Backdrop a window asks for (accepted, without effect).</summary>
 public enum WindowBackdropType
 {
-    None,
     Mica,
 }
 
@@ -18,10 +17,6 @@ public class FluentWindow : Window
     public static readonly DependencyProperty ExtendsContentIntoTitleBarProperty =
         DependencyProperty.Register(nameof(ExtendsContentIntoTitleBar), typeof(bool), typeof(FluentWindow),
             new PropertyMetadata(false));
-
-    public static readonly DependencyProperty WindowBackdropTypeProperty =
-        DependencyProperty.Register(nameof(WindowBackdropType), typeof(WindowBackdropType), typeof(FluentWindow),
-            new PropertyMetadata(WindowBackdropType.None));
 
     public FluentWindow()
     {
@@ -33,11 +28,5 @@ public class FluentWindow : Window
     {
         get => (bool)GetValue(ExtendsContentIntoTitleBarProperty);
         set => SetValue(ExtendsContentIntoTitleBarProperty, value);
-    }
-
-    public WindowBackdropType WindowBackdropType
-    {
-        get => (WindowBackdropType)GetValue(WindowBackdropTypeProperty);
-        set => SetValue(WindowBackdropTypeProperty, value);
     }
 }

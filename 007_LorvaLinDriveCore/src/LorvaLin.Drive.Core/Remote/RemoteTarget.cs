@@ -46,9 +46,6 @@ public static class RemotePriority
 {
     private static readonly AsyncLocal<bool> Current = new();
 
-    /// <summary>Wahr, solange der laufende Ablauf im Hintergrund arbeitet.</summary>
-    public static bool IsBackground => Current.Value;
-
     /// <summary>Kennzeichnet den Ablauf bis zum Dispose als nachrangig.</summary>
     public static IDisposable Background()
     {

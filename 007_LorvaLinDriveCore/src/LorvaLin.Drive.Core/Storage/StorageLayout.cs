@@ -33,11 +33,6 @@ public sealed record StorageLayout
     /// <summary>Grund für <see cref="StorageMode.Legacy"/>.</summary>
     public string? Note { get; init; }
 
-    /// <summary>Die Stromausfallgarantie gilt nur mit eigenem Journal (nicht im Altbestand).</summary>
-    public bool SupportsCrashGuarantee => Mode != StorageMode.Legacy;
-
-    public string IndexVariantsFile => Path.Combine(ProfileRoot, "indexvarianten.json");
-
     /// <summary>%LOCALAPPDATA%\LorvaLin.Drive.</summary>
     public static string ProfileDataDirectory(string localAppData) => Path.Combine(localAppData, "LorvaLin.Drive");
 

@@ -15,8 +15,7 @@ public sealed class GraphUsageSource : HttpUsageSourceBase, IUsageSource
 
     private readonly ITokenProvider _tokens;
 
-    public GraphUsageSource(ITokenProvider tokens, HttpMessageHandler? handler = null,
-                            Func<TimeSpan, CancellationToken, Task>? delay = null) : base(handler, delay)
+    public GraphUsageSource(ITokenProvider tokens) : base(null, null)
     {
         _tokens = tokens;
     }

@@ -9,7 +9,6 @@ public static class MachineConfigWriter
     public enum Result
     {
         Saved,
-        AccessDenied,
         Failed,
     }
 
@@ -23,7 +22,7 @@ public static class MachineConfigWriter
         }
         catch (UnauthorizedAccessException e)
         {
-            return (Result.AccessDenied, "Keine Berechtigung (Administratorrechte nötig): " + e.Message);
+            return (Result.Failed, "Keine Berechtigung (Administratorrechte nötig): " + e.Message);
         }
         catch (IOException e)
         {

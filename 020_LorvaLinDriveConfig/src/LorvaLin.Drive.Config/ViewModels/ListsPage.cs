@@ -97,8 +97,6 @@ public sealed class ListsPage : PageViewModel
     public ObservableCollection<RemoteListField> UrlFields { get; } = [];
     public ObservableCollection<RemoteListField> TitleFields { get; } = [];
 
-    public IReadOnlyList<string> Letters => AllLetters;
-
     private void Start(ListInstance draft, ListInstance? editing)
     {
         Draft = draft;
