@@ -37,7 +37,7 @@ public sealed class DriveItem : ObservableObject
 			o["DisplayName"] = DisplayName.Trim();
 		}
 
-		o["AccessMode"] = AccessMode == 1 ? nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly) : nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadWrite);
+		o["AccessMode"] = AccessMode == 1 ? "NurLesen" : "LesenSchreiben";
 		return o;
 	}
 }

@@ -16,7 +16,7 @@ public sealed class OneDrivePage : PageViewModel
 		Enabled = new Setting<bool>(nameof(o.Enabled), "OneDrive-Laufwerk aktiv", o.Enabled, Source(o.Sources, nameof(o.Enabled)), Bool);
 		Letter = new Setting<string>(nameof(o.Letter), "Laufwerksbuchstabe", o.Letter, Source(o.Sources, nameof(o.Letter)), Str);
 		DisplayName = new Setting<string>("DisplayName", "Anzeigename ({DisplayName} = Anzeigename, {UPN} = Anmeldename)", o.DisplayNameTemplate, Source(o.Sources, "DisplayName"), Str);
-		AccessMode = new Setting<int>(nameof(o.AccessMode), "Zugriffsmodus", o.AccessMode == LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly ? 1 : 0, Source(o.Sources, nameof(o.AccessMode)), v => JsonValue.Create(v == 1 ? nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly) : nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadWrite)));
+		AccessMode = new Setting<int>(nameof(o.AccessMode), "Zugriffsmodus", o.AccessMode == LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly ? 1 : 0, Source(o.Sources, nameof(o.AccessMode)), v => JsonValue.Create(v == 1 ? "NurLesen" : "LesenSchreiben"));
 		SyncClientMode = new Setting<int>(nameof(o.SyncClientMode), "Verhalten, wenn der OneDrive-Client dasselbe Konto synchronisiert", (int)o.SyncClientMode, Source(o.Sources, nameof(o.SyncClientMode)), v => JsonValue.Create(v switch { 1 => "NichtEinbinden", 2 => "Ignorieren", _ => "Warnen" }));
 
 		DisplayName.PropertyChanged += (_, _) => OnPropertyChanged(nameof(Example));

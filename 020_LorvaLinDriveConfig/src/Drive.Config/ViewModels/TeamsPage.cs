@@ -23,7 +23,7 @@ public sealed class TeamsPage : PageViewModel
 		IncludeChannels = new Setting<bool>(nameof(t.IncludeChannels), "Private und freigegebene Kanäle einbinden", t.IncludeChannels, Source(t.Sources, nameof(t.IncludeChannels)), Bool);
 		ShowArchived = new Setting<bool>(nameof(t.ShowArchived), "Archivierte Teams anzeigen (immer schreibgeschützt)", t.ShowArchived, Source(t.Sources, nameof(t.ShowArchived)), Bool);
 		RefreshMinutes = new Setting<string>(nameof(t.RefreshMinutes), "Aktualisierungsintervall in Minuten (5–1440)", t.RefreshMinutes.ToString(), Source(t.Sources, nameof(t.RefreshMinutes)), Num);
-		AccessMode = new Setting<int>(nameof(t.AccessMode), "Zugriffsmodus", t.AccessMode == LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly ? 1 : 0, Source(t.Sources, nameof(t.AccessMode)), v => JsonValue.Create(v == 1 ? nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly) : nameof(LorvaLin.Drive.Core.Configuration.AccessMode.ReadWrite)));
+		AccessMode = new Setting<int>(nameof(t.AccessMode), "Zugriffsmodus", t.AccessMode == LorvaLin.Drive.Core.Configuration.AccessMode.ReadOnly ? 1 : 0, Source(t.Sources, nameof(t.AccessMode)), v => JsonValue.Create(v == 1 ? "NurLesen" : "LesenSchreiben"));
 
 		PreviewCommand = new AsyncCommand(PreviewAsync);
 	}
