@@ -203,7 +203,7 @@ internal sealed partial class AgentHost : IDisposable
                 _shutdown.TrySetResult();
                 return new AgentResponse(true);
             case AgentCommand.FlushUploads:
-                if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
+                if (_uploads is null) return QueueNotReady;
                 _uploads.FlushNow();
                 return new AgentResponse(true);
             case AgentCommand.UiReport:
@@ -229,7 +229,7 @@ internal sealed partial class AgentHost : IDisposable
             case AgentCommand.RemoveMarkedMappings:
                 return new AgentResponse(true) { Text = await RemoveMarkedMappingsAsync(request.Text).ConfigureAwait(false) };
             case AgentCommand.GetStuckUploads:
-                if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
+                if (_uploads is null) return QueueNotReady;
                 // Die Zeilen der Konfigurations-App (StuckRow): der Grund als Text.
                 return new AgentResponse(true) { Text = JsonSerializer.Serialize(_uploads.Stuck().Select(u => new { u.Id, u.DriveLetter, u.LocalPath, u.Operation,
                     u.Bytes, u.SinceUtc, u.Attempts, u.Error, Reason = StuckReasons.Text(u.Reason), u.Host, u.HasContent }), AdminJson) };
@@ -261,7 +261,7 @@ internal sealed partial class AgentHost : IDisposable
             case AgentCommand.AdminPrepareUpdate:
                 return PrepareUpdate(request);
         }
-        if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
+        if (_uploads is null) return QueueNotReady;
         switch (request.Command)
         {
             case AgentCommand.AdminReimport:
@@ -291,6 +291,8 @@ internal sealed partial class AgentHost : IDisposable
                 return new AgentResponse(false, $"„{request.Command}“ wird auf dem Admin-Kanal nicht angenommen.");
         }
     }
+
+    private static AgentResponse QueueNotReady => new(false, "Die Upload-Warteschlange ist noch nicht bereit.");
 
     private static AgentResponse AdminAnswer(AdminResult result) => new(true) { Text = JsonSerializer.Serialize(result, AdminJson) };
 
@@ -327,7 +329,7 @@ internal sealed partial class AgentHost : IDisposable
     /// <summary>Aktionen der Konfigurations-App auf einen hängenden Upload; Antwort „OK“ oder der Grund.</summary>
     private AgentResponse StuckAction(string? text)
     {
-        if (_uploads is null) return new AgentResponse(false, "Die Upload-Warteschlange ist noch nicht bereit.");
+        if (_uploads is null) return QueueNotReady;
         StuckActionDto? dto;
         try { dto = JsonSerializer.Deserialize<StuckActionDto>(text ?? "", AdminJson); }
         catch (JsonException ex) { return new AgentResponse(false, "Ungültige Anfrage: " + ex.Message); }
