@@ -20,9 +20,9 @@ public sealed class DiagnosticTests : IDisposable
         var who = new LogEntry
         {
             Category = LogCategory.Upload, Operation = "Hochladen", MachineName = "RDS-07", WindowsUser = @"MUSTER\emuster",
-            Upn = "erika.muster@musterfirma.de", LocalPath = @"C:\Users\emuster\Vertrieb\Angebot.docx",
+            Upn = "erika.muster@musterfirma.de", LocalPath = @"C:\Users\emuster\Kunde Müller\Angebot Müller.docx",
             TargetUrl = "https://musterfirma.sharepoint.com/sites/Vertrieb/Angebot.docx",
-            Message = @"emuster speichert C:\Users\emuster\Vertrieb\Angebot.docx auf RDS-07 für erika.muster@musterfirma.de, Bearer eyJhbGciOi.eyJzdWIi.c2ln",
+            Message = @"emuster speichert C:\Users\emuster\Kunde Müller\Angebot Müller.docx auf RDS-07 für erika.muster@musterfirma.de, Bearer eyJhbGciOi.eyJzdWIi.c2ln",
         };
         log.Write(who);
         log.Write(who with { Category = LogCategory.Performance, Operation = "Langsam", Message = "3200 ms auf RDS-07" });
@@ -31,10 +31,10 @@ public sealed class DiagnosticTests : IDisposable
         var anon = new Anonymizer();
         var (csv, slow) = DiagnosticPackage.ExportLog(db, 7, anon);
 
-        foreach (var secret in new[] { "emuster", "erika.muster", "musterfirma", "RDS-07", "Vertrieb", "Angebot", "eyJ" })
+        foreach (var secret in new[] { "emuster", "erika.muster", "musterfirma", "RDS-07", "Vertrieb", "Angebot", "Müller", "eyJ" })
             Assert.DoesNotContain(secret, csv, StringComparison.OrdinalIgnoreCase);
         Assert.Contains(anon.Hash("RDS-07"), csv);
-        Assert.Contains(@"C:\Users\" + anon.Hash("emuster") + @"\" + anon.Hash("Vertrieb") + @"\" + anon.Hash("Angebot") + ".docx", csv);
+        Assert.Contains(@"C:\Users\" + anon.Hash("emuster") + @"\" + anon.Hash("Kunde Müller") + @"\" + anon.Hash("Angebot Müller") + ".docx", csv);
         Assert.Contains("https://" + anon.Hash("musterfirma") + ".sharepoint.com/sites/" + anon.Hash("Vertrieb"), csv);
         Assert.Equal(3, csv.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Length);
         Assert.Contains("Langsam", Assert.Single(slow.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Skip(1)));

@@ -18,10 +18,10 @@ public class LicenseServiceTests
         new ProductDescriptor { ProductCode = "test.product", PublicKeys = [LicensePublicKey.FromEcdsa("test-2026a", Pair)] },
         new LicenseServiceOptions { KeyStore = _store, StateStore = new InMemoryLicenseStateStore(), MachineIdProvider = new NoMachine() });
 
-    private static string Key() => LicenseKey.Sign(new LicensePayload
+    private static string Key(int days = 365, string? edition = null) => LicenseKey.Sign(new LicensePayload
     {
-        Kid = "test-2026a", LicenseId = Guid.NewGuid(), Product = "test.product", Model = LicenseModel.Term,
-        IssuedAt = DateTimeOffset.UtcNow.AddDays(-1), Until = DateOnly.FromDateTime(DateTime.UtcNow).AddYears(1),
+        Kid = "test-2026a", LicenseId = Guid.NewGuid(), Product = "test.product", Model = LicenseModel.Term, Edition = edition,
+        IssuedAt = DateTimeOffset.UtcNow.AddDays(-400), Until = DateOnly.FromDateTime(DateTime.UtcNow).AddDays(days),
     }, Pair);
 
     [Fact]
@@ -34,5 +34,16 @@ public class LicenseServiceTests
 
         Assert.Equal(LicenseState.Valid, status.State);
         Assert.Equal(LicenseScope.User, status.Source);
+    }
+
+    [Fact]
+    public void KeyInNoticeRanksWithValidKeysOverAnExpiredOne()
+    {
+        _store.Save(LicenseScope.Machine, Key(5, "Professional"));
+        _store.Save(LicenseScope.User, Key(-60, "Standard"));
+
+        var status = Service().Evaluate();
+
+        Assert.Equal((LicenseState.Notice, LicenseScope.Machine), (status.State, status.Source));
     }
 }

@@ -14,6 +14,7 @@ public sealed class RegExportTests
             .Set(LocalMachine, TestRegistry.Policy, "CacheQuotaMB", 4096)
             .Set(LocalMachine, TestRegistry.Policy, "CacheRoot", @"%SystemDrive%\LorvaLinCache")
             .Set(LocalMachine, TestRegistry.Policy, "VersioningMode", 1)
+            .Set(LocalMachine, TestRegistry.Policy, "EmergencyStopAllowed", 1)
             .Set(CurrentUser, drives + "1", "Enabled", 1).Set(CurrentUser, drives + "1", "Letter", "S")
             .Set(CurrentUser, drives + "1", "Url", site + "/Dokumente").Set(CurrentUser, drives + "1", "AccessMode", 0)
             .Set(CurrentUser, drives + "2", "Enabled", 1).Set(CurrentUser, drives + "2", "Letter", "Q")

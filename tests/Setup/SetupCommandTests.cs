@@ -86,7 +86,7 @@ public sealed class SetupCommandTests : IDisposable
         Assert.Contains("Keine ausstehenden Änderungen.", clean.Out);
 
         Journal(ProfileJournal, (@"S:\offen.docx", JournalState.Failed, 1), (@"S:\fertig.docx", JournalState.Completed, 1),
-            (@"S:\ersetzt.docx", JournalState.Superseded, 1));
+            (@"S:\ersetzt.docx", JournalState.Superseded, 1), (@"S:\desktop.ini", JournalState.LocalOnly, 1));
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_root, Sid, "ungesendet")).FullName, "a.dat"), "x");
 
         var (code, output, _) = Run("pending", _root);
@@ -94,6 +94,7 @@ public sealed class SetupCommandTests : IDisposable
         Assert.Contains(@"S:\offen.docx  Ziel https://contoso.sharepoint.com/sites/a  Zustand Failed", output);
         Assert.DoesNotContain("fertig.docx", output);
         Assert.DoesNotContain("ersetzt.docx", output);
+        Assert.DoesNotContain("desktop.ini", output);
         Assert.Contains("1 ungesendete Inhalte im Überlauf", output);
         Assert.Contains("HINWEIS  1 Benutzerprofil(e) sind nicht eingebunden", output);
         Assert.Contains("2 Änderung(en) sind noch nicht in SharePoint angekommen.", output);
@@ -113,7 +114,7 @@ public sealed class SetupCommandTests : IDisposable
     [Fact]
     public void SummaryCountsRecentEntriesWithinTheDays()
     {
-        Journal(ProfileJournal, ("neu", JournalState.Pending, 1), ("alt", JournalState.Conflict, 20), ("fertig", JournalState.Completed, 2));
+        Journal(ProfileJournal, ("neu", JournalState.Pending, 1), ("alt", JournalState.Conflict, 20), ("fertig", JournalState.Completed, 2), ("desktop.ini", JournalState.LocalOnly, 1));
         Journal(Path.Combine(_root, "S-1-5-21-1-2-3-1003"), ("altbestand", JournalState.Pending, 3));
         File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(_root, Sid, "ungesendet")).FullName, "a.dat"), "x");
 

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using LorvaLin.Drive.Stresstest;
 
 namespace LorvaLin.Drive.Tests.Stresstest;
@@ -24,5 +25,18 @@ public sealed class SafetyLockTests : IDisposable
         Assert.Equal(2, await StressProgram.MainAsync(["--trocken", _dir, "--dauer", "1s", "--bericht", Path.Combine(_dir, "bericht")]));
         Assert.False(Directory.Exists(Path.Combine(_dir, "_stress")));
         Assert.False(Directory.Exists(Path.Combine(_dir, "bericht")));
+    }
+
+    [Fact]
+    public async Task RepeatedDryRunTakesTheOldRunsFolder()
+    {
+        var report = Directory.CreateDirectory(Path.Combine(_dir, "alt")).FullName;
+        File.WriteAllText(Path.Combine(report, "lauf.json"), JsonSerializer.Serialize(new RunInfo("r1", 7, "klein", TimeSpan.FromSeconds(1), 1,
+            false, false, null, null, _dir, report, report, DateTime.Now)));
+        var (error, stderr) = (new StringWriter(), Console.Error);
+        Console.SetError(error);
+        try { Assert.Equal(2, await StressProgram.MainAsync(["--wiederholen", "r1", "--bericht", report])); }
+        finally { Console.SetError(stderr); }
+        Assert.Contains("keine Markierungsdatei", error.ToString());
     }
 }

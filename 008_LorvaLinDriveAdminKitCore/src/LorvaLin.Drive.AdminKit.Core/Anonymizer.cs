@@ -92,7 +92,7 @@ public sealed partial class Anonymizer
     [GeneratedRegex(@"[\w.+-]+@[\w-]+(\.[\w-]+)+")]
     private static partial Regex Mail();
 
-    [GeneratedRegex(@"(?:[A-Za-z]:\\|\\\\)[^\s""'<>;|*?]*")]
+    [GeneratedRegex(@"(?:[A-Za-z]:\\|\\\\)(?:[^\\\r\n""'<>;|*?:]*\\)*(?:[^\\\r\n""'<>;|*?:]*?\.\w+(?!\w)|[^\s""'<>;|*?]*)")]
     private static partial Regex Paths();
 
     [GeneratedRegex(@"\b[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}\b")]

@@ -229,7 +229,7 @@ public static class DiagnosticPackage
             sb.AppendLine(CultureInfo.InvariantCulture, $"Einträge gesamt: {Scalar("SELECT COUNT(*) FROM journal")}, ohne Inhalt (Datei, kein Löschen, staging_file leer, neu): {Scalar("SELECT COUNT(*) FROM journal WHERE is_folder = 0 AND deleted = 0 AND staging_file IS NULL AND item_id IS NULL")}");
             sb.AppendLine(CultureInfo.InvariantCulture, $"Ältester Eintrag (UTC): {Scalar("SELECT MIN(last_change_utc) FROM journal")}, mit mindestens 3 Fehlversuchen: {Scalar("SELECT COUNT(*) FROM journal WHERE attempts >= 3")}");
             Group("Je Zustand:", "SELECT state, COUNT(*), SUM(size) FROM journal GROUP BY state");
-            Group("Je Schritt (0 Upload, 1 Umbenennen, 2 Löschen, 3 Metadaten …):", "SELECT step_type, COUNT(*), SUM(size) FROM journal GROUP BY step_type");
+            Group("Je Schritt (1 Upload, 2 Umbenennen, 3 Löschen, 4 Metadaten, 5 Ordner anlegen):", "SELECT step_type, COUNT(*), SUM(size) FROM journal GROUP BY step_type");
             Group("Je Laufwerk:", "SELECT drive_letter, COUNT(*), SUM(size) FROM journal GROUP BY drive_letter");
             if (Scalar("SELECT COUNT(*) FROM pragma_table_info('journal') WHERE name = 'content_location'") != "0")
             {

@@ -241,9 +241,10 @@ internal static class Program
                 has.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='journal'";
                 if (Convert.ToInt64(has.ExecuteScalar()) == 0) continue;
                 using var cmd = db.CreateCommand();
-                cmd.CommandText = "SELECT created_utc FROM journal WHERE state NOT IN ($done, $superseded)";
+                cmd.CommandText = "SELECT created_utc FROM journal WHERE state NOT IN ($done, $superseded, $localOnly)";
                 cmd.Parameters.AddWithValue("$done", (int)JournalState.Completed);
                 cmd.Parameters.AddWithValue("$superseded", (int)JournalState.Superseded);
+                cmd.Parameters.AddWithValue("$localOnly", (int)JournalState.LocalOnly);
                 using var r = cmd.ExecuteReader();
                 while (r.Read())
                 {
@@ -336,9 +337,10 @@ internal static class Program
                 if (Convert.ToInt64(has.ExecuteScalar()) == 0) continue;
                 using var cmd = db.CreateCommand();
                 cmd.CommandText = "SELECT local_path, drive_letter, target_url, state, updated_utc FROM journal "
-                                  + "WHERE state NOT IN ($done, $superseded) ORDER BY id";
+                                  + "WHERE state NOT IN ($done, $superseded, $localOnly) ORDER BY id";
                 cmd.Parameters.AddWithValue("$done", (int)JournalState.Completed);
                 cmd.Parameters.AddWithValue("$superseded", (int)JournalState.Superseded);
+                cmd.Parameters.AddWithValue("$localOnly", (int)JournalState.LocalOnly);
                 using var r = cmd.ExecuteReader();
                 while (r.Read())
                 {

@@ -90,6 +90,8 @@ public sealed class ConfigurationLoader
 
         var sources = new Dictionary<string, string>();
         var defaults = new MachineSettings();
+        var emergencyStopPolicy = _registry.GetValue(SettingsHive.LocalMachine, @"SOFTWARE\Policies\dorsaria\LorvaLin.Drive", "EmergencyStopAllowed");
+        if (emergencyStopPolicy != null) sources["EmergencyStopAllowed"] = SourcePolicy;
         var machine = new MachineSettings
         {
             CacheRoot = String("CacheRoot", json, sources) ?? defaults.CacheRoot,
@@ -125,7 +127,7 @@ public sealed class ConfigurationLoader
             BandwidthWindows = String("BandwidthWindows", json, sources),
             StreamingThresholdMB = Int("StreamingThresholdMB", json, sources, defaults.StreamingThresholdMB, 0, 1048576, warnings),
             UnsentPlacement = Int("UnsentPlacement", json, sources, 0, 0, 1, warnings),
-            EmergencyStopAllowed = _registry.GetValue(SettingsHive.LocalMachine, @"SOFTWARE\Policies\dorsaria\LorvaLin.Drive", "EmergencyStopAllowed") is int emergencyStop && emergencyStop == 1,
+            EmergencyStopAllowed = emergencyStopPolicy is int emergencyStop && emergencyStop == 1,
             QuarantineRoot = String("QuarantineRoot", json, sources),
             OrphanShare = String("OrphanShare", json, sources),
             MappingRefreshMinutes = MinimumInterval(Int("MappingRefreshMinutes", json, sources, defaults.MappingRefreshMinutes, 0, 1440, warnings)),

@@ -133,6 +133,7 @@ internal static class StressProgram
             o.Disruptions = old.Disruptions;
             o.Drive ??= old.Drive;
             o.TargetUrl ??= old.TargetUrl;
+            o.DryRunFolder ??= old.DryRunFolder;
             o.ReportDir = null;   // der neue Lauf bekommt seinen eigenen Bericht
             Console.WriteLine($"Wiederholung von {o.Repeat}: Startwert {o.Seed}, Profil {old.Profile}, Dauer {o.Duration}.");
         }

@@ -107,6 +107,10 @@ internal static class Program {
 
                     return 2;
             }
+        } catch (LoginRequiredException e) {
+            Console.Error.WriteLine("Anmeldung: " + e.Message);
+
+            return 4;
         } catch (Exception e) {
             return Fail(e.Message);
         }

@@ -155,7 +155,7 @@ public sealed class LicenseService : IDisposable
                 .GroupBy(x => x.V.V.Payload!.LicenseId)
                 .Select(g => g.OrderByDescending(x => x.V.V.Payload!.Revision).ThenBy(x => x.V.Stored.Scope).ThenBy(x => x.Index).First())
                 .Select(x => (x.V, x.Index, Eval: EvaluateOne(x.V.V.Payload!)))
-                .OrderByDescending(x => x.Eval.State is LicenseState.Valid or LicenseState.Expired or LicenseState.Grace)
+                .OrderByDescending(x => x.Eval.State is LicenseState.Valid or LicenseState.Notice or LicenseState.Expired or LicenseState.Grace)
                 .ThenByDescending(x => rank(x.V.V.Payload!.Edition))
                 .ThenBy(x => x.Index)
                 .First();
