@@ -74,6 +74,17 @@ public class AgentHostTests : IDisposable
         Assert.Equal(AgentState.Error, (await Status(host, false)).State);
     }
 
+    [Fact]
+    public async Task Maintenance_tries_a_deferred_switch_again_until_a_start_no_longer_defers_it()
+    {
+        using var host = Host();
+        host._deferredSwitch = true; // ein Start hat die Umstellung wegen geöffneter Dateien zurückgestellt
+        await host.MaintainAsync();
+        await host.MaintainAsync();
+        Assert.Equal(AgentState.Error, (await Status(host, false)).State); // neu gestartet (unter Linux bis zur Windows-Identität)
+        Assert.Single(_log.Events, e => e.Id == 1900); // dieser Start hat nichts zurückgestellt: kein weiterer Versuch
+    }
+
     private sealed class BrokenTrialStore : ITrialStore
     {
         public DateTimeOffset? ReadInstallStart() => throw new IOException("Ablage nicht lesbar");

@@ -86,7 +86,7 @@ internal sealed partial class AgentHost : IDisposable
     private string? _licenseReportedKey;
     private DateTime _licenseReminderUtc;
     private CollectionEntryStore? _collectionEntries;
-    private bool _joinChecked, _refreshEventsWired, _cacheRootReported, _deferredSwitch, _sessionEnding, _watchingConnection;
+    private bool _joinChecked, _refreshEventsWired, _cacheRootReported, _sessionEnding, _watchingConnection;
     private IOperationsLog? _ops;
     private IReadOnlyList<string>? _restartPending;
     private Timer? _reloadTimer;
@@ -97,6 +97,8 @@ internal sealed partial class AgentHost : IDisposable
     internal ReadCache? _cache;
     internal UploadQueue? _uploads;
     internal MountServices? _services;
+    // Umstellung wegen geöffneter Dateien zurückgestellt: setzt der Start, die Wartung versucht sie erneut.
+    internal bool _deferredSwitch;
 
     private IAadJoinProbe JoinProbe { get; } = new WindowsAadJoinProbe();
 
@@ -170,7 +172,7 @@ internal sealed partial class AgentHost : IDisposable
     }
 
     /// <summary>Regelmäßig aus der Laufschleife: Lizenzbericht, erneuter Versuch gescheiterter Laufwerke,
-    /// Warten auf eine fehlende Verbindung.</summary>
+    /// Warten auf eine fehlende Verbindung, erneuter Versuch einer zurückgestellten Umstellung.</summary>
     internal async Task MaintainAsync()
     {
         ReportLicense(null);
@@ -180,6 +182,7 @@ internal sealed partial class AgentHost : IDisposable
             _watchingConnection = false;
             await RestartAsync("Verbindung eingerichtet", updateEmbeddedCredentials: false).ConfigureAwait(false);
         }
+        if (_deferredSwitch) await RestartAsync("Zurückgestellte Umstellung", updateEmbeddedCredentials: false).ConfigureAwait(false);
     }
 
     /// <summary>Die Datenschnittstelle der Sitzung: ein Befehl, eine Antwort.</summary>

@@ -28,6 +28,9 @@ internal sealed partial class AgentHost : IDisposable
         {
             var corr = Guid.NewGuid();
             _state = AgentState.Starting; _message = "Startet …";
+            // Eine zurückgestellte Umstellung setzt erst der Abgleich der Laufwerke unten wieder.
+            var reported = _deferredSwitch;
+            _deferredSwitch = false;
             _config = _loader.Load();
             InvalidateLicense();
             _warnings = _config.Warnings;
@@ -305,15 +308,17 @@ internal sealed partial class AgentHost : IDisposable
 
             // Geänderte Konfiguration betrifft offene Dateien: zurückstellen statt erzwingen.
             // Nur Laufwerke, deren Konfiguration sich ändert.
-            _deferredSwitch = false;
-            foreach (var session in _sessions.Where(s => !keys.Contains(s.ConfigKey)).ToList())
+            // Nur Laufwerke mit geöffneten Dateien warten; ein erneuter Versuch meldet sie nicht noch einmal.
+            var deferred = _sessions.Where(s => !keys.Contains(s.ConfigKey) && s.OpenHandles > 0).ToList();
+            foreach (var session in deferred)
             {
                 _deferredSwitch = true;
+                if (reported) continue;
                 var text = $"Die Konfiguration von {session.Letter}: wurde geändert. Die Umstellung wartet, bis alle Dateien auf {session.Letter}: geschlossen sind.";
                 _log.Write(new LogEntry { Category = LogCategory.Mount, Severity = LogSeverity.Warning, Operation = "Umstellung zurückgestellt", Result = "Dateien geöffnet", DriveLetter = session.Letter, Message = text, CorrelationId = corr });
                 _notices.Add(NoticeKind.Info, $"Laufwerk {session.Letter}: Umstellung wartet", text, correlation: corr);
             }
-            await StopSessionsCoreAsync(session => !keys.Contains(session.ConfigKey)).ConfigureAwait(false);
+            await StopSessionsCoreAsync(session => !keys.Contains(session.ConfigKey) && !deferred.Contains(session)).ConfigureAwait(false);
             var started = new List<IMountSession>();
             ReportLicense(corr);
 
