@@ -224,6 +224,23 @@ public class AgentHostTests : IDisposable
         Assert.Equal("Hallo", f.Remote.Text("neu.txt"));
     }
 
+    [Fact]
+    public async Task Logoff_empties_the_read_cache_when_ClearReadCacheOnLogoff_is_on()
+    {
+        await using var f = new DriveFixture();
+        var (host, cleanup) = await Started(f, """, "ClearReadCacheOnLogoff": 1""");
+        await using var _ = cleanup;
+        host._cache = f.Cache;
+        await using var fixtureCache = new Cleanup(() => host._cache = null); // der Cache gehört der Fixture
+        var item = f.Remote.Add("bericht.txt", "Inhalt");
+        using (await f.Cache.OpenAsync(new DownloadRequest(FakeRemote.Drive, item.ItemId, item.ETag, item.Size, "X", "https://contoso/Dokumente", @"X:\bericht.txt"), default)) { }
+
+        var running = host.SubscribeAsync(r => Task.CompletedTask, CancellationToken.None);
+        var ending = Task.Run(() => host.EndSession(true)); // wartet zuletzt bis zu 15 s auf die Laufschleife, die es hier nicht gibt
+        await running.WaitAsync(TimeSpan.FromSeconds(10)); // endet mit dem Beenden, nach dem Leeren
+        Assert.Empty((await host.HandleAsync(new AgentRequest(AgentCommand.GetCache))).Cache!.Entries);
+    }
+
     private sealed class Volume : IVolumeProbe
     {
         public long FreeBytes(string path) => 25L << 30;

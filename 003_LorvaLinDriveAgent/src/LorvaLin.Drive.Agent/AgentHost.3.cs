@@ -23,7 +23,7 @@ namespace LorvaLin.Drive.Agent;
 
 internal sealed partial class AgentHost : IDisposable
 {
-    private void EndSession(bool ending)
+    internal void EndSession(bool ending)
     {
         if (!ending) return;
         _sessionEnding = true;
@@ -56,6 +56,8 @@ internal sealed partial class AgentHost : IDisposable
                 TryDelete(LogoffMarker!);
             }
         }
+        // „Read-Cache bei Abmeldung leeren“ (Hosts ohne dauerhafte Benutzerdaten) wie der Befehl ClearReadCache; Ungesendetes bleibt.
+        if (_config?.Machine.ClearReadCacheOnLogoff == true) ClearReadCacheAsync().GetAwaiter().GetResult();
 
         _shutdown.TrySetResult();
         // Nicht unbegrenzt auf das Ende des Dienst-Threads warten.
