@@ -85,6 +85,23 @@ public class AgentHostTests : IDisposable
         Assert.Single(_log.Events, e => e.Id == 1900); // dieser Start hat nichts zurückgestellt: kein weiterer Versuch
     }
 
+    [Fact]
+    public async Task Maintenance_posts_one_notice_once_the_oldest_change_waits_longer_than_PendingNotifyMinutes()
+    {
+        await using var f = new DriveFixture();
+        var (host, cleanup) = await Started(f, """, "PendingNotifyMinutes": 10""");
+        await using var _ = cleanup;
+        var ns = f.Mount();
+        DriveFixture.Write(ns, @"\neu.txt", "Hallo");
+        await host.MaintainAsync(); // eben geändert: noch kein Hinweis
+
+        Assert.Single(ns.PendingItems()).Node.LastChangeUtc = DateTime.UtcNow.AddMinutes(-11);
+        await host.MaintainAsync();
+        await host.MaintainAsync(); // derselbe Stau: kein zweiter Hinweis
+        var notice = Assert.Single((await Status(host)).Notices, n => n.Kind == "UploadProblem");
+        Assert.StartsWith("1 Änderung(en) konnten seit mehr als 10 Minuten", notice.Message);
+    }
+
     private sealed class BrokenTrialStore : ITrialStore
     {
         public DateTimeOffset? ReadInstallStart() => throw new IOException("Ablage nicht lesbar");

@@ -86,7 +86,7 @@ internal sealed partial class AgentHost : IDisposable
     private string? _licenseReportedKey;
     private DateTime _licenseReminderUtc;
     private CollectionEntryStore? _collectionEntries;
-    private bool _joinChecked, _refreshEventsWired, _cacheRootReported, _sessionEnding, _watchingConnection;
+    private bool _joinChecked, _refreshEventsWired, _cacheRootReported, _sessionEnding, _watchingConnection, _pendingNoticed;
     private IOperationsLog? _ops;
     private IReadOnlyList<string>? _restartPending;
     private Timer? _reloadTimer;
@@ -172,10 +172,17 @@ internal sealed partial class AgentHost : IDisposable
     }
 
     /// <summary>Regelmäßig aus der Laufschleife: Lizenzbericht, erneuter Versuch gescheiterter Laufwerke,
-    /// Warten auf eine fehlende Verbindung, erneuter Versuch einer zurückgestellten Umstellung.</summary>
+    /// Warten auf eine fehlende Verbindung, erneuter Versuch einer zurückgestellten Umstellung, Hinweis auf lange ausstehende Änderungen.</summary>
     internal async Task MaintainAsync()
     {
         ReportLicense(null);
+        // Änderungen, die länger als eingestellt nicht hochgeladen werden können: ein Hinweis, bis sie es wieder sind (0 = aus).
+        var minutes = _config?.Machine.PendingNotifyMinutes ?? 0;
+        var waiting = minutes == 0 ? 0 : (_uploads?.Pending() ?? []).Count(p => DateTime.UtcNow - p.SinceUtc > TimeSpan.FromMinutes(minutes));
+        if (waiting > 0 && !_pendingNoticed)
+            _notices.Add(NoticeKind.UploadProblem, "LorvaLin.Drive – Änderungen nicht hochgeladen",
+                $"{waiting} Änderung(en) konnten seit mehr als {minutes} Minuten nicht hochgeladen werden. Sie bleiben gespeichert; LorvaLin.Drive versucht es weiter.");
+        _pendingNoticed = waiting > 0;
         await RetryFailedAsync().ConfigureAwait(false);
         if (_watchingConnection && ConnectionRules.IsComplete(_loader.Load().Machine))
         {
