@@ -283,6 +283,21 @@ public class AgentHostTests : IDisposable
         Assert.False(guard.BeforeWrite(5L << 30, 5L << 30).DiskFull);
     }
 
+    [Fact]
+    public async Task ConfigureCapacity_lets_the_read_cache_evict_down_to_the_budget_room_unsent_data_leaves()
+    {
+        await using var f = new DriveFixture();
+        using var host = Host(volume: new Volume());
+        var services = host._services = f.Services();
+        host.ConfigureCapacity(new MachineSettings { CacheBudgetGB = 1, ReservePercent = 0, ReserveMinGB = 0 }, StorageLayout.Legacy(new UserPaths(_dir, _dir, "S-1-5-21-1"), "Test"));
+        var item = f.Remote.Add("bericht.txt", "Inhalt");
+        using (await f.Cache.OpenAsync(new DownloadRequest(FakeRemote.Drive, item.ItemId, item.ETag, item.Size, "X", "https://contoso/Dokumente", @"X:\bericht.txt"), default)) { }
+
+        services.Capacity!.BeforeWrite(1L << 30, (1L << 30) - 1); // Ungesendetes lässt vom Budget (1 GB) ein Byte
+        await f.Cache.EnforceLimitsAsync(default); // Kontingent 100 MB
+        Assert.Empty((await f.Cache.ListAsync(null, null, false, 0, 10, default)).Page);
+    }
+
     private sealed class Cleanup(Action action) : IAsyncDisposable
     {
         public ValueTask DisposeAsync() { action(); return ValueTask.CompletedTask; }

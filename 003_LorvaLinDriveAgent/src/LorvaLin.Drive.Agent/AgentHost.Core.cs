@@ -659,7 +659,7 @@ internal sealed partial class AgentHost : IDisposable
         else if (result.Count > 0) _log?.Info(LogCategory.Upload, "Verwaiste Uploads übernehmen", $"{result.Count} Änderung(en) ({result.Bytes:N0} Bytes) aus {m.OrphanShare} übernommen.", corr);
     }
 
-    /// <summary>Speicher-Schutz (Reserve, Budget, Bremse) und Kontingente für die Laufwerke.</summary>
+    /// <summary>Speicher-Schutz (Reserve, Budget, Bremse) und Kontingente für die Laufwerke und den Read-Cache.</summary>
     internal void ConfigureCapacity(MachineSettings m, StorageLayout layout)
     {
         var settings = CapacitySettings.From(m.CacheBudgetGB, m.CacheBudgetPercent, m.ReservePercent, m.ReserveMinGB, m.MaxUnsentGB,
@@ -671,7 +671,7 @@ internal sealed partial class AgentHost : IDisposable
             return;
         }
         // Ungesendet ist, was die Warteschlange noch hochladen muss; das Profil nimmt bis zu seiner Grenze auf, der Rest geht auf den Host.
-        _capacity = _services.Capacity = new CapacityGuard(settings, () => _uploads?.Uploadable().Bytes ?? 0, _volume, layout.HostUnsentDirectory,
+        _capacity = _services.Capacity = _services.Cache.Capacity = new CapacityGuard(settings, () => _uploads?.Uploadable().Bytes ?? 0, _volume, layout.HostUnsentDirectory,
             () => _staging?.ProfileDirectory is null ? 0 : _staging.ProfileLimitBytes - _staging.CachedProfileUsage(),
             () => SafeLicense().Has(Feature.Migration, DateTimeOffset.UtcNow), Ops, _notices, _services.Log);
         _services.Quota = new QuotaCache(_services.Remote);

@@ -8,6 +8,7 @@ using System.Text;
 using LorvaLin.Drive.Core.Logging;
 using LorvaLin.Drive.Core.Remote;
 using LorvaLin.Drive.Core.Telemetry;
+using LorvaLin.Drive.FileSystem.Capacity;
 using LorvaLin.Drive.FileSystem.Persistence;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -88,6 +89,9 @@ public sealed class ReadCache : IDisposable
         _quotaBytes = quotaMB * 1024L * 1024L;
         _retentionDays = retentionDays;
     }
+
+    /// <summary>Speicher-Schutz des Agents: die Verdrängung hält <see cref="CapacityGuard.ReadCacheQuota"/> ein; ohne Zuweisung das Kontingent allein.</summary>
+    public CapacityGuard? Capacity { get; set; }
 
     /// <summary>
     /// Verdrängung. Aus: <see cref="EnforceLimitsAsync"/> räumt nichts weg.
@@ -319,7 +323,7 @@ public sealed class ReadCache : IDisposable
                 foreach (var entry in entries)
                 {
                     var expired = all || entry.LastAccessUtc < deadline;
-                    var overQuota = total - freed > _quotaBytes;
+                    var overQuota = total - freed > (Capacity?.ReadCacheQuota(_quotaBytes) ?? _quotaBytes);
                     if (!expired && !overQuota) break;
                     var path = IOPath.Combine(_directory, entry.FileName);
                     if (!IsOpen(path) && !pinned.Contains(entry.FileName)) // geöffnete und geschützte Dateien bleiben
