@@ -74,6 +74,34 @@ public class AgentHostTests : IDisposable
         Assert.Equal(AgentState.Error, (await Status(host, false)).State);
     }
 
+    [Fact]
+    public async Task Maintenance_tries_a_deferred_switch_again_until_a_start_no_longer_defers_it()
+    {
+        using var host = Host();
+        host._deferredSwitch = true; // ein Start hat die Umstellung wegen geöffneter Dateien zurückgestellt
+        await host.MaintainAsync();
+        await host.MaintainAsync();
+        Assert.Equal(AgentState.Error, (await Status(host, false)).State); // neu gestartet (unter Linux bis zur Windows-Identität)
+        Assert.Single(_log.Events, e => e.Id == 1900); // dieser Start hat nichts zurückgestellt: kein weiterer Versuch
+    }
+
+    [Fact]
+    public async Task Maintenance_posts_one_notice_once_the_oldest_change_waits_longer_than_PendingNotifyMinutes()
+    {
+        await using var f = new DriveFixture();
+        var (host, cleanup) = await Started(f, """, "PendingNotifyMinutes": 10""");
+        await using var _ = cleanup;
+        var ns = f.Mount();
+        DriveFixture.Write(ns, @"\neu.txt", "Hallo");
+        await host.MaintainAsync(); // eben geändert: noch kein Hinweis
+
+        Assert.Single(ns.PendingItems()).Node.LastChangeUtc = DateTime.UtcNow.AddMinutes(-11);
+        await host.MaintainAsync();
+        await host.MaintainAsync(); // derselbe Stau: kein zweiter Hinweis
+        var notice = Assert.Single((await Status(host)).Notices, n => n.Kind == "UploadProblem");
+        Assert.StartsWith("1 Änderung(en) konnten seit mehr als 10 Minuten", notice.Message);
+    }
+
     private sealed class BrokenTrialStore : ITrialStore
     {
         public DateTimeOffset? ReadInstallStart() => throw new IOException("Ablage nicht lesbar");
@@ -213,6 +241,23 @@ public class AgentHostTests : IDisposable
         Assert.Equal("Hallo", f.Remote.Text("neu.txt"));
     }
 
+    [Fact]
+    public async Task Logoff_empties_the_read_cache_when_ClearReadCacheOnLogoff_is_on()
+    {
+        await using var f = new DriveFixture();
+        var (host, cleanup) = await Started(f, """, "ClearReadCacheOnLogoff": 1""");
+        await using var _ = cleanup;
+        host._cache = f.Cache;
+        await using var fixtureCache = new Cleanup(() => host._cache = null); // der Cache gehört der Fixture
+        var item = f.Remote.Add("bericht.txt", "Inhalt");
+        using (await f.Cache.OpenAsync(new DownloadRequest(FakeRemote.Drive, item.ItemId, item.ETag, item.Size, "X", "https://contoso/Dokumente", @"X:\bericht.txt"), default)) { }
+
+        var running = host.SubscribeAsync(r => Task.CompletedTask, CancellationToken.None);
+        var ending = Task.Run(() => host.EndSession(true)); // wartet zuletzt bis zu 15 s auf die Laufschleife, die es hier nicht gibt
+        await running.WaitAsync(TimeSpan.FromSeconds(10)); // endet mit dem Beenden, nach dem Leeren
+        Assert.Empty((await host.HandleAsync(new AgentRequest(AgentCommand.GetCache))).Cache!.Entries);
+    }
+
     private sealed class Volume : IVolumeProbe
     {
         public long FreeBytes(string path) => 25L << 30;
@@ -236,6 +281,21 @@ public class AgentHostTests : IDisposable
         host.ConfigureCapacity(new MachineSettings { ReservePercent = 0, ReserveMinGB = 0 }, layout); // neue Richtlinie, derselbe Schutz
         Assert.Same(guard, services.Capacity);
         Assert.False(guard.BeforeWrite(5L << 30, 5L << 30).DiskFull);
+    }
+
+    [Fact]
+    public async Task ConfigureCapacity_lets_the_read_cache_evict_down_to_the_budget_room_unsent_data_leaves()
+    {
+        await using var f = new DriveFixture();
+        using var host = Host(volume: new Volume());
+        var services = host._services = f.Services();
+        host.ConfigureCapacity(new MachineSettings { CacheBudgetGB = 1, ReservePercent = 0, ReserveMinGB = 0 }, StorageLayout.Legacy(new UserPaths(_dir, _dir, "S-1-5-21-1"), "Test"));
+        var item = f.Remote.Add("bericht.txt", "Inhalt");
+        using (await f.Cache.OpenAsync(new DownloadRequest(FakeRemote.Drive, item.ItemId, item.ETag, item.Size, "X", "https://contoso/Dokumente", @"X:\bericht.txt"), default)) { }
+
+        services.Capacity!.BeforeWrite(1L << 30, (1L << 30) - 1); // Ungesendetes lässt vom Budget (1 GB) ein Byte
+        await f.Cache.EnforceLimitsAsync(default); // Kontingent 100 MB
+        Assert.Empty((await f.Cache.ListAsync(null, null, false, 0, 10, default)).Page);
     }
 
     private sealed class Cleanup(Action action) : IAsyncDisposable

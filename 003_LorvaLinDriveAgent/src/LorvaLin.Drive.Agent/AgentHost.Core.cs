@@ -86,7 +86,7 @@ internal sealed partial class AgentHost : IDisposable
     private string? _licenseReportedKey;
     private DateTime _licenseReminderUtc;
     private CollectionEntryStore? _collectionEntries;
-    private bool _joinChecked, _refreshEventsWired, _cacheRootReported, _deferredSwitch, _sessionEnding, _watchingConnection;
+    private bool _joinChecked, _refreshEventsWired, _cacheRootReported, _sessionEnding, _watchingConnection, _pendingNoticed;
     private IOperationsLog? _ops;
     private IReadOnlyList<string>? _restartPending;
     private Timer? _reloadTimer;
@@ -97,6 +97,8 @@ internal sealed partial class AgentHost : IDisposable
     internal ReadCache? _cache;
     internal UploadQueue? _uploads;
     internal MountServices? _services;
+    // Umstellung wegen geöffneter Dateien zurückgestellt: setzt der Start, die Wartung versucht sie erneut.
+    internal bool _deferredSwitch;
 
     private IAadJoinProbe JoinProbe { get; } = new WindowsAadJoinProbe();
 
@@ -170,16 +172,24 @@ internal sealed partial class AgentHost : IDisposable
     }
 
     /// <summary>Regelmäßig aus der Laufschleife: Lizenzbericht, erneuter Versuch gescheiterter Laufwerke,
-    /// Warten auf eine fehlende Verbindung.</summary>
+    /// Warten auf eine fehlende Verbindung, erneuter Versuch einer zurückgestellten Umstellung, Hinweis auf lange ausstehende Änderungen.</summary>
     internal async Task MaintainAsync()
     {
         ReportLicense(null);
+        // Änderungen, die länger als eingestellt nicht hochgeladen werden können: ein Hinweis, bis sie es wieder sind (0 = aus).
+        var minutes = _config?.Machine.PendingNotifyMinutes ?? 0;
+        var waiting = minutes == 0 ? 0 : (_uploads?.Pending() ?? []).Count(p => DateTime.UtcNow - p.SinceUtc > TimeSpan.FromMinutes(minutes));
+        if (waiting > 0 && !_pendingNoticed)
+            _notices.Add(NoticeKind.UploadProblem, "LorvaLin.Drive – Änderungen nicht hochgeladen",
+                $"{waiting} Änderung(en) konnten seit mehr als {minutes} Minuten nicht hochgeladen werden. Sie bleiben gespeichert; LorvaLin.Drive versucht es weiter.");
+        _pendingNoticed = waiting > 0;
         await RetryFailedAsync().ConfigureAwait(false);
         if (_watchingConnection && ConnectionRules.IsComplete(_loader.Load().Machine))
         {
             _watchingConnection = false;
             await RestartAsync("Verbindung eingerichtet", updateEmbeddedCredentials: false).ConfigureAwait(false);
         }
+        if (_deferredSwitch) await RestartAsync("Zurückgestellte Umstellung", updateEmbeddedCredentials: false).ConfigureAwait(false);
     }
 
     /// <summary>Die Datenschnittstelle der Sitzung: ein Befehl, eine Antwort.</summary>
@@ -649,7 +659,7 @@ internal sealed partial class AgentHost : IDisposable
         else if (result.Count > 0) _log?.Info(LogCategory.Upload, "Verwaiste Uploads übernehmen", $"{result.Count} Änderung(en) ({result.Bytes:N0} Bytes) aus {m.OrphanShare} übernommen.", corr);
     }
 
-    /// <summary>Speicher-Schutz (Reserve, Budget, Bremse) und Kontingente für die Laufwerke.</summary>
+    /// <summary>Speicher-Schutz (Reserve, Budget, Bremse) und Kontingente für die Laufwerke und den Read-Cache.</summary>
     internal void ConfigureCapacity(MachineSettings m, StorageLayout layout)
     {
         var settings = CapacitySettings.From(m.CacheBudgetGB, m.CacheBudgetPercent, m.ReservePercent, m.ReserveMinGB, m.MaxUnsentGB,
@@ -661,7 +671,7 @@ internal sealed partial class AgentHost : IDisposable
             return;
         }
         // Ungesendet ist, was die Warteschlange noch hochladen muss; das Profil nimmt bis zu seiner Grenze auf, der Rest geht auf den Host.
-        _capacity = _services.Capacity = new CapacityGuard(settings, () => _uploads?.Uploadable().Bytes ?? 0, _volume, layout.HostUnsentDirectory,
+        _capacity = _services.Capacity = _services.Cache.Capacity = new CapacityGuard(settings, () => _uploads?.Uploadable().Bytes ?? 0, _volume, layout.HostUnsentDirectory,
             () => _staging?.ProfileDirectory is null ? 0 : _staging.ProfileLimitBytes - _staging.CachedProfileUsage(),
             () => SafeLicense().Has(Feature.Migration, DateTimeOffset.UtcNow), Ops, _notices, _services.Log);
         _services.Quota = new QuotaCache(_services.Remote);
