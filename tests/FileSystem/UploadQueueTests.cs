@@ -27,6 +27,22 @@ public class UploadQueueTests
     }
 
     [Fact]
+    public async Task An_office_lock_file_stays_on_the_machine_while_the_document_beside_it_is_uploaded()
+    {
+        await using var f = new DriveFixture();
+        var ns = f.Mount();
+
+        DriveFixture.Write(ns, @"\~$Angebot.docx", "Sperre");
+        DriveFixture.Write(ns, @"\Angebot.docx", "Inhalt");
+        await f.Queue.RunOnceAsync(force: true);
+
+        Assert.Equal(["Angebot.docx"], f.Remote.Items.Values.Where(v => !v.Item.IsRoot).Select(v => v.Item.Name));
+        Assert.Equal("Inhalt", f.Remote.Text("Angebot.docx"));
+        Assert.NotNull(ns.Find(@"\~$Angebot.docx"));
+        Assert.Equal(0, f.Queue.PendingTotal);
+    }
+
+    [Fact]
     public async Task A_new_version_is_uploaded_and_a_server_change_meanwhile_produces_the_conflict_copy()
     {
         await using var f = new DriveFixture();
