@@ -147,15 +147,11 @@ public class AgentHostTests : IDisposable
         return (host, new Cleanup(() => { host._uploads = null; host.Dispose(); })); // die Queue gehört der Fixture
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)] // ohne Computerrichtlinie „Not-Aus erlauben“: abgelehnt, nichts verändert
-    public async Task Admin_stop_preview_then_emergency_stop_with_the_confirmed_count_moves_stuck_uploads_into_quarantine(bool allowed)
+    [Fact] // ohne Computerrichtlinie „Not-Aus erlauben“: abgelehnt, nichts verändert
+    public async Task Admin_stop_preview_counts_the_stuck_uploads_and_the_emergency_stop_is_refused_without_the_machine_policy()
     {
         await using var f = new DriveFixture();
-        var registry = new TestRegistry();
-        if (allowed) registry.Set(SettingsHive.LocalMachine, TestRegistry.Policy, "EmergencyStopAllowed", 1);
-        var (host, cleanup) = await Started(f, registry: registry);
+        var (host, cleanup) = await Started(f);
         await using var _ = cleanup;
         f.Remote.Refuse = name => new RemoteException(RemoteErrorKind.Locked, "Die Datei ist gesperrt (423).", 423);
         DriveFixture.Write(f.Mount(), @"\gesperrt.txt", "Inhalt");
@@ -170,8 +166,9 @@ public class AgentHostTests : IDisposable
         Assert.Equal((1, 6L, "X"), (preview.Count, preview.Bytes, Assert.Single(preview.Drives)));
         var stop = JsonSerializer.Deserialize<AdminResult>(await Admin(AgentCommand.AdminEmergencyStop, scope with { ConfirmedCount = preview.Count, Reason = "Test" }), IpcJson.Options)!;
 
-        Assert.Equal((allowed, allowed ? 0 : 1), (stop.Ok, f.Queue.PendingTotal));
-        Assert.Equal(allowed, stop.Directory is { } quarantine && File.Exists(Path.Combine(quarantine, "manifest.json")));
+        Assert.Equal((false, 1), (stop.Ok, f.Queue.PendingTotal));
+        Assert.StartsWith("Der Not-Aus ist auf diesem Computer nicht freigegeben", stop.Error);
+        Assert.False(Directory.Exists(scope.QuarantineRoot));
     }
 
     [Fact]

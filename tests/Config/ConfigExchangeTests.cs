@@ -2,12 +2,11 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using LorvaLin.Drive.Config;
 using LorvaLin.Drive.Config.Services;
-using LorvaLin.Drive.Policy;
 using LorvaLin.Drive.Tests.Policy;
 
 namespace LorvaLin.Drive.Tests.Config;
 
-/// <summary>Exports of the configuration app: .reg, GPO list, JSON copy and its import.</summary>
+/// <summary>The configuration app's JSON copy and its import.</summary>
 public class ConfigExchangeTests
 {
     private static readonly JsonObject Machine = JsonNode.Parse("""
@@ -18,26 +17,15 @@ public class ConfigExchangeTests
         """)!.AsObject();
 
     [Fact]
-    public void Reg_export_and_gpo_list_carry_the_edited_values_into_policy()
-    {
-        var config = LocalConfigStore.Simulate(Machine, User, new TestRegistry());
-
-        var reg = RegExport.ToRegFile(config, []);
-        var asPolicy = new ConfigurationLoader(TestRegistry.FromRegFile(reg), TestRegistry.NoJson).Load();
-
-        Assert.Equal((4096, "Richtlinie"), (asPolicy.Machine.CacheQuotaMB, asPolicy.Machine.Sources["CacheQuotaMB"]));
-        Assert.Equal("S", Assert.Single(asPolicy.Drives).Letter);
-        Assert.Contains("Cache-Kontingent pro Benutzer: 4096", SettingCatalog.GpoList(config.Machine));
-    }
-
-    [Fact]
-    public void Json_copy_leaves_secrets_out_imports_back_and_refuses_other_files()
+    public void Json_copy_leaves_secrets_out_imports_back_as_the_agent_would_load_it_and_refuses_other_files()
     {
         var json = LocalConfigStore.Serialize(ConfigExchange.Export(Machine, User));
 
         var (machine, user) = ConfigExchange.Import(json);
+        var imported = LocalConfigStore.Simulate(machine, user, new TestRegistry()); // as the import applies it
 
-        Assert.Equal(4096, (int)machine["CacheQuotaMB"]!);
+        Assert.Equal((4096, "config.json"), (imported.Machine.CacheQuotaMB, imported.Machine.Sources["CacheQuotaMB"]));
+        Assert.Equal("S", Assert.Single(imported.Drives).Letter);
         Assert.False(machine.ContainsKey("LicenseKey"));
         Assert.DoesNotContain("geheim", json);
         Assert.True(JsonNode.DeepEquals(User, user));

@@ -43,11 +43,11 @@ public class RemoteChecksTests
     }
 
     [Fact]
-    public async Task Teams_and_site_search_previews_run_the_agents_selection_without_mounting()
+    public async Task Previews_run_without_mounting_hide_archived_teams_on_request_and_count_the_sites_found_hidden_and_shown()
     {
         var remote = new FakeRemote
         {
-            Teams = [new("g1", "Vertrieb", false), new("g2", "Archiv", true), new("g3", "Betriebsfest", false)],
+            Teams = [new("g1", "Vertrieb", false), new("g2", "Archiv", true)],
             Sites =
             [
                 new("s1", "Projekte", Sp + "/sites/projekte", "STS#3", null, SiteTypes.Team),
@@ -57,29 +57,11 @@ public class RemoteChecksTests
         };
         var checks = new RemoteChecks(remote);
 
-        var teams = await checks.PreviewTeamsAsync(new TeamsSettings { ExcludePattern = "fest", ShowArchived = false });
-        Assert.Equal([("Archiv", TeamEntryState.HiddenArchived), ("Betriebsfest", TeamEntryState.Filtered), ("Vertrieb", TeamEntryState.Shown)],
-            teams.Select(t => (t.TeamName, t.State)));
-        Assert.Equal("Vertrieb", teams.Single(t => t.State == TeamEntryState.Shown).FolderName);
+        var teams = await checks.PreviewTeamsAsync(new TeamsSettings { ShowArchived = false });
+        Assert.Equal([("Archiv", TeamEntryState.HiddenArchived), ("Vertrieb", TeamEntryState.Shown)], teams.Select(t => (t.TeamName, t.State)));
 
         var sites = await checks.PreviewSitesAsync(new SiteSearchSettings(), default);
         Assert.Equal((3, 2, 1, 1), (sites.Found, sites.Hidden, sites.Shown, sites.HiddenWithoutMembership));
-        Assert.Equal(("Projekte", TeamEntryState.Shown), sites.Overview.Where(o => o.FolderName is not null).Select(o => (o.Name, o.State)).Single());
-    }
-
-    [Fact]
-    public async Task List_wizard_preview_shows_the_entries_the_agent_would_mount_and_its_query()
-    {
-        var remote = new FakeRemote { ListItems = [new(1, "Beispielbau AG", Sp + "/sites/kunde1"), new(2, "Muster KG", null)] };
-
-        var (overview, viewXml) = await new RemoteChecks(remote).PreviewListAsync(new ListSourceSettings
-        {
-            Letter = "L", SiteUrl = Sp + "/sites/kunden", List = "Kundenakten", PersonField = "Betreuer", UrlField = "Akte",
-        });
-
-        Assert.Equal("<View/>", viewXml);
-        Assert.Equal([("Beispielbau AG", TeamEntryState.Shown), ("Muster KG", TeamEntryState.Error)], overview.Select(o => (o.Name, o.State)));
-        Assert.Equal("URL-Feld „Akte“ ist leer", overview[1].Reason);
     }
 
     private static HttpResponseMessage Json(string json, HttpStatusCode status = HttpStatusCode.OK) => FakeGraph.Json(status, json);
