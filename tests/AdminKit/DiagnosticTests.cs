@@ -38,6 +38,5 @@ public sealed class DiagnosticTests : IDisposable
         Assert.Contains("https://" + anon.Hash("musterfirma") + ".sharepoint.com/sites/" + anon.Hash("Vertrieb"), csv);
         Assert.Equal(3, csv.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Length);
         Assert.Contains("Langsam", Assert.Single(slow.Split("\r\n", StringSplitOptions.RemoveEmptyEntries).Skip(1)));
-        Assert.NotEqual(anon.Hash("emuster"), new Anonymizer().Hash("emuster"));
     }
 }

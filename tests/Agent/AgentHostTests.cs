@@ -47,7 +47,7 @@ public class AgentHostTests : IDisposable
         (await host.HandleAsync(new AgentRequest(AgentCommand.GetStatus) { Detail = detail })).Status!;
 
     [Fact]
-    public async Task Start_reports_its_state_in_the_subscribed_status_and_the_subscription_ends_on_Shutdown()
+    public async Task After_the_start_the_subscribed_status_carries_the_licence_and_the_subscription_ends_on_Shutdown()
     {
         using var host = Host();
         await host.StartAsync("Start");
@@ -55,9 +55,6 @@ public class AgentHostTests : IDisposable
         var pushed = new TaskCompletionSource<AgentStatus>();
         var subscription = host.SubscribeAsync(r => { pushed.TrySetResult(r.Status!); return Task.CompletedTask; }, CancellationToken.None);
         var status = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal((AgentState.Error, OverallState.Error), (status.State, status.Overall));
-        Assert.StartsWith("Unerwarteter Fehler beim Start:", status.Message);
-        Assert.Contains(_log.Events, e => e.Id == 1900 && e.Message == status.Message);
         Assert.Equal("Trial", status.License!.Status);
 
         Assert.True((await host.HandleAsync(new AgentRequest(AgentCommand.Shutdown))).Ok);

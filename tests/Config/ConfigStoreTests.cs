@@ -1,7 +1,6 @@
 using System.Text.Json.Nodes;
 using LorvaLin.Drive.Config;
 using LorvaLin.Drive.Config.Services;
-using LorvaLin.Drive.Config.ViewModels;
 using LorvaLin.Drive.Policy;
 using LorvaLin.Drive.Tests.Policy;
 
@@ -17,7 +16,7 @@ public class ConfigStoreTests
     }
 
     [Fact]
-    public void Loads_machine_and_user_file_and_policy_and_shows_each_value_with_its_source_and_lock()
+    public void Loads_machine_and_user_file_and_policy_and_gives_each_value_its_source_and_lock()
     {
         var store = Store();
         LocalConfigStore.Write(store.MachinePath, JsonNode.Parse("""{ "CacheQuotaMB": 4096 }""")!);
@@ -26,14 +25,10 @@ public class ConfigStoreTests
 
         var config = store.Loader(registry).Load();
         var t = config.Teams;
-        // as the Teams page builds its fields
-        var name = new Setting<string>("DisplayName", "Anzeigename", t.DisplayName, t.Sources["DisplayName"], v => JsonValue.Create(v));
-        var refresh = new Setting<string>("RefreshMinutes", "Intervall", t.RefreshMinutes.ToString(), t.Sources["RefreshMinutes"], v => JsonValue.Create(v));
 
         Assert.Equal((4096, "config.json"), (config.Machine.CacheQuotaMB, config.Machine.Sources["CacheQuotaMB"]));
-        Assert.Equal(("Teams (GPO)", true, false), (name.Value, name.IsLocked, name.IsEditable));
-        Assert.Equal("Von der Organisation festgelegt (Gruppenrichtlinie, Benutzer)", name.SourceText);
-        Assert.Equal(("20", false, true, "lokal (Benutzerkonfiguration)"), (refresh.Value, refresh.IsLocked, refresh.IsEditable, refresh.SourceText));
+        Assert.Equal(("Teams (GPO)", "Richtlinie (Benutzer)", true), (t.DisplayName, t.Sources["DisplayName"], SettingCatalog.IsLocked(t.Sources["DisplayName"])));
+        Assert.Equal((20, "Benutzerkonfiguration", false), (t.RefreshMinutes, t.Sources["RefreshMinutes"], SettingCatalog.IsLocked(t.Sources["RefreshMinutes"])));
     }
 
     [Fact]
