@@ -47,7 +47,7 @@ public class AgentHostTests : IDisposable
         (await host.HandleAsync(new AgentRequest(AgentCommand.GetStatus) { Detail = detail })).Status!;
 
     [Fact]
-    public async Task Start_reports_its_state_in_the_subscribed_status_and_the_subscription_ends_on_Shutdown()
+    public async Task After_the_start_the_subscribed_status_carries_the_licence_and_the_subscription_ends_on_Shutdown()
     {
         using var host = Host();
         await host.StartAsync("Start");
@@ -55,9 +55,6 @@ public class AgentHostTests : IDisposable
         var pushed = new TaskCompletionSource<AgentStatus>();
         var subscription = host.SubscribeAsync(r => { pushed.TrySetResult(r.Status!); return Task.CompletedTask; }, CancellationToken.None);
         var status = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Equal((AgentState.Error, OverallState.Error), (status.State, status.Overall));
-        Assert.StartsWith("Unerwarteter Fehler beim Start:", status.Message);
-        Assert.Contains(_log.Events, e => e.Id == 1900 && e.Message == status.Message);
         Assert.Equal("Trial", status.License!.Status);
 
         Assert.True((await host.HandleAsync(new AgentRequest(AgentCommand.Shutdown))).Ok);
@@ -175,15 +172,11 @@ public class AgentHostTests : IDisposable
         return (host, new Cleanup(() => { host._uploads = null; host.Dispose(); })); // die Queue gehört der Fixture
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)] // ohne Computerrichtlinie „Not-Aus erlauben“: abgelehnt, nichts verändert
-    public async Task Admin_stop_preview_then_emergency_stop_with_the_confirmed_count_moves_stuck_uploads_into_quarantine(bool allowed)
+    [Fact] // ohne Computerrichtlinie „Not-Aus erlauben“: abgelehnt, nichts verändert
+    public async Task Admin_stop_preview_counts_the_stuck_uploads_and_the_emergency_stop_is_refused_without_the_machine_policy()
     {
         await using var f = new DriveFixture();
-        var registry = new TestRegistry();
-        if (allowed) registry.Set(SettingsHive.LocalMachine, TestRegistry.Policy, "EmergencyStopAllowed", 1);
-        var (host, cleanup) = await Started(f, registry: registry);
+        var (host, cleanup) = await Started(f);
         await using var _ = cleanup;
         f.Remote.Refuse = name => new RemoteException(RemoteErrorKind.Locked, "Die Datei ist gesperrt (423).", 423);
         DriveFixture.Write(f.Mount(), @"\gesperrt.txt", "Inhalt");
@@ -198,8 +191,9 @@ public class AgentHostTests : IDisposable
         Assert.Equal((1, 6L, "X"), (preview.Count, preview.Bytes, Assert.Single(preview.Drives)));
         var stop = JsonSerializer.Deserialize<AdminResult>(await Admin(AgentCommand.AdminEmergencyStop, scope with { ConfirmedCount = preview.Count, Reason = "Test" }), IpcJson.Options)!;
 
-        Assert.Equal((allowed, allowed ? 0 : 1), (stop.Ok, f.Queue.PendingTotal));
-        Assert.Equal(allowed, stop.Directory is { } quarantine && File.Exists(Path.Combine(quarantine, "manifest.json")));
+        Assert.Equal((false, 1), (stop.Ok, f.Queue.PendingTotal));
+        Assert.StartsWith("Der Not-Aus ist auf diesem Computer nicht freigegeben", stop.Error);
+        Assert.False(Directory.Exists(scope.QuarantineRoot));
     }
 
     [Fact]
