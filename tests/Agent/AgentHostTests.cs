@@ -15,7 +15,6 @@ using LorvaLin.Drive.FileSystem;
 using LorvaLin.Drive.FileSystem.Capacity;
 using LorvaLin.Drive.Ipc;
 using LorvaLin.Drive.Licensing;
-using LorvaLin.Drive.Policy;
 using LorvaLin.Drive.Tests.FileSystem;
 using LorvaLin.Drive.Tests.Policy;
 
@@ -35,8 +34,8 @@ public class AgentHostTests : IDisposable
         return file;
     }
 
-    private AgentHost Host(ITrialStore? trial = null, string config = "", IRegistryReader? registry = null, IVolumeProbe? volume = null) =>
-        new(_log, 1, Config(config), registry ?? new TestRegistry(), new WindowsStorageProbe(),
+    private AgentHost Host(ITrialStore? trial = null, string config = "", IVolumeProbe? volume = null) =>
+        new(_log, 1, Config(config), new TestRegistry(), new WindowsStorageProbe(),
         new WindowsCacheRootProbe(), new DriveLicenseOptions
         {
             TrialStore = trial ?? new InMemoryTrialStore(),
@@ -164,9 +163,9 @@ public class AgentHostTests : IDisposable
     }
 
     /// <summary>Started as far as Linux lets it (the configuration is loaded), with the fixture's queue.</summary>
-    private async Task<(AgentHost Host, IAsyncDisposable Cleanup)> Started(DriveFixture f, string config = "", IRegistryReader? registry = null)
+    private async Task<(AgentHost Host, IAsyncDisposable Cleanup)> Started(DriveFixture f, string config = "")
     {
-        var host = Host(config: config, registry: registry);
+        var host = Host(config: config);
         await host.StartAsync("Start");
         host._uploads = f.Queue;
         return (host, new Cleanup(() => { host._uploads = null; host.Dispose(); })); // die Queue gehört der Fixture
