@@ -156,6 +156,7 @@ internal sealed partial class AgentHost : IDisposable
                 || _profile != machine.ResourceProfile || _tokens.Method != machine.LoginMethod)
             {
                 await StopSessionsCoreAsync(_ => true).ConfigureAwait(false);
+                if (_uploads is not null) { await _uploads.DisposeAsync().ConfigureAwait(false); _uploads = null; }
                 _remote?.Dispose(); _cache?.Dispose(); _cache = null;
                 _tokens = new MsalTokenProvider(machine.ClientId, machine.TenantId, null, machine.LoginMethod);
                 _tokens.Fallback += f => _log.Info(LogCategory.Authentication, "Anmeldung: Rückfallstufe verwendet", $"Windows-Integration nicht verfügbar ({f.Reason}); {f.UsedMethod} wurde verwendet ({f.Detail}).", corr);
