@@ -703,17 +703,26 @@ internal sealed class Worker
         _run.State.AllowConflict(target.Value.Key);
         var seeds = new[] { _rng.Next(), _rng.Next() };
         var size = target.Value.Value.Size;
-        Task.WaitAll(seeds.Select(seed => Task.Run(() =>
+        var stop = false;
+        var writers = seeds.Select(seed => Task.Run(() =>
         {
             var rng = new Random(seed);
             using var fs = new FileStream(full, FileMode.Open, FileAccess.Write, FileShare.ReadWrite);
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < 20 && !Volatile.Read(ref stop); i++)
             {
                 fs.Seek(rng.NextInt64(0, Math.Max(1, size - 100)), SeekOrigin.Begin);
                 fs.Write(ContentFactory.RandomBytes(rng, 100));
                 fs.Flush();
             }
-        })).ToArray(), TimeSpan.FromSeconds(60));
+        })).ToArray();
+        bool done;
+        try { done = Task.WaitAll(writers, TimeSpan.FromSeconds(60)); }
+        catch (AggregateException ae) { throw ae.Flatten().InnerExceptions[0]; }
+        if (!done)
+        {
+            Volatile.Write(ref stop, true);
+            throw new TimeoutException("Zwei gleichzeitige Schreiber brauchten länger als 60 s.");
+        }
         return target.Value.Key;
     }
 }
