@@ -359,7 +359,7 @@ internal static class StressProgram
         if (sperre != null) { Console.Error.WriteLine("Sicherheitssperre: " + sperre); return 2; }
         var root = o.IsDryRun ? Path.GetFullPath(o.DryRunFolder!) : o.Drive + "\\";
         var dir = Path.Combine(root, "_stress", o.Cleanup!);
-        if (!SafetyLock.IsInsideRun(dir, dir + "\\x") || o.Cleanup!.Contains('\\') || o.Cleanup.Contains("..", StringComparison.Ordinal))
+        if (!SafetyLock.IsInsideRun(dir, dir + "\\x") || o.Cleanup!.Contains('\\') || o.Cleanup.Contains("..", StringComparison.Ordinal) || Path.IsPathRooted(o.Cleanup))
         { Console.Error.WriteLine("Ungültige Lauf-ID."); return 2; }
         if (!Directory.Exists(dir)) { Console.WriteLine("Nichts zu tun: " + dir + " gibt es nicht."); return 0; }
         if (!Confirm(o, dir + " wird mit allem Inhalt gelöscht.")) return 2;
