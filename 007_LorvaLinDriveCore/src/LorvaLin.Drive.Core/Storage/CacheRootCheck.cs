@@ -99,7 +99,7 @@ public static class CacheRootCheck
     public static void EnsureLocalDatabase(string path)
     {
         string full = Path.GetFullPath(path);
-        string? root = Path.GetPathRoot(full);
+        string? root = Path.GetPathRoot(full.StartsWith(@"\\?\", StringComparison.Ordinal) ? full[4..] : full);
         if (full.StartsWith(@"\\", StringComparison.Ordinal) && !full.StartsWith(@"\\?\", StringComparison.Ordinal)
             || full.StartsWith(@"\\?\UNC\", StringComparison.OrdinalIgnoreCase)
             || !string.IsNullOrEmpty(root) && new DriveInfo(root).DriveType == DriveType.Network)
