@@ -66,7 +66,7 @@ public sealed partial class Anonymizer
     public string Url(string? url)
     {
         if (string.IsNullOrEmpty(url)) { return ""; }
-        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Host.Length == 0) { return Text(url); }
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri) || uri.Host.Length == 0) { return Hash(url); }
         var labels = uri.Host.Split('.');
         var host = labels.Length > 2 ? Hash(labels[0]) + uri.Host[labels[0].Length..] : uri.Host;
         var path = string.Join('/', Uri.UnescapeDataString(uri.AbsolutePath).Split('/').Select(p => Segment(p, false)));
