@@ -47,6 +47,9 @@ public static class NetworkProbe
             {
                 proxyAuth = ex.StatusCode == HttpStatusCode.ProxyAuthenticationRequired;
             }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            {
+            }
         }
 
         // Zertifikatskette und Adapter nur über die direkte Verbindung; über einen Proxy sieht man dessen Kette nicht.
