@@ -81,10 +81,15 @@ public sealed class TransferScheduler
         finally
         {
             if (queued) Metrics.Queued(lane == _small, -1);
-            done.SetResult();
-            lock (_tails)
-                if (_tails.TryGetValue(dependencyKey, out var t) && ReferenceEquals(t, done.Task))
-                    _tails.Remove(dependencyKey);
+            void Finish()
+            {
+                done.SetResult();
+                lock (_tails)
+                    if (_tails.TryGetValue(dependencyKey, out var t) && ReferenceEquals(t, done.Task))
+                        _tails.Remove(dependencyKey);
+            }
+            if (previous.IsCompleted) Finish();
+            else _ = previous.ContinueWith(_ => Finish(), CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
         }
     }
 
