@@ -40,12 +40,19 @@ public sealed class GraphDownloader
         long position = destination.Length;
         int attempt = 0;
         long lastReported = -1;
+        string? lastEtag = null;
         for (;;)
         {
             position = destination.Length;
             // Primärlink je Versuch frisch auflösen — pre-authentifizierte URLs
             // laufen nach ~60 min ab.
             var source = await resolve(ct).ConfigureAwait(false);
+            if (position > 0 && lastEtag != null && source.ETag != null && !SameVersion(source.ETag, lastEtag))
+            {
+                destination.SetLength(0);
+                position = 0;
+            }
+            lastEtag = source.ETag;
 
             // Die restlichen Bytes als Spannanfrage statt Wiederholung des ganzen Downloads.
             var req = new HttpRequestMessage(HttpMethod.Get, source.Url);
@@ -92,7 +99,11 @@ public sealed class GraphDownloader
                 if (read == 0)
                 {
                     if (source.Size is long size && destination.Length < size)
+                    {
+                        if (attempt++ >= _maxResumes)
+                            throw new IOException("Der Download bleibt wiederholt unvollständig.");
                         break; // unvollständig — weiterer Versuch
+                    }
                     return respEtag ?? "";
                 }
                 if (_limiter is not null) await _limiter.WaitAsync(read, ct).ConfigureAwait(false);
@@ -173,6 +184,8 @@ public sealed class GraphDownloader
                         pos += read;
                         leftover -= read;
                     }
+                    if (leftover > 0)
+                        throw new IOException("Unvollständige Bytespanne.");
                     last = null;
                     break;
                 }
