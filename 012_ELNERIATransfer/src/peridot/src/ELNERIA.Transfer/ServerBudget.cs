@@ -49,12 +49,14 @@ public sealed class ServerBudget : ITransferBudget, IDisposable
 
     public async ValueTask<IDisposable> AcquireAsync(CancellationToken ct)
     {
-        if (_mode == BudgetMode.Fallback)
+        if (_mode == BudgetMode.Fallback
+            && (_permanentFallback || DateTime.UtcNow - _fallbackSinceUtc <= RetryServerAfter))
             return await FallbackAsync(ct).ConfigureAwait(false);
 
         var acquire = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var registration = ct.Register(() => acquire.TrySetCanceled(ct));
         _requests.Add(new Request(acquire, -1, ct));
-        int slot = await acquire.Task.WaitAsync(ct).ConfigureAwait(false);
+        int slot = await acquire.Task.ConfigureAwait(false);
         if (slot < 0)
             return await FallbackAsync(ct).ConfigureAwait(false);
         return new Lease(() =>
