@@ -1362,7 +1362,8 @@ public sealed partial class VirtualDrive : IDisposable
             }
             catch (Exception ex)
             {
-                Fail("Löschen", path, ex);
+                e.ResultCode = ex is NamespaceException or RemoteException or HttpRequestException
+                    ? ErrorFor(ex) : Fail("Löschen", path, ex);
             }
         };
 
