@@ -394,10 +394,10 @@ public class CollectionSession : IMountSession, IAsyncDisposable
             _layout.Replace(folders);
             if (_drive is not null)
             {
-                _drive.Notify(result.Added.Concat(renamed.Select(r => r[(r.IndexOf('›') + 2)..]))
-                    .Select(n => new TreeChange(TreeChangeKind.Added, @"\" + n, true)));
                 _drive.Notify(result.Removed.Where(n => !n.Contains('\\'))
                     .Select(n => new TreeChange(TreeChangeKind.Removed, @"\" + n, true)));
+                _drive.Notify(result.Added.Concat(renamed.Select(r => r[(r.IndexOf('›') + 2)..]))
+                    .Select(n => new TreeChange(TreeChangeKind.Added, @"\" + n, true)));
             }
             Source.Report(plan, result, sw.ElapsedMilliseconds, corr);
             if (result.Added.Count > 0 && _drive is not null)
@@ -413,7 +413,8 @@ public class CollectionSession : IMountSession, IAsyncDisposable
                 Log(LogSeverity.Info, "Umbenennen zurückgestellt", "Wartet", $"Im bisherigen Ordner ist eine Datei geöffnet; umbenannt wird nach dem Schließen: {string.Join(", ", renameDeferred)}.", corr);
             }
             var removed = result.Removed
-                .Where(n => !n.Contains('\\') && !renamed.Any(r => r.StartsWith(n + " ›", StringComparison.Ordinal)))
+                .Where(n => !n.Contains('\\') && !renamed.Any(r => r.StartsWith(n + " ›", StringComparison.Ordinal))
+                            && !result.Added.Contains(n, StringComparer.OrdinalIgnoreCase))
                 .ToList();
             if (removed.Count > 0)
             {
