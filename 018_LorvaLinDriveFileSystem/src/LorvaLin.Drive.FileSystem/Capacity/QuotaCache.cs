@@ -43,7 +43,10 @@ public sealed class QuotaCache
 
     /// <summary>Erhebung im Hintergrund (höchstens eine je Website gleichzeitig); Fehlschlag merkt sich den Zeitpunkt.</summary>
     public Task Refresh(string driveId)
-        => _refreshing.GetOrAdd(driveId, id => Task.Run(async () =>
+    {
+        var id = driveId;
+        Task task = null!;
+        var start = new Task<Task>(async () =>
         {
             try
             {
@@ -56,7 +59,13 @@ public sealed class QuotaCache
             }
             finally
             {
-                _refreshing.TryRemove(id, out _);
+                _refreshing.TryRemove(new KeyValuePair<string, Task>(id, task));
             }
-        }));
+        });
+        task = start.Unwrap();
+        var existing = _refreshing.GetOrAdd(id, task);
+        if (ReferenceEquals(existing, task))
+            start.Start(TaskScheduler.Default);
+        return existing;
+    }
 }
