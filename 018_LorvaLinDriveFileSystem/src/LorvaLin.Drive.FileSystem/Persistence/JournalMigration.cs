@@ -171,6 +171,8 @@ public sealed class JournalMigration
                 Merge(snapshot, layout.JournalDatabase);
             else
                 File.Move(snapshot, layout.JournalDatabase);
+            created.Clear();        // das eingesetzte Journal verweist auf die Kopien
+            renamed.Clear();
 
             if (File.Exists(cacheSnapshot) && !File.Exists(layout.CacheDatabase))
                 File.Move(cacheSnapshot, layout.CacheDatabase);
