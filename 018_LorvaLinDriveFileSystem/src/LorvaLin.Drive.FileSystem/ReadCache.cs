@@ -210,6 +210,7 @@ public sealed class ReadCache : IDisposable
             throw;
         }
 
+        if (string.IsNullOrEmpty(etag)) etag = request.ETag;
         if (etag != null && etag != request.ETag)
         {
             // Die Remote-Datei hat sich seit der Enumeration geändert: unter ihrer wahren Fassung ablegen.
