@@ -187,8 +187,12 @@ public sealed partial class UploadQueue
                 ns.Create(relative, false, correlation, "LorvaLin.Drive (Re-Import)");
                 var node = ns.BeginWrite(relative, correlation);
                 ns.HandleOpened(node.Key);
-                var staging = ns.EnsureStaging(node, true, () => null); File.Copy(file, staging, true);
-                ns.Written(node, new FileInfo(staging).Length); ns.HandleClosed(node.Key);
+                try
+                {
+                    var staging = ns.EnsureStaging(node, true, () => null); File.Copy(file, staging, true);
+                    ns.Written(node, new FileInfo(staging).Length);
+                }
+                finally { ns.HandleClosed(node.Key); }
                 done++; bytes += e.Size;
             }
             catch (Exception ex) when (ex is NamespaceException or IOException or UnauthorizedAccessException) { skipped.Add(e.OriginalPath + ": " + ex.Message); }
