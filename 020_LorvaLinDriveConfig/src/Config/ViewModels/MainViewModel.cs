@@ -872,7 +872,15 @@ public sealed class MainViewModel : ObservableObject
     public void ExportRegTo(string path, AgentConfiguration config)
     {
         var warnings = new List<string>();
-        System.IO.File.WriteAllText(path, RegExport.ToRegFile(config, warnings), System.Text.Encoding.Unicode);
+        try
+        {
+            System.IO.File.WriteAllText(path, RegExport.ToRegFile(config, warnings), System.Text.Encoding.Unicode);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            Status = "Export nicht möglich: " + e.Message;
+            return;
+        }
         Status = "Richtlinienwerte exportiert nach " + path + " (HKLM- und HKCU-Teil getrennt, nicht angewendet)."
                  + (warnings.Count > 0 ? " Hinweise: " + string.Join(" ", warnings) : "");
     }
