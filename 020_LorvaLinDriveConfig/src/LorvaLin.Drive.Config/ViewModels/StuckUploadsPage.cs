@@ -108,6 +108,8 @@ public sealed class StuckUploadsPage : CatalogPage
         catch (Exception ex) when (ex is TimeoutException or IOException or OperationCanceledException
                                        or UnauthorizedAccessException)
         { Message = "Der Agent läuft nicht."; }
+        var actionMessage = Message;
         await LoadAsync();
+        Message = actionMessage;
     }
 }
