@@ -22,7 +22,7 @@ public sealed class DiagnosticTests : IDisposable
             Category = LogCategory.Upload, Operation = "Hochladen", MachineName = "RDS-07", WindowsUser = @"MUSTER\emuster",
             Upn = "erika.muster@musterfirma.de", LocalPath = @"C:\Users\emuster\Kunde Müller\Angebot Müller.docx",
             TargetUrl = "https://musterfirma.sharepoint.com/sites/Vertrieb/Angebot.docx",
-            Message = @"emuster speichert C:\Users\emuster\Kunde Müller\Angebot Müller.docx auf RDS-07 für erika.muster@musterfirma.de, Bearer eyJhbGciOi.eyJzdWIi.c2ln",
+            Message = @"emuster speichert C:\Users\emuster\Kunde Müller\Angebot Müller.docx auf RDS-07 für erika.muster@musterfirma.de, Link http://[Vertrieb/Angebot.docx Bearer eyJhbGciOi.eyJzdWIi.c2ln",
         };
         log.Write(who);
         log.Write(who with { Category = LogCategory.Performance, Operation = "Langsam", Message = "3200 ms auf RDS-07" });

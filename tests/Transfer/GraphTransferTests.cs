@@ -68,6 +68,57 @@ public class GraphTransferTests
             _ => Task.FromResult(new DownloadSource(FileUrl, "\"{A},1\"", data.Length)), stale, null, CancellationToken.None));
         Assert.Contains("ändert sich wiederholt", ex.Message);
         Assert.Equal(1_000, stale.Length);
+
+        // The connection breaks, and by the next attempt the item has a new version: no old bytes stay in front.
+        var newer = data.Select(b => (byte)~b).ToArray();
+        var plain = 0;
+        var changing = new GraphDownloader(new HttpClient(new FakeGraph((req, _) => req.Headers.Range is { } r
+            ? Partial(newer, r.Ranges.First().From!.Value, "\"{B},2\"")
+            : new HttpResponseMessage(HttpStatusCode.OK) { Content = plain++ == 0 ? new StreamContent(new BrokenStream(data, 2_000)) : new ByteArrayContent(newer) })));
+        var resolved = 0;
+        using var changed = new MemoryStream();
+        await changing.DownloadAsync(_ => Task.FromResult(new DownloadSource(FileUrl, resolved++ == 0 ? "\"{A},1\"" : "\"{B},2\"", data.Length)),
+            changed, null, CancellationToken.None);
+        Assert.Equal(newer, changed.ToArray());
+    }
+
+    [Fact]
+    public async Task DownloadsGiveUpWhenTheServerKeepsEndingTooEarly()
+    {
+        var data = Data(5_000);
+        var requests = 0;
+        var graph = new FakeGraph((req, _) =>
+        {
+            if (++requests > 20) throw new NotSupportedException("Die Wiederholungen hören nicht auf.");
+            if (req.Headers.Range is not { } r) return new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent([]) };
+            var resp = new HttpResponseMessage(HttpStatusCode.PartialContent) { Content = new ByteArrayContent([]) };
+            resp.Content.Headers.ContentRange = new ContentRangeHeaderValue(r.Ranges.First().From!.Value, r.Ranges.First().To!.Value, data.Length);
+            return resp;
+        });
+        var downloader = new GraphDownloader(new HttpClient(graph), maxResumes: 2);
+        var source = new DownloadSource(FileUrl, null, data.Length);
+
+        await Assert.ThrowsAsync<IOException>(() => downloader.DownloadAsync(_ => Task.FromResult(source), new MemoryStream(), null, CancellationToken.None));
+        await Assert.ThrowsAsync<IOException>(() => downloader.DownloadRangeAsync(source, 0, 1_000, new MemoryStream(), CancellationToken.None));
+        Assert.True(requests <= 20);
+    }
+
+    [Fact]
+    public async Task SchedulerKeepsTheOrderOfAKeyWhenAWaitingTaskIsCancelled()
+    {
+        var scheduler = new TransferScheduler(new TransferOptions());
+        var release = new TaskCompletionSource<int>();
+        var first = scheduler.RunAsync("item1", 10, _ => release.Task, CancellationToken.None);
+        using var cancel = new CancellationTokenSource();
+        var second = scheduler.RunAsync("item1", 10, _ => Task.FromResult(2), cancel.Token);
+        var third = scheduler.RunAsync("item1", 10, _ => Task.FromResult(release.Task.IsCompleted ? 3 : -1), CancellationToken.None);
+
+        cancel.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => second);
+        await Task.Delay(200);
+        release.SetResult(1);
+
+        Assert.Equal((1, 3), (await first, await third));   // the third waits for the first, still running
     }
 
     private sealed class Store : IResumeStore
