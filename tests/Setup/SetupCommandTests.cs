@@ -56,7 +56,7 @@ public sealed class SetupCommandTests : IDisposable
         }
     }
 
-    // The journal table as far as the setup tool reads it (018 JournalStore's columns and ISO "O" times).
+    // The journal table as far as the setup tool reads it (the file system's JournalStore columns and ISO "O" times).
     private string Journal(string dir, params (string Path, JournalState State, double DaysAgo)[] rows)
     {
         var file = Path.Combine(Directory.CreateDirectory(dir).FullName, "journal.db");
