@@ -21,9 +21,9 @@ using System.Globalization;
 namespace LorvaLin.Drive.Agent;
 
 /// <summary>
-/// Eine Instanz pro Windows-Benutzer (REQ-037). Baut die Login-Sitzung auf, startet die CBFS-Laufwerke
+/// Eine Instanz pro Windows-Benutzer. Baut die Login-Sitzung auf, startet die CBFS-Laufwerke
 /// aus der serverseitigen Zuordnung, draint die Uploads staged, bedient die IPC-Schnittstelle und gibt
-/// beim Abmelden alles wieder frei – ohne Neuanmeldung (REQ-050).
+/// beim Abmelden alles wieder frei – ohne Neuanmeldung.
 /// </summary>
 internal sealed partial class AgentHost : IDisposable
 {
@@ -72,7 +72,7 @@ internal sealed partial class AgentHost : IDisposable
         };
     }
 
-    /// <summary>Entra-Bereinigung für Terminalserver (Vorgang 0014); nichts wird automatisch entfernt.</summary>
+    /// <summary>Entra-Bereinigung für Terminalserver; nichts wird automatisch entfernt.</summary>
     private void CheckSignInEnvironment(MachineSettings m, Guid corr)
     {
         if (_joinChecked) return; // die Prüfung läuft einmal je Agent
@@ -96,7 +96,7 @@ internal sealed partial class AgentHost : IDisposable
         }
         if (AadJoinRules.WorkplaceJoinOnSharedHost(state, sharedHost))
         {
-            // Hash statt Tenant-Kennung (REQ-161); nichts wird automatisch entfernt.
+            // Hash statt Tenant-Kennung; nichts wird automatisch entfernt.
             var text = "Das Konto des Benutzers ist auf diesem Mehrbenutzer-Host in Entra ID registriert (Tenant "
                        + $"{EventText.Hash(state.TenantId)}). Das kann die gemeinsame Office-Aktivierung "
                        + "stören; Bereinigung siehe ANMELDUNG-TERMINALSERVER.md. Nicht automatisch entfernt.";
@@ -127,7 +127,7 @@ internal sealed partial class AgentHost : IDisposable
         }
     }
 
-    /// <summary>Auslöseereignisse für die Zuordnungsaktualisierung (ANF-023a/OB 15.25): Rückkehr aus dem
+    /// <summary>Auslöseereignisse für die Zuordnungsaktualisierung: Rückkehr aus dem
     /// Standby, Sitzungswechsel, Netzrückkehr – höchstens mit der Mindestspanne je Laufwerk.</summary>
     private void WireRefreshEvents()
     {
@@ -160,7 +160,7 @@ internal sealed partial class AgentHost : IDisposable
     }
 
 
-    /// <summary>Manuelles Aktualisieren aus der Datenschnittstelle (ANF-023a/OB 15.25): eine bereits
+    /// <summary>Manuelles Aktualisieren aus der Datenschnittstelle: eine bereits
     /// eingebundene Büroablage bleibt; zuvor erfolglose Laufwerke werden erneut versucht.</summary>
     private async Task<string> RefreshMappingsAsync(string? letter, string reason)
     {
@@ -196,7 +196,7 @@ internal sealed partial class AgentHost : IDisposable
         return string.Join(Environment.NewLine, lines);
     }
 
-    /// <summary>ANF-026b: manuelle Entfernung vorgemerkter, nicht benutzter Sammelordner.</summary>
+    /// <summary>Manuelle Entfernung vorgemerkter, nicht benutzter Sammelordner.</summary>
     private async Task<string> RemoveMarkedMappingsAsync(string? letter)
     {
         var target = _sessions.ToList().OfType<CollectionSession>()
@@ -213,7 +213,7 @@ internal sealed partial class AgentHost : IDisposable
     private IOperationsLog Ops => _ops ??=
         new EtwOperationsLog(_eventLog);
 
-    /// <summary>Wirksame Cache-Stammverzeichnis zur Laufzeit (Vorgang 0007): gleiche Rangfolge wie beim
+    /// <summary>Wirksame Cache-Stammverzeichnis zur Laufzeit: gleiche Rangfolge wie beim
     /// Start, ungültige Einstellung fällt auf den Standard zurück. Das Ergebnis gilt je Sitzung – ein
     /// umkonfiguriertes Stammverzeichnis wirkt erst beim nächsten Start.</summary>
     private string EffectiveCacheRoot(MachineSettings m)
@@ -225,9 +225,9 @@ internal sealed partial class AgentHost : IDisposable
         return root;
     }
 
-    /// <summary>Ausweichcaches anderer Windows-Konten (REQ-228) – wirksame Stammverzeichnis-Rangfolge des
+    /// <summary>Ausweichcaches anderer Windows-Konten – wirksame Stammverzeichnis-Rangfolge des
     /// jeweiligen Kontos, gezählt werden nur vorhandene Warteschlangenordner. Der Steuerhinweis meldet
-    /// zusätzlich einen nicht erreichbaren eingestellten Stammordner (REQ-246, Vorgang 0025).</summary>
+    /// zusätzlich einen nicht erreichbaren eingestellten Stammordner.</summary>
     private (IReadOnlyList<string> Waiting, string? Unreachable) OtherOverflows(string sid)
     {
         var defaultDir = Path.Combine(
@@ -279,7 +279,7 @@ internal sealed partial class AgentHost : IDisposable
         var placement = m.UnsentPlacement == 1
             ? UnsentPlacement.HostOnly : UnsentPlacement.ProfileWithOverflow;
         var limitBytes = m.UnsentProfileMaxMB * 1024L * 1024L;
-        // Caches anderer Windows-Konten (REQ-228) und Erreichbarkeit des eingestellten Stammordners (REQ-246).
+        // Caches anderer Windows-Konten und Erreichbarkeit des eingestellten Stammordners.
         var (alternates, unreachable) = OtherOverflows(_paths!.Sid);
         StagingStore BuildStore(StorageLayout l) =>
             StagingStore.Build(l.WriteRoot, () => _probe!.IsDemandHydrated(l.WriteRoot),
@@ -368,7 +368,7 @@ internal sealed partial class AgentHost : IDisposable
         ReportStorage(m, corr);
     }
 
-    /// <summary>Pfade in Fehlertexten durch einen Platzhalter ersetzen (REQ-161).</summary>
+    /// <summary>Pfade in Fehlertexten durch einen Platzhalter ersetzen.</summary>
     internal static string Anonymize(string? text) =>
         text is null ? "" : Regex.Replace(text, @"([A-Za-z]:\\|\\\\)[^\s:;,""]*", "<Pfad>");
 }

@@ -33,14 +33,14 @@ public sealed class DirectoryStore
         {
             await using var db = CacheDbContext.Open(_databasePath);
             // db hub — delta cursor read for scope
-            // DirectoryStore::LoadAsync — persisted tree load per scope (REQUIREMENT:FS-PERSIST-TREE)
+            // DirectoryStore::LoadAsync — persisted tree load per scope
             var state = await db.ScopeStates.AsNoTracking().FirstOrDefaultAsync(s => s.Scope == scope, ct).ConfigureAwait(false);
             if (state?.DeltaLink == null)
             {
                 return (new List<RemoteItem>(), null);
             }
             // db hub — item rows read for scope
-            // DirectoryStore::LoadAsync — persisted tree load per scope (REQUIREMENT:FS-PERSIST-TREE)
+            // DirectoryStore::LoadAsync — persisted tree load per scope
             var rows = await db.Items.AsNoTracking().Where(i => i.Scope == scope).ToListAsync(ct).ConfigureAwait(false);
             var items = rows.Select(i => new RemoteItem
             {
@@ -76,13 +76,13 @@ public sealed class DirectoryStore
 
             if (replaceAll)
             {
-                // db hub — PERSIST-TREE full replace: scope item rows deleted
-                // DirectoryStore::SaveAsync — persisted tree store per scope (REQUIREMENT:FS-PERSIST-TREE)
+                // db hub — full replace: scope item rows deleted
+                // DirectoryStore::SaveAsync — persisted tree store per scope
                 await db.Items.Where(i => i.Scope == scope).ExecuteDeleteAsync(ct).ConfigureAwait(false);
             }
 
-            // db hub — PERSIST-TREE direct-provider batch: upserts + tombstone removals
-            // DirectoryStore::SaveAsync — persisted tree store per scope (REQUIREMENT:FS-PERSIST-TREE)
+            // db hub — direct-provider batch: upserts + tombstone removals
+            // DirectoryStore::SaveAsync — persisted tree store per scope
             var conn = db.Database.GetDbConnection();
             await using var upsert = conn.CreateCommand();
             upsert.Transaction = tx.GetDbTransaction();
@@ -114,7 +114,7 @@ public sealed class DirectoryStore
             }
 
             // db hub — delta cursor upsert for scope
-            // DirectoryStore::SaveAsync — persisted tree store per scope (REQUIREMENT:FS-PERSIST-TREE)
+            // DirectoryStore::SaveAsync — persisted tree store per scope
             var state = await db.ScopeStates.FirstOrDefaultAsync(s => s.Scope == scope, ct).ConfigureAwait(false);
             if (state == null)
             {

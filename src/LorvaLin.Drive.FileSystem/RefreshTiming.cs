@@ -2,12 +2,12 @@ using System;
 
 namespace LorvaLin.Drive.FileSystem;
 
-/// <summary>v33 SSTV14 / SSBugfix: Zeitmaß je Quelle (ADR 19). Nur Refresh (sichtbarer + unsichtbarer
+/// <summary>Zeitmaß je Quelle. Nur Refresh (sichtbarer + unsichtbarer
 /// Verzeichnisabgleich) wandert auf das Quellintervall; der Kachel-Lastlauf (PreloadAsync) und der
 /// Backend-Watchdog bleiben fest auf dem Mount-Intervall, weil beide Live-Prüfung sind.</summary>
 public static class RefreshTiming
 {
-    /// <summary>Sanfter Wartezustand bis zum nächsten automatischen Refresh (v38 SSTV14/ADR 22).
+    /// <summary>Sanfter Wartezustand bis zum nächsten automatischen Refresh.
     /// intervalMinutes ≤0 = „Aktualisieren" Manuell ⇒ niemals automatisch (null = kein Timer);
     /// random injizierbar (Test-Disziplin, wie NetworkHealthMonitor).</summary>
     public static TimeSpan? NextDelay(int intervalMinutes, int failures, bool sessionStart, Func<double> random, TimeSpan? retryAfter = null)
@@ -17,7 +17,7 @@ public static class RefreshTiming
         if (failures > 0)
         {
             var back = TimeSpan.FromMinutes(Math.Min(baseI.TotalMinutes, Math.Pow(2, Math.Min(failures - 1, 20))));
-            if (retryAfter is { } ra && ra > back) back = ra > baseI ? baseI : ra; // Retry-After gilt (O1), nie länger als das Intervall
+            if (retryAfter is { } ra && ra > back) back = ra > baseI ? baseI : ra; // Retry-After gilt, nie länger als das Intervall
             return back;
         }
         var delay = baseI + TimeSpan.FromTicks((long)(baseI.Ticks * 0.2 * random()));

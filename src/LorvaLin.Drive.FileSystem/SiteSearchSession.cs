@@ -5,8 +5,8 @@ using LorvaLin.Drive.Core.Logging;
 
 namespace LorvaLin.Drive.FileSystem;
 
-/// <summary>SSTV3/V6: Laufzeitmodell eines „Websites durchsuchen"-Mounts; Aufzählungslogik und
-/// Tree-Replace aus <see cref="CollectionSession"/> (SSBugfixB: gemeinsam mit den Bibliotheken).
+/// <summary>Laufzeitmodell eines „Websites durchsuchen"-Mounts; Aufzählungslogik und
+/// Tree-Replace aus <see cref="CollectionSession"/> (gemeinsam mit den Bibliotheken).
 /// Einstellungswechsel über <see cref="ApplySettingsAsync"/>.</summary>
 public sealed class SiteSearchSession : CollectionSession
 {

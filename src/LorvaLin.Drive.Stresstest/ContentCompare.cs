@@ -3,7 +3,7 @@ using System.IO.Compression;
 namespace LorvaLin.Drive.Stresstest;
 
 /// <summary>
-/// Vergleich einer Datei mit ihrer Erwartung (LAUFPLAN 3.9/3.10): QuickXorHash und Größe wie
+/// Vergleich einer Datei mit ihrer Erwartung: QuickXorHash und Größe wie
 /// Microsoft Graph; OOXML zusätzlich inhaltlich – alle Inhaltsteile der Erwartung müssen
 /// unverändert vorhanden sein, Paketteile zählen nicht.
 /// </summary>

@@ -6,7 +6,7 @@ using System.Security.Principal;
 namespace LorvaLin.Drive.Stresstest;
 
 /// <summary>
-/// Bewusste Störungen im Hintergrund (LAUFPLAN Abschnitt 9): Agent hart beenden, Netzwerk ein
+/// Bewusste Störungen im Hintergrund: Agent hart beenden, Netzwerk ein
 /// paar Minuten sperren. Alle Regeln tragen den Präfix „CTD-Stresstest“ und werden beim Ende
 /// entfernt; beim Start werden alte Regeln aufgeräumt.
 /// </summary>

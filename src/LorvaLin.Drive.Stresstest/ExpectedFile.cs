@@ -1,6 +1,6 @@
 namespace LorvaLin.Drive.Stresstest;
 
-/// <summary>Erwarteter Endstand einer Datei (LAUFPLAN Abschnitt 3, das kanonische Wörterbuch).</summary>
+/// <summary>Erwarteter Endstand einer Datei (das kanonische Wörterbuch).</summary>
 internal sealed class ExpectedFile
 {
     public required string Sha256 { get; set; }

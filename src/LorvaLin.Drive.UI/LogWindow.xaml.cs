@@ -13,7 +13,7 @@ using Microsoft.Win32;
 namespace LorvaLin.Drive.UI;
 
 /// <summary>
-/// Protokollfenster (Kapitel 18.5): filtert und sucht im SQLite-Protokoll, exportiert und
+/// Protokollfenster: filtert und sucht im SQLite-Protokoll, exportiert und
 /// verknüpft verwandte Einträge über die Korrelations-ID.
 /// </summary>
 public partial class LogWindow
@@ -51,7 +51,7 @@ public partial class LogWindow
     {
         Reset();
         // eine ID ist anders als Datum, Pfad und Schwere genau ein Vorgang; jeder andere Filter
-        // versteckt nur Treffer, die ohnehin nichts mit ihm zu tun haben (Kapitel 18.5)
+        // versteckt nur Treffer, die ohnehin nichts mit ihm zu tun haben
         FromDate.SelectedDate = null;
         SeverityFilter.SelectedIndex = 0;
         CorrelationFilter.Text = id.ToString("D");

@@ -4,7 +4,7 @@ using LorvaLin.Drive.Ipc;
 
 namespace LorvaLin.Drive.AdminKit.Views;
 
-/// <summary>„Hängt fest“ (v0.7.0): Liste feststeckender Einträge, Vorschau,
+/// <summary>„Hängt fest“: Liste feststeckender Einträge, Vorschau,
 /// Zwei-Schritt-Bestätigung und Not-Aus über die geschützte Pipe.</summary>
 public partial class UploadsView : UserControl
 {
@@ -125,7 +125,7 @@ public partial class UploadsView : UserControl
 
     private void Confirm_Changed(object sender, TextChangedEventArgs e)
     {
-        // Austauschbarkeit (v0.10.0/Block 8): die Zählung steckt in der
+        // Austauschbarkeit: die Zählung steckt in der
         // Service-Assembly – dieselbe Prüfung wie im Dienst.
         StopButton.IsEnabled = _preview is { Count: > 0 } && LorvaLin.Drive.Core.Admin.QuarantineFiles.ConfirmationMatches(ConfirmBox.Text, _preview.Count) && !string.IsNullOrWhiteSpace(ReasonBox.Text);
     }
@@ -171,7 +171,7 @@ public partial class UploadsView : UserControl
     }
 
     // ------------------------------------------------------------------
-    // Verwaiste Uploads (v0.8.0/Adminkit)
+    // Verwaiste Uploads
     // ------------------------------------------------------------------
 
     private void Orphans_Click(object sender, RoutedEventArgs e)

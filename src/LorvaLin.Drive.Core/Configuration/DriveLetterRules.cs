@@ -5,7 +5,7 @@ using System.Linq;
 namespace LorvaLin.Drive.Core.Configuration;
 
 /// <summary>
-/// The drive-letter ordering (plan items 16.3, 17.7): a manually assigned letter of any SharePoint
+/// The drive-letter ordering: a manually assigned letter of any SharePoint
 /// library first, followed by the optional Teams automatic, the optional OneDrive drive, the
 /// optional Website search, then the SharePoint lists in ascending slot order. Whoever comes
 /// later gets a clear status message and is not mounted. Used at startup, in the planned drives of the
@@ -44,7 +44,7 @@ public static class DriveLetterRules
     }
 
     /// <summary>
-    /// The place this letter already has within the order above (plan item 17.7), or null when it is free:
+    /// The place this letter already has within the order above, or null when it is free:
     /// libraries, Teams automatic, then OneDrive, then website search and earlier lists.
     /// <paramref name="before"/> is the list being checked; null means the website search itself,
     /// which only yields to libraries, Teams automatic and OneDrive.

@@ -1,15 +1,15 @@
 namespace LorvaLin.Drive.Core.Configuration;
 
-/// <summary>One additional SharePoint list (wizard plan items 10.4, 10.9). Each list lives under its own
-/// drive letter; the read-only flag of libraries lives on the <see cref="DriveMapping"/> itself (plan item 13.4).</summary>
+/// <summary>One additional SharePoint list. Each list lives under its own
+/// drive letter; the read-only flag of libraries lives on the <see cref="DriveMapping"/> itself.</summary>
 public sealed record ListSourceSettings
 {
     /// <summary>The generic title field of Microsoft Lists and the usual default.</summary>
     public const string DefaultTitleField = "Title";
-    /// <summary>Every 60 minutes — offline the last listing is kept (plan item 17.6).</summary>
+    /// <summary>Every 60 minutes — offline the last listing is kept.</summary>
     public const int DefaultRefreshMinutes = 60;
 
-    /// <summary>Position 1..10; the lowest-numbered list owns a contested letter (plan item 17.7).</summary>
+    /// <summary>Position 1..10; the lowest-numbered list owns a contested letter.</summary>
     public int Slot { get; init; }
 
     /// <summary>The drive letter without a colon.</summary>
@@ -30,16 +30,16 @@ public sealed record ListSourceSettings
     /// <summary>The list item title field; „Title“ for the generic one, e.g. "Überschrift" elsewhere.</summary>
     public string TitleField { get; init; } = DefaultTitleField;
 
-    /// <summary>Extra CAML filter merged with And in each request (plan item 10.9); empty means none.</summary>
+    /// <summary>Extra CAML filter merged with And in each request; empty means none.</summary>
     public string ExtraCaml { get; init; } = "";
 
     /// <summary>Entered name used for Explorer and alerts; empty falls back to <see cref="List"/>.</summary>
     public string DisplayName { get; init; } = "";
 
-    /// <summary>What the configuring user may do; the engine check stays decisive (plan item 17.5).</summary>
+    /// <summary>What the configuring user may do; the engine check stays decisive.</summary>
     public AccessMode AccessMode { get; init; }
 
-    /// <summary>The refresh interval in minutes, user choice during setup; default 60 (plan item 17.6).</summary>
+    /// <summary>The refresh interval in minutes, user choice during setup; default 60.</summary>
     public int RefreshMinutes { get; init; } = DefaultRefreshMinutes;
 
     /// <summary>The board area, plus the „assigned by“ policy source when one finished the setup.</summary>

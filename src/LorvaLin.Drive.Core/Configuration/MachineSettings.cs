@@ -12,7 +12,7 @@ namespace LorvaLin.Drive.Core.Configuration;
 
 
 /// <summary>
-/// settings.ini の内容。指示書 §8.1。値の出所（code default / ProgramData / HKCU）
+/// config.json の内容。値の出所（code default / ProgramData / HKCU）
 /// も <see cref="Sources"/> で保持する（管理者情報タブ）。
 /// </summary>
 public sealed record MachineSettings

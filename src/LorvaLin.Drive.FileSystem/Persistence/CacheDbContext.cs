@@ -38,7 +38,7 @@ public sealed class CacheDbContext : DbContext
         using var ctx = Open(databasePath);
         ctx.Database.EnsureCreated();
         ctx.Database.ExecuteSqlRaw("PRAGMA journal_mode=WAL;");
-        // D-012: create the journal tables on the shared connection.
+        // Create the journal tables on the shared connection.
         var conn = (SqliteConnection)ctx.Database.GetDbConnection();
         if (conn.State != System.Data.ConnectionState.Open) conn.Open();
         JournalStore.Initialize(conn);

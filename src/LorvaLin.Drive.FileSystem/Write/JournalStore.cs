@@ -119,7 +119,7 @@ public sealed class JournalStore
         using var cmd = conn.CreateCommand();
         cmd.CommandText = CreateSql;
         cmd.ExecuteNonQuery();
-        // v22: Spalte upload_binding (ACC81/ACC82/ACC83).
+        // Spalte upload_binding nachrüsten.
         using var migrate = conn.CreateCommand();
         migrate.CommandText =
             "SELECT COUNT(*) FROM pragma_table_info('journal') WHERE name = 'upload_binding'";
@@ -128,7 +128,7 @@ public sealed class JournalStore
             migrate.CommandText = "ALTER TABLE journal ADD COLUMN upload_binding TEXT NULL";
             migrate.ExecuteNonQuery();
         }
-        // v39: Upload-Fortschritt + Verortung des Inhalts (ACC358/ACC452).
+        // Upload-Fortschritt + Verortung des Inhalts nachrüsten.
         foreach (var col in new[] { ("upload_offset", "INTEGER"), ("content_location", "TEXT"),
                 ("content_host", "TEXT") })
         {
@@ -255,7 +255,7 @@ public sealed class JournalStore
         cmd.Parameters.AddWithValue("$size", n.Size);
         cmd.Parameters.AddWithValue("$created", Iso(n.CreatedUtc));
         cmd.Parameters.AddWithValue("$modified", Iso(n.ModifiedUtc));
-        // Inhalt: Schlüssel + Verortung trennen (ACC450).
+        // Inhalt: Schlüssel + Verortung trennen.
         string? file, location, host;
         if (n.StagingFile is { } sk && Staging is not null)
             (file, location, host) = Staging.ToJournal(sk);
