@@ -10,7 +10,7 @@ namespace LorvaLin.Drive.Core.Configuration;
 /// optional Website search, then the SharePoint lists in ascending slot order. Whoever comes
 /// later gets a clear status message and is not mounted. Used at startup, in the planned drives of the
 /// Explorer details and mirrored in the wizard's preview so the two can never disagree —
-/// hence pure static code with no WinFsp or WPF inside.
+/// hence pure static code with no CBFS or WPF inside.
 /// </summary>
 public static class DriveLetterRules
 {

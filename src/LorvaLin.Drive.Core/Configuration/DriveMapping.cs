@@ -28,7 +28,7 @@ public sealed record DriveMapping
     /// <summary>The board area, plus the „assigned by“ policy source when one finished the setup.</summary>
     public string Source { get; init; } = "";
 
-    /// <summary>The WinFsp target as letter plus colon, e.g. "X:".</summary>
+    /// <summary>The CBFS mounting point as letter plus colon, e.g. "X:".</summary>
     public string MountPoint => Letter + ":";
 
     /// <summary>The drive title, or the bare letter when no title was set.</summary>

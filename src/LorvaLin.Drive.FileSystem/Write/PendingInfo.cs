@@ -2,7 +2,7 @@ using System;
 
 namespace LorvaLin.Drive.FileSystem.Write;
 
-/// <summary>Per-entry pending data kept in VirtualDisk.pending.</summary>
+/// <summary>Per-entry pending data, as <see cref="LocalNamespace.PendingNodes"/> reports it.</summary>
 public sealed record PendingInfo(
     long Bytes,
     bool Staged,
