@@ -234,10 +234,10 @@ internal sealed partial class AgentHost : IDisposable
             Environment.ExpandEnvironmentVariables(CacheRootCheck.FallbackRoot), sid, "ungesendet");
         if (_cacheRoot is { Ok: true } ok)
         {
-            var defaultHe = !string.Equals(
+            var fallbackDiffers = !string.Equals(
                 Path.GetFullPath(Path.Combine(ok.Expanded, sid, "ungesendet")),
                 Path.GetFullPath(defaultDir), StringComparison.OrdinalIgnoreCase);
-            return (defaultHe ? new[] { defaultDir } : [], null);
+            return (fallbackDiffers ? new[] { defaultDir } : [], null);
         }
         // Eingestellter Stammordner nicht verwendbar: ein dort vorhandener Warteschlangenordner zählt mit,
         // sonst gilt der Ordner als nicht erreichbar.

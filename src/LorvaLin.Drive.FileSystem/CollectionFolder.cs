@@ -41,7 +41,7 @@ internal sealed class LazyScope
     /// <summary>Der Stand; die erste Anfrage startet das Laden.</summary>
     public Task<LibraryScope> Get()
     {
-        using var band = Steps.Lock(_sync, LockHolder.ScopeLoad);
+        using var hold = Steps.Lock(_sync, LockHolder.ScopeLoad);
         if (_lease is null || _lease.IsFaulted || _lease.IsCanceled)
         {
             // Nach einem Abbruch wird neu geladen; einmal getane Arbeit ist kein Grund, sie für immer

@@ -28,7 +28,7 @@ public sealed class DirectoryStore
     {
         var scope = ScopeKey(target);
         await Steps.WaitAsync(Gate, ct).ConfigureAwait(false);
-        var __hold = Steps.BeginHold(LockHolder.DirStore);
+        var lockHold = Steps.BeginHold(LockHolder.DirStore);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);
@@ -58,7 +58,7 @@ public sealed class DirectoryStore
         }
         finally
         {
-            Steps.EndHold(ref __hold);
+            Steps.EndHold(ref lockHold);
             Gate.Release();
         }
     }
@@ -68,7 +68,7 @@ public sealed class DirectoryStore
     {
         var scope = ScopeKey(target);
         await Steps.WaitAsync(Gate, ct).ConfigureAwait(false);
-        var __hold = Steps.BeginHold(LockHolder.DirStore);
+        var lockHold = Steps.BeginHold(LockHolder.DirStore);
         try
         {
             await using var db = CacheDbContext.Open(_databasePath);
@@ -127,7 +127,7 @@ public sealed class DirectoryStore
         }
         finally
         {
-            Steps.EndHold(ref __hold);
+            Steps.EndHold(ref lockHold);
             Gate.Release();
         }
     }

@@ -199,7 +199,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
         }
         catch (RemoteException e)
         {
-            var (id, level) = e.Kind switch
+            var (message, eventId) = e.Kind switch
             {
                 RemoteErrorKind.AccessDenied => ($"Keine Berechtigung für „{_mapping.Url}“. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden. Bitte die Berechtigung in SharePoint prüfen lassen.", 1402),
                 RemoteErrorKind.NotFound => ($"Die Bibliothek bzw. der Ordner „{_mapping.Url}“ wurde nicht gefunden oder Sie haben keinen Zugriff darauf. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden.", 1403),
@@ -207,29 +207,29 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 RemoteErrorKind.Auth => ($"Anmeldung abgelehnt: {e.Message}", 1300),
                 _ => ($"Das Laufwerk {_mapping.Letter}: konnte nicht eingebunden werden: {e.Message}", 1400)
             };
-            SetStatus(e.Kind is RemoteErrorKind.Network or RemoteErrorKind.Timeout ? DriveState.Offline : DriveState.Error, id);
+            SetStatus(e.Kind is RemoteErrorKind.Network or RemoteErrorKind.Timeout ? DriveState.Offline : DriveState.Error, message);
             log.Write(new LogEntry
             {
                 Category = LogCategory.Mount, Severity = LogSeverity.Error, Operation = "Einbinden", Result = "Nicht eingebunden",
-                DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, Message = id,
+                DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, Message = message,
                 ErrorCode = e.StatusCode?.ToString() ?? e.Kind.ToString(), ErrorText = e.Message,
                 DurationMs = sw.ElapsedMilliseconds, CorrelationId = correlation
             });
             if (e.Kind != RemoteErrorKind.LoginRequired)
-                _services.EventLog.Write(level, LogSeverity.Error, id);
+                _services.EventLog.Write(eventId, LogSeverity.Error, message);
         }
         catch (Exception e)
         {
             var offline = e is HttpRequestException;
-            var id = $"Das Laufwerk {_mapping.Letter}: konnte nicht eingebunden werden: {e.Message}";
-            SetStatus(offline ? DriveState.Offline : DriveState.Error, id);
+            var message = $"Das Laufwerk {_mapping.Letter}: konnte nicht eingebunden werden: {e.Message}";
+            SetStatus(offline ? DriveState.Offline : DriveState.Error, message);
             log.Write(new LogEntry
             {
                 Category = LogCategory.Mount, Severity = LogSeverity.Error, Operation = "Einbinden", Result = "Fehler",
-                DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, Message = id, ErrorCode = e.GetType().Name,
+                DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, Message = message, ErrorCode = e.GetType().Name,
                 ErrorText = e.Message, DurationMs = sw.ElapsedMilliseconds, CorrelationId = correlation
             });
-            _services.EventLog.Write(1400, LogSeverity.Error, id);
+            _services.EventLog.Write(1400, LogSeverity.Error, message);
         }
     }
 

@@ -921,7 +921,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
         {
             message = body.ToString();
         }
-        int code2 = (int)status;
+        int statusCode = (int)status;
         RemoteErrorKind kind = status switch
         {
             HttpStatusCode.Unauthorized => RemoteErrorKind.Unauthorized,
@@ -936,7 +936,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                 => RemoteErrorKind.ServerError,
             _ => RemoteErrorKind.Unknown,
         };
-        return new RemoteException(kind, $"{code2} {reason ?? status.ToString()}: {message}", code2, null, code);
+        return new RemoteException(kind, $"{statusCode} {reason ?? status.ToString()}: {message}", statusCode, null, code);
     }
 
     private static RemoteItem ToItem(JsonElement e)
@@ -976,7 +976,7 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
     // ------------------------------------------------------------------ Suche
 
     /// <summary>Einordnung eines Suchtreffers nach Websitevorlage; persönliche und Systemwebsites werden mit Begründung ausgeschlossen.</summary>
-    public static (SiteTypes? Type, string? Unprovidable) Classify(string webTemplate, string url)
+    public static (SiteTypes? Type, string? ExcludedReason) Classify(string webTemplate, string url)
     {
         if (url.Contains("-my.sharepoint.com", StringComparison.OrdinalIgnoreCase))
         {
@@ -1060,12 +1060,12 @@ public sealed class GraphDriveService : IRemoteDriveService, IDisposable
                     continue;
                 }
                 string template = row.GetValueOrDefault("WebTemplate") ?? "";
-                (SiteTypes? type, string? unprovidable) = Classify(template, path);
+                (SiteTypes? type, string? excludedReason) = Classify(template, path);
                 string host2 = Uri.TryCreate(path, UriKind.Absolute, out Uri? pathUri) ? pathUri.Host : host;
                 string? title = row.GetValueOrDefault("Title");
                 sites.TryAdd(path, new RemoteSite($"{host2},{siteId},{webId}",
                     !string.IsNullOrWhiteSpace(title) ? title : path[(path.LastIndexOf('/') + 1)..],
-                    path, template, Guidish(row.GetValueOrDefault("GroupId")), type, unprovidable));
+                    path, template, Guidish(row.GetValueOrDefault("GroupId")), type, excludedReason));
             }
             if (rows.Count < SearchPageSize)
             {

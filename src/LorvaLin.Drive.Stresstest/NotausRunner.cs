@@ -102,9 +102,9 @@ internal static class NotausRunner
 
     private static int CountStuck(string folder)
     {
-        var por = AgentPipe.Send("GetStuckUploads", null);
-        if (por == null) return 0;
-        using var doc = JsonDocument.Parse(por);
+        var reply = AgentPipe.Send("GetStuckUploads", null);
+        if (reply == null) return 0;
+        using var doc = JsonDocument.Parse(reply);
         var marker = Path.GetFileName(folder);
         return doc.RootElement.EnumerateArray().Count(e =>
             e.TryGetProperty("localPath", out var p) && (p.GetString() ?? "").Contains(marker, StringComparison.OrdinalIgnoreCase));

@@ -60,8 +60,8 @@ namespace LorvaLin.Drive.AdminKit.Views
                     {
                         Log($"Nächste Kurzmessung um {DateTime.Now.AddMinutes(15):HH:mm}.");
                         try { await Task.Delay(TimeSpan.FromMinutes(15), ct); } catch (OperationCanceledException) { break; }
-                        using var short_ = new GraphConnectionTarget(auth, site, TenantBox.Text.Trim());
-                        day.Add((DateTime.Now, await new ConnectionCheck(short_).MeasureAsync(1, smallFiles: 20, largeMB: 5, ct)));
+                        using var shortTarget = new GraphConnectionTarget(auth, site, TenantBox.Text.Trim());
+                        day.Add((DateTime.Now, await new ConnectionCheck(shortTarget).MeasureAsync(1, smallFiles: 20, largeMB: 5, ct)));
                     }
                 }
 

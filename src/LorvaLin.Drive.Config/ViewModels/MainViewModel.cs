@@ -727,9 +727,9 @@ public sealed class MainViewModel : ObservableObject
             foreach (var row in DrivesPage.Drives)
             {
                 index++;
-                var tmp = new List<string>();
-                var probe = ConfigurationLoader.Validate(index, row.Letter, row.Url, row.DisplayName, AccessMode.ReadWrite, "Laufwerke", tmp);
-                if (probe is null) errors.AddRange(tmp.Select(e => e.Replace("Zuordnung wird übersprungen", "bitte korrigieren", StringComparison.Ordinal)));
+                var rowErrors = new List<string>();
+                var probe = ConfigurationLoader.Validate(index, row.Letter, row.Url, row.DisplayName, AccessMode.ReadWrite, "Laufwerke", rowErrors);
+                if (probe is null) errors.AddRange(rowErrors.Select(e => e.Replace("Zuordnung wird übersprungen", "bitte korrigieren", StringComparison.Ordinal)));
             }
         }
 
@@ -763,9 +763,9 @@ public sealed class MainViewModel : ObservableObject
             var index = 0;
             foreach (var row in Lists.Instances)
             {
-                var tmp = new List<string>();
-                if (row.ToSettings(++index, tmp) is null)
-                    errors.AddRange(tmp.Select(e => e.Replace("die Liste wird nicht eingebunden", "bitte korrigieren", StringComparison.Ordinal)));
+                var rowErrors = new List<string>();
+                if (row.ToSettings(++index, rowErrors) is null)
+                    errors.AddRange(rowErrors.Select(e => e.Replace("die Liste wird nicht eingebunden", "bitte korrigieren", StringComparison.Ordinal)));
             }
         }
 

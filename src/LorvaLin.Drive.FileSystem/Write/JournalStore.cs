@@ -104,9 +104,9 @@ public sealed class JournalStore
         using (var probe = conn.CreateCommand())
         {
             probe.CommandText = "SELECT COUNT(*) FROM pragma_table_info('journal') WHERE name = 'node_key'";
-            bool hasV3 = Convert.ToInt64(probe.ExecuteScalar(), CultureInfo.InvariantCulture) > 0;
+            bool hasNodeKey = Convert.ToInt64(probe.ExecuteScalar(), CultureInfo.InvariantCulture) > 0;
             probe.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'journal'";
-            if (Convert.ToInt64(probe.ExecuteScalar(), CultureInfo.InvariantCulture) > 0 && !hasV3)
+            if (Convert.ToInt64(probe.ExecuteScalar(), CultureInfo.InvariantCulture) > 0 && !hasNodeKey)
             {
                 // Alte Journal-Tabelle ohne node_key: leer → entfernen, sonst als
                 // Altbestand beiseitelegen.

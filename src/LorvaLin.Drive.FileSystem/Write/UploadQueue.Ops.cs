@@ -97,21 +97,21 @@ public sealed partial class UploadQueue
         }
         catch (ContentMismatchException bad)
         {
-            var first = conflictName != null ? reg.Ns.RelativePathOf(n) : null;
+            var previousPath = conflictName != null ? reg.Ns.RelativePathOf(n) : null;
             if (reg.Ns.FirstUploadDone(n, bad.Item, -1, conflictName != null) == LocalNamespace.FirstUploadOutcome.Synced && conflictName != null)
             {
-                reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Removed, first!, false), new TreeChange(TreeChangeKind.Added, reg.Ns.RelativePathOf(n), false) });
+                reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Removed, previousPath!, false), new TreeChange(TreeChangeKind.Added, reg.Ns.RelativePathOf(n), false) });
                 Conflict(reg, snap, path, $"In SharePoint gibt es inzwischen eine andere Datei „{name}“. Die lokale Fassung wurde als „{conflictName}“ gespeichert.");
             }
             throw;
         }
         var item = up.Item;
-        var first2 = conflictName != null ? reg.Ns.RelativePathOf(n) : null;
+        var pathBeforeRename = conflictName != null ? reg.Ns.RelativePathOf(n) : null;
         var firstUploadDone = reg.Ns.FirstUploadDone(n, item, version, conflictName != null);
         if (firstUploadDone != LocalNamespace.FirstUploadOutcome.Synced) { LogOvertaken(ctx, snap, path, item, firstUploadDone); return; }
         if (conflictName != null)
         {
-            reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Removed, first2!, false), new TreeChange(TreeChangeKind.Added, reg.Ns.RelativePathOf(n), false) });
+            reg.Notify?.Invoke(new[] { new TreeChange(TreeChangeKind.Removed, pathBeforeRename!, false), new TreeChange(TreeChangeKind.Added, reg.Ns.RelativePathOf(n), false) });
             Conflict(reg, snap, path, $"In SharePoint gibt es inzwischen eine andere Datei „{name}“. Die lokale Fassung wurde als „{conflictName}“ gespeichert.");
         }
         await FinishUploadAsync(reg, n, snap, item, version, up.CacheSource, path, sw, "Neu hochgeladen", ct, synced: true).ConfigureAwait(false);

@@ -56,11 +56,11 @@ public static class UploadVerifier
             using var remote = ZipFile.OpenRead(remotePath);
             var server = new Dictionary<string, (long Length, uint Crc)>(StringComparer.Ordinal);
             foreach (var entry in remote.Entries) server[entry.FullName] = (entry.Length, entry.Crc32);
-            var local2 = new HashSet<string>(StringComparer.Ordinal);
+            var localNames = new HashSet<string>(StringComparer.Ordinal);
             string? difference = null;
             foreach (var entry in local.Entries)
             {
-                local2.Add(entry.FullName);
+                localNames.Add(entry.FullName);
                 if (difference is not null || IsPackagingPart(entry.FullName)) continue;
                 if (!server.TryGetValue(entry.FullName, out var theirs))
                     difference = entry.FullName + " fehlt in SharePoint";
@@ -69,7 +69,7 @@ public static class UploadVerifier
             }
             // Inhaltstragende Teile, die nur auf dem Server vorhanden sind.
             var serverOnly = server.Keys
-                .Where(k => !local2.Contains(k) && !IsPackagingPart(k))
+                .Where(k => !localNames.Contains(k) && !IsPackagingPart(k))
                 .OrderBy(k => k, StringComparer.Ordinal)
                 .ToList();
             return new OpenXmlComparison(difference is null, serverOnly, difference);
