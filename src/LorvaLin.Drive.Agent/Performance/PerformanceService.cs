@@ -326,9 +326,9 @@ public sealed class PerformanceService : IDisposable
                 case PerfSource.ThrottleEventsPerMinute:
                     raw[id] = g.Transfer?.ThrottlesPerMinute ?? 0; break;
                 case PerfSource.UploadSessionsResumed:
-                    raw[id] = (long)(g.Transfer?.Resumed ?? 0); break;
+                    raw[id] = g.Transfer?.Resumed ?? 0; break;
                 case PerfSource.UploadSessionsStarted:
-                    raw[id] = (long)(g.Transfer?.Started ?? 0); break;
+                    raw[id] = g.Transfer?.Started ?? 0; break;
                 case PerfSource.BandwidthLimitActive:
                     raw[id] = (g.Transfer?.BandwidthLimit ?? false) ? 1 : 0; break;
 

@@ -34,8 +34,7 @@ public sealed record TeamsSettings
     {
         get
         {
-            var sep = "|";
-            return string.Join(sep,
+            return string.Join("|",
                 Enabled,
                 Letter, DisplayName, IncludePattern, ExcludePattern,
                 string.Join(",", ExcludedGroupIds.OrderBy(x => x, StringComparer.OrdinalIgnoreCase)),

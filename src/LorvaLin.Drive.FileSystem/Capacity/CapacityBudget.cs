@@ -66,7 +66,7 @@ public sealed record CapacitySettings
         long volumeTotalBytes)
     {
         var budget = budgetGB > 0
-            ? budgetGB * (long)Gib
+            ? budgetGB * Gib
             : volumeTotalBytes * (long)Math.Clamp(budgetPercent, 1, 100) / 100;
 
         // Marken konsistent halten: obere 10 bis 99 %, untere 5 bis 98 %, untere stets
@@ -76,14 +76,14 @@ public sealed record CapacitySettings
 
         return new CapacitySettings
         {
-            BudgetBytes = Math.Max(budget, (long)Gib),
+            BudgetBytes = Math.Max(budget, Gib),
             ReserveBytes = Math.Max(volumeTotalBytes * (long)Math.Clamp(reservePercent, 0, 90) / 100,
                                     (long)reserveMinGB * Gib),
             MaxUnsentBytes = (long)maxUnsentGB * Gib,
             BrakeHigh = high,
             BrakeLow = low,
             MassCopy = (MassCopyMode)Math.Clamp(massCopyMode, 0, 2),
-            MassCopyBytes = Math.Max(1, massCopyGB) * (long)Gib,
+            MassCopyBytes = Math.Max(1, massCopyGB) * Gib,
             MassCopyFiles = Math.Max(1, massCopyFiles),
             MassCopyWindow = TimeSpan.FromMinutes(Math.Clamp(massCopyMinutes, 1, 1440)),
         };
