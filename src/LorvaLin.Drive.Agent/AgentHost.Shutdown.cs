@@ -91,7 +91,7 @@ internal sealed partial class AgentHost : IDisposable
         if (dto.Accepted && apply && !_shutdown.Task.IsCompleted)
         {
             _log?.Info(LogCategory.AgentLifecycle, "Beenden für Update", dto.Reason);
-            _eventLog.Write(1800, LogSeverity.Info, $"Der LorvaLin.Drive-Agent (Sitzung {_sessionId}) wird für ein Update beendet. {dto.Reason}");
+            _eventLog.Write(EventIds.UpdateStopRequested, LogSeverity.Info, $"Der LorvaLin.Drive-Agent (Sitzung {_sessionId}) wird für ein Update beendet. {dto.Reason}");
             _ = Task.Run(StopForUpdateAsync);
         }
         return new AgentResponse(true, null, null) { Text = JsonSerializer.Serialize(dto, IpcJson.Options) };

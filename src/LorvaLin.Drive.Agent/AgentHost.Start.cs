@@ -39,14 +39,14 @@ internal sealed partial class AgentHost : IDisposable
             var creation = EnsureUserDirectory(_paths.UserRoot, out var error);
             if (!creation)
             {
-                Fail($"Der Datenordner {_paths.UserRoot} kann nicht angelegt werden: {error}. Bitte die Einstellung „Cache-Stammverzeichnis“ prüfen.", 1200);
+                Fail($"Der Datenordner {_paths.UserRoot} kann nicht angelegt werden: {error}. Bitte die Einstellung „Cache-Stammverzeichnis“ prüfen.", EventIds.ConfigurationError);
                 return;
             }
             if (_log == null)
             {
                 _log = new SqliteActivityLog(_paths.LogDatabase, machine.LogRetentionDays, machine.LogMaxMB, _eventLog) { DebugEnabled = machine.DebugLogging };
                 _log.Write(new LogEntry { Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Info, Operation = "Agent gestartet", Result = "OK", CorrelationId = corr, Message = $"LorvaLin.Drive {ProductInfo.Version}, Sitzung {_sessionId}, PID {Environment.ProcessId}." });
-                _eventLog.Write(1000, LogSeverity.Info, $"LorvaLin.Drive-Agent {ProductInfo.Version} gestartet.");
+                _eventLog.Write(EventIds.AgentStarted, LogSeverity.Info, $"LorvaLin.Drive-Agent {ProductInfo.Version} gestartet.");
                 if (_devConfigPath != null)
                 {
                     _log.Write(new LogEntry { Category = LogCategory.Configuration, Severity = LogSeverity.Warning, Operation = "Entwicklungsstart", Result = "Eigene Konfiguration", CorrelationId = corr, Message = $"Entwicklungsstart mit --config {_devConfigPath}: config.json aus %ProgramData% und die Benutzerkonfiguration werden nicht gelesen." });
@@ -107,7 +107,7 @@ internal sealed partial class AgentHost : IDisposable
             }
             if (driverState == 0)
             {
-                Fail("Der Dateisystemtreiber ist nicht installiert. Bitte LorvaLin.Drive mit install.cmd installieren und den Rechner neu starten.", 1101, corr);
+                Fail("Der Dateisystemtreiber ist nicht installiert. Bitte LorvaLin.Drive mit install.cmd installieren und den Rechner neu starten.", EventIds.DriverMissing, corr);
                 return;
             }
             if (!ConnectionRules.IsComplete(machine))
@@ -115,7 +115,7 @@ internal sealed partial class AgentHost : IDisposable
                 // Nicht hart beenden: die Laufwerke erscheinen von selbst, sobald die Verbindung
                 // eingerichtet ist (IT einmalig per GPO/Intune). Gespeicherte Einstellungen
                 // (Laufwerke, Kontingent) sind ausdrücklich möglich — sie greifen direkt.
-                Fail("Verbindung fehlt – bitte Ihre IT informieren. Client-ID und Tenant-ID der App-Registrierung richtet der Administrator einmalig für diesen Computer ein (Gruppenrichtlinie „Anmeldung: App-Registrierung“, Intune, Installation mit CLIENTID und TENANTID oder Konfigurations-App als Administrator). Gespeicherte Benutzereinstellungen werden wirksam, sobald die Verbindung eingerichtet ist.", 1200, corr);
+                Fail("Verbindung fehlt – bitte Ihre IT informieren. Client-ID und Tenant-ID der App-Registrierung richtet der Administrator einmalig für diesen Computer ein (Gruppenrichtlinie „Anmeldung: App-Registrierung“, Intune, Installation mit CLIENTID und TENANTID oder Konfigurations-App als Administrator). Gespeicherte Benutzereinstellungen werden wirksam, sobald die Verbindung eingerichtet ist.", EventIds.ConfigurationError, corr);
                 WatchConnection();
                 return;
             }
@@ -147,7 +147,7 @@ internal sealed partial class AgentHost : IDisposable
                 await StopSessionsCoreAsync(_ => true).ConfigureAwait(false);
                 _state = AgentState.Running; _message = "Keine Laufwerke zugeordnet.";
                 _log.Warn(LogCategory.Configuration, "Keine Zuordnungen", "Für diesen Benutzer ist kein Laufwerk zugeordnet, Teams-Automatik, OneDrive-Laufwerk, Website-Suche und SharePoint-Listen sind aus (Richtlinie Benutzerkonfiguration › LorvaLin.Drive).", corr);
-                _eventLog.Write(1201, LogSeverity.Warning, "Für diesen Benutzer ist kein Laufwerk zugeordnet.");
+                _eventLog.Write(EventIds.NoDrivesConfigured, LogSeverity.Warning, "Für diesen Benutzer ist kein Laufwerk zugeordnet.");
                 return;
             }
 
@@ -406,7 +406,7 @@ internal sealed partial class AgentHost : IDisposable
         {
             // Wichtig: auch ein unerwarteter Fehler setzt den Zustand — sonst bleibt alles auf
             // "Startet …" hängen, ohne Hinweis für die IT.
-            Fail($"Unerwarteter Fehler beim Start: {ex.Message}", 1900);
+            Fail($"Unerwarteter Fehler beim Start: {ex.Message}", EventIds.UnexpectedError);
             _log?.Error(LogCategory.AgentLifecycle, "Start", ex.ToString(), ex);
         }
         finally

@@ -16,7 +16,7 @@ internal static class Program
 
         if (!TryParseDevConfig(args, out var configPath, out var error))
         {
-            eventLog.Write(1200, LogSeverity.Error, "Der LorvaLin.Drive-Agent wurde nicht gestartet: " + error);
+            eventLog.Write(EventIds.ConfigurationError, LogSeverity.Error, "Der LorvaLin.Drive-Agent wurde nicht gestartet: " + error);
             return 1;
         }
 
@@ -26,7 +26,7 @@ internal static class Program
         // die neue Version danach. Der Entwicklungsstart mit eigener Konfiguration bleibt davon unberührt.
         if (configPath is null && UpdateMarker.IsActive())
         {
-            eventLog.Write(1801, LogSeverity.Info,
+            eventLog.Write(EventIds.UpdateStartSkipped, LogSeverity.Info,
                 "LorvaLin.Drive-Agent nicht gestartet (Sitzung " + sessionId + "): Gerade wird ein Update installiert; der Installer startet den Agent danach.");
             return 0;
         }
@@ -39,7 +39,7 @@ internal static class Program
         }
 
         AppDomain.CurrentDomain.UnhandledException += (_, e) =>
-            eventLog.Write(1002, LogSeverity.Critical,
+            eventLog.Write(EventIds.AgentCrashed, LogSeverity.Critical,
                 "Der LorvaLin.Drive-Agent wurde unerwartet beendet: " + e.ExceptionObject);
 
         try
@@ -50,7 +50,7 @@ internal static class Program
         }
         catch (Exception ex)
         {
-            eventLog.Write(1002, LogSeverity.Critical,
+            eventLog.Write(EventIds.AgentCrashed, LogSeverity.Critical,
                 "Der LorvaLin.Drive-Agent wurde wegen eines Fehlers beendet: " + ex);
             return 1;
         }

@@ -88,7 +88,7 @@ internal sealed class TraySupervisor
             _gaveUp = true;
             var loop = "Das Tray-Programm wurde in den letzten 10 Minuten dreimal neu gestartet und ist erneut beendet worden. Es wird nicht mehr automatisch gestartet; die Laufwerke funktionieren weiter. Neustart über das Startmenü „LorvaLin.Drive“ oder bei der nächsten Anmeldung.";
             _log.Write(new LogEntry { Category = LogCategory.AgentLifecycle, Severity = LogSeverity.Error, Operation = "Tray-Programm neu starten", Result = "Aufgegeben", Message = loop });
-            _eventLog.Write(1010, LogSeverity.Error, loop);
+            _eventLog.Write(EventIds.TrayRestartGaveUp, LogSeverity.Error, loop);
             return;
         }
 

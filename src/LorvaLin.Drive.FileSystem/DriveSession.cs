@@ -83,7 +83,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 SetStatus(_oneDrive.BlockedIsError ? DriveState.Error : DriveState.Skipped, blocked);
                 LogOneDrive(_oneDrive.BlockedIsError ? LogSeverity.Error : LogSeverity.Warning,
                     _oneDrive.BlockedIsError ? "Buchstabenkonflikt" : "Nicht einbinden", "Nicht eingebunden", blocked, correlation);
-                _services.EventLog.Write(_oneDrive.BlockedIsError ? 1423 : 1422,
+                _services.EventLog.Write(_oneDrive.BlockedIsError ? EventIds.OneDriveLetterConflict : EventIds.OneDriveNotMounted,
                     _oneDrive.BlockedIsError ? LogSeverity.Error : LogSeverity.Warning, blocked);
                 if (_services.FirstTime("onedrive-blocked:" + blocked))
                     _services.Notices.Add(NoticeKind.OneDrive, $"OneDrive-Laufwerk {s.Letter}: nicht eingebunden", blocked, correlation: correlation);
@@ -103,7 +103,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 : $"Laufwerk {_mapping.Letter}: ist in dieser Sitzung bereits belegt (z. B. durch ein Netzlaufwerk, SUBST oder einen USB-Stick). Die Zuordnung „{_mapping.Label}“ wird nicht eingebunden.";
             SetStatus(DriveState.Error, message);
             LogMount(LogSeverity.Error, "Buchstabenkonflikt", "Nicht eingebunden", message, correlation);
-            _services.EventLog.Write(_oneDrive is not null ? 1423 : 1401, LogSeverity.Error, message);
+            _services.EventLog.Write(_oneDrive is not null ? EventIds.OneDriveLetterConflict : EventIds.LetterConflict, LogSeverity.Error, message);
             return;
         }
 
@@ -132,7 +132,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                     });
                     if (_services.FirstTime("onedrive-not-provisioned"))
                     {
-                        _services.EventLog.Write(1420, LogSeverity.Warning, "Das OneDrive des Benutzers ist noch nicht bereitgestellt; das OneDrive-Laufwerk wird nicht eingebunden.");
+                        _services.EventLog.Write(EventIds.OneDriveNotProvisioned, LogSeverity.Warning, "Das OneDrive des Benutzers ist noch nicht bereitgestellt; das OneDrive-Laufwerk wird nicht eingebunden.");
                         _services.Notices.Add(NoticeKind.OneDrive, "OneDrive noch nicht eingerichtet", "Ihr OneDrive ist noch nicht eingerichtet. Bitte einmal OneDrive im Browser öffnen.", correlation: correlation);
                     }
                     return;
@@ -201,11 +201,11 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
         {
             var (message, eventId) = e.Kind switch
             {
-                RemoteErrorKind.AccessDenied => ($"Keine Berechtigung für „{_mapping.Url}“. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden. Bitte die Berechtigung in SharePoint prüfen lassen.", 1402),
-                RemoteErrorKind.NotFound => ($"Die Bibliothek bzw. der Ordner „{_mapping.Url}“ wurde nicht gefunden oder Sie haben keinen Zugriff darauf. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden.", 1403),
-                RemoteErrorKind.LoginRequired => ("Anmeldung erforderlich. Bitte über das Tray-Symbol anmelden.", 1301),
-                RemoteErrorKind.Auth => ($"Anmeldung abgelehnt: {e.Message}", 1300),
-                _ => ($"Das Laufwerk {_mapping.Letter}: konnte nicht eingebunden werden: {e.Message}", 1400)
+                RemoteErrorKind.AccessDenied => ($"Keine Berechtigung für „{_mapping.Url}“. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden. Bitte die Berechtigung in SharePoint prüfen lassen.", EventIds.AccessDenied),
+                RemoteErrorKind.NotFound => ($"Die Bibliothek bzw. der Ordner „{_mapping.Url}“ wurde nicht gefunden oder Sie haben keinen Zugriff darauf. Das Laufwerk {_mapping.Letter}: wird nicht eingebunden.", EventIds.TargetNotFound),
+                RemoteErrorKind.LoginRequired => ("Anmeldung erforderlich. Bitte über das Tray-Symbol anmelden.", EventIds.InteractiveLoginRequired),
+                RemoteErrorKind.Auth => ($"Anmeldung abgelehnt: {e.Message}", EventIds.AuthenticationFailed),
+                _ => ($"Das Laufwerk {_mapping.Letter}: konnte nicht eingebunden werden: {e.Message}", EventIds.MountFailed)
             };
             SetStatus(e.Kind is RemoteErrorKind.Network or RemoteErrorKind.Timeout ? DriveState.Offline : DriveState.Error, message);
             log.Write(new LogEntry
@@ -229,7 +229,7 @@ public sealed class DriveSession : IMountSession, IAsyncDisposable
                 DriveLetter = _mapping.Letter, TargetUrl = _mapping.Url, Message = message, ErrorCode = e.GetType().Name,
                 ErrorText = e.Message, DurationMs = sw.ElapsedMilliseconds, CorrelationId = correlation
             });
-            _services.EventLog.Write(1400, LogSeverity.Error, message);
+            _services.EventLog.Write(EventIds.MountFailed, LogSeverity.Error, message);
         }
     }
 

@@ -357,7 +357,7 @@ public sealed partial class LibraryScope
                     Message = message,
                 });
                 // Einmalig je Ladevorgang der Bibliothek.
-                _eventLog.Write(1500, LogSeverity.Warning, message);
+                _eventLog.Write(EventIds.VersioningDisabled, LogSeverity.Warning, message);
             }
         }
         catch (Exception ex) when (ex is not OperationCanceledException)

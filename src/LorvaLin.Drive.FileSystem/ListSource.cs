@@ -34,14 +34,14 @@ public sealed class ListSource : ICollectionSource
             RefreshFailedText = $"Die Liste „{settings.List}“ konnte nicht abgefragt werden; die bisherigen Ordner bleiben.",
             RemovedReasons = "Eintrag entfernt, Benutzer nicht mehr im Personenfeld, URL geändert, Titel geändert oder kein Zugriff mehr",
             FolderNounDative = "Ordnern",
-            LetterConflictEventId = 1441, FailedEventId = 1440,
+            LetterConflictEventId = EventIds.ListSourceLetterConflict, FailedEventId = EventIds.ListSourceFailed,
         };
     }
 
     public ListSourceSettings Settings { get; private set; }
     public CollectionTexts Texts { get; }
     public TimeSpan RefreshInterval => TimeSpan.FromMinutes(Settings.RefreshMinutes);
-    public int? ExplicitRefreshMinutes => Settings.RefreshMinutes == 60
+    public int? ExplicitRefreshMinutes => Settings.RefreshMinutes == ListSourceSettings.DefaultRefreshMinutes
         ? null : Settings.RefreshMinutes;
     public string SettingsSource => Settings.Source;
 

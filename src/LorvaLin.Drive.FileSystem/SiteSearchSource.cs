@@ -42,8 +42,8 @@ public sealed class SiteSearchSource : ICollectionSource
             RefreshFailedText = "Die Websites konnten nicht gesucht werden; die bisherigen Ordner bleiben.",
             RemovedReasons = "kein Zugriff mehr, Website gelöscht oder umbenannt, durch Filter ausgeschlossen oder über der Höchstzahl",
             FolderNounDative = "Website-Ordnern",
-            LetterConflictEventId = 1431,
-            FailedEventId = 1430,
+            LetterConflictEventId = EventIds.SiteSearchLetterConflict,
+            FailedEventId = EventIds.SiteSearchFailed,
             ProtectedRootText = "Die oberste Ebene des Websites-Laufwerks ist schreibgeschützt: Website-Ordner lassen sich nicht anlegen, umbenennen oder löschen.",
             ProtectedSubText = "Bibliotheksordner sind Einhängepunkte für eine Dokumentbibliothek: Sie lassen sich nicht anlegen, umbenennen, verschieben oder löschen."
         };
@@ -52,7 +52,7 @@ public sealed class SiteSearchSource : ICollectionSource
     public CollectionTexts Texts { get; }
     public TimeSpan RefreshInterval => TimeSpan.FromMinutes(_settings.RefreshMinutes);
     /// <summary>Nur gesetzt, wenn jemand bewusst von 60 abweicht.</summary>
-    public int? ExplicitRefreshMinutes => _settings.RefreshMinutes == 60 ? null : _settings.RefreshMinutes;
+    public int? ExplicitRefreshMinutes => _settings.RefreshMinutes == SiteSearchSettings.DefaultRefreshMinutes ? null : _settings.RefreshMinutes;
     public string SettingsSource =>
         string.Join(", ", _settings.Sources.Values.Where(s => s != "Standard").Distinct());
     public IReadOnlyList<CollectionEntryOverview> Overview => _overview;

@@ -50,8 +50,8 @@ internal sealed class TeamsSource : ICollectionSource
             RemovedReasons =
                 "Mitgliedschaft entfallen, Team bzw. Kanal umbenannt, durch Filter ausgeschlossen oder kein Zugriff mehr",
             FolderNounDative = "Team-Ordnern",
-            LetterConflictEventId = 1411,
-            FailedEventId = 1410,
+            LetterConflictEventId = EventIds.TeamsLetterConflict,
+            FailedEventId = EventIds.TeamsAutomationFailed,
             ProtectedRootText =
                 "Die oberste Ebene des Teams-Laufwerks ist schreibgeschützt: Team-Ordner lassen sich nicht " +
                 "anlegen, umbenennen oder löschen.",
@@ -70,7 +70,7 @@ internal sealed class TeamsSource : ICollectionSource
     public TimeSpan RefreshInterval => TimeSpan.FromMinutes(_settings.RefreshMinutes);
 
     /// <summary>Minutentakt der Aktualisierung, nur wenn dieser vom Standard abweicht; sonst null.</summary>
-    public int? ExplicitRefreshMinutes => _settings.RefreshMinutes == 15
+    public int? ExplicitRefreshMinutes => _settings.RefreshMinutes == TeamsSettings.DefaultRefreshMinutes
         ? null
         : _settings.RefreshMinutes;
 

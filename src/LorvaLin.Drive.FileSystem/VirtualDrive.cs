@@ -460,7 +460,7 @@ public sealed partial class VirtualDrive : IDisposable
         if (_nameNotices.TryEnter(DateTime.UtcNow))
         {
             _services.Notices.Add(NoticeKind.UploadProblem,
-                ne.Win32Error == 123 ? "LorvaLin.Drive – Name nicht zulässig" : "LorvaLin.Drive – Pfad zu lang",
+                ne.Win32Error == NamespaceException.InvalidName ? "LorvaLin.Drive – Name nicht zulässig" : "LorvaLin.Drive – Pfad zu lang",
                 $"Laufwerk {_letter}: {ne.Message}. SharePoint nimmt diesen Namen bzw. Pfad nicht an; die Datei bzw. der Ordner wurde nicht angelegt.");
         }
         return ne.Win32Error;
@@ -554,7 +554,7 @@ public sealed partial class VirtualDrive : IDisposable
         }
         if (fresh)
         {
-            _services.EventLog.Write(mode == FileDatabaseMode.Block ? 1703 : 1702, LogSeverity.Warning,
+            _services.EventLog.Write(mode == FileDatabaseMode.Block ? WriteEventIds.FileDatabaseBlocked : WriteEventIds.FileDatabaseWarning, LogSeverity.Warning,
                 (mode == FileDatabaseMode.Block ? $"Eine Access-Datenbank{EventText.On(_letter)} wurde zum Schreiben geöffnet; Schreiben ist per Richtlinie gesperrt."
                     : $"Eine Access-Datenbank{EventText.On(_letter)} wurde zum Schreiben geöffnet (Warnung: dateibasierte Datenbanken vertragen keine Synchronisation).") + EventText.Ref(null));
             _services.Notices.Add(NoticeKind.FileDatabase, mode == FileDatabaseMode.Block

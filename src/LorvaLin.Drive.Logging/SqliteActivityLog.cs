@@ -182,7 +182,7 @@ CREATE INDEX IF NOT EXISTS ix_log_category ON log(category, ts_utc);
             }
             catch (Exception ex)
             {
-                _eventLog?.Write(1900, LogSeverity.Error, $"Protokolldatenbank nicht beschreibbar: {ex.Message}");
+                _eventLog?.Write(EventIds.UnexpectedError, LogSeverity.Error, $"Protokolldatenbank nicht beschreibbar: {ex.Message}");
                 await Task.Delay(2000).ConfigureAwait(false);
             }
         }

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using LorvaLin.Drive.Core;
 using LorvaLin.Drive.Core.Configuration;
 
 namespace LorvaLin.Drive.Policy;
@@ -261,7 +262,7 @@ public sealed class ConfigurationLoader
     {
         var drives = new List<DriveMapping>();
         const string drivesKey = @"SOFTWARE\Policies\dorsaria\LorvaLin.Drive\Drives";
-        for (var slot = 1; slot <= 10; slot++)
+        for (var slot = 1; slot <= ProductInfo.DriveSlotCount; slot++)
         {
             var slotKey = drivesKey + @"\" + slot.ToString(CultureInfo.InvariantCulture);
             if (_registry.GetValue(SettingsHive.CurrentUser, slotKey, "Enabled") is not int enabled || enabled != 1) continue;
@@ -711,7 +712,7 @@ public sealed class ConfigurationLoader
     private List<ListSourceSettings> ReadPolicyLists(List<string> warnings)
     {
         var lists = new List<ListSourceSettings>();
-        for (var slot = 1; slot <= 5; slot++)
+        for (var slot = 1; slot <= ProductInfo.ListSlotCount; slot++)
         {
             var slotKey = @"SOFTWARE\Policies\dorsaria\LorvaLin.Drive\Lists\" + slot.ToString(CultureInfo.InvariantCulture);
             if (_registry.GetValue(SettingsHive.CurrentUser, slotKey, "Enabled") is not int enabled || enabled != 1) continue;
@@ -799,7 +800,7 @@ public sealed class ConfigurationLoader
             }
         }
 
-        var refresh = Minutes(get("RefreshMinutes"), 60, where, warnings);
+        var refresh = Minutes(get("RefreshMinutes"), ListSourceSettings.DefaultRefreshMinutes, where, warnings);
         var titleField = Str(get("TitleField"));
         var displayName = Str(get("DisplayName"));
         return new ListSourceSettings

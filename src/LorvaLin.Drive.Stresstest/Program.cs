@@ -110,7 +110,7 @@ internal static class StressProgram
         {
             // Bewusst: ohne erlaubte Browser-Anmeldung wird abgebrochen statt nachgefragt.
             Console.Error.WriteLine("Anmeldung: " + ex.Message);
-            return 4;
+            return LoginRequiredException.ExitCode;
         }
     }
 

@@ -512,7 +512,7 @@ internal sealed class Worker
         if (room < 8) return (null, null);
         if (baseName.Length > room) baseName = Cut(baseName, room);
         var file = current + "\\" + baseName.TrimEnd() + ".txt";
-        if (_run.ServerPathLength(file) > 400) return (null, null);
+        if (_run.ServerPathLength(file) > RunContext.MaxServerPath) return (null, null);
         var info = WriteNew(file, _rng.Next(10, 10000));
         _run.State.SetFile(file, info);
         return (file, H(info));

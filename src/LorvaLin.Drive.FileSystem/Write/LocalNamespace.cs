@@ -359,8 +359,8 @@ public sealed class LocalNamespace
         using (Gate(LockHolder.NsCreate))
         {
             var (folder, existing) = Resolve(path);
-            if (folder is null) throw new NamespaceException(3, "Ordner nicht gefunden");
-            if (existing is not null) throw new NamespaceException(80, "Name bereits vorhanden");
+            if (folder is null) throw new NamespaceException(NamespaceException.PathNotFound, "Ordner nicht gefunden");
+            if (existing is not null) throw new NamespaceException(NamespaceException.FileExists, "Name bereits vorhanden");
             ThrowIfElsewhere(path);
             string name = path[(path.LastIndexOf('\\') + 1)..];
             if (isFolder || !LocalOnlyFiles.IsLocalOnly(name))
@@ -412,13 +412,13 @@ public sealed class LocalNamespace
         using (Gate(LockHolder.NsRename))
         {
             var (srcFolder, srcNode) = Resolve(src);
-            if (srcNode is null || srcFolder is null) throw new NamespaceException(2, "Quelle nicht gefunden");
+            if (srcNode is null || srcFolder is null) throw new NamespaceException(NamespaceException.FileNotFound, "Quelle nicht gefunden");
             ThrowIfElsewhere(src);
             ThrowIfElsewhere(dst);
             var (dstFolder, dstExisting) = Resolve(dst);
-            if (dstFolder is null) throw new NamespaceException(3, "Zielordner nicht gefunden");
+            if (dstFolder is null) throw new NamespaceException(NamespaceException.PathNotFound, "Zielordner nicht gefunden");
             if (srcNode.IsFolder && IsAncestor(srcNode.Key, dstFolder.Key))
-                throw new NamespaceException(5, "Ordner kann nicht in sich selbst verschoben werden");
+                throw new NamespaceException(NamespaceException.AccessDenied, "Ordner kann nicht in sich selbst verschoben werden");
             string newName = dst[(dst.LastIndexOf('\\') + 1)..];
             if (srcNode.IsFolder || !LocalOnlyFiles.IsLocalOnly(newName))
             {
@@ -434,7 +434,7 @@ public sealed class LocalNamespace
             string? savePattern = null;
             if (dstExisting is not null && dstExisting.Key != srcNode.Key)
             {
-                if (dstExisting.IsFolder) throw new NamespaceException(5, "Ziel ist ein Ordner");
+                if (dstExisting.IsFolder) throw new NamespaceException(NamespaceException.AccessDenied, "Ziel ist ein Ordner");
                 var replaced = EnsureOverlay(dstExisting, dstFolder);
                 if (replaced.RemoteId is not null && node.RemoteId is null && !node.IsFolder)
                 {
@@ -485,16 +485,16 @@ public sealed class LocalNamespace
     {
         bool onRoot = path.LastIndexOf('\\') == 0;      // genau ein Trenner: unmittelbar unter dem Stamm
         string? reason = SharePointNames.InvalidNameReasonFor(name, isFolder, onRoot);
-        int code = 123;
+        int code = NamespaceException.InvalidName;
         if (reason is null)
         {
             if (SharePointNames.ServerPathLength(Context.TargetUrl, path) is { } existing
-                && existing + (longestBelow ?? 0) > 400)
+                && existing + (longestBelow ?? 0) > SharePointNames.MaxServerPathLength)
             {
                 reason = longestBelow is > 0
                     ? $"Pfad darunter zu lang ({existing + longestBelow} von höchstens 400 Zeichen in SharePoint)"
                     : $"Pfad zu lang ({existing} von höchstens 400 Zeichen in SharePoint)";
-                code = 206;
+                code = NamespaceException.PathTooLong;
             }
         }
 
@@ -534,9 +534,9 @@ public sealed class LocalNamespace
         using (Gate(LockHolder.NsDelete))
         {
             var (folder, entry) = Resolve(path);
-            if (entry is null || folder is null) throw new NamespaceException(2, "nicht gefunden");
+            if (entry is null || folder is null) throw new NamespaceException(NamespaceException.FileNotFound, "nicht gefunden");
             if (entry.IsFolder && ChildrenOf(entry).Count > 0)
-                throw new NamespaceException(145, "Ordner nicht leer");
+                throw new NamespaceException(NamespaceException.DirNotEmpty, "Ordner nicht leer");
             ThrowIfElsewhere(path);
             var node = EnsureOverlay(entry, folder);
             if (node.CorrelationId == Guid.Empty) node.CorrelationId = corr;
@@ -566,8 +566,8 @@ public sealed class LocalNamespace
     {
         using var _ = Gate(LockHolder.NsLookup);
         var node = Resolve(path).Entry;
-        if (node is null) return 2;
-        return node.IsFolder && ChildrenOf(node).Count > 0 ? 145 : 0;
+        if (node is null) return NamespaceException.FileNotFound;
+        return node.IsFolder && ChildrenOf(node).Count > 0 ? NamespaceException.DirNotEmpty : 0;
     }
 
     /// <summary>Staging-Dateien gelöschter Einträge werden nicht entfernt, und Löschungen werden
@@ -614,7 +614,7 @@ public sealed class LocalNamespace
     {
         using var _ = Gate(LockHolder.NsWrite);
         var (folder, entry) = Resolve(path);
-        if (entry is null || folder is null) throw new NamespaceException(2, "nicht gefunden");
+        if (entry is null || folder is null) throw new NamespaceException(NamespaceException.FileNotFound, "nicht gefunden");
         ThrowIfElsewhere(path);
         var node = EnsureOverlay(entry, folder);
         if (node.CorrelationId == Guid.Empty) node.CorrelationId = corr;

@@ -131,7 +131,7 @@ public sealed partial class UploadQueue
         var msg = $"Für {letter}: liegen noch {pending} Änderung(en) für das bisherige Ziel vor. Sie werden zuerst dorthin hochgeladen; gelingt das nicht, werden sie im Sicherungsordner gesichert – nie im neuen Ziel.";
         _log.Write(new LogEntry { Category = LogCategory.TargetChange, Severity = LogSeverity.Warning, Operation = "Zielwechsel", Result = "Ausstehende Änderungen",
             DriveLetter = letter, Message = msg, CorrelationId = corr });
-        _eventLog.Write(1705, LogSeverity.Warning, msg);
+        _eventLog.Write(WriteEventIds.TargetChange, LogSeverity.Warning, msg);
         _notices.Add(NoticeKind.TargetChange, "Laufwerk " + letter + ": Ziel geändert", msg, null, corr);
         FlushNow();
         var sw = Stopwatch.StartNew();

@@ -42,7 +42,7 @@ public sealed partial class UploadQueue
             Telemetry.Drive(ctx.DriveLetter).Conflict(false);
             Log(LogCategory.Conflict, LogSeverity.Warning, "Löschen", "Nicht gelöscht (Konflikt)", ctx, snap, path, conflict);
             _notices.Add(NoticeKind.Conflict, "LorvaLin.Drive – nicht gelöscht", path + ": " + conflict, path, snap.CorrelationId);
-            _eventLog.Write(1701, LogSeverity.Warning, "Löschen nicht ausgeführt" + EventText.On(ctx.DriveLetter) + ": Das Element wurde inzwischen in SharePoint geändert und erscheint wieder." + EventText.Ref(snap.CorrelationId));
+            _eventLog.Write(WriteEventIds.Conflict, LogSeverity.Warning, "Löschen nicht ausgeführt" + EventText.On(ctx.DriveLetter) + ": Das Element wurde inzwischen in SharePoint geändert und erscheint wieder." + EventText.Ref(snap.CorrelationId));
             return;
         }
         if (!ns.TryBeginRemoteDelete(n)) return;

@@ -118,7 +118,7 @@ public sealed partial class UploadQueue
                 ? path + " ist in SharePoint gesperrt (z. B. ausgecheckt oder von einer anderen Anwendung geöffnet). Die Änderung bleibt lokal gespeichert und wird weiter versucht."
                 : path + " konnte mehrfach nicht hochgeladen werden (" + ex.Message + "). Die Änderung bleibt lokal gespeichert und wird weiter versucht.";
             _notices.Add(NoticeKind.UploadProblem, "LorvaLin.Drive – Upload verzögert", text, path, snap.CorrelationId);
-            _eventLog.Write(1704, LogSeverity.Error, $"Eine Änderung{EventText.On(ctx.DriveLetter)} konnte fünfmal nicht hochgeladen werden ({(locked ? "in SharePoint gesperrt" : code)}). Sie bleibt lokal gespeichert und wird weiter versucht.{EventText.Ref(snap.CorrelationId)}");
+            _eventLog.Write(WriteEventIds.UploadFailing, LogSeverity.Error, $"Eine Änderung{EventText.On(ctx.DriveLetter)} konnte fünfmal nicht hochgeladen werden ({(locked ? "in SharePoint gesperrt" : code)}). Sie bleibt lokal gespeichert und wird weiter versucht.{EventText.Ref(snap.CorrelationId)}");
         }
     }
 
@@ -153,7 +153,7 @@ public sealed partial class UploadQueue
         _log.Write(new LogEntry { Category = LogCategory.Backup, Severity = LogSeverity.Warning, Operation = "Sicherung", Result = "Gesichert",
             DriveLetter = ctx.DriveLetter, DriveId = ctx.DriveId, ItemId = n.RemoteId, LocalPath = path, TargetUrl = ctx.TargetUrl, CorrelationId = n.CorrelationId,
             ErrorText = detail, Message = message });
-        _eventLog.Write(1700, LogSeverity.Warning, $"Eine Datei{EventText.On(ctx.DriveLetter)} konnte nicht hochgeladen werden und wurde in den Sicherungsordner gesichert ({reason}).{EventText.Ref(n.CorrelationId)}");
+        _eventLog.Write(WriteEventIds.BackedUp, LogSeverity.Warning, $"Eine Datei{EventText.On(ctx.DriveLetter)} konnte nicht hochgeladen werden und wurde in den Sicherungsordner gesichert ({reason}).{EventText.Ref(n.CorrelationId)}");
         _notices.Add(NoticeKind.Backup, "LorvaLin.Drive – Datei gesichert", message, Path.GetDirectoryName(target), n.CorrelationId);
         return target;
     }
@@ -235,7 +235,7 @@ public sealed partial class UploadQueue
                     reason = "Name in SharePoint nicht zulässig";
                 }
             }
-            if (reason == null && checkLength && SharePointNames.ServerPathLength(ns.Context.TargetUrl, relative) is { } length && length > 400)
+            if (reason == null && checkLength && SharePointNames.ServerPathLength(ns.Context.TargetUrl, relative) is { } length && length > SharePointNames.MaxServerPathLength)
             {
                 detail = $"{length} von höchstens 400 Zeichen in SharePoint";
                 reason = "Pfad zu lang";
@@ -251,7 +251,7 @@ public sealed partial class UploadQueue
         Telemetry.Drive(ctx.DriveLetter).Conflict(true);
         _log.Write(new LogEntry { Category = LogCategory.Conflict, Severity = LogSeverity.Warning, Operation = "Konflikt", Result = "Konfliktkopie",
             DriveLetter = ctx.DriveLetter, DriveId = ctx.DriveId, ItemId = snap.RemoteId, LocalPath = path, CorrelationId = snap.CorrelationId, Message = message });
-        _eventLog.Write(1701, LogSeverity.Warning, "Konflikt" + EventText.On(ctx.DriveLetter) + ": Die Datei wurde gleichzeitig in SharePoint geändert; eine Konfliktkopie wurde angelegt." + EventText.Ref(snap.CorrelationId));
+        _eventLog.Write(WriteEventIds.Conflict, LogSeverity.Warning, "Konflikt" + EventText.On(ctx.DriveLetter) + ": Die Datei wurde gleichzeitig in SharePoint geändert; eine Konfliktkopie wurde angelegt." + EventText.Ref(snap.CorrelationId));
         _notices.Add(NoticeKind.Conflict, "LorvaLin.Drive – Konflikt", message, path, snap.CorrelationId);
     }
 
