@@ -308,7 +308,7 @@ public sealed partial class UploadQueue
                 var cmp = UploadVerifier.CompareOpenXml(snapshot, check);
                 if (cmp.Equal)
                 {
-                    var cacheEqual = downloadedETag == null || string.Equals(downloadedETag, item.ETag, StringComparison.Ordinal); // geladene Fassung ist noch die hochgeladene
+                    var cacheEqual = string.IsNullOrEmpty(downloadedETag) || string.Equals(downloadedETag, item.ETag, StringComparison.Ordinal); // geladene Fassung ist noch die hochgeladene
                     var extra = cmp.ServerOnly.Count == 0 ? "" : " Nur in SharePoint (ignoriert): " + string.Join(", ", cmp.ServerOnly.Take(10)) + (cmp.ServerOnly.Count > 10 ? $" und {cmp.ServerOnly.Count - 10} weitere" : "") + ".";
                     Log(LogCategory.Upload, LogSeverity.Info, "Upload-Prüfung", "Eigenschaften ergänzt", ctx, n, path,
                         $"SharePoint hat Dokumenteigenschaften bzw. Verpackung der Office-Datei neu geschrieben ({request.Length:N0} › {item.Size:N0} Bytes); alle übrigen Teile der lokalen Fassung liegen unverändert in SharePoint.{extra} " + (cacheEqual ? "Der Read-Cache übernimmt die Fassung aus SharePoint." : "Inzwischen gibt es eine neuere Fassung; sie wird beim nächsten Öffnen geladen."), itemId: item.ItemId);
